@@ -309,7 +309,7 @@ sealed partial class DiagnosticSession : IDisposable {
         if(player != turn.Players[turn.Sequence.Player] || player.menuState != CharSelectMenu.AbilityGrid ||
             index < 1 || layout == null || index >= layout.Names.Count) return false;
         var id = index == 1 ? "vanilla.random" : LocalMatchRules.AbilityId(layout.Names[index]);
-        if(turn.Sequence.Block(id) != DraftBlock.Available ||
+        if(turn.Sequence.Block(id) != DraftBlock.None ||
             !turn.Indices.TryGetValue(id, out var expected) || expected != index) return false;
         var slot = DraftSlot(player, turn.Sequence.Slot);
         if(slot == null) return false;
@@ -370,7 +370,7 @@ sealed partial class DiagnosticSession : IDisposable {
             // Crosses are created only the first time a tile is blocked and are toggled after
             // that. ClearDraft destroys them.
             if(!turn.Crosses.TryGetValue(entry, out var cross)) {
-                if(block == DraftBlock.Available) continue;
+                if(block == DraftBlock.None) continue;
                 var root = new GameObject("Draft restriction", typeof(RectTransform), typeof(TextMeshProUGUI));
                 root.transform.SetParent(entry.transform, false);
                 var rootT = (RectTransform)root.transform;
@@ -384,8 +384,8 @@ sealed partial class DiagnosticSession : IDisposable {
                 cross.color = new Color32(255, 70, 80, 255); cross.text = "X"; cross.raycastTarget = false;
                 turn.Crosses.Add(entry, cross);
             }
-            if(cross.gameObject.activeSelf != (block != DraftBlock.Available))
-                cross.gameObject.SetActive(block != DraftBlock.Available);
+            if(cross.gameObject.activeSelf != (block != DraftBlock.None))
+                cross.gameObject.SetActive(block != DraftBlock.None);
         }
         var selected = __instance.SelectedIcon;
         if(selected < 0 || selected >= entries.Length || entries[selected] == null) return;

@@ -290,7 +290,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             string text = grid != null && icon != null ? "" : label;
             // Only clickable on the local player's turn and when the tile is available.
             Cell(text, _ => onlineRoom.PickDraft(id), index % 5, 5, 0.66f - index / 5 * 0.14f,
-                0.157f, state, false, 0.112f, disabled: !onlineRoom.CanPickDraft || block != DraftBlock.Available);
+                0.157f, state, false, 0.112f, disabled: !onlineRoom.CanPickDraft || block != DraftBlock.None);
             if (grid != null && icon != null) SetTrainingTile(navigation[visibleEntries - 1], grid, icon);
             if (block == DraftBlock.Banned || block == DraftBlock.AlreadyPicked)
                 Caption("X", (index % 5 + 0.5f) / 5f, 0.66f - index / 5 * 0.14f, 0.075f, 0.093f,

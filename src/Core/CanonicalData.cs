@@ -25,6 +25,10 @@ namespace BoplReborn.Core
                 using (SHA256 sha = SHA256.Create()) return Hex(sha.ComputeHash(stream.ToArray()));
             }
         }
+        internal static string Hash(string domain, params string[] fields)
+        {
+            return Hash(domain, (IEnumerable<string>)fields);
+        }
         internal static string Hex(byte[] value)
         {
             return BitConverter.ToString(value).Replace("-", "").ToLowerInvariant();

@@ -1,5 +1,15 @@
 namespace BoplReborn.Core
 {
+    internal enum PeerStatus
+    {
+        NoAdvertisement,
+        GameMismatch,
+        ModMismatch,
+        ProtocolMismatch,
+        ContentMismatch,
+        SettingsMismatch,
+        Match
+    }
     internal sealed class CompatibilityProfile
     {
         internal string ModVersion { get; }

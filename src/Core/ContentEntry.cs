@@ -1,5 +1,11 @@
 namespace BoplReborn.Core
 {
+    // The numbers enter the content hash, so they never change.
+    internal enum ContentKind
+    {
+        Ability = 0,
+        CosmeticColor = 1
+    }
     internal sealed class ContentEntry
     {
         internal string Id { get; }

@@ -1,5 +1,12 @@
 namespace BoplReborn.Core;
 
+internal enum DraftPhase { Bans, Picks, Complete }
+
+/// <summary>
+/// Why a tile can't be chosen; None means it can.
+/// </summary>
+internal enum DraftBlock { None, Unavailable, RandomDuringBans, Banned, AlreadyPicked }
+
 internal sealed class DraftSequence {
     internal const string RandomId = "vanilla.random";
     private readonly string[] order;

@@ -1,5 +1,10 @@
 namespace BoplReborn.Core;
 
+/// <summary>
+/// ModeSettings indexes Ids and Russian by this order.
+/// </summary>
+internal enum GameMode { Classic, Reborn, Chaos, Draft, Survival, Training }
+
 internal sealed class ModeSettings(GameMode mode = GameMode.Reborn, int interval = 15, bool allSlots = false, bool keepCooldown = true, bool warning = true,
     bool shuffleDraft = false, int pickSeconds = 20, int waterDelay = 25, int waterSpeed = 25, int waterLimit = 12, bool flood = true, bool draftBans = true,
     int bansPerPlayer = 3, int? banSeconds = null, int chaosWarningSeconds = 3, bool survivalWarning = true, int survivalWarningSeconds = 3, int chaosSlotCount = 1) {
@@ -50,8 +55,8 @@ internal sealed class ModeSettings(GameMode mode = GameMode.Reborn, int interval
     /// passed in. Every mode except Classic and Training keeps the rules as they are.
     /// </summary>
     internal MatchRules Apply(MatchRules rules, IEnumerable<string> vanilla) => Mode switch {
-        GameMode.Classic => MatchRules.Vanilla.With(null, null, null, null, null, null, null, null, null, vanilla: vanilla, maps: rules.Maps, null, null, null, null, false),
-        GameMode.Training => rules.With(fatigueBase: 0, null, null, null, null, null, null, randomBounce: false, draftEnabled: true, null, null, null, null, null, null, true),
+        GameMode.Classic => MatchRules.Vanilla.With(null, null, null, null, null, null, null, null, null, abilities: vanilla, maps: rules.Maps, null, null, null, null, false),
+        GameMode.Training => rules.With(wins: 0, null, null, null, null, null, null, drops: false, infinite: true, null, null, null, null, null, null, true),
         _ => rules
     };
 

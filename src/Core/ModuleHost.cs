@@ -4,6 +4,13 @@ using System.Linq;
 
 namespace BoplReborn.Core;
 
+internal interface IRebornModule : IDisposable {
+    string Id { get; }
+    int Order { get; }
+    void Initialize();
+    void ClearSession();
+}
+
 /// <summary>
 /// Modules start in Order, then by ordinal ID. A module that throws is reported and disposed
 /// without stopping the rest.

@@ -185,10 +185,10 @@ internal sealed class OnlineRoomRules
     /// </summary>
     internal void ReturnToLobby(){Frozen=null;pendingStart=null;}
 
-    // Only 2v2 is allowed by default. Every other mode except Training needs
+    // Only Classic is allowed by default. Every other mode except Training needs
     // the experimental flag; never let a player bypass this from unvetted rules.
     internal static bool Supports(GameMode mode,bool experimental)=>
-        mode==GameMode.TwoVsTwo||(experimental&&mode!=GameMode.Training);
+        mode==GameMode.Classic||(experimental&&mode!=GameMode.Training);
 
     // The person who creates a Steam lobby is its permanent host until that
     // lobby closes; handing host to another Steam ID would not transfer it.
