@@ -16,7 +16,7 @@ namespace BoplReborn.Abilities;
 /// </summary>
 internal sealed class ArenaMapNetwork : IDisposable {
 	internal const string Loader = "com.MLT.MapLoader";
-	internal const string Platform = "com.example_modder.PlatformApi";
+	internal const string Platform = "com.David_Loves_JellyCar_Worlds.PlatformApi";
 	internal const string Preview = "com.pmod.mappreviewgenerator";
 	private readonly Harmony harmony = new("boplreborn.maps.network");
 

@@ -149,9 +149,9 @@ internal sealed class ArenaPreviewLibrary : IDisposable
     internal static void InstallCustomFraming()
     {
         const string providerId = "com.pmod.mappreviewgenerator";
-        // Only an exact 1.0.0 provider with a live instance is patched. Otherwise nothing changes.
+        // Only an exact 1.0.2 provider with a live instance is patched. Otherwise nothing changes.
         if (!Chainloader.PluginInfos.TryGetValue(providerId, out BepInEx.PluginInfo info) ||
-            info.Metadata.Version != new Version(1, 0, 0) || info.Instance == null)
+            info.Metadata.Version != new Version(1, 0, 2) || info.Instance == null)
         {
             return;
         }

@@ -106,7 +106,7 @@ namespace BoplReborn.Abilities
         }
 
         /// <summary>
-        /// Runs every frame of character select. A reserved seat whose box no longer shows NoPlayer
+        /// Runs every frame of character select. A reserved seat whose box no longer shows Join
         /// loses its reservation. Example: seats 1 and 3 reserved and both joined, so both clear
         /// and one notice is sent.
         /// </summary>
@@ -120,7 +120,7 @@ namespace BoplReborn.Abilities
             for (var i = 0; i < Math.Min(boxes.Length, owner.slots.Length); i++)
             {
                 var box = boxes[i];
-                if (!owner.slots[i] || box == null || box.menuState == CharSelectMenu.NoPlayer) continue;
+                if (!owner.slots[i] || box == null || box.menuState == CharSelectMenu.Join) continue;
                 owner.slots[i] = false;
                 changed = true;
             }
@@ -179,7 +179,7 @@ namespace BoplReborn.Abilities
         /// </summary>
         public void Dispose()
         {
-            patches.UnpatchSelf();
+            patches.UnpatchAll(patches.Id);
             if (ReferenceEquals(installed, this)) installed = null;
             stashed = null;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using BoplFixedMath;
 using BoplReborn.Core;
 using UnityEngine;
 
@@ -32,13 +33,12 @@ internal static class CombatArt
 
     internal static (
         Sprite Icon,
-        Sprite HudIcon,
-        Sprite Projectile,
-        Sprite Impact,
-        Sprite Burst,
+        Sprite ReadyGlow,
+        Sprite Sparkle,
+        Sprite Aura,
         Sprite Mark,
-        Sprite Trail,
-        AudioClip[] Sounds
+        Sprite Signal,
+        AudioClip[] Sound
     ) Create(CombatKind kind, AbilityScope scope)
     {
         string name = CombatBalance.Id(kind)["reborn.".Length..];

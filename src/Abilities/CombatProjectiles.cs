@@ -338,7 +338,7 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
         int bounced = contacts.Step();
         if (bounced > 0)
         {
-            if (icon != null) CombatArt.Cue(icon, bounce, circle.position);
+            if (icon != null) CombatArt.Cue(icon, bounce, circle.position, 0.85f);
             DiagnosticSession.AbilityEvent(kind, owner, "COLLISION",
                 $"new_contacts={bounced} remaining={contacts.Remaining}");
         }
@@ -399,7 +399,7 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
             // counts as caught.
             if (Vec2.SqrMagnitude(delta) <= (Fix)1)
             {
-                if (icon != null) CombatArt.Cue(icon, bounce, circle.position);
+                if (icon != null) CombatArt.Cue(icon, bounce, circle.position, 0.85f);
                 Retire("caught_by_owner"); return;
             }
             // Steer toward the velocity that points at the owner at full speed, changing it by at
@@ -588,7 +588,7 @@ internal sealed class PlatformConveyor : IDisposable
         if (remaining <= Fix.Zero) return false;
         foreach (CollisionInformation hit in contacts.Values)
         {
-            if (dt <= Fix.Zero || !PhysicsExpansion.Dynamic(hit.colliderPP)) continue;
+            if (dt <= Fix.Zero || !PhysicsExpansion.Dynamic(hit.colliderPP, false)) continue;
             var collider = hit.colliderPP.monobehaviourCollider; Vec2 wanted = WorldDirection;
             // Belt motion is measured relative to the platform's own velocity at the contact
             // point, so a moving platform does not count as belt speed.

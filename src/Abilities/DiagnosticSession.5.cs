@@ -139,7 +139,7 @@ sealed partial class DiagnosticSession : IDisposable {
         // This unsubscribes first so a scene change during teardown can't start a second Reset.
         // The nested finally blocks always clear current, even if unpatching or Reset throws.
         SceneManager.activeSceneChanged -= SceneChanged;
-        try { ArenaPreviewLibrary.UninstallCustomFraming(); harmony.UnpatchSelf(); }
+        try { ArenaPreviewLibrary.UninstallCustomFraming(); harmony.UnpatchAll(harmony.Id); }
         finally {
             try { onlineRoom.Dispose(); botl?.Dispose(); Reset(); rules.Dispose(); }
             finally { if(ReferenceEquals(current, this)) current = null; }
@@ -157,6 +157,46 @@ sealed partial class DiagnosticSession : IDisposable {
         draft = null;
         if(rules.Editor != null) rules.Editor.ShowDraftTurn(-1, -1, DraftPhase.Complete, 0);
     }
+
+    /// <summary>
+    /// In Draft mode the first start builds the turn and is held; the start goes through once the
+    /// draft is complete (UpdateDraft then calls TryStartGame again). Ready seats and wanted bots
+    /// take part in seat order, shuffled when the mode asks for it.
+    /// </summary>
+    bool AllowDraftStart(CharacterSelectHandler lobby) {
+        if(rules.Mode.Mode != GameMode.Draft) return true;
+        if(draft != null && draft.Lobby == lobby) return draft.Complete;
+        ClearDraft();
+        var mode = rules.Mode;
+        var bots = new HashSet<CharacterSelectBox>(lobby.characterSelectBoxes.Where(box => box != null && WantsDraftBot(lobby, box)));
+        var players = lobby.characterSelectBoxes.Where(box => box != null && (box.menuState == CharSelectMenu.Ready || bots.Contains(box))).ToArray();
+        if(mode.ShuffleDraft) ModeSettings.Shuffle(players, count => Updater.RandomInt(0, count));
+        // Catalog index 1 is the native Random tile; index 0 is never a choice.
+        var indices = new Dictionary<string, int>(StringComparer.Ordinal);
+        var icons = new Dictionary<Sprite, string>();
+        for(var index = 1; index < layout.Names.Count && index < catalog.sprites.Count; index++) {
+            var id = index == 1 ? DraftSequence.RandomId : LocalMatchRules.AbilityId(layout.Names[index]);
+            indices.TryAdd(id, index);
+            if(catalog.sprites[index].sprite != null) icons.TryAdd(catalog.sprites[index].sprite, id);
+        }
+        var pool = (rules.EffectiveDraft.Abilities ?? rules.Abilities).Where(indices.ContainsKey).ToArray();
+        try {
+            draft = new DraftTurn { Lobby = lobby, Players = players, Bots = bots, Indices = indices, IconIds = icons,
+                Sequence = new DraftSequence(pool, players.Length, Settings.Get().NumberOfAbilities, mode.DraftBans ? mode.BansPerPlayer : 0, true) };
+        } catch(ArgumentException) {
+            // Too few abilities (or seats) for the bans and picks asked for.
+            rules.Editor?.ShowError("draft_pool");
+            return false;
+        }
+        Log($"draft_start players={players.Length} bots={bots.Count} pool={pool.Length} phase={draft.Sequence.Phase}");
+        return false;
+    }
+
+    // The UI font has no CJK glyphs and its fallback would draw them as Han, so the editor leaves
+    // out abilities and maps whose shown name holds one.
+    internal static bool IsChineseAbility(string id) => HasHan(current?.rules.AbilityLabel(id) ?? id);
+    internal static bool IsChineseMap(string id) => HasHan(current?.rules.MapLabel(id) ?? id);
+    static bool HasHan(string text) => text.Any(c => c is >= '\u2E80' and <= '\u9FFF' or >= '\uF900' and <= '\uFAFF');
 
     static bool WantsDraftBot(CharacterSelectHandler lobby, CharacterSelectBox box) =>
         box.menuState == CharSelectMenu.Join &&
@@ -314,9 +354,9 @@ sealed partial class DiagnosticSession : IDisposable {
         var slot = DraftSlot(player, turn.Sequence.Slot);
         if(slot == null) return false;
         turn.Accepted = id;
-        // During picks the committed index becomes the slot's current selection. FinishDraftPick
-        // later requires the slot to show this same index.
-        if(turn.Sequence.Phase == DraftPhase.Picks) index = slot.SelectedIndex;
+        // During picks the committed index becomes the slot's current selection; a ban leaves the
+        // slot as it was. FinishDraftPick later requires the slot to show this same index.
+        if(turn.Sequence.Phase == DraftPhase.Bans) index = slot.SelectedIndex;
         turn.CommittedIndex = index;
         return true;
     }

@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using static BoplReborn.Core.RebornI18n;
 namespace BoplReborn.Abilities;
 
 internal sealed partial class DiagnosticSession : IDisposable
@@ -539,7 +538,7 @@ internal sealed partial class DiagnosticSession : IDisposable
             trainingEditor = ownerObject.AddComponent<LobbyRulesEditor>();
             trainingEditor.AttachTraining(canvas, rules, mode, arena, this.rules, trainingInput, this);
             Log($"training_ui_attached active={canvas.isActiveAndEnabled} hints={trainingInput.ShowHints} " +
-                $"sprite={rules.GetComponent<Image>().overrideSprite.name} font={mode.font.name} size={mode.fontSize}");
+                $"sprite={rules.GetComponent<Image>().overrideSprite?.name} font={mode.font.name} size={mode.fontSize}");
         }
         catch (Exception error)
         {

@@ -73,7 +73,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             if (details == null) details = CloneCaption(Slot(panel.transform, "Match rule description", 0.5f, y, 0.82f, height));
             var holder = (RectTransform)details.transform.parent;
             Place(holder, 0.5f, y, 0.82f, height);
-            FitLabel(details, holder.rect.size, wrap: true, leftAnchored: false);
+            FitLabel(details, holder.rect.size, wrap: true, left: false);
             if (!details.gameObject.activeSelf) details.gameObject.SetActive(true);
         }
         else if (details != null && details.gameObject.activeSelf) details.gameObject.SetActive(false);
@@ -86,7 +86,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 // The page is copied per iteration so each tab's click handler keeps its own
                 // target rather than the shared loop counter.
                 var target = MatchPages[tab];
-                Cell(tabs[tab], _ => ChangePage(target), tab, tabs.Length, 0.9f, active: target == page);
+                Cell(tabs[tab], _ => ChangePage(target), tab, tabs.Length, 0.9f, marked: target == page);
             }
         }
 
@@ -105,16 +105,16 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             // The Training default is vanilla physics with infinite abilities. Apply reloads
             // training with this draft.
             Cell(T("Reset", "Сбросить"), _ => { trainingPhysicsDraft = MatchRules.Vanilla.With(infinite: true); Redraw(); },
-                0, 2, 0.135f, 0.32f, T("Default Training physics", "Стандартная физика тренировки"), accent: 0.08f);
-            Cell(T("Apply", "Применить"), _ => training?.ReloadTraining(null, trainingPhysicsDraft), 1, 2, 0.135f, 0.32f, null, accent: 0.08f);
+                0, 2, 0.135f, 0.32f, T("Default Training physics", "Стандартная физика тренировки"), height: 0.08f);
+            Cell(T("Apply", "Применить"), _ => training?.ReloadTraining(null, trainingPhysicsDraft), 1, 2, 0.135f, 0.32f, null, height: 0.08f);
         }
         else if (InTraining) TrainingActions();
         else if (page == 0)
         {
             // A Wins value of 0 means the match has no round limit.
             Rule(T("Wins", "Победы"), draft.Wins == 0 ? T("No limit", "Без лимита") : $"{draft.Wins}",
-                delta => Edit(draft.With(wins: Cycle(draft.Wins + delta, 0, 30))), 0, wrap: false, bounded: true,
-                description: T("Round wins needed to end the match", "Сколько раундов нужно выиграть"));
+                delta => Edit(draft.With(wins: Cycle(draft.Wins + delta, 0, 30))), 0, marked: false, stepper: true,
+                hint: T("Round wins needed to end the match", "Сколько раундов нужно выиграть"));
             Toggle(T("Friendly fire", "Огонь по своим"), draft.FriendlyFire, _ => Edit(draft.With(friendlyFire: !draft.FriendlyFire)), 1,
                 T("Allow teammates to kill each other", "Союзники могут убивать друг друга"));
             Toggle(T("Drop abilities", "Выпадение способностей"), draft.Drops, _ => Edit(draft.With(drops: !draft.Drops)), 2,
@@ -130,8 +130,8 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                     // back to 0, so 15 with a step down gives 10, which becomes Default.
                     var next = current == 0 ? (delta > 0 ? 15 : 300) : current + delta * 5;
                     Edit(draft.With(suddenDeathSeconds: next is < 15 or > 300 ? 0 : next));
-                }, 4, wrap: false, bounded: true,
-                description: T("Time before the arena's native sudden death", "Время до штатной внезапной смерти арены"));
+                }, 4, marked: false, stepper: true,
+                hint: T("Time before the arena's native sudden death", "Время до штатной внезапной смерти арены"));
             // The bots entry exists only offline and only when a bot controller is present.
             if (!online && DiagnosticSession.LobbyBots != null)
                 Row(T("Bots", "Боты"), _ => ChangePage(7), 5);
@@ -149,7 +149,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 {
                     BwfNetwork.SetMenuCapacity(Cycle(capacity + delta, 2, 8));
                     Redraw();
-                }, 2, wrap: false, bounded: true);
+                }, 2, marked: false, stepper: true);
             Toggle(T("Training hints", "Подсказки тренировки"), DiagnosticSession.TrainingHintsEnabled,
                 _ =>
                 {
@@ -170,7 +170,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 1 => T("Balanced", "Баланс"),
                 2 => T("Quality", "Качество"),
                 _ => T("Custom", "Пользовательский"),
-            }, delta => { graphicsSettings.UseGraphicsProfile(active < 0 ? (delta < 0 ? 2 : 0) : Cycle(active + delta, 0, 2)); Redraw(); }, 0, wrap: false, bounded: true);
+            }, delta => { graphicsSettings.UseGraphicsProfile(active < 0 ? (delta < 0 ? 2 : 0) : Cycle(active + delta, 0, 2)); Redraw(); }, 0, marked: false, stepper: true);
             Rule(T("Decorative effects", "Декоративные эффекты"), graphicsSettings.EffectsLimit.Value.ToString(),
                 delta => { graphicsSettings.EffectsLimit.Value = Cycle(graphicsSettings.EffectsLimit.Value + delta, 0, 12); Redraw(); }, 1, false, true);
             Rule(T("Extra effects size", "Размер эффектов"), graphicsSettings.EffectsScale.Value + "%",
@@ -241,6 +241,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             OnlineLobbyStatus.PeerMismatch => T("Player builds or mods differ", "У игроков разные сборки или моды"),
             OnlineLobbyStatus.WaitingForRules => T("Receiving host rules", "Получаем правила хоста"),
             OnlineLobbyStatus.Starting => T("Connecting to Steam", "Подключение к Steam"),
+            OnlineLobbyStatus.Ready => T("Host room ready", "Комната хоста готова"),
             _ => T("D10 is disabled in this profile", "D10 выключен в этом профиле"),
         };
         Caption(T("Online lobby", "Онлайн-лобби"), 0.5f, 0.65f, 0.6f, 0.105f, true);
@@ -263,7 +264,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             : CanEditRoom ? T("Host rules", "Правила хоста") : T("Read only", "Только просмотр")) : null);
         if (note != null) Caption(note, page == 5 ? 0.5f : 0.785f, page == 5 ? 0.112f : 0.048f,
             page == 5 ? 0.82f : 0.32f, page == 5 ? 0.05f : 0.054f, true);
-        Cell(T("Back", "Назад"), _ => Back(), 0, 1, 0.048f, 0.27f, accent: 0.073f);
+        Cell(T("Back", "Назад"), _ => Back(), 0, 1, 0.048f, 0.27f, height: 0.073f);
         // Reused entries past the visible count lose their selected and hovered flags, so they
         // don't come back highlighted.
         for (var index = visibleEntries; index < navigation.Count; index++)
@@ -364,7 +365,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         var holder = (RectTransform)entry.Label.transform.parent;
         Place(holder, x, y, width, height);
         if (!holder.gameObject.activeSelf) holder.gameObject.SetActive(true);
-        FitLabel(entry.Label, holder.rect.size, wrap, leftAnchored: !centered);
+        FitLabel(entry.Label, holder.rect.size, wrap, left: !centered);
         SafeText(entry.Label, text, ref entry.Source);
         entry.Label.color = tint ?? Color.white;
     }

@@ -48,43 +48,44 @@ namespace BoplReborn.Abilities
             }
             if(ModeSettings.Mode == GameMode.Chaos)
             {
-                Rule(T("Interval", "Интервал"), Seconds(ModeSettings.Interval), delta => Change(ModeSettings.With(interval:Cycle(ModeSettings.Interval + delta, 3, 30))), 1, false, true);
+                Rule(T("Interval", "Интервал"), Seconds(ModeSettings.Interval), delta => Change(ModeSettings.With(interval:Cycle(ModeSettings.Interval + delta, 5, 30))), 1, false, true);
                 // When "All" is shown, stepping left passes 3 and stepping right passes 0.
-                // Otherwise the count wraps within 1..4.
+                // Otherwise the count wraps within 1..4. 4 means All, and 0 comes back to 1.
                 Rule(T("Slots replaced", "Сменяемые слоты"), ModeSettings.AllSlots ? T("All", "Все") : ModeSettings.ChaosSlotCount.ToString(),
-                    delta => Change(ModeSettings.With(chaosSlots:ModeSettings.AllSlots
+                    delta => { int slots = ModeSettings.AllSlots
                         ? delta < 0 ? 3 : 0
-                        : Cycle(ModeSettings.ChaosSlotCount + delta, 1, 4))), 2, false, true);
+                        : Cycle(ModeSettings.ChaosSlotCount + delta, 1, 4);
+                        Change(ModeSettings.With(allSlots:slots > 3, chaosSlotCount:Math.Clamp(slots, 1, 3))); }, 2, false, true);
                 Toggle(T("Keep cooldown", "Сохранять перезарядку"), ModeSettings.KeepCooldown, delta => Change(ModeSettings.With(keepCooldown:delta > 0)), 3);
                 Toggle(T("Warning", "Предупреждение"), ModeSettings.Warning, delta => Change(ModeSettings.With(warning:delta > 0)), 4);
-                Rule(T("Warning time", "Время предупреждения"), Seconds(ModeSettings.ChaosWarningSeconds), delta => Change(ModeSettings.With(chaosWarning:Cycle(ModeSettings.ChaosWarningSeconds + delta, 1, 10))),
+                Rule(T("Warning time", "Время предупреждения"), Seconds(ModeSettings.ChaosWarningSeconds), delta => Change(ModeSettings.With(chaosWarningSeconds:Cycle(ModeSettings.ChaosWarningSeconds + delta, 1, 8))),
                     5, false, true, !ModeSettings.Warning);
             }
             else if(ModeSettings.Mode == GameMode.Draft)
             {
-                Toggle(T("Random order", "Случайный порядок"), ModeSettings.ShuffleDraft, delta => Change(ModeSettings.With(shuffle:delta > 0)), 1);
+                Toggle(T("Random order", "Случайный порядок"), ModeSettings.ShuffleDraft, delta => Change(ModeSettings.With(shuffleDraft:delta > 0)), 1);
                 Toggle(T("Ban phase", "Фаза банов"), ModeSettings.DraftBans, delta => Change(ModeSettings.With(draftBans:delta > 0)), 2);
                 Rule(T("Bans per player", "Банов на игрока"), ModeSettings.BansPerPlayer.ToString(),
                     delta => Change(ModeSettings.With(bansPerPlayer:Cycle(ModeSettings.BansPerPlayer + delta, 0, 8))), 3, false, true, !ModeSettings.DraftBans);
-                Rule(T("Pick time", "Время выбора"), Seconds(ModeSettings.PickSeconds), delta => Change(ModeSettings.With(pickSeconds:Cycle(ModeSettings.PickSeconds + delta, 3, 60))), 4, false, true);
-                Rule(T("Ban time", "Время бана"), Seconds(ModeSettings.BanSeconds), delta => Change(ModeSettings.With(banSeconds:Cycle(ModeSettings.BanSeconds + delta, 1, 30))),
+                Rule(T("Pick time", "Время выбора"), Seconds(ModeSettings.PickSeconds), delta => Change(ModeSettings.With(pickSeconds:Cycle(ModeSettings.PickSeconds + delta, 5, 60))), 4, false, true);
+                Rule(T("Ban time", "Время бана"), Seconds(ModeSettings.BanSeconds), delta => Change(ModeSettings.With(banSeconds:Cycle(ModeSettings.BanSeconds + delta, 5, 60))),
                     5, false, true, !ModeSettings.DraftBans);
             }
             else if(ModeSettings.Mode == GameMode.Survival)
             {
                 Toggle(T("Rising hazard", "Подъём границы"), ModeSettings.Flood, delta => Change(ModeSettings.With(flood:delta > 0)), 1);
-                Rule(T("Delay", "Задержка"), Seconds(ModeSettings.WaterDelay), delta => Change(ModeSettings.With(waterDelay:Cycle(ModeSettings.WaterDelay + delta, 0, 20))), 2, false, true, !ModeSettings.Flood);
-                // Steps by 10 within 80..150, so 150 + 10 wraps to 80.
-                Rule(T("Rise speed", "Скорость подъёма"), ModeSettings.WaterSpeed + "%", delta => Change(ModeSettings.With(waterSpeed:Cycle(ModeSettings.WaterSpeed + delta * 10, 80, 150))), 3, false, true, !ModeSettings.Flood);
+                Rule(T("Delay", "Задержка"), Seconds(ModeSettings.WaterDelay), delta => Change(ModeSettings.With(waterDelay:Cycle(ModeSettings.WaterDelay + delta, 5, 90))), 2, false, true, !ModeSettings.Flood);
+                // Steps by 10 within 5..100, so 95 + 10 wraps to 5.
+                Rule(T("Rise speed", "Скорость подъёма"), ModeSettings.WaterSpeed + "%", delta => Change(ModeSettings.With(waterSpeed:Cycle(ModeSettings.WaterSpeed + delta * 10, 5, 100))), 3, false, true, !ModeSettings.Flood);
                 Rule(T("Rise limit", "Предел подъёма"), ModeSettings.WaterLimit.ToString(),
-                    delta => Change(ModeSettings.With(waterLimit:Cycle(ModeSettings.WaterLimit + delta * 3, 0, 30))), 4, false, true, !ModeSettings.Flood);
+                    delta => Change(ModeSettings.With(waterLimit:Cycle(ModeSettings.WaterLimit + delta * 3, 2, 20))), 4, false, true, !ModeSettings.Flood);
                 // Uses Rule instead of Toggle because Toggle has no disabled parameter, and this
                 // row must grey out while the hazard is off.
                 Rule(T("Warning", "Предупреждение"), ModeSettings.SurvivalWarning
                     ? T("On", "Вкл.") : T("Off", "Выкл."),
-                    delta => Change(ModeSettings.With(warning:delta > 0)), 5, ModeSettings.SurvivalWarning, false, !ModeSettings.Flood);
+                    delta => Change(ModeSettings.With(survivalWarning:delta > 0)), 5, ModeSettings.SurvivalWarning, false, !ModeSettings.Flood);
                 Rule(T("Warning time", "Время предупреждения"), Seconds(ModeSettings.SurvivalWarningSeconds),
-                    delta => Change(ModeSettings.With(survivalWarning:Cycle(ModeSettings.SurvivalWarningSeconds + delta, 1, 10))),
+                    delta => Change(ModeSettings.With(survivalWarningSeconds:Cycle(ModeSettings.SurvivalWarningSeconds + delta, 1, 8))),
                     6, false, true, !ModeSettings.Flood || !ModeSettings.SurvivalWarning);
             }
             else if(ModeSettings.Mode == GameMode.Training)
@@ -96,7 +97,7 @@ namespace BoplReborn.Abilities
                         // The empty id is the Random entry and always stays first. The list is
                         // rebuilt on each click, so it follows the current rules.Maps.
                         var choices = new[] { "" }
-                            .Concat(rules.Maps.Where(map => !DiagnosticSession.IsChineseMap(map.Id)).Select(map => map.Id)).ToArray();
+                            .Concat(rules.Maps.Where(map => !DiagnosticSession.IsChineseMap(map))).ToArray();
                         var index = Array.IndexOf(choices, selectedMap);
                         // A map that is not in the list falls back to index 0 (Random), whatever
                         // the delta. Adding choices.Length keeps the modulo non-negative when
@@ -297,6 +298,9 @@ namespace BoplReborn.Abilities
             }
             Cell(editingRandom ? T("Allowed pool", "Доступный пул") : T("Random pool", "Случайный пул"), delta => { editingRandom = !editingRandom; Redraw(); }, 0, 1, 0.238f, 0.32f, height:0.08f);
             Pager(shown.Length, editingRandom ? T("Random", "Случайные") : T("Allowed", "Доступные"), 8);
+            // The cells build each edit as abilities; the random pool commits that list as
+            // randomAbilities and keeps the allowed list as it is.
+            void changed() => Edit(editingRandom ? SelectedRules.With(randomAbilities:draft.Abilities) : draft);
         }
     }
 }

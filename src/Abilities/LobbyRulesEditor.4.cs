@@ -166,7 +166,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 // Switching tabs resets focus and paging so the new page starts at the top.
                 focus = offset = 0;
                 Redraw();
-            }, tab, tabs.Length, 0.892f, 0.223f, selected: trainingTab == tab, height: 0.073f);
+            }, tab, tabs.Length, 0.892f, 0.223f, marked: trainingTab == tab, height: 0.073f);
         }
         switch (trainingTab)
         {
@@ -193,7 +193,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 {
                     trainingInput.ShowHints = !trainingInput.ShowHints;
                     Redraw();
-                }, 0, 2, 0.58f, 0.39f, selected: trainingInput.ShowHints, height: 0.105f);
+                }, 0, 2, 0.58f, 0.39f, marked: trainingInput.ShowHints, height: 0.105f);
                 TrainingRespawnMode respawnMode = trainingInput.RespawnMode;
                 string respawnLocation = respawnMode switch
                 {
@@ -205,7 +205,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 // Cycle keeps the mode within 0 to 2, covering the three respawn modes in either
                 // direction.
                 Cell(respawnLocation, delta => { trainingInput.RespawnMode = (TrainingRespawnMode)Cycle((int)respawnMode + delta, 0, 2); Redraw(); },
-                    1, 2, 0.43f, 0.44f, height: 0.105f, @static: true);
+                    1, 2, 0.43f, 0.44f, height: 0.105f, stepper: true);
                 break;
             case 3:
                 Cell(T("Place target", "Поставить цель"), _ => RunTraining(TrainingAction.PlaceTarget), 0, 2, 0.73f, 0.4f, height: 0.105f, disabled: !training!.CanPlaceTrainingTarget);
@@ -229,7 +229,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             {
                 int slot = index;
                 Cell(T("Slot", "Слот") + " " + (slot + 1).ToString(), _ => { active.TrainingSlot = slot; Redraw(); },
-                    slot, slotCount, 0.789f, 0.23f, selected: slot == active.TrainingSlot, height: 0.069f);
+                    slot, slotCount, 0.789f, 0.23f, marked: slot == active.TrainingSlot, height: 0.069f);
             }
             // Pages of 15 are laid out as 5 columns by 3 rows, 0.14 apart. For example, index 7
             // lands in column 2, row 1, at y = 0.657 - 0.14 = 0.517.

@@ -477,8 +477,8 @@ namespace BoplReborn.Abilities
             // Inspection waits until inspectAfter.
             if (Time.unscaledTime < inspectAfter) return;
             int ready = boxes.Count(box => box != null
-                && (box.menuState == CharSelectMenu.Online || box.menuState == CharSelectMenu.SetProfile));
-            int joined = boxes.Count(box => box != null && box.menuState != CharSelectMenu.Local);
+                && box.menuState == CharSelectMenu.Ready);
+            int joined = boxes.Count(box => box != null && box.menuState != CharSelectMenu.Join);
             // Packs the dock state into one number so a log line is written only when it changes.
             // ready never exceeds joined, and joined never exceeds boxes.Length, so base
             // boxes.Length + 1 keeps every pair distinct. With 4 boxes, 2 joined, 1 ready and

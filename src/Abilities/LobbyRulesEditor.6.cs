@@ -187,7 +187,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         foreach (var (box, blend) in gridVisibility)
         {
             if (box == null || blend == null) continue;
-            var visible = box.menuState == CharSelectMenu.ABILITIES;
+            var visible = box.menuState == CharSelectMenu.AbilityGrid;
             var alpha = visible ? 1f : 0f;
             // Properties are written only when they differ, so an unchanged grid is not touched
             // every frame.

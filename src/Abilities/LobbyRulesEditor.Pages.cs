@@ -49,10 +49,10 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 3 => T("Only downloaded", "Только загруженные"),
                 _ => T("Enable all", "Включить все")
             };
-            Cell(category, _ => Edit(draft.With(rotationMaps: categoryMaps)), 0, 2, 0.77f, 0.28f, null, false, 0.084f, 0.22f,
+            Cell(category, _ => Edit(draft.With(maps: categoryMaps)), 0, 2, 0.77f, 0.28f, null, false, 0.084f, 0.22f,
                 !CanEditRoom || categoryMaps.Length == 0);
             Cell(T("Disable all", "Выключить все"),
-                _ => Edit(draft.With(rotationMaps: Array.Empty<string>())), 1, 2, 0.77f, 0.28f, null, false, 0.084f, 0.78f,
+                _ => Edit(draft.With(maps: Array.Empty<string>())), 1, 2, 0.77f, 0.28f, null, false, 0.084f, 0.78f,
                 !CanEditRoom || allowed.Count == 0);
         }
         // Cards only show as selected while editing the pool. In browse mode a click opens the
@@ -68,7 +68,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             if (!playable.Contains(id) || !CanEditRoom) return;
             // Toggle: Add returns false when the id is already present, and then it is removed.
             if (!allowed.Add(id)) allowed.Remove(id);
-            Edit(draft.With(rotationMaps: allowed));
+            Edit(draft.With(maps: allowed));
         }, id => browseMaps || (CanEditRoom && playable.Contains(id)));
         string status = browseMaps ? T("Arenas", "Арены") + " " + visibleMaps.Length
             : allowed.Count == 0 ? T("Select an arena to start", "Включите арену для старта")
@@ -83,19 +83,19 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         if (pendingImport is { } conflict && folder != null)
         {
             Caption(T("Replace existing arena?", "Заменить существующую арену?"), .5f, .74f, .75f, .12f);
-            Caption(conflict.Name, .5f, .6f, .75f, .12f, key: true);
-            Cell(T("Replace", "Заменить"), _ => ContinueImport(folder, true), 0, 2, .42f, .44f, cellY: .112f);
-            Cell(T("Skip", "Пропустить"), _ => ContinueImport(folder, false), 1, 2, .42f, .44f, cellY: .112f);
+            Caption(conflict.Name, .5f, .6f, .75f, .12f, wrap: true);
+            Cell(T("Replace", "Заменить"), _ => ContinueImport(folder, true), 0, 2, .42f, .44f, height: .112f);
+            Cell(T("Skip", "Пропустить"), _ => ContinueImport(folder, false), 1, 2, .42f, .44f, height: .112f);
             Caption(T("The replacement applies after restarting the game.",
                 "Замена вступит в силу после перезапуска игры."), .5f, .27f, .74f, .09f, true, darkBlue, true);
             return;
         }
         Cell(T("Download maps", "Скачать карты"), _ =>
-            Application.OpenURL("https://map-maker.mapsite.example/"), 0, 2, .77f, .44f, cellY: .112f);
+            Application.OpenURL("https://map-maker.mapsite.example/"), 0, 2, .77f, .44f, height: .112f);
         Cell(T("Import ZIP", "Импорт ZIP"), _ =>
-            SelectArchives(folder), 1, 2, .77f, .44f, locked: folder == null, cellY: .112f);
+            SelectArchives(folder), 1, 2, .77f, .44f, disabled: folder == null, height: .112f);
         Cell(T("Open map folder", "Открыть папку карт"), _ =>
-            Application.OpenURL(new Uri(Path.GetFullPath(folder)).AbsoluteUri), 0, 2, .63f, .44f, locked: folder == null, cellY: .112f);
+            Application.OpenURL(new Uri(Path.GetFullPath(folder)).AbsoluteUri), 0, 2, .63f, .44f, disabled: folder == null, height: .112f);
         Cell(T("Refresh catalogue", "Обновить каталог"), _ =>
         {
             rules.LoadMaps();
@@ -103,11 +103,11 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             archiveMessage = T("Map folder checked", "Папка карт проверена");
             importError = null;
             Redraw();
-        }, 1, 2, .63f, .44f, cellY: .112f);
+        }, 1, 2, .63f, .44f, height: .112f);
         Cell(T("Create map", "Создать карту"), _ =>
-            Application.OpenURL("https://map-maker.mapsite.example/map-creator"), 0, 2, .49f, .44f, cellY: .112f);
+            Application.OpenURL("https://map-maker.mapsite.example/map-creator"), 0, 2, .49f, .44f, height: .112f);
         Cell(T("Editor docs", "Документация"), _ =>
-            Application.OpenURL("https://map-maker.mapsite.example/docs/"), 1, 2, .49f, .44f, cellY: .112f);
+            Application.OpenURL("https://map-maker.mapsite.example/docs/"), 1, 2, .49f, .44f, height: .112f);
         string text = folder == null
             ? T("Map Loader 1.2.0 is unavailable.", "Map Loader 1.2.0 недоступен.")
             : archiveMessage ?? T("Choose one or more map ZIP files.",
@@ -320,7 +320,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         ArenaMapLoader.Arena loaded = rules.LoadedArena(id);
         pendingMaps.TryGetValue(id, out ArenaArchives.MapInfo pending);
         Caption(ArenaTitle(id), .5f, .78f, .86f, .09f, true);
-        Caption(ArenaSummary(id), .5f, .66f, .84f, .096f, true, key: true);
+        Caption(ArenaSummary(id), .5f, .66f, .84f, .096f, true, wrap: true);
         if (pending != null && !string.IsNullOrWhiteSpace(pending.Author))
             Caption(pending.Author, .5f, .56f, .85f, .073f);
         if (loaded?.Bundled == false || pending != null)
@@ -459,15 +459,15 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             int tab = index;
             // Changing the filter returns to the first page and the first item.
             Cell(labels[index], _ => { arenaFilter = tab; offset = focus = 0; Redraw(); },
-                tab, 4, .906f, .233f, selected: arenaFilter == tab, cellY: .116f);
+                tab, 4, .906f, .233f, marked: arenaFilter == tab, height: .116f);
         }
         Cell(mapSearch.Length == 0 ? T("Search", "Поиск") : mapSearch, _ =>
         {
             searchingMaps = !searchingMaps;
             ListenForName(searchingMaps ? Keyboard.current : null);
             Redraw();
-        }, 0, 1, .77f, .31f, selected: searchingMaps, cellY: .094f,
-            clearable: mapSearch.Length > 0);
+        }, 0, 1, .77f, .31f, marked: searchingMaps, height: .094f,
+            variableName: mapSearch.Length > 0);
         // Search is a case-insensitive substring match on the displayed title, so Russian titles
         // are searched in Russian.
         return maps.Where(id => (arenaFilter == 0 || ArenaSource(id) == arenaFilter)

@@ -302,6 +302,24 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         Redraw();
     }
 
+    // A mode applies like a rules edit: offline through the local rules, online through the room.
+    // Training's arena is taken only from the maps it was chosen from, or "" for Random.
+    private void Change(ModeSettings mode, string[] maps = null, string selectedMap = null)
+    {
+        if (!CanEditRoom) return;
+        if (online)
+            error = onlineRoom?.Edit(mode, SelectedRules) == true ? null : T("Rules not accepted", "Правила не приняты");
+        else
+        {
+            rules.Mode = mode;
+            if (selectedMap == "" || selectedMap != null && maps.Contains(selectedMap)) rules.TrainingArena = selectedMap;
+            error = null;
+        }
+        Redraw();
+    }
+
+    private void OpenRandom() => Open(2, random: true);
+
     internal void ShowOnlineStartError(bool waiting, bool experimental)
     {
         // While the panel is open, the start error is not shown.

@@ -33,7 +33,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
     private bool materialPage;
     private string archiveMessage;
     private string inspectedArena;
-    private (string Hash, string File)? pendingImport;
+    private (string Path, string Name)? pendingImport;
     private int importedCount;
     private int importErrors;
     private string importError;
@@ -189,7 +189,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         // The native menu is disabled before opening and re-enabled if no panel opened, so it is
         // never left unusable.
         owner.DisableAll();
-        editor.Open(page, preserveFocus: false, animate: false);
+        editor.Open(page);
         if (!editor.Opened) owner.EnableAll();
     }
 
@@ -223,7 +223,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         lastCanvasSize = canvas.rect.size;
         lastSafeArea = Screen.safeArea;
         dock = Slot(canvas, "Training tools", 0.864f, 0.942f, 0.220f, 0.062f);
-        AddButton(dock, T("Training", "Тренировка"), _ => ToggleTraining(), focusable: true);
+        AddButton(dock, T("Training", "Тренировка"), _ => ToggleTraining(), dockButton: true);
         RectTransform panelArea = Slot(canvas, "Training bindings", 0.803f, 0.761f, 0.346f, 0.273f);
         trainingHints = CloneCaption(panelArea,
             LocalizedText.localizationTable?.GetFont(Settings.Get().Language, true)?.material);
@@ -442,7 +442,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                     Steamworks.Data.Lobby lobby = SteamManager.instance.currentLobby;
                     SteamFriends.OpenGameInviteOverlay(lobby.Id);
                 }
-            }, focusable: true);
+            }, dockButton: true);
         }
         inspectAfter = Time.unscaledTime + 1f;
         DiagnosticSession.Log("lobby_controls_attached scene=" + gameObject.scene.name +
@@ -456,7 +456,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             {
                 if (random) OpenRandom();
                 else Open(target);
-            }, focusable: true);
+            }, dockButton: true);
         }
     }
 

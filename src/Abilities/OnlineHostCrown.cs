@@ -6,9 +6,7 @@ using System.Reflection;
 using BepInEx.Bootstrap;
 using BoplReborn.Cosmetics;
 using BoplReborn.Core;
-using BoplReborn.Overhaul;
 using HarmonyLib;
-using MoreTeams;
 using Steamworks.Data;
 using TMPro;
 using UnityEngine;
@@ -104,9 +102,9 @@ internal sealed class OnlineHostCrown : IDisposable
         if (local == null || menu.characterSelectBox.menuState == CharSelectMenu.Disable)
             return null;
         var state = menu.characterSelectBox.menuState;
-        // In Select and Overhaul the ready portrait wins; otherwise wobble, then the base
+        // In Select and Ready the ready portrait wins; otherwise wobble, then the base
         // portrait.
-        if (state == CharSelectMenu.Select || state == CharSelectMenu.Overhaul)
+        if (state == CharSelectMenu.Select || state == CharSelectMenu.Ready)
         {
             if (Shown(local.readyCharacter)) return local.readyCharacter;
         }
@@ -386,7 +384,7 @@ internal sealed class OnlineProviderGuards : IDisposable
     {
         // Restores colours before unpatching, while this instance is still the active one.
         if (active == this) RestoreOnlineTeamAssets();
-        harmony.UnpatchSelf();
+        harmony.UnpatchAll(harmony.Id);
         if (active == this) active = null;
     }
 }

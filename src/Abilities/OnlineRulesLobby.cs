@@ -20,6 +20,8 @@ namespace BoplReborn.Abilities
         private const string Plugin = "boplreborn.core";
         private const string MemberKey = "boplreborn.d10.member.v6";
         private const string EpochKey = "boplreborn.d10.epoch.v6";
+        // Four native seats, and at most four expanded peers beyond them.
+        internal const int NativeSeatLimit = 4, MaxExpandedPeers = 4;
         private static readonly ModeSettings DefaultMode = new ModeSettings(
             GameMode.Reborn, 15, false, true, true, false, 20, 25, 25, 12, true, true, 3, null, 3, true, 3, 1)
             .With(GameMode.Classic);
@@ -433,7 +435,8 @@ namespace BoplReborn.Abilities
             ExperimentEnabled = enabled && experimentEnabled;
             mapOptIn = ExperimentEnabled && experimentalMaps;
             expandedOptIn = ExperimentEnabled && experimentalExpanded;
-            Status = enabled ? OnlineLobbyStatus.WaitingForPlayers : OnlineLobbyStatus.Disabled;
+            // Starting lasts until the first poll reaches Steam.
+            Status = enabled ? OnlineLobbyStatus.Starting : OnlineLobbyStatus.Disabled;
         }
 
         private void SetStatus(OnlineLobbyStatus status)
@@ -486,9 +489,9 @@ namespace BoplReborn.Abilities
                 // The possession plugin takes precedence over the map loader, which takes
                 // precedence over any other extra plugin.
                 SetStatus(owners.Contains("local.boplarsenal.possession")
-                    ? OnlineLobbyStatus.PossessionConflict
-                    : owners.Contains("com.MLT.MapLoader") ? OnlineLobbyStatus.MapProviderConflict
-                    : OnlineLobbyStatus.OptionalModsPresent);
+                    ? OnlineLobbyStatus.ShiftLoaded
+                    : owners.Contains("com.MLT.MapLoader") ? OnlineLobbyStatus.MapLoaderConflict
+                    : OnlineLobbyStatus.ExtraMods);
                 return;
             }
             // Only Entwined 1.1.0 exactly is accepted.

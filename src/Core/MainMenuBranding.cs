@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using BoplReborn.Abilities;
 using HarmonyLib;
-using Localization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -319,7 +318,7 @@ internal sealed class MainMenuBranding : MonoBehaviour
         }
         foreach (var (rect, text, ratio, art, _, en, ru) in buttons)
         {
-            if (languageChanged && en.Length != 0) text.text = language == Language.Russian ? ru : en;
+            if (languageChanged && en.Length != 0) text.text = language == Language.RU ? ru : en;
             Vector2 available = Vector2.Scale(size, ratio);
             // Fit Art inside the box while keeping its aspect. At 1920x1080 a .289 x .094 box is
             // 554.9 x 101.5; with a 400 x 100 reference, scale = min(1.387, 1.015), so the frame

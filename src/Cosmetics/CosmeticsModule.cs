@@ -273,7 +273,7 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
         // Own colour is published first, then lobby data is read fresh. Entries stay null when the
         // module is inactive or in a replay.
         module.PublishOnlineColor();
-        module.onlinePalette.Read(forceRefresh: true);
+        module.onlinePalette.Read(force: true);
         ulong localPlayer = (ulong)Steamworks.SteamClient.SteamId;
         for (int index = 0; index < players.Length; index++)
             colors[index] = players[index] == localPlayer ? module.OwnOnlineColor() : module.onlinePalette.Choice(players[index]);
@@ -336,7 +336,7 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
         module.Run(() =>
         {
             module.PublishOnlineColor();
-            module.onlinePalette.Read(forceRefresh: true);
+            module.onlinePalette.Read(force: true);
             List<Player> players = PlayerHandler.Get()?.PlayerList();
             if (players == null)
                 return;
@@ -461,7 +461,7 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
             // so an out-of-range box still uses up a number. Ready boxes at rectangles 2 and 0
             // give (1, 2) and (2, 0).
             var players = __instance.characterSelectBoxes
-                .Where(box => box != null && box.menuState == CharSelectMenu.READY)
+                .Where(box => box != null && box.menuState == CharSelectMenu.Ready)
                 .Select((box, index) => (index + 1, box.RectangleIndex))
                 .Where(item => item.Item2 >= 0 && item.Item2 < 4);
             module.panel?.SaveInlinePicks();
@@ -661,6 +661,9 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
         // growing across matches.
         foreach (var key in originalBlocks.Keys.Where(renderer => renderer == null).ToArray())
             originalBlocks.Remove(key);
+        // The team legend goes with each level's scene, so it is built again here; ClassicDisplay hides it.
+        if (hud == null && !classicTeamDisplay)
+            hud = CosmeticHud.Show(preferences);
         if (slimes == null || handler == null)
             return;
         SlimeController[] controllers = slimes(handler);

@@ -1,4 +1,4 @@
-using DetPhysics;
+using static DetPhysics;
 using UnityEngine;
 namespace BoplReborn.Cosmetics
 {

@@ -53,7 +53,7 @@ public class DraftTests
     [Fact]
     public void OnlineDraftIsRebuiltFromThePeersActions()
     {
-        var epoch = Guid.NewGuid();
+        var epoch = new Guid("0123456789abcdef0123456789abcdef");
         var mode = new ModeSettings(GameMode.Draft, bansPerPlayer: 1);
         var host = new OnlineDraft(new ulong[] { 7, 3 }, Pool, mode, 1, epoch);
         var peer = new OnlineDraft(new ulong[] { 3, 7 }, Pool.Reverse(), mode, 1, epoch);
@@ -67,10 +67,11 @@ public class DraftTests
         Assert.True(peer.ReceiveActions(host.EncodeActions()));
         Assert.False(peer.ReceiveActions("vanilla.a9"));
         Assert.False(peer.ReceiveActions(host.EncodeActions() + "|vanilla.a0"));
-        Assert.True(peer.Choose(7, 3, "vanilla.a5"));
+        var last = peer.Tiles.First(id => id != DraftSequence.RandomId && peer.Block(id) == DraftBlock.None);
+        Assert.True(peer.Choose(7, 3, last));
         Assert.True(host.ReceiveActions(peer.EncodeActions()));
         Assert.Equal(DraftPhase.Complete, host.Phase);
-        Assert.Equal("vanilla.a5", host.Pick(7, 0));
+        Assert.Equal(last, host.Pick(7, 0));
         Assert.Equal(peer.Pick(3, 0), host.Pick(3, 0));
         Assert.Throws<ArgumentOutOfRangeException>(() => new OnlineDraft(new ulong[] { 1 }, Pool, mode, 1, epoch));
     }

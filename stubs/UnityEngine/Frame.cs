@@ -1,0 +1,174 @@
+// Stand-in for the Unity engine: the frame loop, coroutines, Time, Application, Screen and Debug.
+// The host runs frames with PlayerLoop.RunFrame(deltaTime); each frame: input, pending scene loads,
+// Start, Update, coroutines, LateUpdate, end-of-frame coroutines, then pending Destroy calls.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public static partial class PlayerLoop
+    {
+        internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        static readonly List<(Object obj, float at)> destroyQueue = new List<(Object, float)>();
+
+        internal static void QueueDestroy(Object obj, float at) => destroyQueue.Add((obj, at));
+
+        // Runs one frame of deltaTime seconds (unscaled).
+        public static void RunFrame(float deltaTime)
+        {
+            Time.Advance(deltaTime);
+            InputSystem.InputSystem.Update();
+            SceneManager.RunPending();
+            foreach (MonoBehaviour mb in behaviours.ToArray())
+                if (!mb.destroyed && !mb.started && mb.isActiveAndEnabled)
+                {
+                    mb.started = true;
+                    if (Lifecycle.Send(mb, "Start") is IEnumerator routine) mb.StartCoroutine(routine);
+                }
+            Each("Update");
+            StepCoroutines(false);
+            Each("LateUpdate");
+            Canvas.ForceUpdateCanvases();
+            StepCoroutines(true);
+            foreach ((Object obj, float at) in destroyQueue.ToArray())
+                if (at <= Time.time) { destroyQueue.Remove((obj, at)); if (!obj.destroyed) obj.DestroyNow(); }
+        }
+
+        static void Each(string message)
+        {
+            foreach (MonoBehaviour mb in behaviours.ToArray())
+                if (!mb.destroyed && mb.isActiveAndEnabled && mb.started) Lifecycle.Send(mb, message);
+        }
+
+        static void StepCoroutines(bool endOfFrame)
+        {
+            foreach (MonoBehaviour mb in behaviours.ToArray())
+                foreach (Coroutine c in mb.coroutines.ToArray())
+                    if (!c.done && c.Ready(endOfFrame)) c.Step(endOfFrame);
+        }
+
+        internal static void Quit()
+        {
+            foreach (MonoBehaviour mb in behaviours.ToArray())
+                if (!mb.destroyed && mb.gameObject.activeInHierarchy) Lifecycle.Send(mb, "OnApplicationQuit");
+            SceneManager.UnloadEverything();
+            foreach ((Object obj, float _) in destroyQueue.ToArray()) if (!obj.destroyed) obj.DestroyNow();
+            destroyQueue.Clear();
+        }
+    }
+
+    public partial class YieldInstruction { }
+    public sealed partial class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
+    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
+    public sealed partial class Coroutine : YieldInstruction
+    {
+        readonly MonoBehaviour owner;
+        readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        object waiting;
+        float waitUntil;
+        int readyFrame;
+        internal bool done;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
+
+        internal void Stop() { done = true; owner.coroutines.Remove(this); }
+
+        internal bool Ready(bool endOfFrame)
+        {
+            if (Time.frameCount < readyFrame && !(waiting is WaitForEndOfFrame)) return false;
+            switch (waiting)
+            {
+                case WaitForEndOfFrame _: return endOfFrame;
+                case WaitForSeconds _: return !endOfFrame && Time.time >= waitUntil;
+                case Coroutine c: return !endOfFrame && c.done;
+                case AsyncOperation a: return !endOfFrame && a.isDone;
+                default: return !endOfFrame;
+            }
+        }
+
+        internal void Step(bool endOfFrame)
+        {
+            while (!done)
+            {
+                bool moved;
+                try { moved = stack.Peek().MoveNext(); }
+                catch (Exception e) { Debug.LogException(e); Stop(); return; }
+                if (!moved) { stack.Pop(); if (stack.Count == 0) { Stop(); return; } continue; }
+                object current = stack.Peek().Current;
+                if (current is IEnumerator nested) { stack.Push(nested); continue; }
+                waiting = current;
+                readyFrame = Time.frameCount + 1;
+                if (current is WaitForSeconds w) waitUntil = Time.time + w.seconds;
+                return;
+            }
+        }
+    }
+
+    public partial class AsyncOperation : YieldInstruction
+    {
+        public bool isDone { get; internal set; }
+    }
+
+    public static partial class Time
+    {
+        static readonly Stopwatch clock = Stopwatch.StartNew();
+        public static int frameCount { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float time { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
+
+        internal static void Advance(float dt)
+        {
+            frameCount++;
+            unscaledDeltaTime = dt; unscaledTime += dt;
+            deltaTime = dt; time += dt;
+        }
+    }
+
+    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
+    public static partial class Application
+    {
+        // Set by the host: the game's data folder (<Game>_Data).
+        public static string dataPath { get; set; } = "";
+        public static string unityVersion => "2022.3.60f1";
+        // URLs the plug-in asked to open; nothing is opened.
+        public static readonly List<string> OpenedURLs = new List<string>();
+        public static void OpenURL(string url) => OpenedURLs.Add(url);
+
+        // Sends OnApplicationQuit to the behaviours, then unloads every object, as the engine does on exit.
+        public static void Quit()
+        {
+            PlayerLoop.Quit();
+        }
+    }
+
+    public static partial class Screen
+    {
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        static Rect? m_SafeArea;
+        // The host may set a safe area; by default it is the whole screen.
+        public static Rect safeArea { get => m_SafeArea ?? new Rect(0, 0, width, height); set => m_SafeArea = value; }
+        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
+    }
+
+    public static partial class Debug
+    {
+        static void Write(LogType type, object message)
+        {
+            string text = message?.ToString() ?? "Null";
+            Console.WriteLine($"[Unity {type}] {text}");
+        }
+        public static void Log(object message) => Write(LogType.Log, message);
+        public static void LogWarning(object message) => Write(LogType.Warning, message);
+        public static void LogError(object message) => Write(LogType.Error, message);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using HostExample;
+using Xunit;
+
+namespace BoplReborn.Tests;
+
+// The plug-in keeps static state and global patches, so the tests that start it never run in parallel.
+[CollectionDefinition("plugin", DisableParallelization = true)]
+public sealed class PluginCollection { }
+
+/// <summary>
+/// Starts the plug-in the way the host does, in a fresh run folder, and stops it on Dispose.
+/// </summary>
+public sealed class PluginRun : IDisposable
+{
+    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "bopl-test-" + Guid.NewGuid().ToString("N"));
+
+    public PluginRun(Action<string>? prepare = null)
+    {
+        Directory.CreateDirectory(Folder);
+        prepare?.Invoke(Folder);
+        HostRun.Start(Folder);
+    }
+
+    public string Config => Path.Combine(Folder, "BepInEx", "config");
+    public string Log => File.ReadAllText(Path.Combine(Folder, "BepInEx", "LogOutput.log"));
+    public void Frames(int count) => HostRun.RunFrames(count);
+    /// <summary>The log as it stood after quitting.</summary>
+    public string? FinalLog { get; private set; }
+
+    public void Dispose()
+    {
+        HostRun.Quit();
+        FinalLog = Log;
+        Directory.Delete(Folder, true);
+    }
+}
