@@ -179,7 +179,7 @@ namespace BoplReborn.Abilities
         /// </summary>
         public void Dispose()
         {
-            patches.UnpatchAll(patches.Id);
+            patches.UnpatchSelf();
             if (ReferenceEquals(installed, this)) installed = null;
             stashed = null;
         }

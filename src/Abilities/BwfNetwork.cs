@@ -352,7 +352,7 @@ namespace BoplReborn.Abilities
 
         public void Dispose()
         {
-            harmony.UnpatchAll(harmony.Id);
+            harmony.UnpatchSelf();
             // Clears active only when it still points to this instance.
             if (ReferenceEquals(active, this)) active = null;
         }

@@ -139,7 +139,7 @@ sealed partial class DiagnosticSession : IDisposable {
         // This unsubscribes first so a scene change during teardown can't start a second Reset.
         // The nested finally blocks always clear current, even if unpatching or Reset throws.
         SceneManager.activeSceneChanged -= SceneChanged;
-        try { ArenaPreviewLibrary.UninstallCustomFraming(); harmony.UnpatchAll(harmony.Id); }
+        try { ArenaPreviewLibrary.UninstallCustomFraming(); harmony.UnpatchSelf(); }
         finally {
             try { onlineRoom.Dispose(); botl?.Dispose(); Reset(); rules.Dispose(); }
             finally { if(ReferenceEquals(current, this)) current = null; }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx.Configuration;
 using BoplFixedMath;
@@ -383,14 +382,14 @@ internal sealed class LocalMatchRules : IDisposable
     public void Dispose()
     {
         Clear();
-        harmony.UnpatchAll(harmony.Id);
+        harmony.UnpatchSelf();
         loader?.Dispose();
         loader = null;
         Installed = false;
         if (Instance == this) Instance = null;
     }
 
-    /// <summary>Every round starts the players at the frozen size, speed, jump and mass.</summary>
+    /// <summary>Every round starts the players at the frozen size, movement, jump and mass, and the arena at the frozen pickup rate and sudden death time.</summary>
     private static void StartRound(GameSessionHandler __instance)
     {
         if (Active is not { } rules) return;
@@ -402,10 +401,17 @@ internal sealed class LocalMatchRules : IDisposable
         {
             if (slime?.playerPhysics is not { } physics) continue;
             physics.Speed = physics.Speed * (Fix)rules.Speed / (Fix)100;
+            // Movement scales the acceleration with the speed, so top speed takes as long to reach.
+            physics.acceleration = physics.acceleration * (Fix)rules.Speed / (Fix)100 * (Fix)rules.Acceleration / (Fix)100;
+            physics.braking = physics.braking * (Fix)rules.Braking / (Fix)100;
+            physics.airControl = physics.airControl * (Fix)rules.AirControl / (Fix)100;
             physics.jumpStrength = physics.jumpStrength * (Fix)MatchRules.JumpVelocityPermille(rules.Jump) / (Fix)1000;
             // Twice the mass halves the response to every force.
             physics.inverseMass01 = physics.inverseMass01 * (Fix)100 / (Fix)rules.Mass;
         }
+        // The arena's spawners drop pickups at the frozen rate; a sudden death time replaces the arena's own.
+        foreach (var spawner in UnityEngine.Object.FindObjectsOfType<AbilitySpawner>()) spawner.spawnInterval = spawner.spawnInterval * (Fix)100 / (Fix)rules.PickupRate;
+        if (rules.SuddenDeathSeconds > 0) foreach (var timer in UnityEngine.Object.FindObjectsOfType<SuddenDeath>()) timer.startTime = (Fix)rules.SuddenDeathSeconds;
     }
 
     /// <summary>A match with a win limit ends, back in the lobby, once a player reaches it.</summary>

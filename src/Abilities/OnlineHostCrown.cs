@@ -384,7 +384,7 @@ internal sealed class OnlineProviderGuards : IDisposable
     {
         // Restores colours before unpatching, while this instance is still the active one.
         if (active == this) RestoreOnlineTeamAssets();
-        harmony.UnpatchAll(harmony.Id);
+        harmony.UnpatchSelf();
         if (active == this) active = null;
     }
 }

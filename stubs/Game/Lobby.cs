@@ -71,12 +71,8 @@ public partial class AbilityGridEntry : MonoBehaviour
 {
     [SerializeField] private Image iconRenderer;
     public Image border;
-    AbilityGrid grid;
-    int index;
     public void Init(AbilityGrid owner, int entryIndex, bool selected)
     {
-        grid = owner;
-        index = entryIndex;
         if (iconRenderer == null) iconRenderer = GetComponentInChildren<Image>(true);
         SetColor(selected ? Color.white : Color.gray);
     }
@@ -295,6 +291,9 @@ public partial class CSBox_online : MonoBehaviour
 public partial class CharacterSelectHandler_online : MonoBehaviour
 {
     static CharacterSelectHandler_online selfRef;
+    static bool allReadyForMoreThanOneFrame, readyLastFrame;
+    // The host's start request has arrived; a client goes in once it is ready.
+    internal static bool startReceived;
     private bool isStartingAGame;
     public CharacterSelectBox characterSelectBox;
     public CSBox_online[] networkPlayerBoxes = new CSBox_online[0];
@@ -309,6 +308,18 @@ public partial class CharacterSelectHandler_online : MonoBehaviour
         GameLobby.isOnlineGame = true;
         GameSession.inMenus = true;
         isStartingAGame = false;
+        startReceived = false;
+    }
+    public void Update()
+    {
+        bool ready = characterSelectBox != null && characterSelectBox.menuState == CharSelectMenu.Ready;
+        allReadyForMoreThanOneFrame = ready && readyLastFrame;
+        readyLastFrame = ready;
+        if (startReceived && allReadyForMoreThanOneFrame && !isStartingAGame && !SteamManager.LocalPlayerIsLobbyOwner)
+        {
+            isStartingAGame = true;
+            ForceStartGame();
+        }
     }
     public static void TryStartGame(bool startRequested)
     {
@@ -319,6 +330,7 @@ public partial class CharacterSelectHandler_online : MonoBehaviour
     }
     public static void ForceStartGame()
     {
+        startReceived = false;
         GameSession.inMenus = false;
         GameSession.SetCurrentLevel(SteamManager.startParameters.currentLevel);
         SceneManager.LoadScene("Level1");
@@ -364,16 +376,13 @@ public partial class HandleAbilitySelectUI : MonoBehaviour
 public partial class AbilitySelectController : MonoBehaviour
 {
     public Image character;
-    int playerId;
     public void Init(int id)
     {
-        playerId = id;
         Player player = PlayerHandler.Get().GetPlayer(id);
         if (player != null && character != null) character.material = player.Color;
     }
     public void SetPlayer(int id)
     {
-        playerId = id;
         Player player = PlayerHandler.Get().GetPlayer(id);
         if (player != null && character != null) character.material = player.Color;
     }

@@ -140,7 +140,8 @@ public partial class StickyRoundedRectangle : MonoUpdatable
     public Vec2 VelocityAtPos(Vec2 position) { return surfaceVelocity; }
     public Vec2 PositionFromLocalPlayerPos(Fix localPosition, Fix radius)
     {
-        return Center() + new Vec2(localPosition, Fix.Zero) + Vec2.up * radius;
+        // The local position runs along the platform's top, measured from its centre.
+        return Center() + new Vec2(localPosition, DPhysicsShape() != null ? DPhysicsShape().halfHeight : Fix.Zero) + Vec2.up * radius;
     }
     public Fix externalForceAlongSurface(PlayerBody body) { return Vec2.Dot(surfaceVelocity, forwardsDirection(body)); }
 }
@@ -262,6 +263,7 @@ public partial class GameSessionHandler : MonoBehaviour
             Vec2 spawn = teamSpawns[i % teamSpawns.Length];
             SlimeController slime = SlimeFactory.Create(spawn).GetComponent<SlimeController>();
             slime.playerNumber = player.Id;
+            slime.GetPlayerSprite().material = player.Color;
             for (int slot = 0; slot < player.CurrentAbilities.Count; slot++)
                 slime.AddAdditionalAbility(slot, slot < player.AbilityIcons.Count ? player.AbilityIcons[slot] : null, player.CurrentAbilities[slot]);
             player.SpawnPosition = spawn;
@@ -319,9 +321,13 @@ static partial class SlimeFactory
     internal static GameObject Create(Vec2 position)
     {
         GameObject slime = new GameObject("Player", typeof(FixTransform), typeof(PlayerBody), typeof(PlayerPhysics), typeof(PlayerCollision), typeof(SlimeController));
-        new GameObject("Sprite", typeof(SpriteRenderer)).transform.SetParent(slime.transform, false);
+        GameObject face = new GameObject("Sprite", typeof(SpriteRenderer));
+        face.transform.SetParent(slime.transform, false);
+        face.GetComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
+        new GameObject("SlimeTrailBlob", typeof(SpriteRenderer), typeof(SlimeTrailHandler)).transform.SetParent(slime.transform, false);
         SlimeController controller = slime.GetComponent<SlimeController>();
         controller.playerPhysics = slime.GetComponent<PlayerPhysics>();
+        controller.EquipPickups(SteamManager.instance != null ? SteamManager.instance.abilityIcons : null);
         controller.AbilityReadyIndicators = new AbilityReadyIndicator[3];
         for (int i = 0; i < 3; i++)
         {

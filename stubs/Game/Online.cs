@@ -80,6 +80,7 @@ public partial class SteamSocket
         {
             byte[] colors = new byte[4], teams = new byte[8], settings = new byte[2];
             SteamManager.startParameters = NetworkTools.ReadStartRequest(bytes, ref colors, ref teams, ref settings);
+            CharacterSelectHandler_online.startReceived = true;
             CharacterSelectHandler_online.TryStartGame(true);
         }
     }
@@ -111,7 +112,12 @@ public partial class SteamManager : MonoBehaviour
         byte[] buffer = new byte[105];
         startParameters.seqNum++;
         startParameters.nrOfPlayers = (byte)(connectedPlayers.Count + 1);
+        startParameters.nrOfAbilites = (byte)Settings.Get().NumberOfAbilities;
+        // The host takes the first seat, the connected players the next ones in order.
         startParameters.p1_id = SteamClient.SteamId;
+        startParameters.p2_id = connectedPlayers.Count > 0 ? connectedPlayers[0].id.Value : 0UL;
+        startParameters.p3_id = connectedPlayers.Count > 1 ? connectedPlayers[1].id.Value : 0UL;
+        startParameters.p4_id = connectedPlayers.Count > 2 ? connectedPlayers[2].id.Value : 0UL;
         NetworkTools.EncodeStartRequest(ref buffer, startParameters);
         Send(buffer);
     }

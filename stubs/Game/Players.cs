@@ -119,6 +119,8 @@ public partial class InstantAbility : AbilityMonoBehaviour
     {
         playerInfo = info;
         playerInfoBase = info;
+        // Like a transforming ability, the slot's copy wakes on its first use.
+        gameObject.SetActive(true);
         if (funcOnEnter != null) funcOnEnter.Invoke();
     }
 }
@@ -186,6 +188,8 @@ public partial class SlimeController : MonoUpdatable
         AbilityMonoBehaviour ability = abilities[index];
         abilityCooldownTimers[index] = Fix.Zero;
         PlayerInfo info = new PlayerInfo { playerId = playerNumber, AbilityButtonUsedIndex012 = index, slimeController = this, position = GetPos() };
+        if (GetPlayerBody() != null) { info.selfImposedVelocity = GetPlayerBody().selfImposedVelocity; info.externalVelocity = GetPlayerBody().externalVelocity; }
+        if (GetPlayerSprite() != null) { info.EntrySprite = GetPlayerSprite().sprite; info.playerMaterial = GetPlayerMaterial(); }
         if (playerPhysics != null) { info.radius = playerPhysics.radius; info.isGrounded = playerPhysics.IsGrounded(); }
         Ability transformed = ability as Ability;
         if (transformed != null)
@@ -298,7 +302,7 @@ public partial class PlayerPhysics : MonoUpdatable
     {
         PlayerBody body = GetPlayerBody();
         if (body == null) return;
-        body.selfImposedVelocity = new Vec2(input.x * Speed, body.selfImposedVelocity.y);
+        body.selfImposedVelocity = new Vec2(Accelerate(body.selfImposedVelocity.x, input.x * Speed, simDeltaTime), body.selfImposedVelocity.y);
         if (IsGrounded()) groundedSpeed = body.selfImposedVelocity.x;
         if (jump && IsGrounded()) { UnGround(true, true); body.externalVelocity = new Vec2(body.externalVelocity.x, jumpStrength); }
         AddGravityFactor(simDeltaTime);
@@ -312,7 +316,7 @@ public partial class PlayerPhysics : MonoUpdatable
             {
                 step = new Vec2(step.x, hit.nearPos.y + radius - body.position.y);
                 body.externalVelocity = new Vec2(body.externalVelocity.x, Fix.Zero);
-                LocalPlatformPos = body.position.x - hit.nearPos.x;
+                LocalPlatformPos = body.position.x - hit.pp.fixTrans.position.x;
             }
         }
         body.position = body.position + step;
@@ -336,7 +340,7 @@ public partial class PlayerCollision : MonoBehaviour
         if (slime == null) return false;
         Player player = PlayerHandler.Get().GetPlayer(slime.playerNumber);
         if (player == null || !player.IsAlive) return false;
-        if (!slime.isAbilitylessClone) player.IsAlive = false;
+        if (!slime.isAbilitylessClone) { player.IsAlive = false; slime.DropAbilities(); }
         slime.HasSpawned = false;
         slime.gameObject.SetActive(false);
         return true;

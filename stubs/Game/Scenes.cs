@@ -41,7 +41,20 @@ public static partial class GameScenes
     {
         TextMeshProUGUI label = Add<TextMeshProUGUI>(name, parent);
         label.text = text;
+        label.font = font ??= Font();
         return label;
+    }
+
+    // The game's font asset: printable ASCII and Cyrillic, every glyph half an em wide.
+    static TMP_FontAsset font;
+    static TMP_FontAsset Font()
+    {
+        TMP_FontAsset asset = ScriptableObject.CreateInstance<TMP_FontAsset>();
+        asset.material = new Material(Shader.Find("TextMeshPro/Distance Field"));
+        asset.faceInfo = new UnityEngine.TextCore.FaceInfo { pointSize = 36, scale = 1, lineHeight = 43, ascentLine = 33, descentLine = -10, tabWidth = 72 };
+        for (uint c = 32; c <= 0x4FF; c = c == 126 ? 0x400 : c + 1)
+            asset.characterTable.Add(new TMP_Character(c, asset, new UnityEngine.TextCore.Glyph(c, new UnityEngine.TextCore.GlyphMetrics(18, 36, 0, 33, 18), default, 1, 0)));
+        return asset;
     }
 
     static Sprite Art(string name)
@@ -68,6 +81,7 @@ public static partial class GameScenes
         table.en = MenuItems;
         table.de = MenuItems;
         table.ru = new[] { "Играть", "Онлайн", "пригласить друга", "Настройки", "Язык", "Обучение", "Авторы", "Выход" };
+        table.font = font ??= Font();
         LocalizedText.localizationTable = table;
         colors = ScriptableObject.CreateInstance<PlayerColors>();
         Color[] tints = { Color.red, Color.blue, Color.green, Color.yellow, new Color(1f, 0f, 1f), new Color(0f, 1f, 1f) };
@@ -76,6 +90,9 @@ public static partial class GameScenes
         {
             colors.colors[i] = new PlayerColor { playerMaterial = new Material(Shader.Find("Sprites/Default")) };
             colors.colors[i].playerMaterial.SetColor("_Color", tints[i]);
+            // The game's slime shader paints from these two.
+            colors.colors[i].playerMaterial.SetColor("_MainColor", tints[i]);
+            colors.colors[i].playerMaterial.SetColor("_ShadowColor", tints[i] * Color.gray);
         }
     }
 
@@ -94,7 +111,10 @@ public static partial class GameScenes
             {
                 prefab = Node(name, assets.transform).gameObject;
                 if (name == "NullAbility") prefab.AddComponent<NullAbility>();
-                else if (name == "Dash") prefab.AddComponent<Dash>();
+                // The dash turns the slime into a body of its own, with its collider, physics and collision.
+                else if (name == "Dash")
+                    foreach (Type part in new[] { typeof(FixTransform), typeof(PlayerBody), typeof(PlayerPhysics), typeof(DPhysicsBox), typeof(PlayerCollision), typeof(SpriteRenderer), typeof(Dash) })
+                        prefab.AddComponent(part);
                 else if (name == "Throw") prefab.AddComponent<MachoThrow2>();
                 else prefab.AddComponent<InstantAbility>();
                 if (name == "Time stop") prefab.AddComponent<TimeStop>();
@@ -142,7 +162,8 @@ public static partial class GameScenes
         foreach (string name in MenuItems)
         {
             Transform item = Node(name, menu, typeof(CallOnHover));
-            Node("SelectionBorder", item, typeof(Image), typeof(SelectionBorder));
+            // The frame carries the game's button art, as every menu button does.
+            Node("SelectionBorder", item, typeof(Image), typeof(SelectionBorder)).GetComponent<Image>().sprite = Art("SelectionBorder");
             Label("Text", item, name).gameObject.AddComponent<LocalizedText>().key = name;
             if (name == "LanguageSelector") Node("globe", item, typeof(Image));
             CallOnHover hover = item.GetComponent<CallOnHover>();
@@ -174,6 +195,8 @@ public static partial class GameScenes
         color.readyCharacter = Add<Image>("readyCharacter", color.transform);
         color.wobbleCharacter = Add<Image>("wobbleCharacter", color.transform);
         color.selectedIndex = index;
+        // The seat shows its colour from the start.
+        foreach (Image image in new[] { color.character, color.readyCharacter, color.wobbleCharacter }) image.material = colors[index].playerMaterial;
         box.selectables.Add(color);
         for (int slot = 0; slot < 3; slot++)
         {
@@ -220,6 +243,8 @@ public static partial class GameScenes
     static AnimateInOutUI StartButton(Transform canvas, string name, string text, Action click, out TextMeshProUGUI label)
     {
         Transform button = Button(name, canvas, text, click);
+        // The lobby's buttons carry the game's button art.
+        button.GetComponent<Image>().sprite = Art(name);
         button.gameObject.SetActive(false);
         AnimateInOutUI animator = button.gameObject.AddComponent<AnimateInOutUI>();
         animator.animatedTransforms = new[] { (RectTransform)button };
@@ -244,6 +269,7 @@ public static partial class GameScenes
         {
             CSBox_online box = Add<CSBox_online>("CSBox_online" + (i + 2), canvas);
             box.characters = new[] { Add<Image>("character", box.transform) };
+            box.characters[0].material = colors.colors[i + 1].playerMaterial;
             handler.networkPlayerBoxes[i] = box;
         }
         handler.startButton = StartButton(canvas, "StartButton", "Start", () => CharacterSelectHandler_online.TryStartGame(true), out handler.startText);
@@ -291,6 +317,8 @@ public static partial class GameScenes
         }
         Transform winner = Node("WinnerTriangleCanvas", null, typeof(Canvas), typeof(CanvasScaler), typeof(WinnerTriangleCanvas));
         Node("WinnerTriangle", winner, typeof(Image)).gameObject.SetActive(false);
+        new GameObject("AbilitySpawner", typeof(FixTransform), typeof(AbilitySpawner)).GetComponent<FixTransform>().position = new Vec2(Fix.Zero, (Fix)8);
+        new GameObject("SuddenDeath", typeof(SuddenDeath));
         new GameObject("GameSessionHandler", typeof(GameSessionHandler));
     }
 }

@@ -43,7 +43,6 @@ namespace UnityEngine.UI
     public abstract partial class LayoutGroup : UIBehaviour, ILayoutSource
     {
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
         protected RectTransform rectTransform => (RectTransform)transform;
         internal List<RectTransform> Children => transform.children.OfType<RectTransform>().Where(c => c.gameObject.activeInHierarchy && !Layout.Ignored(c)).ToList();
         internal abstract void Arrange(int axis);
@@ -76,9 +75,6 @@ namespace UnityEngine.UI
         public override float Preferred(int axis) => Math.Max(Total(axis, 0), Total(axis, 1));
         public override float Flexible(int axis) { List<RectTransform> cs = Children; return cs.Count == 0 ? 0 : axis == MainAxis ? cs.Sum(c => Size(c, axis, 2)) : cs.Max(c => Size(c, axis, 2)); }
 
-        // Fraction of free space placed before the children along an axis, from childAlignment.
-        float Align(int axis) => axis == 0 ? (int)childAlignment % 3 / 2f : (int)childAlignment / 3 / 2f;
-
         internal override void Arrange(int axis)
         {
             List<RectTransform> cs = Children;
@@ -93,8 +89,7 @@ namespace UnityEngine.UI
                 float minSum = min.Sum() + gaps, prefSum = pref.Sum() + gaps, flexSum = flex.Sum();
                 float t = prefSum > minSum ? Mathf.Clamp01((inner - minSum) / (prefSum - minSum)) : 1;
                 float extra = Math.Max(0, inner - prefSum);
-                float used = cs.Count == 0 ? 0 : Enumerable.Range(0, cs.Count).Sum(i => Mathf.Lerp(min[i], pref[i], t)) + gaps + (flexSum > 0 ? extra : 0);
-                float pos = start + (flexSum > 0 ? 0 : Math.Max(0, inner - used) * Align(axis));
+                float pos = start;
                 for (int i = 0; i < cs.Count; i++)
                 {
                     float size = Mathf.Lerp(min[i], pref[i], t) + (flexSum > 0 ? extra * flex[i] / flexSum : 0);
@@ -107,7 +102,7 @@ namespace UnityEngine.UI
                 foreach (RectTransform c in cs)
                 {
                     float size = Control(axis) ? Mathf.Clamp(inner, Size(c, axis, 0), Size(c, axis, 2) > 0 || Expand(axis) ? inner : Math.Max(Size(c, axis, 0), Size(c, axis, 1))) : c.rect.size[axis];
-                    Place(c, axis, start + (inner - size) * Align(axis), size);
+                    Place(c, axis, start, size);
                 }
         }
 

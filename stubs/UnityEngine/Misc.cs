@@ -23,8 +23,13 @@ namespace UnityEngine
     public static partial class JsonUtility
     {
         static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
-        // Public fields are read by name; missing ones keep their defaults.
-        public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, options);
+        // Public fields are read by name; missing ones keep their defaults. Malformed JSON throws
+        // ArgumentException, as the engine does.
+        public static T FromJson<T>(string json)
+        {
+            try { return string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, options); }
+            catch (JsonException error) { throw new ArgumentException(error.Message, error); }
+        }
     }
 }
 

@@ -154,7 +154,9 @@ namespace TMPro
         float m_FontSize = 36;
         public string text { get => m_Text; set => m_Text = value ?? ""; }
         public TMP_FontAsset font { get; set; }
-        public Material fontSharedMaterial { get; set; }
+        Material m_SharedMaterial;
+        // Until one is set, a label draws with its font's own material.
+        public Material fontSharedMaterial { get => m_SharedMaterial ?? font?.material; set => m_SharedMaterial = value; }
         public float fontSize { get => m_FontSize; set => m_FontSize = value; }
         public float fontSizeMin { get; set; } = 18;
         public float fontSizeMax { get; set; } = 72;

@@ -11,14 +11,11 @@ namespace UnityEngine
 {
     public sealed partial class CanvasRenderer : Component
     {
-        float m_Alpha = 1;
         public bool cull { get; set; }
-        public float GetAlpha() => m_Alpha;
-        public void SetAlpha(float alpha) => m_Alpha = alpha;
-        // This renderer's alpha times the alphas of the canvas groups above it.
+        // The alphas of the canvas groups above this renderer, multiplied.
         public float GetInheritedAlpha()
         {
-            float a = m_Alpha;
+            float a = 1;
             foreach (CanvasGroup g in GetComponentsInParent<CanvasGroup>(true))
             {
                 if (!g.enabled) continue;
@@ -82,7 +79,6 @@ namespace UnityEngine
         public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
     }
 
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
 }
 
 namespace UnityEngine.EventSystems
@@ -171,8 +167,6 @@ namespace UnityEngine.EventSystems
         static readonly List<EventSystem> systems = new List<EventSystem>();
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
         [NonSerialized] PointerEventData pointer;
 
         protected override void OnEnable() { systems.Add(this); if (current == null) current = this; }
@@ -323,12 +317,8 @@ namespace UnityEngine.UI
             set => m_Material = value;
         }
         public virtual Material materialForRendering => material;
-        public virtual Texture mainTexture => null;
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
         public virtual void SetMaterialDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetAllDirty() { }
 
         // Canvas groups that block raycasts and masks that clip the point.
         internal bool RaycastAllowed(Vector2 screenPoint, Camera cam)
@@ -347,10 +337,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract partial class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract partial class MaskableGraphic : Graphic { }
 
     public partial class Image : MaskableGraphic, ILayoutSource
     {
@@ -361,7 +348,6 @@ namespace UnityEngine.UI
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1;
-        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
         public float pixelsPerUnit
         {
             get
@@ -379,10 +365,7 @@ namespace UnityEngine.UI
     public partial class RectMask2D : UIBehaviour { }
 
     [RequireComponent(typeof(RectTransform))]
-    public partial class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
+    public partial class Mask : UIBehaviour { }
 
     public partial class Selectable : UIBehaviour
     {
