@@ -21,7 +21,8 @@ public static class HostRun
     static Harmony? gate;
     static string standInBuild = "";
 
-    public static void Start(string runFolder)
+    // A test may leave some stand-in plug-ins out, as a player who never installed them.
+    public static void Start(string runFolder, params string[] leaveOut)
     {
         var managed = Path.Combine(runFolder, "Game_Data", "Managed");
         Directory.CreateDirectory(managed);
@@ -30,7 +31,7 @@ public static class HostRun
         Directory.CreateDirectory(plugins);
         var game = typeof(GameSessionHandler).Assembly.Location;
         File.Copy(game, Path.Combine(managed, "Assembly-CSharp.dll"), true);
-        foreach (var plugin in Plugins) File.Copy(Path.Combine(AppContext.BaseDirectory, plugin), Path.Combine(plugins, plugin), true);
+        foreach (var plugin in Plugins.Except(leaveOut)) File.Copy(Path.Combine(AppContext.BaseDirectory, plugin), Path.Combine(plugins, plugin), true);
         Application.dataPath = Path.Combine(runFolder, "Game_Data");
         Paths.SetRoot(runFolder);
         using (var stream = File.OpenRead(game)) standInBuild = Convert.ToHexStringLower(SHA256.HashData(stream));

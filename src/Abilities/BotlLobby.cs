@@ -15,7 +15,7 @@ namespace BoplReborn.Abilities
     /// </summary>
     internal sealed class BotlLobby : IDisposable
     {
-        private const string Id = "com.botlauthor.BoplBotl";
+        private const string Id = "com.Shayos.BoplBotl";
         private readonly Harmony patches = new Harmony("boplreborn.bots.qa");
         private readonly bool[] slots;
         private static BotlLobby installed;

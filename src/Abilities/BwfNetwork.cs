@@ -22,7 +22,7 @@ namespace BoplReborn.Abilities
     /// </summary>
     internal sealed class BwfNetwork : IDisposable
     {
-        internal const string Id = "com.bwfauthor.boplwithfriends";
+        internal const string Id = "com.deeroot.boplwithfriends";
         internal const int LiveSeatLimit = 8;
         /// <summary>
         /// Layout as read here: a BaseSize start request, then Marker, a count byte, and ExtraSize

@@ -56,15 +56,15 @@ namespace BoplReborn.Abilities
                         ? delta < 0 ? 3 : 0
                         : Cycle(ModeSettings.ChaosSlotCount + delta, 1, 4);
                         Change(ModeSettings.With(allSlots:slots > 3, chaosSlotCount:Math.Clamp(slots, 1, 3))); }, 2, false, true);
-                Toggle(T("Keep cooldown", "Сохранять перезарядку"), ModeSettings.KeepCooldown, delta => Change(ModeSettings.With(keepCooldown:delta > 0)), 3);
-                Toggle(T("Warning", "Предупреждение"), ModeSettings.Warning, delta => Change(ModeSettings.With(warning:delta > 0)), 4);
+                Toggle(T("Keep cooldown", "Сохранять перезарядку"), ModeSettings.KeepCooldown, delta => Change(ModeSettings.With(keepCooldown:!ModeSettings.KeepCooldown)), 3);
+                Toggle(T("Warning", "Предупреждение"), ModeSettings.Warning, delta => Change(ModeSettings.With(warning:!ModeSettings.Warning)), 4);
                 Rule(T("Warning time", "Время предупреждения"), Seconds(ModeSettings.ChaosWarningSeconds), delta => Change(ModeSettings.With(chaosWarningSeconds:Cycle(ModeSettings.ChaosWarningSeconds + delta, 1, 8))),
                     5, false, true, !ModeSettings.Warning);
             }
             else if(ModeSettings.Mode == GameMode.Draft)
             {
-                Toggle(T("Random order", "Случайный порядок"), ModeSettings.ShuffleDraft, delta => Change(ModeSettings.With(shuffleDraft:delta > 0)), 1);
-                Toggle(T("Ban phase", "Фаза банов"), ModeSettings.DraftBans, delta => Change(ModeSettings.With(draftBans:delta > 0)), 2);
+                Toggle(T("Random order", "Случайный порядок"), ModeSettings.ShuffleDraft, delta => Change(ModeSettings.With(shuffleDraft:!ModeSettings.ShuffleDraft)), 1);
+                Toggle(T("Ban phase", "Фаза банов"), ModeSettings.DraftBans, delta => Change(ModeSettings.With(draftBans:!ModeSettings.DraftBans)), 2);
                 Rule(T("Bans per player", "Банов на игрока"), ModeSettings.BansPerPlayer.ToString(),
                     delta => Change(ModeSettings.With(bansPerPlayer:Cycle(ModeSettings.BansPerPlayer + delta, 0, 8))), 3, false, true, !ModeSettings.DraftBans);
                 Rule(T("Pick time", "Время выбора"), Seconds(ModeSettings.PickSeconds), delta => Change(ModeSettings.With(pickSeconds:Cycle(ModeSettings.PickSeconds + delta, 5, 60))), 4, false, true);
@@ -73,7 +73,7 @@ namespace BoplReborn.Abilities
             }
             else if(ModeSettings.Mode == GameMode.Survival)
             {
-                Toggle(T("Rising hazard", "Подъём границы"), ModeSettings.Flood, delta => Change(ModeSettings.With(flood:delta > 0)), 1);
+                Toggle(T("Rising hazard", "Подъём границы"), ModeSettings.Flood, delta => Change(ModeSettings.With(flood:!ModeSettings.Flood)), 1);
                 Rule(T("Delay", "Задержка"), Seconds(ModeSettings.WaterDelay), delta => Change(ModeSettings.With(waterDelay:Cycle(ModeSettings.WaterDelay + delta, 5, 90))), 2, false, true, !ModeSettings.Flood);
                 // Steps by 10 within 5..100, so 95 + 10 wraps to 5.
                 Rule(T("Rise speed", "Скорость подъёма"), ModeSettings.WaterSpeed + "%", delta => Change(ModeSettings.With(waterSpeed:Cycle(ModeSettings.WaterSpeed + delta * 10, 5, 100))), 3, false, true, !ModeSettings.Flood);
@@ -83,7 +83,7 @@ namespace BoplReborn.Abilities
                 // row must grey out while the hazard is off.
                 Rule(T("Warning", "Предупреждение"), ModeSettings.SurvivalWarning
                     ? T("On", "Вкл.") : T("Off", "Выкл."),
-                    delta => Change(ModeSettings.With(survivalWarning:delta > 0)), 5, ModeSettings.SurvivalWarning, false, !ModeSettings.Flood);
+                    delta => Change(ModeSettings.With(survivalWarning:!ModeSettings.SurvivalWarning)), 5, ModeSettings.SurvivalWarning, false, !ModeSettings.Flood);
                 Rule(T("Warning time", "Время предупреждения"), Seconds(ModeSettings.SurvivalWarningSeconds),
                     delta => Change(ModeSettings.With(survivalWarningSeconds:Cycle(ModeSettings.SurvivalWarningSeconds + delta, 1, 8))),
                     6, false, true, !ModeSettings.Flood || !ModeSettings.SurvivalWarning);

@@ -192,9 +192,9 @@ internal sealed class OnlineProviderGuards : IDisposable
     /// patched only after its file matches the digest.
     /// </summary>
     internal const string Shift = "local.boplarsenal.possession";
-    internal const string Botl = "com.Bravirel.BoplBotl";
-    internal const string FixedLocal = "com.talrorio.fixedmorebopl";
-    internal const string MoreTeams = "com.talrorio.boplmorecolors";
+    internal const string Botl = "com.Shayos.BoplBotl";
+    internal const string FixedLocal = "com.geddesworks.fixedmorebopl";
+    internal const string MoreTeams = "com.geddesworks.boplmorecolors";
     private readonly OnlineRulesLobby room;
     private readonly Harmony harmony = new Harmony("boplreborn.online.providers");
     private readonly Dictionary<TeamColors, TeamColor[]> nativeTeamColors = new();

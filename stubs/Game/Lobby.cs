@@ -310,6 +310,7 @@ public partial class CharacterSelectHandler_online : MonoBehaviour
         isStartingAGame = false;
         startReceived = false;
     }
+    // The local seat's readiness, held for more than a frame before a start.
     public void Update()
     {
         bool ready = characterSelectBox != null && characterSelectBox.menuState == CharSelectMenu.Ready;

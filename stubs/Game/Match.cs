@@ -336,6 +336,7 @@ static partial class SlimeFactory
             controller.AbilityReadyIndicators[i] = indicator.GetComponent<AbilityReadyIndicator>();
         }
         slime.GetComponent<PlayerBody>().position = position;
+        slime.GetComponent<FixTransform>().position = position;
         foreach (MonoUpdatable updatable in slime.GetComponents<MonoUpdatable>()) Updater.RegisterUpdatable(updatable);
         return slime;
     }

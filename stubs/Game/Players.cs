@@ -340,6 +340,14 @@ public partial class PlayerCollision : MonoBehaviour
         if (slime == null) return false;
         Player player = PlayerHandler.Get().GetPlayer(slime.playerNumber);
         if (player == null || !player.IsAlive) return false;
+        // A used Revive gives one extra life: the slime comes back at its spawn position and the life is spent.
+        if (player.ExtraLife == ReviveStatus.ExtraLifeUsed && !slime.isAbilitylessClone)
+        {
+            player.ExtraLife = ReviveStatus.NotActivated;
+            slime.PrepareToRevive(player.SpawnPosition);
+            slime.ReSpawn(player.SpawnPosition);
+            return true;
+        }
         if (!slime.isAbilitylessClone) { player.IsAlive = false; slime.DropAbilities(); }
         slime.HasSpawned = false;
         slime.gameObject.SetActive(false);

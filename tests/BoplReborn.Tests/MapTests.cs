@@ -124,6 +124,7 @@ public class MapTests
         Assert.Equal(catalogue.ReadToEnd().Split('\n', System.StringSplitOptions.RemoveEmptyEntries),
             new[] { "reborn.map.archipelago", "reborn.map.asteroid-field" }.Select(id => rules.LoadedArena(id)!.NetworkIdentity));
         Assert.Null(rules.LoadedArena("user.map.4242")!.NetworkIdentity);
+        Assert.Equal(new[] { true, true, false }, rules.Maps.Where(rules.IsCustomMap).Select(rules.SupportsEight));
 
         // The rules own the rotation in the extended lobby, behind the purchase check.
         SteamManager.instance.dlc.SetOwnedForTest(true);

@@ -59,6 +59,8 @@ public class MenuTests
             var play = GameObject.Find("Play").GetComponentInChildren<TextMeshProUGUI>();
             Assert.Equal("Local game", play.text);
             Assert.Equal("Bopl Reborn: Локальная игра", play.textPreprocessor.PreprocessText("Bopl Reborn: Локальная игра"));
+            // A glyph the font lacks is drawn as one "?", even when it takes two UTF-16 units.
+            Assert.Equal("a?b", play.textPreprocessor.PreprocessText("a\U0001F600b"));
 
             // Mouse: a click on the Info frame opens the overlay and disables the menu; Escape closes it.
             Mouse.current.Click(Centre(GameObject.Find("Info")));
@@ -147,7 +149,8 @@ public class MenuTests
     [Fact]
     public void ModuleStateIsClearedAtEachMatchBoundaryAndSceneChange()
     {
-        // The tick trace is the module whose session state shows: each clear flushes it and starts a new segment.
+        // The tick trace is the module whose session state shows: it stays buffered between boundaries, and each
+        // clear flushes it and makes the next tick start a new segment.
         using var run = new PluginRun(folder => Configure(folder, "[Fixes]\nTickTrace = true\n"));
         string Trace()
         {
@@ -201,8 +204,8 @@ public class MenuTests
         Assert.Null(BwfNetwork.MenuCapacity);
         Assert.Null(ArenaPreviewLibrary.Find());
         var log = run.Log;
-        // The extended catalogue built every ability's art.
-        Assert.Contains("event=catalog_ready", log);
+        // The extended catalogue built every ability's art, with the native pager since Shift is absent.
+        Assert.Contains("event=catalog_ready index=-1 count=58 pager=native", log);
         Assert.Contains("event=random_pool_frozen count=56 reborn=27", log);
         Assert.DoesNotContain("[Error", log);
         Assert.DoesNotContain("[Warning", log);

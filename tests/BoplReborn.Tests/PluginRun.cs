@@ -16,11 +16,11 @@ public sealed class PluginRun : IDisposable
 {
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "bopl-test-" + Guid.NewGuid().ToString("N"));
 
-    public PluginRun(Action<string>? prepare = null)
+    public PluginRun(Action<string>? prepare = null, params string[] leaveOut)
     {
         Directory.CreateDirectory(Folder);
         prepare?.Invoke(Folder);
-        HostRun.Start(Folder);
+        HostRun.Start(Folder, leaveOut);
     }
 
     public string Config => Path.Combine(Folder, "BepInEx", "config");

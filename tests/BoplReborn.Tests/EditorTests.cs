@@ -1,0 +1,272 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using BoplReborn.Abilities;
+using BoplReborn.Core;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace BoplReborn.Tests;
+
+[Collection("plugin")]
+public class EditorTests
+{
+    static TextMeshProUGUI[] Shown() => Object.FindObjectsOfType<TextMeshProUGUI>().Where(label => label.gameObject.activeInHierarchy).ToArray();
+    static bool Shows(string text) => Shown().Any(label => label.text == text);
+
+    // A mouse click on the centre of the last-drawn button labelled so, then two frames.
+    static void Click(PluginRun run, string text)
+    {
+        var corners = new Vector3[4];
+        var button = Shown().Last(label => label.text == text).GetComponentInParent<CallOnHover>().gameObject;
+        button.GetComponentsInChildren<Image>().First(image => image.raycastTarget).rectTransform.GetWorldCorners(corners);
+        Mouse.current.Click((corners[0] + corners[2]) / 2);
+        run.Frames(2);
+    }
+
+    static string Config(PluginRun run, string key) =>
+        File.ReadAllLines(Path.Combine(run.Config, "boplreborn.core.cfg")).Single(line => line.StartsWith(key + " = "))[(key.Length + 3)..];
+
+    // The main menu's Play with the DLC owned or not (the stand-in's owner persists, so it is given back).
+    static PluginRun Lobby(bool dlc, string? rules = null)
+    {
+        var run = new PluginRun(rules == null ? null : folder => File.WriteAllText(
+            Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config")).FullName, "boplreborn.core.cfg"), "[Reborn.Rules]\nMode = " + rules + "\n"));
+        SteamManager.instance.dlc.SetOwnedForTest(dlc);
+        GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
+        run.Frames(3);
+        return run;
+    }
+
+    static CharacterSelectBox[] Boxes => Object.FindObjectsOfType<CharacterSelectHandler>().Single().characterSelectBoxes;
+
+    static void Ready(PluginRun run)
+    {
+        foreach (var box in Boxes.Take(2)) { box.OnEnterSelect(); box.OnEnterReady(); }
+        run.Frames(3);
+        CharacterSelectHandler.TryStartGame();
+        run.Frames(2);
+    }
+
+    [Fact]
+    public void LobbyWithTheCatalogueSavesModesMatchSettingsAndTheRandomPoolAndRefusesAnInvalidStart()
+    {
+        int native;
+        using (var plain = Lobby(false))
+        {
+            native = Boxes[0].abilityGrid.abilityIcons.sprites.Count;
+            Assert.False(Shows("Modes"));
+        }
+        using var run = Lobby(true);
+        try
+        {
+            var rules = LocalMatchRules.Instance!;
+            var grid = Boxes[0].abilityGrid;
+            Assert.Equal(native + rules.RebornAbilities.Count, grid.abilityIcons.sprites.Count);
+            Assert.Equal(grid.abilityIcons.sprites.Count, grid.GetComponentsInChildren<AbilityGridEntry>(true).Count(tile => tile.gameObject.activeSelf));
+            Assert.All(Boxes[0].selectables.OfType<SelectAbility>(), selector => Assert.Same(grid.abilityIcons, selector.abilityIcons));
+            Assert.All(new[] { "Modes", "Match settings", "Maps", "Random Pool" }, text => Assert.True(Shows(text)));
+
+            Click(run, "Modes");
+            Click(run, "Draft");
+            Assert.StartsWith("reborn.mode.draft|", Config(run, "Mode"));
+            Assert.True(Shows("Take turns choosing abilities") && Shows("Bans per player"));
+            Click(run, "On");
+            Assert.False(rules.Mode.DraftBans);
+            Assert.Equal(rules.Mode.Serialize(), Config(run, "Mode"));
+            Assert.False(Shows("On"));
+            Click(run, "Back");
+
+            Click(run, "Match settings");
+            var before = Config(run, "Rules");
+            Click(run, "No limit");
+            Assert.NotEqual(before, Config(run, "Rules"));
+            Assert.False(Shows("No limit"));
+            Click(run, "Back");
+            Click(run, "Match settings");
+            Assert.Equal(rules.Draft.Serialize(), Config(run, "Rules"));
+            Assert.False(Shows("No limit"));
+            Click(run, "Back");
+
+            var first = rules.Abilities.First(id => !DiagnosticSession.IsChineseAbility(id));
+            Click(run, "Random Pool");
+            Assert.True(Shows("Allowed pool"));
+            Click(run, rules.AbilityLabel(first));
+            Assert.Null(rules.Draft.Abilities);
+            Assert.Equal(rules.Abilities.Where(id => id != first).Order(), rules.Draft.RandomAbilities!.Order());
+            Assert.Equal(rules.Draft.Serialize(), Config(run, "Rules"));
+            Click(run, "Back");
+
+            Click(run, "Maps");
+            Click(run, "Disable all");
+            Assert.True(Shows("Select an arena to start"));
+            Click(run, "Back");
+            Ready(run);
+            Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
+            Assert.True(Shows("Enable at least one arena"));
+        }
+        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+    }
+
+    static string Name(string name) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(name)) + ":";
+
+    [Fact]
+    public void PresetsAreSavedRenamedDeletedAndRestored()
+    {
+        using var run = Lobby(true);
+        try
+        {
+            var rules = LocalMatchRules.Instance!;
+            Click(run, "Match settings");
+            Click(run, "Presets");
+            Click(run, "Low Gravity");
+            Assert.Equal(rules.BuiltIns[2].Serialize(), Config(run, "Rules"));
+            Click(run, "New");
+            Keyboard.current.Type("Duel!");
+            run.Frames(2);
+            Click(run, "Save");
+            Assert.Equal(Name("Duel") + rules.BuiltIns[2].Serialize(), Config(run, "Presets"));
+            Click(run, "New");
+            Keyboard.current.Type("Duel");
+            run.Frames(2);
+            Click(run, "Save");
+            Assert.True(Shows("Use a unique preset name"));
+            Keyboard.current.Type("X");
+            run.Frames(2);
+            Click(run, "Save");
+            Assert.Equal(new[] { "Duel", "DuelX" }, rules.Presets.Names);
+            Click(run, "Rename");
+            Click(run, "Erase letter");
+            Keyboard.current.Type("Y");
+            run.Frames(2);
+            Click(run, "Save");
+            Assert.Equal(new[] { "Duel", "DuelY" }, rules.Presets.Names);
+            Click(run, "Restore defaults");
+            Assert.Equal(MatchRules.Vanilla.Serialize(), Config(run, "Rules"));
+            Click(run, "Load");
+            Assert.Equal(rules.BuiltIns[2].Serialize(), Config(run, "Rules"));
+            var saved = Config(run, "Presets");
+            Click(run, "Delete");
+            Assert.Equal(new[] { "Duel" }, rules.Presets.Names);
+            Assert.NotEqual(saved, Config(run, "Presets"));
+            Click(run, "Restore last");
+            Assert.Equal(new[] { "Duel", "DuelY" }, rules.Presets.Names);
+            Assert.Equal(saved, Config(run, "Presets"));
+        }
+        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+    }
+
+    [Fact]
+    public void LocalDraftBansAndPicksInTurnWithATimeoutThenStarts()
+    {
+        using var run = Lobby(true, new ModeSettings(GameMode.Draft, pickSeconds: 5, banSeconds: 5, bansPerPlayer: 1).Serialize());
+        try
+        {
+            var boxes = Boxes;
+            Ready(run);
+            Assert.Contains("draft_start players=2 bots=0", run.Log);
+            Assert.True(Shows("P1 Bans 1 5 sec."));
+            Assert.Equal(new[] { CharSelectMenu.AbilityGrid, CharSelectMenu.Ready }, boxes.Take(2).Select(box => box.menuState));
+            boxes[0].CloseAbilityGrid(5);
+            run.Frames(2);
+            var banned = LocalMatchRules.AbilityId(boxes[0].abilityGrid.abilityIcons.sprites[5].name);
+            Assert.Contains($"draft_ban id={banned} player=1", run.Log);
+            // Player 2's grid crosses out the ban and the Random tile, which no one may ban.
+            Assert.Equal(2, boxes[1].abilityGrid.GetComponentsInChildren<TextMeshProUGUI>().Count(label => label.text == "X"));
+            run.Frames(5 * 60 + 2);
+            Assert.Contains("player=2", run.Log[run.Log.LastIndexOf("draft_ban")..]);
+            Assert.True(Shows("P1 Pick 5 sec."));
+            boxes[0].CloseAbilityGrid(5);
+            run.Frames(2);
+            Assert.Equal(CharSelectMenu.AbilityGrid, boxes[0].menuState);
+            var picks = new[] { new System.Collections.Generic.List<int>(), new() };
+            for (var index = 10; index < 16; index++)
+            {
+                var seat = Array.FindIndex(boxes, box => box.menuState == CharSelectMenu.AbilityGrid);
+                boxes[seat].CloseAbilityGrid(index);
+                picks[seat].Add(index);
+                run.Frames(2);
+            }
+            Assert.Contains("draft_complete seats=1,2 actions=8", run.Log);
+            run.Frames(3);
+            Assert.Equal("Level1", SceneManager.GetActiveScene().name);
+            var icons = boxes[0].abilityGrid.abilityIcons.sprites;
+            foreach (var player in PlayerHandler.Get().PlayerList())
+                Assert.Equal(picks[player.Id - 1].Select(index => icons[index].sprite), player.AbilityIcons);
+        }
+        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+    }
+
+    [Fact]
+    public void ModSettingsFromTheMainMenuAreWrittenToTheConfigFile()
+    {
+        using var run = new PluginRun();
+        Click(run, "Mod settings");
+        Assert.False(Shows("Player limit"));
+        Click(run, "Modes");
+        Click(run, "Chaos");
+        Assert.StartsWith("reborn.mode.chaos|", Config(run, "Mode"));
+        Assert.True(Shows("Slots replaced"));
+        Click(run, "Back");
+        Click(run, "Match settings");
+        Click(run, "No limit");
+        Assert.Equal(MatchRules.Vanilla.With(wins: 1).Serialize(), Config(run, "Rules"));
+        Click(run, "Back");
+        Click(run, "On");
+        Assert.Equal("false", Config(run, "ShowHints"));
+        Click(run, "Graphics and sound");
+        Click(run, "On");
+        Assert.Equal("false", Config(run, "DecorativeTrails"));
+        Click(run, "Previews and sound");
+        Click(run, "On");
+        Assert.Equal("false", Config(run, "ModeWarningSound"));
+        Click(run, "Back");
+        Click(run, "Back");
+        Click(run, "Back");
+        Assert.False(Shows("Training hints"));
+        Assert.True(Shows("Mod settings"));
+    }
+
+    static void Arena(string maps, int uuid, string name)
+    {
+        using var zip = ZipFile.Open(Path.Combine(maps, name + ".zip"), ZipArchiveMode.Create);
+        foreach (var (entry, text) in new[] { ("MetaData.json", $"{{\"MapUUID\":{uuid},\"MapName\":\"{name}\",\"MapType\":\"grass\",\"Author\":\"tester\"}}"),
+            ("map.json", "{\"platforms\":[{\"x\":-4,\"y\":-2,\"width\":6,\"height\":2}],\"teamSpawns\":[{\"x\":-4,\"y\":0},{\"x\":5,\"y\":2}]}") })
+            using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(text);
+    }
+
+    [Fact]
+    public void MapPageAndMapToolsFilterSearchDetailRemoveAndRefresh()
+    {
+        using var run = new PluginRun(folder => Arena(Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "plugins", "Maps")).FullName, 41, "Test Isle"));
+        var maps = Path.Combine(run.Folder, "BepInEx", "plugins", "Maps");
+        Click(run, "Get maps");
+        Assert.True(Shows("Choose one or more map ZIP files."));
+        Click(run, "Import ZIP");
+        Assert.True(Shows("Could not open the ZIP file picker."));
+        Arena(maps, 42, "Other Isle");
+        Click(run, "Refresh catalogue");
+        Assert.True(Shows("Map folder checked"));
+        Click(run, "Back");
+        Assert.True(Shows("Arenas 7") && Shows("Other Isle"));
+        Click(run, "Custom");
+        Assert.True(Shows("Arenas 2") && !Shows("Level1"));
+        Click(run, "Test Isle");
+        Assert.True(Shows("Local only"));
+        Click(run, "Remove map");
+        Click(run, "Confirm removal");
+        Assert.False(File.Exists(Path.Combine(maps, "Test Isle.zip")));
+        Assert.True(Shows("Arenas 1") && !Shows("Test Isle"));
+        Click(run, "All");
+        Click(run, "Search");
+        Keyboard.current.Type("aster");
+        run.Frames(2);
+        Assert.True(Shows("Arenas 1") && Shows("Asteroid Field"));
+    }
+}
