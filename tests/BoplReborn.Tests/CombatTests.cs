@@ -200,7 +200,7 @@ public class CombatMatchTests
     public void CombatKindsCastInALocalMatchDropAndDrawFromTheFrozenPool()
     {
         // Half-second cooldowns, forms and statuses, and a Random Pool of two plug-in abilities.
-        using var run = new PluginRun(folder => File.WriteAllText(Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config")).FullName + "/boplreborn.core.cfg",
+        using var run = new PluginRun(PluginRun.Configured(
             "[Development.Abilities]\nAllowedRandomIds = reborn.seal, reborn.brake\n" + string.Concat(CombatCatalog.Kinds.Select(kind =>
                 $"[Development.Combat.{kind}]\nCooldownMs = 500\nDurationMs = {(kind is CombatKind.Kite or CombatKind.Porcupine or CombatKind.Bolas or CombatKind.Seal ? 500 : CombatBalance.Default(kind).Duration)}\n"))));
         SteamManager.instance.dlc.SetOwnedForTest(true);

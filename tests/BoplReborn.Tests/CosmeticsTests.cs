@@ -27,10 +27,8 @@ public class CosmeticsTests
     // Writes the preferences file and the plug-in's config file before the start.
     static Action<string> Files(string? prefs, string? config = null) => folder =>
     {
-        string path = Path.Combine(folder, "BepInEx", "config");
-        Directory.CreateDirectory(path);
-        if (prefs != null) File.WriteAllText(Path.Combine(path, PrefsFile), prefs);
-        if (config != null) File.WriteAllText(Path.Combine(path, "boplreborn.core.cfg"), config);
+        if (prefs != null) File.WriteAllText(Path.Combine(folder, "BepInEx", "config", PrefsFile), prefs);
+        if (config != null) PluginRun.Configured(config)(folder);
     };
 
     // The local lobby from the main menu's Play, with the first seats joined.

@@ -31,13 +31,12 @@ public class EditorTests
     }
 
     static string Config(PluginRun run, string key) =>
-        File.ReadAllLines(Path.Combine(run.Config, "boplreborn.core.cfg")).Single(line => line.StartsWith(key + " = "))[(key.Length + 3)..];
+        File.ReadAllLines(Path.Combine(run.Config, PluginRun.CoreConfig)).Single(line => line.StartsWith(key + " = "))[(key.Length + 3)..];
 
     // The main menu's Play with the DLC owned or not (the stand-in's owner persists, so it is given back).
     static PluginRun Lobby(bool dlc, string? rules = null)
     {
-        var run = new PluginRun(rules == null ? null : folder => File.WriteAllText(
-            Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config")).FullName, "boplreborn.core.cfg"), "[Reborn.Rules]\nMode = " + rules + "\n"));
+        var run = new PluginRun(rules == null ? null : PluginRun.Configured("[Reborn.Rules]\nMode = " + rules + "\n"));
         SteamManager.instance.dlc.SetOwnedForTest(dlc);
         GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
         run.Frames(3);

@@ -37,11 +37,7 @@ public class MenuTests
             Assert.Equal(label.text, label.textPreprocessor.PreprocessText(label.text));
     }
 
-    static void Configure(string folder, string text)
-    {
-        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "boplreborn.core.cfg"), text);
-    }
+    static void Configure(string folder, string text) => PluginRun.Configured(text)(folder);
 
     [Fact]
     public void HomeScreenIsRebuiltAndItsButtonsAnswerMouseAndAccept()

@@ -23,11 +23,7 @@ public class ModeTests : IDisposable
     // The mode as [Reborn.Rules] Mode in the config (Training on the first level), then a local match of the first seats started from the lobby.
     static PluginRun Match(ModeSettings mode, int seats)
     {
-        var run = new PluginRun(folder =>
-        {
-            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "boplreborn.core.cfg"), "[Reborn.Rules]\nMode = " + mode.Serialize() + "\nTrainingArena = vanilla.map.level1\n");
-        });
+        var run = new PluginRun(PluginRun.Configured("[Reborn.Rules]\nMode = " + mode.Serialize() + "\nTrainingArena = vanilla.map.level1\n"));
         SteamManager.instance.dlc.SetOwnedForTest(true);
         PlayerHandler.Get().PlayerList().Clear();
         GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
@@ -119,7 +115,7 @@ public class ModeTests : IDisposable
         Assert.True(Shows("F5  Training menu") && Shows("Home  Respawn") && Shows("End  Reset cooldowns"));
         Press(run, Key.F4);
         Assert.False(Shows("F5  Training menu"));
-        Assert.Contains("ShowHints = false", File.ReadAllText(Path.Combine(run.Config, "boplreborn.core.cfg")));
+        Assert.Contains("ShowHints = false", File.ReadAllText(Path.Combine(run.Config, PluginRun.CoreConfig)));
         // F6 picks slot 2; F7, F8 and F7 step its ability forward, back and forward again.
         var start = Slots(player);
         Press(run, Key.F6);

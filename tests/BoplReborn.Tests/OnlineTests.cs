@@ -24,8 +24,7 @@ public class OnlineTests
     static readonly Friend Peer = new(76561198000000002UL, "Peer");
     static ulong Local => SteamClient.SteamId;
     static PluginRun Start(string config, params string[] without) =>
-        new(folder => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config")).FullName,
-            "boplreborn.core.cfg"), "[Development.Online]\nEnableD10 = true\n" + config), without);
+        new(PluginRun.Configured("[Development.Online]\nEnableD10 = true\n" + config), without);
 
     static Type Channel => AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "Entwined").GetType("Entwined.PacketChannel")!;
 

@@ -18,12 +18,16 @@ public sealed class PluginRun : IDisposable
 
     public PluginRun(Action<string>? prepare = null, params string[] leaveOut)
     {
-        Directory.CreateDirectory(Folder);
+        Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
         prepare?.Invoke(Folder);
         HostRun.Start(Folder, leaveOut);
     }
 
     public string Config => Path.Combine(Folder, "BepInEx", "config");
+    public const string CoreConfig = "boplreborn.core.cfg";
+
+    /// <summary>Writes the plug-in's own config file before the start.</summary>
+    public static Action<string> Configured(string text) => folder => File.WriteAllText(Path.Combine(folder, "BepInEx", "config", CoreConfig), text);
     public string Log => File.ReadAllText(Path.Combine(Folder, "BepInEx", "LogOutput.log"));
     public void Frames(int count) => HostRun.RunFrames(count);
     /// <summary>The log as it stood after quitting.</summary>

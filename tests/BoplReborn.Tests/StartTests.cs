@@ -19,7 +19,7 @@ public class StartTests
             Assert.Contains("component=core event=initialized", run.Log);
             Assert.Contains("component=compatibility event=local game=2.5.1", run.Log);
             Assert.Contains("boplreborn.core.session", PatchOwners());
-            var config = File.ReadAllText(Path.Combine(run.Config, "boplreborn.core.cfg"));
+            var config = File.ReadAllText(Path.Combine(run.Config, PluginRun.CoreConfig));
             Assert.Contains("[General]", config);
             Assert.Contains("LogFingerprint", config);
             Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
@@ -35,11 +35,7 @@ public class StartTests
     [Fact]
     public void DisabledByConfigInstallsNothing()
     {
-        using var run = new PluginRun(folder =>
-        {
-            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "boplreborn.core.cfg"), "[General]\nEnabled = false\n");
-        });
+        using var run = new PluginRun(PluginRun.Configured("[General]\nEnabled = false\n"));
         Assert.Contains("event=disabled_by_config", run.Log);
         Assert.DoesNotContain("event=initialized", run.Log);
         Assert.Empty(PatchOwners());

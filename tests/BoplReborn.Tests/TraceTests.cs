@@ -19,8 +19,7 @@ public class TraceTests
 {
     static readonly string Hash = new('a', 64);
 
-    static PluginRun Start(string config) => new(root =>
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config")).FullName, "boplreborn.core.cfg"), config));
+    static PluginRun Start(string config) => new(PluginRun.Configured(config));
 
     static string Scene(int segment, string name) => $"scene\t{segment}\t{Convert.ToBase64String(Encoding.UTF8.GetBytes(name))}";
 
