@@ -1,4 +1,5 @@
 using BepInEx.Bootstrap;
+using BoplFixedMath;
 using BoplReborn.Core;
 using HarmonyLib;
 using Steamworks.Data;

@@ -7,6 +7,7 @@ using Steamworks;
 using System.Runtime.CompilerServices;
 using System.Globalization;
 using System.Security.Cryptography;
+using BoplFixedMath;
 using BoplReborn.Core;
 using System.Linq;
 using UnityEngine;

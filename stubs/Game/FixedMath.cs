@@ -1,6 +1,5 @@
 // Stand-in for the game's fixed-point math: a 32.32 fixed-point number (BoplFixedMath.Fix) and a 2D vector of them, integer math only.
 using System;
-using BoplFixedMath;
 using UnityEngine;
 
 namespace BoplFixedMath
@@ -20,7 +19,7 @@ namespace BoplFixedMath
 
         static Fix Saturate(Int128 raw) => FromRaw(raw > long.MaxValue ? long.MaxValue : raw < long.MinValue ? long.MinValue : (long)raw);
 
-        public static implicit operator Fix(long value) => FromRaw(value << 32);
+        public static explicit operator Fix(long value) => FromRaw(value << 32);
         public static explicit operator Fix(double value) => FromRaw((long)Math.Round(value * 4294967296.0));
         public static explicit operator double(Fix value) => value.m_rawValue / 4294967296.0;
         public static explicit operator float(Fix value) => (float)(value.m_rawValue / 4294967296.0);
@@ -83,48 +82,47 @@ namespace BoplFixedMath
         public override int GetHashCode() => m_rawValue.GetHashCode();
         public override string ToString() => ((double)this).ToString("0.######", System.Globalization.CultureInfo.InvariantCulture);
     }
-}
 
-// Global like the other game types: the src files that use Vec2 without Fix (CombatArt, OnlineRulesLobby, BwfNetwork) have no using BoplFixedMath.
-public partial struct Vec2 : IEquatable<Vec2>
-{
-    public Fix x, y;
-
-    public Vec2(Fix x, Fix y) { this.x = x; this.y = y; }
-    // The unit vector at an angle in radians.
-    public Vec2(Fix angle) { x = Fix.Cos(angle); y = Fix.Sin(angle); }
-
-    public static readonly Vec2 zero = default;
-    public static readonly Vec2 up = new Vec2(Fix.Zero, Fix.One);
-    public static readonly Vec2 right = new Vec2(Fix.One, Fix.Zero);
-
-    public static Fix Dot(Vec2 a, Vec2 b) => a.x * b.x + a.y * b.y;
-    public static Fix SqrMagnitude(Vec2 a) => Dot(a, a);
-    public static Fix Magnitude(Vec2 a) => Fix.Sqrt(SqrMagnitude(a));
-    public static Vec2 NormalizedSafe(Vec2 a)
+    public partial struct Vec2 : IEquatable<Vec2>
     {
-        Fix length = Magnitude(a);
-        return length == Fix.Zero ? zero : new Vec2(a.x / length, a.y / length);
+        public Fix x, y;
+
+        public Vec2(Fix x, Fix y) { this.x = x; this.y = y; }
+        // The unit vector at an angle in radians.
+        public Vec2(Fix angle) { x = Fix.Cos(angle); y = Fix.Sin(angle); }
+
+        public static readonly Vec2 zero = default;
+        public static readonly Vec2 up = new Vec2(Fix.Zero, Fix.One);
+        public static readonly Vec2 right = new Vec2(Fix.One, Fix.Zero);
+
+        public static Fix Dot(Vec2 a, Vec2 b) => a.x * b.x + a.y * b.y;
+        public static Fix SqrMagnitude(Vec2 a) => Dot(a, a);
+        public static Fix Magnitude(Vec2 a) => Fix.Sqrt(SqrMagnitude(a));
+        public static Vec2 NormalizedSafe(Vec2 a)
+        {
+            Fix length = Magnitude(a);
+            return length == Fix.Zero ? zero : new Vec2(a.x / length, a.y / length);
+        }
+        // Complex products: a quarter turn counterclockwise, a quarter turn clockwise, and a rotation.
+        public static Vec2 MulByI(Vec2 a) => new Vec2(-a.y, a.x);
+        public static Vec2 MulByNegI(Vec2 a) => new Vec2(a.y, -a.x);
+        public static Vec2 ComplexMul(Vec2 a, Vec2 b) => new Vec2(a.x * b.x - a.y * b.y, a.x * b.y + a.y * b.x);
+
+        public static Vec2 operator +(Vec2 a, Vec2 b) => new Vec2(a.x + b.x, a.y + b.y);
+        public static Vec2 operator -(Vec2 a, Vec2 b) => new Vec2(a.x - b.x, a.y - b.y);
+        public static Vec2 operator -(Vec2 a) => new Vec2(-a.x, -a.y);
+        public static Vec2 operator *(Vec2 a, Fix s) => new Vec2(a.x * s, a.y * s);
+        public static Vec2 operator *(Fix s, Vec2 a) => new Vec2(a.x * s, a.y * s);
+        public static Vec2 operator /(Vec2 a, Fix s) => new Vec2(a.x / s, a.y / s);
+        public static bool operator ==(Vec2 a, Vec2 b) => a.x == b.x && a.y == b.y;
+        public static bool operator !=(Vec2 a, Vec2 b) => !(a == b);
+
+        public static explicit operator Vector2(Vec2 v) => new Vector2((float)v.x, (float)v.y);
+        public static explicit operator Vector3(Vec2 v) => new Vector3((float)v.x, (float)v.y, 0f);
+
+        public bool Equals(Vec2 other) => this == other;
+        public override bool Equals(object obj) => obj is Vec2 v && this == v;
+        public override int GetHashCode() => HashCode.Combine(x, y);
+        public override string ToString() => $"({x}, {y})";
     }
-    // Complex products: a quarter turn counterclockwise, a quarter turn clockwise, and a rotation.
-    public static Vec2 MulByI(Vec2 a) => new Vec2(-a.y, a.x);
-    public static Vec2 MulByNegI(Vec2 a) => new Vec2(a.y, -a.x);
-    public static Vec2 ComplexMul(Vec2 a, Vec2 b) => new Vec2(a.x * b.x - a.y * b.y, a.x * b.y + a.y * b.x);
-
-    public static Vec2 operator +(Vec2 a, Vec2 b) => new Vec2(a.x + b.x, a.y + b.y);
-    public static Vec2 operator -(Vec2 a, Vec2 b) => new Vec2(a.x - b.x, a.y - b.y);
-    public static Vec2 operator -(Vec2 a) => new Vec2(-a.x, -a.y);
-    public static Vec2 operator *(Vec2 a, Fix s) => new Vec2(a.x * s, a.y * s);
-    public static Vec2 operator *(Fix s, Vec2 a) => new Vec2(a.x * s, a.y * s);
-    public static Vec2 operator /(Vec2 a, Fix s) => new Vec2(a.x / s, a.y / s);
-    public static bool operator ==(Vec2 a, Vec2 b) => a.x == b.x && a.y == b.y;
-    public static bool operator !=(Vec2 a, Vec2 b) => !(a == b);
-
-    public static explicit operator Vector2(Vec2 v) => new Vector2((float)v.x, (float)v.y);
-    public static explicit operator Vector3(Vec2 v) => new Vector3((float)v.x, (float)v.y, 0f);
-
-    public bool Equals(Vec2 other) => this == other;
-    public override bool Equals(object obj) => obj is Vec2 v && this == v;
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => $"({x}, {y})";
 }

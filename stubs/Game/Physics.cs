@@ -278,7 +278,7 @@ public partial class DPhysicsCircle : DPhysicsCollider
 
 public partial class DPhysicsBox : DPhysicsCollider
 {
-    public Fix halfWidth = Fix.One / 2, halfHeight = Fix.One / 2;
+    public Fix halfWidth = Fix.One / (Fix)2, halfHeight = Fix.One / (Fix)2;
 
     internal override PhysicsBodyList List => DetPhysics.Get().boxes;
     internal override RoundedRect Measure(int index)
@@ -297,7 +297,7 @@ public partial class DPhysicsBox : DPhysicsCollider
 // A platform's shape: outer half extents with corners rounded by radius.
 public partial class DPhysicsRoundedRect : DPhysicsCollider
 {
-    public Fix halfWidth = Fix.One, halfHeight = Fix.One / 2, radius = Fix.One / 4;
+    public Fix halfWidth = Fix.One, halfHeight = Fix.One / (Fix)2, radius = Fix.One / (Fix)4;
 
     internal override PhysicsBodyList List => DetPhysics.Get().roundedRects;
     internal override RoundedRect Measure(int index)

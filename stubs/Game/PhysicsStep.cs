@@ -12,8 +12,8 @@ public partial class DetPhysics
 
     static readonly DetPhysics world = new DetPhysics();
     public static int orbLayer = 9;
-    internal static readonly Fix DefaultFriction = Fix.One / 2;
-    static readonly Vec2 Gravity = new Vec2(0, -30);
+    internal static readonly Fix DefaultFriction = Fix.One / (Fix)2;
+    static readonly Vec2 Gravity = new Vec2(Fix.Zero, (Fix)(-30));
     // Shapes this close count as touching, so a body resting on a platform keeps reporting its contact.
     static readonly Fix Slop = Fix.FromRaw(1L << 22);
 
@@ -21,7 +21,7 @@ public partial class DetPhysics
     public PhysicsBodyList<RoundedRect> boxes = new PhysicsBodyList<RoundedRect>();
     public PhysicsBodyList<RoundedRect> roundedRects = new PhysicsBodyList<RoundedRect>();
     internal readonly List<DPhysicsCollider> waiting = new List<DPhysicsCollider>();
-    internal Fix stepSize = Fix.One / 60;
+    internal Fix stepSize = Fix.One / (Fix)60;
 
     struct Entry
     {
@@ -174,8 +174,8 @@ public partial class DetPhysics
             if (speed > Fix.Zero)
             {
                 Fix stop = speed / total;
-                if (stop > impulse * (first.staticFriction + second.staticFriction) / 2)
-                    stop = impulse * (first.dynamicFriction + second.dynamicFriction) / 2;
+                if (stop > impulse * (first.staticFriction + second.staticFriction) / (Fix)2)
+                    stop = impulse * (first.dynamicFriction + second.dynamicFriction) / (Fix)2;
                 Vec2 along = slide / speed * stop;
                 first.velocity -= along * first.inverseMass;
                 second.velocity += along * second.inverseMass;
@@ -197,8 +197,8 @@ public partial class DetPhysics
         {
             // Inside the core: leave through the nearest side.
             Fix toSide = shape.halfWidth - Fix.Abs(local.x), toTop = shape.halfHeight - Fix.Abs(local.y);
-            if (toSide <= toTop) { outward = new Vec2(local.x < Fix.Zero ? -1 : 1, 0); core.x = outward.x * shape.halfWidth; distance = -toSide; }
-            else { outward = new Vec2(0, local.y < Fix.Zero ? -1 : 1); core.y = outward.y * shape.halfHeight; distance = -toTop; }
+            if (toSide <= toTop) { outward = new Vec2(local.x < Fix.Zero ? -Fix.One : Fix.One, Fix.Zero); core.x = outward.x * shape.halfWidth; distance = -toSide; }
+            else { outward = new Vec2(Fix.Zero, local.y < Fix.Zero ? -Fix.One : Fix.One); core.y = outward.y * shape.halfHeight; distance = -toTop; }
         }
         normal = Vec2.ComplexMul(outward, turn);
         point = shape.center + Vec2.ComplexMul(core + outward * shape.radius, turn);

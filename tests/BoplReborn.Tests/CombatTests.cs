@@ -147,7 +147,7 @@ public class CombatRulesTests
     [Fact]
     public void ArenaEscapeAtEachEdge()
     {
-        Fix xMin = -10, xMax = 10, yMax = 20, water = -5;
+        Fix xMin = (Fix)(-10), xMax = (Fix)10, yMax = (Fix)20, water = (Fix)(-5);
         Assert.False(ArenaEscape.Outside(V(0, 0), xMin, xMax, yMax, water));
         Assert.False(ArenaEscape.Outside(V(-10, 20), xMin, xMax, yMax, water));
         Assert.False(ArenaEscape.Outside(V(10, -5), xMin, xMax, yMax, water));
