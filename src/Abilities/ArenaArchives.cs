@@ -99,7 +99,6 @@ internal static class ArenaArchives
             foreach (var entry in entries)
                 if (!SafeName(entry.FullName) || !names.Add(entry.FullName))
                     throw new InvalidDataException("Unsafe archive entry.");
-            if (archive.GetEntry("MetaData.json") is null) throw new InvalidDataException("Expected MetaData.json.");
             info = ReadMetadata(archive) ?? throw new InvalidDataException("Expected MetaData.json.");
             if (info.MapUUID == 0 || string.IsNullOrWhiteSpace(info.MapName) ||
                 !new[] { "grass", "snow", "space" }.Contains(info.MapType, StringComparer.OrdinalIgnoreCase))

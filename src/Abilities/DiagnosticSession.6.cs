@@ -538,7 +538,7 @@ internal sealed partial class DiagnosticSession : IDisposable
             trainingEditor = ownerObject.AddComponent<LobbyRulesEditor>();
             trainingEditor.AttachTraining(canvas, rules, mode, arena, this.rules, trainingInput, this);
             Log($"training_ui_attached active={canvas.isActiveAndEnabled} hints={trainingInput.ShowHints} " +
-                $"sprite={rules.GetComponent<Image>().overrideSprite?.name} font={mode.font.name} size={mode.fontSize}");
+                $"sprite={rules.GetComponent<Image>().overrideSprite.name} font={mode.font.name} size={mode.fontSize}");
         }
         catch (Exception error)
         {

@@ -66,10 +66,7 @@ internal sealed class CosmeticPreferencesStore
         }
     }
 
-    /// <summary>
-    /// Writes a temporary file and moves it over the old one, so an interrupted write never leaves
-    /// a half file. IOException and UnauthorizedAccessException reach the caller.
-    /// </summary>
+    // IOException and UnauthorizedAccessException reach the caller.
     public void Save(CosmeticPreferences value)
     {
         var lines = new List<string>();
@@ -78,10 +75,6 @@ internal sealed class CosmeticPreferencesStore
         lines.Add("teams=" + string.Join(",", value.TeamSwatches.Select(team => team.ToString(CultureInfo.InvariantCulture))));
         lines.Add("classic=" + (value.Classic ? "true" : "false"));
         lines.Add("accessible=" + (value.Accessible ? "true" : "false"));
-        string directory = Path.GetDirectoryName(Path.GetFullPath(path));
-        Directory.CreateDirectory(directory);
-        string temporary = path + ".tmp";
-        File.WriteAllLines(temporary, lines);
-        File.Move(temporary, path, true);
+        File.WriteAllLines(path, lines);
     }
 }

@@ -457,7 +457,7 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
         {
             if (!CharacterSelectHandler.startButtonAvailable || !module.allReady())
                 return;
-            // Players are numbered 1, 2, … in the order of READY boxes, before the range filter,
+            // Players are numbered 1, 2, … in the order of Ready boxes, before the range filter,
             // so an out-of-range box still uses up a number. Ready boxes at rectangles 2 and 0
             // give (1, 2) and (2, 0).
             var players = __instance.characterSelectBoxes

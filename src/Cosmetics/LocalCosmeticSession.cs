@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 
 namespace BoplReborn.Cosmetics;
 
@@ -20,7 +19,7 @@ internal sealed class LocalCosmeticSession
     public void Begin(IEnumerable<(int Player, int Seat)> players, CosmeticPreferences preferences)
     {
         Clear();
-        foreach (var (player, seat) in players.ToArray())
+        foreach (var (player, seat) in players)
             if (!preferences.Classic && seat >= 0 && seat < preferences.Personal.Length)
                 Add(player, preferences.Personal[seat]);
         Active = true;
@@ -33,7 +32,7 @@ internal sealed class LocalCosmeticSession
     public void BeginOnline(IEnumerable<(int Id, string ColorId)> players)
     {
         Clear();
-        foreach (var (player, id) in players.ToArray())
+        foreach (var (player, id) in players)
             if (OnlineColorToken.TryPreset(id, out _))
                 Add(player, id);
         Active = true;

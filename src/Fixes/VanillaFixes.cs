@@ -54,12 +54,11 @@ internal sealed class TickTraceModule : IRebornModule
 
     public void Initialize()
     {
-        if (active != null) throw new InvalidOperationException("A tick trace is already running.");
         var tick = AccessTools.DeclaredMethod(typeof(Updater), "TickSimulation")
             ?? throw new MissingMethodException("Updater.TickSimulation");
         trace = new TickTrace(new StreamWriter(path, false), gameHash, limit);
-        try { harmony.Patch(tick, postfix: new HarmonyMethod(typeof(TickTraceModule), nameof(AfterTick))); }
-        catch { harmony.UnpatchAll(harmony.Id); trace.Close("failed"); throw; }
+        // A failed patch leaves the trace to Dispose, which the module host calls.
+        harmony.Patch(tick, postfix: new HarmonyMethod(typeof(TickTraceModule), nameof(AfterTick)));
         active = this;
         report(Id, "tracing path=" + path, null);
     }

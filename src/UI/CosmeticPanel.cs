@@ -55,13 +55,7 @@ internal sealed class CosmeticPanel : MonoBehaviour
         return true;
     }
 
-    static int PresetIndex(string id)
-    {
-        for (int index = 0; index < Palette.Presets.Count; index++)
-            if (Palette.Presets[index].Id == id)
-                return index;
-        return -1;
-    }
+    static int PresetIndex(string id) => Palette.Presets.Select(preset => preset.Id).ToList().IndexOf(id);
 
     // A vanilla colour is taken while another joined seat shows it as its own.
     bool Free(int index, int seat) => !seats.Any(other => other.Key != seat && other.Value != null && other.Value.csb != null &&

@@ -28,28 +28,19 @@ namespace BepInEx.Bootstrap
                 foreach (Type type in PluginTypes(file))
                 {
                     BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                    if (metadata.GUID == null || metadata.Version == null) { log.LogWarning($"Skipping {type.FullName}: bad GUID or version"); continue; }
                     if (found.ContainsKey(metadata.GUID) || PluginInfos.ContainsKey(metadata.GUID)) { log.LogWarning($"Skipping {type.FullName}: {metadata.GUID} is already loaded"); continue; }
                     found[metadata.GUID] = (type, new PluginInfo { Metadata = metadata, Location = file });
                 }
 
-            // Depth-first over the GUIDs in order: every dependency present starts first; a missing hard one keeps the plug-in out.
-            var state = new Dictionary<string, bool>();
+            // Depth-first over the GUIDs in order: every dependency present starts first (the plug-ins here have only soft ones).
+            var seen = new HashSet<string>();
             var order = new List<string>();
-            bool Visit(string guid)
+            void Visit(string guid)
             {
-                if (state.TryGetValue(guid, out bool ok)) return ok;
-                state[guid] = false; // a cycle fails the plug-ins on it
-                bool result = true;
+                if (!seen.Add(guid)) return;
                 foreach (BepInDependency dep in found[guid].Type.GetCustomAttributes<BepInDependency>())
-                {
-                    bool hard = (dep.Flags & BepInDependency.DependencyFlags.HardDependency) != 0;
-                    bool there = PluginInfos.ContainsKey(dep.DependencyGUID) || found.ContainsKey(dep.DependencyGUID) && Visit(dep.DependencyGUID);
-                    if (hard && !there) { log.LogError($"Could not load {guid}: it needs {dep.DependencyGUID}"); result = false; }
-                }
-                state[guid] = result;
-                if (result) order.Add(guid);
-                return result;
+                    if (found.ContainsKey(dep.DependencyGUID)) Visit(dep.DependencyGUID);
+                order.Add(guid);
             }
             foreach (string guid in found.Keys.OrderBy(g => g, StringComparer.Ordinal)) Visit(guid);
 

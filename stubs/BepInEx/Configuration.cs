@@ -14,7 +14,7 @@ namespace BepInEx.Configuration
         public AcceptableValueBase AcceptableValues { get; }
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description ?? "";
+            Description = description;
             AcceptableValues = acceptableValues;
         }
     }
@@ -22,7 +22,6 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -31,29 +30,20 @@ namespace BepInEx.Configuration
         public T MaxValue { get; }
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue must not exceed maxValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }
         public override object Clamp(object value)
             => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override string ToDescriptionString()
-            => $"# Acceptable value range: From {ConfigFile.Text(MinValue)} to {ConfigFile.Text(MaxValue)}";
     }
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues)
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("No acceptable values");
-            AcceptableValues = acceptableValues;
-        }
+        public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
         // A value outside the list falls back to the first one.
         public override object Clamp(object value)
             => value is T v && AcceptableValues.Any(a => a.Equals(v)) ? value : AcceptableValues[0];
-        public override string ToDescriptionString()
-            => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(a => ConfigFile.Text(a)));
     }
 
     public abstract class ConfigEntryBase
@@ -61,18 +51,18 @@ namespace BepInEx.Configuration
         public ConfigFile ConfigFile { get; }
         public string Section { get; }
         public string Key { get; }
-        public ConfigDescription Description { get; }
+        readonly AcceptableValueBase acceptable;
+        internal string Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, string section, string key, Type type, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, string section, string key, Type type, ConfigDescription description)
         {
-            ConfigFile = file; Section = section; Key = key; SettingType = type; DefaultValue = defaultValue;
-            Description = description ?? new ConfigDescription("");
+            ConfigFile = file; Section = section; Key = key; SettingType = type; acceptable = description?.AcceptableValues;
+            Description = description?.Description;
         }
 
-        internal object Accept(object value) => Description.AcceptableValues?.Clamp(value) ?? value;
+        internal object Accept(object value) => acceptable?.Clamp(value) ?? value;
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -81,7 +71,7 @@ namespace BepInEx.Configuration
         public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, typeof(T), defaultValue, description)
+            : base(file, section, key, typeof(T), description)
         {
             value = (T)Accept(defaultValue);
         }
@@ -104,7 +94,6 @@ namespace BepInEx.Configuration
 
     public class ConfigFile
     {
-        readonly BepInPlugin owner;
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         // Values in the file that no entry has bound (yet); they are kept when the file is written.
         readonly Dictionary<(string, string), string> unbound = new Dictionary<(string, string), string>();
@@ -113,11 +102,9 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
-            owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
@@ -157,23 +144,15 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var text = new StringBuilder();
-            if (owner != null)
-                text.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n\n");
             var sections = entries.Select(e => e.Section).Concat(unbound.Keys.Select(k => k.Item1)).Distinct().OrderBy(s => s, StringComparer.Ordinal);
             foreach (string section in sections)
             {
-                text.Append($"[{section}]\n\n");
+                text.Append($"[{section}]\n");
+                // The description is written for the player who edits the file.
                 foreach (ConfigEntryBase e in entries.Where(e => e.Section == section))
-                {
-                    foreach (string line in e.Description.Description.Split('\n'))
-                        if (line.Length > 0) text.Append("## ").Append(line.TrimEnd()).Append('\n');
-                    text.Append($"# Setting type: {e.SettingType.Name}\n# Default value: {Text(e.DefaultValue)}\n");
-                    if (e.Description.AcceptableValues != null) text.Append(e.Description.AcceptableValues.ToDescriptionString()).Append('\n');
-                    else if (e.SettingType.IsEnum) text.Append("# Acceptable values: " + string.Join(", ", Enum.GetNames(e.SettingType)) + "\n");
-                    text.Append($"{e.Key} = {Text(e.BoxedValue)}\n\n");
-                }
-                foreach (var pair in unbound.Where(p => p.Key.Item1 == section))
-                    text.Append($"{pair.Key.Item2} = {pair.Value}\n\n");
+                    text.Append(string.IsNullOrEmpty(e.Description) ? "" : $"## {e.Description.Replace("\n", "\n## ")}\n").Append($"{e.Key} = {Text(e.BoxedValue)}\n");
+                foreach (var pair in unbound.Where(p => p.Key.Item1 == section)) text.Append($"{pair.Key.Item2} = {pair.Value}\n");
+                text.Append('\n');
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             File.WriteAllText(ConfigFilePath, text.ToString());
@@ -200,7 +179,7 @@ namespace BepInEx.Configuration
             try { entry.BoxedValue = value; } finally { loading = false; }
         }
 
-        internal static string Text(object value)
+        static string Text(object value)
             => value is string s ? s.Replace("\\", "\\\\").Replace("\n", "\\n")
             : value is bool b ? (b ? "true" : "false")
             : value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? "";

@@ -28,11 +28,9 @@ namespace BepInEx
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
             this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
     }
 
@@ -52,19 +50,16 @@ namespace BepInEx
 
         protected BaseUnityPlugin()
         {
-            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>()
-                ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
-            // The chainloader records the plug-in before creating it; one made some other way gets its own record.
-            Info = Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info)
-                ? info : new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
+            // The chainloader records the plug-in before creating it.
+            Info = Chainloader.PluginInfos[metadata.GUID];
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
         }
     }
 
     public static class Paths
     {
-        public static string GameRootPath { get; private set; }
         public static string BepInExRootPath { get; private set; }
         public static string PluginPath { get; private set; }
         public static string ConfigPath { get; private set; }
@@ -74,8 +69,7 @@ namespace BepInEx
         // The host names the game folder; the loader's folders live in <game>/BepInEx.
         public static void SetRoot(string gameRoot)
         {
-            GameRootPath = Path.GetFullPath(gameRoot);
-            BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
+            BepInExRootPath = Path.Combine(Path.GetFullPath(gameRoot), "BepInEx");
             PluginPath = Path.Combine(BepInExRootPath, "plugins");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
         }

@@ -29,8 +29,6 @@ namespace Entwined
 
     public sealed class Packet
     {
-        public PacketChannel Channel { get; internal set; }
-        public Connection Destination { get; internal set; }
         public byte[] Body { get; internal set; }
     }
 
@@ -40,18 +38,16 @@ namespace Entwined
         public static readonly List<PacketChannel> Open = new List<PacketChannel>();
         public static readonly Queue<Packet> Sent = new Queue<Packet>();
 
-        public BaseUnityPlugin Owner { get; }
         public event Action<byte[], PacketSourceInfo> OnMessage;
 
         public PacketChannel(BaseUnityPlugin plugin)
         {
             if (EntwinedPlugin.Running == null) throw new InvalidOperationException("Entwined is not loaded.");
-            Owner = plugin ?? throw new ArgumentNullException(nameof(plugin));
             Open.Add(this);
         }
 
         public void SendMessageTo(byte[] message, Connection destination)
-            => Sent.Enqueue(new Packet { Channel = this, Destination = destination, Body = (byte[])message.Clone() });
+            => Sent.Enqueue(new Packet { Body = (byte[])message.Clone() });
 
         // Test hook: a packet arriving from another player.
         public void Deliver(byte[] message, SteamId sender)

@@ -6,13 +6,6 @@ public partial class Rope
 {
     // The points the rope runs through, from its anchor to the body hanging on it.
     public List<Vec2> points = new List<Vec2>();
-    public PlayerBody attachedBody;
 
-    // Lets go of the hanging body and removes the rope.
-    public void Cut()
-    {
-        if (attachedBody != null && attachedBody.ropeBody == this) attachedBody.ropeBody = null;
-        attachedBody = null;
-        Destroy(gameObject);
-    }
+    public void Cut() { Destroy(gameObject); }
 }

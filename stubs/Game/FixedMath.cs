@@ -112,7 +112,6 @@ namespace BoplFixedMath
         public static Vec2 operator -(Vec2 a, Vec2 b) => new Vec2(a.x - b.x, a.y - b.y);
         public static Vec2 operator -(Vec2 a) => new Vec2(-a.x, -a.y);
         public static Vec2 operator *(Vec2 a, Fix s) => new Vec2(a.x * s, a.y * s);
-        public static Vec2 operator *(Fix s, Vec2 a) => new Vec2(a.x * s, a.y * s);
         public static Vec2 operator /(Vec2 a, Fix s) => new Vec2(a.x / s, a.y / s);
         public static bool operator ==(Vec2 a, Vec2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vec2 a, Vec2 b) => !(a == b);

@@ -55,7 +55,6 @@ public partial class AnimateInOutUI : MonoBehaviour
     }
     void Start() { if (autoCallAnimateInOnStart) AnimateIn(); }
     public void AnimateIn() { Place(endHeight); }
-    public void AnimateOut() { Place(startHeight); }
     void Place(float offset)
     {
         for (int i = 0; i < animatedTransforms.Length && i < originalHeights.Length; i++)
@@ -348,11 +347,7 @@ public partial class CharacterSelectHandler_online : MonoBehaviour
 
 public partial class CharSelectClickToJoin : MonoBehaviour { }
 
-public partial class TeamColor
-{
-    public Color color;
-    public Material material;
-}
+public partial class TeamColor { }
 
 public partial class TeamColors : ScriptableObject
 {

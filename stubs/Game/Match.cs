@@ -164,12 +164,10 @@ public partial class DynamicAbilityPickup : MonoUpdatable
 {
     [SerializeField] private GameObject abilityPrefab;
     public Sprite abilityIcon;
-    public Vec2 velocity;
     public void InitPickup(GameObject ability, Sprite icon, Vec2 startVelocity)
     {
         abilityPrefab = ability;
         abilityIcon = icon;
-        velocity = startVelocity;
         SpriteRenderer sprite = GetComponentInChildren<SpriteRenderer>(true);
         if (sprite != null) sprite.sprite = icon;
     }
@@ -178,7 +176,7 @@ public partial class DynamicAbilityPickup : MonoUpdatable
         NamedSpriteList icons = SteamManager.instance != null ? SteamManager.instance.abilityIcons : null;
         if (icons == null || icons.sprites.Count == 0) return;
         NamedSprite pick = RandomAbility.GetRandomAbilityPrefab(icons, icons);
-        InitPickup(pick.associatedGameObject, pick.sprite, velocity);
+        InitPickup(pick.associatedGameObject, pick.sprite, Vec2.zero);
     }
 }
 

@@ -7,7 +7,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
-public enum Language { EN, DE, RU }
+public enum Language { EN, RU }
 
 public partial class Settings
 {
@@ -20,15 +20,15 @@ public partial class Settings
 
 public partial class LocalizationTable : ScriptableObject
 {
-    public string[] en = new string[0], de = new string[0], ru = new string[0];
-    public TMP_FontAsset font, fontRu;
+    public string[] en = new string[0], ru = new string[0];
+    public TMP_FontAsset font;
     public string GetText(string key, Language language)
     {
         int index = System.Array.IndexOf(en, key);
-        string[] column = language == Language.RU ? ru : language == Language.DE ? de : en;
+        string[] column = language == Language.RU ? ru : en;
         return index >= 0 && index < column.Length ? column[index] : key;
     }
-    public TMP_FontAsset GetFont(Language language, bool outlined) { return language == Language.RU && fontRu != null ? fontRu : font; }
+    public TMP_FontAsset GetFont(Language language, bool outlined) { return font; }
 }
 
 public partial class LocalizedText : MonoBehaviour

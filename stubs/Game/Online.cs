@@ -166,12 +166,11 @@ public partial class SteamManager : MonoBehaviour
 
 public partial class Host : MonoBehaviour
 {
-    public readonly List<byte[]> replayFrames = new List<byte[]>();
-    public byte[] lastPacket;
-    public void RecordReplayFrame() { replayFrames.Add(BitConverter.GetBytes(Updater.SimulationTicks)); }
-    public void SaveReplay() { replayFrames.Clear(); }
-    public void BroadcastInputPacket() { lastPacket = BitConverter.GetBytes(Updater.SimulationTicks); }
-    public void ReadPacket(byte[] packet) { lastPacket = packet; }
+    // Replays and input packets go nowhere here; the plug-in hooks these calls.
+    public void RecordReplayFrame() { }
+    public void SaveReplay() { }
+    public void BroadcastInputPacket() { }
+    public void ReadPacket(byte[] packet) { }
 }
 
 public partial class SteamFrameButton : MonoBehaviour

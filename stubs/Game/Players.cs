@@ -4,7 +4,7 @@ using BoplFixedMath;
 using UnityEngine;
 using UnityEngine.Events;
 
-public enum ReviveStatus { NotActivated, ExtraLifeActive, ExtraLifeUsed }
+public enum ReviveStatus { NotActivated, ExtraLifeUsed }
 public enum CauseOfDeath { None, Other, BlastZone }
 
 public partial class Player

@@ -79,7 +79,6 @@ public static partial class GameScenes
         UnityEngine.Object.DontDestroyOnLoad(input);
         LocalizationTable table = ScriptableObject.CreateInstance<LocalizationTable>();
         table.en = MenuItems;
-        table.de = MenuItems;
         table.ru = new[] { "Играть", "Онлайн", "пригласить друга", "Настройки", "Язык", "Обучение", "Авторы", "Выход" };
         table.font = font ??= Font();
         LocalizedText.localizationTable = table;

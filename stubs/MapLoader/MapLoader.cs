@@ -119,6 +119,7 @@ namespace MapMaker
             if (MapJsons == null || index < 0 || index >= MapJsons.Length) return;
             Dictionary<string, object> map = Json.Deserialize(MapJsons[index]) as Dictionary<string, object>;
             if (map == null) return;
+            // One level check per step: the plug-in's transpiler hooks each of the two.
             if (IsLevelName(scene.name)) BuildPlatforms(scene, List(map, "platforms"));
             if (IsLevelName(scene.name)) PlaceSpawns(List(map, "teamSpawns"));
         }

@@ -23,7 +23,6 @@ namespace Steamworks.Data
         sealed class State
         {
             public Friend Owner;
-            public bool Joinable = true;
             public readonly List<Friend> Members = new List<Friend>();
             public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
             public readonly Dictionary<(ulong, string), string> MemberData = new Dictionary<(ulong, string), string>();
@@ -36,7 +35,6 @@ namespace Steamworks.Data
         public Lobby(SteamId id) { Id = id; }
 
         State Find() => lobbies.TryGetValue(Id, out State state) ? state : null;
-        bool LocalIn(State state) => state != null && state.Members.Any(m => m.IsMe);
 
         // Makes a lobby owned by the local user, the only member at first; the stand-in sets no member limit.
         internal static Lobby Create()
@@ -54,8 +52,6 @@ namespace Steamworks.Data
             set { State s = Find(); if (s != null && s.Owner.IsMe && s.Members.Any(m => m.Id.Value == value.Id.Value)) s.Owner = value; }
         }
         public IEnumerable<Friend> Members => Find()?.Members.ToArray() ?? new Friend[0];
-        public int MemberCount => Find()?.Members.Count ?? 0;
-        public bool Joinable => Find()?.Joinable ?? false;
         public bool IsOwnedBy(SteamId id) => Find() is State s && s.Owner.Id.Value == id.Value;
 
         public string GetData(string key) => Find() is State s && s.Data.TryGetValue(key, out string v) ? v : "";
@@ -67,13 +63,7 @@ namespace Steamworks.Data
             s.Data[key] = value ?? "";
             return true;
         }
-        public bool SetJoinable(bool joinable)
-        {
-            State s = Find();
-            if (s == null || !s.Owner.IsMe) return false;
-            s.Joinable = joinable;
-            return true;
-        }
+        public bool SetJoinable(bool joinable) => Find() is State s && s.Owner.IsMe;
 
         public string GetMemberData(Friend member, string key)
             => Find() is State s && s.MemberData.TryGetValue((member.Id.Value, key), out string v) ? v : "";
@@ -86,24 +76,21 @@ namespace Steamworks.Data
             if (s != null && s.Members.Any(m => m.Id.Value == member.Id.Value)) s.MemberData[(member.Id.Value, key)] = value ?? "";
         }
 
-        // Test hooks: remote players joining and leaving.
+        // Test hook: a remote player joining.
         public void AddMember(Friend member)
         {
             State s = Find();
             if (s != null && !s.Members.Any(m => m.Id.Value == member.Id.Value)) s.Members.Add(member);
         }
-        public void RemoveMember(Friend member)
+        public void Leave()
         {
             State s = Find();
             if (s == null) return;
-            s.Members.RemoveAll(m => m.Id.Value == member.Id.Value);
-            s.MemberData.Keys.Where(k => k.Item1 == member.Id.Value).ToList().ForEach(k => s.MemberData.Remove(k));
+            s.Members.RemoveAll(m => m.IsMe);
             // Steam hands a lobby whose owner left to a remaining member.
-            if (s.Owner.Id.Value == member.Id.Value && s.Members.Count > 0) s.Owner = s.Members[0];
             if (s.Members.Count == 0) lobbies.Remove(Id);
+            else if (s.Owner.IsMe) s.Owner = s.Members[0];
         }
-
-        public void Leave() => RemoveMember(new Friend(SteamClient.SteamId));
     }
 }
 

@@ -19,10 +19,10 @@ namespace UnityEngine
         }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2 }
+    public enum TextureFormat { Alpha8 = 1, RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public partial class Texture : Object
@@ -73,24 +73,19 @@ namespace UnityEngine
         public void LoadRawTextureData(byte[] data)
         {
             Readable();
-            int bpp = format == TextureFormat.Alpha8 ? 1 : format == TextureFormat.RGB24 ? 3 : 4;
+            int bpp = format == TextureFormat.Alpha8 ? 1 : 4;
             if (data.Length < pixels.Length * bpp) throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
             for (int i = 0; i < pixels.Length; i++)
             {
                 int o = i * bpp;
-                pixels[i] = bpp == 1 ? new Color32(255, 255, 255, data[o])
-                    : bpp == 3 ? new Color32(data[o], data[o + 1], data[o + 2], 255)
-                    : format == TextureFormat.ARGB32 ? new Color32(data[o + 1], data[o + 2], data[o + 3], data[o])
-                    : new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]);
+                pixels[i] = bpp == 1 ? new Color32(255, 255, 255, data[o]) : new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]);
             }
         }
 
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { Readable(); if (makeNoLongerReadable) isReadable = false; }
 
         // Copies pixels from RenderTexture.active.
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             RenderTexture from = RenderTexture.active;
@@ -127,7 +122,6 @@ namespace UnityEngine
     public static partial class ImageConversion
     {
         // Reads the size from a PNG's IHDR chunk; pixel data is not decoded (the texture is cleared).
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {
             byte[] signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
@@ -150,19 +144,17 @@ namespace UnityEngine
         // In pixels from the rect's bottom-left corner.
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
         public Bounds bounds => new Bounds((rect.size / 2 - pivot) / pixelsPerUnit, rect.size / pixelsPerUnit);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
             if (rect.xMin < 0 || rect.yMin < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
                 throw new ArgumentException("Could not create sprite: the rect lies outside the texture.");
-            return new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
+            return new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
         }
     }
 
@@ -171,7 +163,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
         public static int PropertyToID(string name) { if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1; return id; }
-        internal static string NameOf(int id) => ids.FirstOrDefault(p => p.Value == id).Key;
         // Every shader the stand-in knows is built in: Find makes it on first use.
         public static Shader Find(string name)
         {
@@ -194,10 +185,8 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int id) => values.TryGetValue(id, out object v) && v is Color c ? c : Color.white;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetFloat(int id, float value) => values[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetTexture(int id, Texture value) => values[id] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
+        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
     }
 
     public sealed partial class MaterialPropertyBlock
@@ -290,7 +279,7 @@ namespace UnityEngine
     }
 
     public partial class Collider2D : Behaviour { }
-    public enum ForceMode2D { Force = 0, Impulse = 1 }
+    public enum ForceMode2D { Impulse = 1 }
 
     public sealed partial class AudioClip : Object
     {
@@ -318,7 +307,7 @@ namespace UnityEngine
         }
     }
 
-    // Playback is recorded, not heard: a clip plays for its length in game time.
+    // Nothing is heard: a clip plays for its length in game time.
     public sealed partial class AudioSource : Behaviour
     {
         float playingUntil = float.NegativeInfinity;
@@ -328,16 +317,13 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1;
         public float maxDistance { get; set; } = 500;
-        public readonly List<AudioClip> PlayedClips = new List<AudioClip>();
         public bool isPlaying => isActiveAndEnabled && Time.time < playingUntil;
         public void Play()
         {
-            if (clip == null) return;
-            PlayedClips.Add(clip);
-            playingUntil = Time.time + clip.length;
+            if (clip != null) playingUntil = Time.time + clip.length;
         }
         public void Stop() => playingUntil = float.NegativeInfinity;
-        public void PlayOneShot(AudioClip clip) { if (clip != null) PlayedClips.Add(clip); }
+        public void PlayOneShot(AudioClip clip) { }
     }
 
     public sealed partial class AudioListener : Behaviour { }
@@ -348,22 +334,19 @@ namespace UnityEngine
         public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-        // Layer names by index; the game stand-in may name more layers.
-        public static readonly string[] Names = new[] { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Projectile" }.Concat(new string[23]).ToArray();
+        // Layer names by index.
+        static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Projectile" };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
-        public static int GetMask(params string[] layerNames) { int m = 0; foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
     }
 
     public partial struct SortingLayer
     {
-        // Sorting layers in draw order; the game stand-in may add more with Add.
+        // Sorting layers in draw order.
         static readonly List<(int id, string name)> all = new List<(int, string)> { (0, "Default") };
         public int id { get; private set; }
         public string name { get; private set; }
         public int value => GetLayerValueFromID(id);
         public static SortingLayer[] layers => all.Select(l => new SortingLayer { id = l.id, name = l.name }).ToArray();
-        public static int Add(string name) { int id = all.Max(l => l.id) + 1; all.Add((id, name)); return id; }
         public static int GetLayerValueFromID(int id) => Math.Max(0, all.FindIndex(l => l.id == id));
         public static int NameToID(string name) => all.FirstOrDefault(l => l.name == name).id;
         public static string IDToName(int id) => all.FirstOrDefault(l => l.id == id).name ?? "<unknown layer>";

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: the frame loop, coroutines, Time, Application, Screen and Debug.
 // The host runs frames with PlayerLoop.RunFrame(deltaTime); each frame: input, pending scene loads,
-// Start, Update, coroutines, LateUpdate, end-of-frame coroutines, then pending Destroy calls.
+// Start, Update, coroutines, LateUpdate, layout, then pending Destroy calls.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,10 +30,10 @@ namespace UnityEngine
                     if (Lifecycle.Send(mb, "Start") is IEnumerator routine) mb.StartCoroutine(routine);
                 }
             Each("Update");
-            StepCoroutines(false);
+            foreach (MonoBehaviour mb in behaviours.ToArray())
+                foreach (Coroutine c in mb.coroutines.ToArray()) c.Step();
             Each("LateUpdate");
             Canvas.ForceUpdateCanvases();
-            StepCoroutines(true);
             foreach ((Object obj, float at) in destroyQueue.ToArray())
                 if (at <= Time.time) { destroyQueue.Remove((obj, at)); if (!obj.destroyed) obj.DestroyNow(); }
         }
@@ -42,13 +42,6 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour mb in behaviours.ToArray())
                 if (!mb.destroyed && mb.isActiveAndEnabled && mb.started) Lifecycle.Send(mb, message);
-        }
-
-        static void StepCoroutines(bool endOfFrame)
-        {
-            foreach (MonoBehaviour mb in behaviours.ToArray())
-                foreach (Coroutine c in mb.coroutines.ToArray())
-                    if (!c.done && c.Ready(endOfFrame)) c.Step(endOfFrame);
         }
 
         internal static void Quit()
@@ -61,57 +54,30 @@ namespace UnityEngine
         }
     }
 
-    public partial class YieldInstruction { }
-    public sealed partial class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class Coroutine : YieldInstruction
+    // Moves on once a frame, after Update; nothing the plug-in's routines yield asks to wait longer.
+    public sealed partial class Coroutine
     {
         readonly MonoBehaviour owner;
-        readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        object waiting;
-        float waitUntil;
-        int readyFrame;
-        internal bool done;
+        readonly IEnumerator routine;
+        int steppedFrame = -1;
+        bool done;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; }
 
         internal void Stop() { done = true; owner.coroutines.Remove(this); }
 
-        internal bool Ready(bool endOfFrame)
+        internal void Step()
         {
-            if (Time.frameCount < readyFrame && !(waiting is WaitForEndOfFrame)) return false;
-            switch (waiting)
-            {
-                case WaitForEndOfFrame _: return endOfFrame;
-                case WaitForSeconds _: return !endOfFrame && Time.time >= waitUntil;
-                case Coroutine c: return !endOfFrame && c.done;
-                case AsyncOperation a: return !endOfFrame && a.isDone;
-                default: return !endOfFrame;
-            }
-        }
-
-        internal void Step(bool endOfFrame)
-        {
-            while (!done)
-            {
-                bool moved;
-                try { moved = stack.Peek().MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); Stop(); return; }
-                if (!moved) { stack.Pop(); if (stack.Count == 0) { Stop(); return; } continue; }
-                object current = stack.Peek().Current;
-                if (current is IEnumerator nested) { stack.Push(nested); continue; }
-                waiting = current;
-                readyFrame = Time.frameCount + 1;
-                if (current is WaitForSeconds w) waitUntil = Time.time + w.seconds;
-                return;
-            }
+            if (done || steppedFrame == Time.frameCount) return;
+            steppedFrame = Time.frameCount;
+            bool moved;
+            try { moved = routine.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e); Stop(); return; }
+            if (!moved) Stop();
         }
     }
 
-    public partial class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; }
-    }
+    public partial class AsyncOperation { }
 
     public static partial class Time
     {
@@ -131,14 +97,14 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static partial class Application
     {
         // Set by the host: the game's data folder (<Game>_Data).
         public static string dataPath { get; set; } = "";
         public static string unityVersion => "2022.3.60f1";
-        // URLs the plug-in asked to open; nothing is opened.
+        // URLs the plug-in asked to open are recorded; nothing is opened.
         public static readonly List<string> OpenedURLs = new List<string>();
         public static void OpenURL(string url) => OpenedURLs.Add(url);
 
@@ -151,12 +117,9 @@ namespace UnityEngine
 
     public static partial class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        static Rect? m_SafeArea;
-        // The host may set a safe area; by default it is the whole screen.
-        public static Rect safeArea { get => m_SafeArea ?? new Rect(0, 0, width, height); set => m_SafeArea = value; }
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
+        public static int width => 1920;
+        public static int height => 1080;
+        public static Rect safeArea => new Rect(0, 0, width, height);
     }
 
     public static partial class Debug

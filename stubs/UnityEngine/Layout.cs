@@ -30,7 +30,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public partial class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout { get; set; }
         public float minWidth { get; set; } = -1;
         public float minHeight { get; set; } = -1;
         public float preferredWidth { get; set; } = -1;
@@ -40,18 +39,15 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public abstract partial class LayoutGroup : UIBehaviour, ILayoutSource
+    public abstract partial class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
         protected RectTransform rectTransform => (RectTransform)transform;
-        internal List<RectTransform> Children => transform.children.OfType<RectTransform>().Where(c => c.gameObject.activeInHierarchy && !Layout.Ignored(c)).ToList();
+        internal List<RectTransform> Children => transform.children.OfType<RectTransform>().Where(c => c.gameObject.activeInHierarchy).ToList();
         internal abstract void Arrange(int axis);
-        public abstract float Preferred(int axis);
-        public virtual float Min(int axis) => 0;
-        public virtual float Flexible(int axis) => 0;
     }
 
-    public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup, ILayoutSource
     {
         public float spacing { get; set; }
         public bool childForceExpandWidth { get; set; } = true;
@@ -71,9 +67,9 @@ namespace UnityEngine.UI
             if (axis == MainAxis) return Pad(axis) + cs.Sum(c => Size(c, axis, kind)) + spacing * Math.Max(0, cs.Count - 1);
             return Pad(axis) + (cs.Count == 0 ? 0 : cs.Max(c => Size(c, axis, kind)));
         }
-        public override float Min(int axis) => Total(axis, 0);
-        public override float Preferred(int axis) => Math.Max(Total(axis, 0), Total(axis, 1));
-        public override float Flexible(int axis) { List<RectTransform> cs = Children; return cs.Count == 0 ? 0 : axis == MainAxis ? cs.Sum(c => Size(c, axis, 2)) : cs.Max(c => Size(c, axis, 2)); }
+        public float Min(int axis) => Total(axis, 0);
+        public float Preferred(int axis) => Math.Max(Total(axis, 0), Total(axis, 1));
+        public float Flexible(int axis) { List<RectTransform> cs = Children; return cs.Count == 0 ? 0 : axis == MainAxis ? cs.Sum(c => Size(c, axis, 2)) : cs.Max(c => Size(c, axis, 2)); }
 
         internal override void Arrange(int axis)
         {
@@ -123,8 +119,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public partial class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
-        public FitMode horizontalFit { get; set; }
+        public enum FitMode { Unconstrained = 0, PreferredSize = 2 }
         public FitMode verticalFit { get; set; }
     }
 
@@ -140,8 +135,6 @@ namespace UnityEngine.UI
 
     internal static class Layout
     {
-        internal static bool Ignored(RectTransform rt) => rt.TryGetComponent(out LayoutElement e) && e.enabled && e.ignoreLayout;
-
         // kind: 0 min, 1 preferred, 2 flexible. A layout element's value, when set, wins over the components'.
         internal static float Get(RectTransform rt, int axis, int kind)
         {
@@ -162,12 +155,8 @@ namespace UnityEngine.UI
         internal static void Apply(RectTransform rt, int axis)
         {
             if (!rt.gameObject.activeInHierarchy) return;
-            if (rt.TryGetComponent(out ContentSizeFitter f) && f.isActiveAndEnabled)
-            {
-                ContentSizeFitter.FitMode mode = axis == 0 ? f.horizontalFit : f.verticalFit;
-                if (mode != ContentSizeFitter.FitMode.Unconstrained)
-                    rt.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, Get(rt, axis, mode == ContentSizeFitter.FitMode.MinSize ? 0 : 1));
-            }
+            if (axis == 1 && rt.TryGetComponent(out ContentSizeFitter f) && f.isActiveAndEnabled && f.verticalFit == ContentSizeFitter.FitMode.PreferredSize)
+                rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Get(rt, 1, 1));
             if (rt.TryGetComponent(out LayoutGroup g) && g.isActiveAndEnabled) g.Arrange(axis);
             foreach (Transform c in rt.children.ToArray())
                 if (c is RectTransform crt) Apply(crt, axis);

@@ -47,10 +47,10 @@ namespace UnityEngine.Profiling
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum ShadowCastingMode { Off = 0 }
 }
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { None = 1 }
 }

@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontSave = 52, HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed partial class SerializeField : Attribute { }
 
@@ -73,11 +73,8 @@ namespace UnityEngine
                 : o is Component c ? !IsNull(c.gameObject) && c.gameObject.scene.IsValid() && c.gameObject.activeInHierarchy && (!(c is Behaviour b) || b.enabled)
                 : true)).ToArray();
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Cloner.Clone(original, parent, instantiateInWorldSpace);
     }
 
     public static partial class Resources
@@ -128,19 +125,8 @@ namespace UnityEngine
         {
             foreach (SceneData s in SceneManager.loaded.Append(SceneManager.DontDestroyScene))
                 foreach (GameObject root in s.roots.ToArray())
-                {
-                    if (!root.activeSelf) continue;
-                    if (name.Contains('/'))
-                    {
-                        string[] parts = name.TrimStart('/').Split(new[] { '/' }, 2);
-                        if (root.name != parts[0]) continue;
-                        Transform t = parts.Length == 1 ? root.transform : root.transform.Find(parts[1]);
-                        if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                    }
-                    else
-                        foreach (Transform t in Lifecycle.Subtree(root.transform))
-                            if (t.gameObject.activeInHierarchy && t.name == name) return t.gameObject;
-                }
+                    foreach (Transform t in Lifecycle.Subtree(root.transform, false))
+                        if (t.name == name) return t.gameObject;
             return null;
         }
 
@@ -177,7 +163,6 @@ namespace UnityEngine
             Lifecycle.Subtree(transform, includeInactive).SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             List<T> found = new List<T>();
@@ -209,7 +194,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => gameObject.CompareTag(t);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
@@ -218,7 +202,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
 
         internal bool awoken;
@@ -268,7 +251,7 @@ namespace UnityEngine
             }
             Coroutine c = new Coroutine(this, routine);
             coroutines.Add(c);
-            c.Step(false);
+            c.Step();
             return c;
         }
         public void StopAllCoroutines() { foreach (Coroutine c in coroutines.ToArray()) c.Stop(); }
@@ -284,8 +267,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public Vector3 localPosition { get => GetLocalPosition(); set => SetLocalPosition(value); }
@@ -305,8 +286,6 @@ namespace UnityEngine
             set => m_LocalRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
         public Vector3 lossyScale => m_Parent == null ? localScale : Vector3.Scale(m_Parent.lossyScale, localScale);
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
         public Vector3 TransformPoint(Vector3 p)
@@ -326,7 +305,6 @@ namespace UnityEngine
         public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
         public void Rotate(float xAngle, float yAngle, float zAngle) => m_LocalRotation = m_LocalRotation * Quaternion.Euler(xAngle, yAngle, zAngle);
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_Parent) return;
@@ -367,7 +345,7 @@ namespace UnityEngine
             foreach (string part in n.Split('/'))
             {
                 if (part.Length == 0) continue;
-                t = part == ".." ? t.m_Parent : t.children.FirstOrDefault(c => c.name == part);
+                t = t.children.FirstOrDefault(c => c.name == part);
                 if (t == null) return null;
             }
             return t;
@@ -449,16 +427,10 @@ namespace UnityEngine
 
     static partial class Cloner
     {
-        internal static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation)
+        // Game objects and components only: nothing else is instantiated.
+        internal static Object Clone(Object original, Transform parent, bool worldStays)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (!(original is GameObject) && !(original is Component))
-            {
-                Object copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, copy, new Dictionary<Object, Object>());
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
             GameObject source = original as GameObject ?? ((Component)original).gameObject;
             Dictionary<Object, Object> map = new Dictionary<Object, Object>();
             GameObject clone = CopyTree(source, map);
@@ -467,8 +439,6 @@ namespace UnityEngine
             // Without a parent, or kept in world space, the clone starts where the original is in the world.
             if (parent == null || worldStays) { clone.transform.position = source.transform.position; clone.transform.rotation = source.transform.rotation; }
             if (parent != null) clone.transform.SetParent(parent, worldStays);
-            if (position.HasValue) clone.transform.position = position.Value;
-            if (rotation.HasValue) clone.transform.rotation = rotation.Value;
             foreach (KeyValuePair<Object, Object> pair in map)
                 if (pair.Key is Component c && !(c is Transform)) CopyFields(pair.Key, pair.Value, map);
             clone.SetActive(source.activeSelf);

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public partial class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
+        public enum Axis { Vertical = 1 }
 
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f), m_Pivot = new Vector2(0.5f, 0.5f);
         Vector2 m_AnchoredPosition, m_SizeDelta = new Vector2(100, 100);
@@ -18,7 +18,7 @@ namespace UnityEngine
             {
                 if (gameObject == null) return null;
                 Canvas c = gameObject.GetComponent<Canvas>();
-                return c != null && c.isRootCanvas && c.renderMode != RenderMode.WorldSpace ? c : null;
+                return c != null && c.isRootCanvas ? c : null;
             }
         }
 
@@ -64,17 +64,9 @@ namespace UnityEngine
             }
         }
 
-        // A screen-space canvas with a camera sits in front of it; without one its world units are screen pixels.
-        static Camera CanvasCamera(Canvas c) => c.renderMode == RenderMode.ScreenSpaceCamera ? c.worldCamera : null;
-
         internal override Vector3 GetLocalPosition()
         {
-            Canvas c = DrivingCanvas;
-            if (c != null)
-            {
-                Vector3 centre = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
-                return CanvasCamera(c) is Camera cam ? cam.ScreenToWorldPoint(new Vector3(centre.x, centre.y, c.planeDistance)) : centre;
-            }
+            if (DrivingCanvas != null) return new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
             Vector2 p = AnchorReference + anchoredPosition;
             return new Vector3(p.x, p.y, m_LocalPosition.z);
         }
@@ -82,9 +74,7 @@ namespace UnityEngine
         internal override Vector3 GetLocalScale()
         {
             Canvas c = DrivingCanvas;
-            if (c == null) return base.GetLocalScale();
-            Camera cam = CanvasCamera(c);
-            return Vector3.one * c.scaleFactor * (cam != null ? 2 * cam.orthographicSize / cam.pixelHeight : 1);
+            return c == null ? base.GetLocalScale() : Vector3.one * c.scaleFactor;
         }
 
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
@@ -110,16 +100,14 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
+    [Flags] public enum AdditionalCanvasShaderChannels { None = 0 }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed partial class Canvas : Behaviour
     {
-        float m_ScaleFactor = 1;
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100;
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public string sortingLayerName { get; set; } = "Default";
@@ -135,9 +123,8 @@ namespace UnityEngine
             {
                 if (!isRootCanvas) return rootCanvas.scaleFactor;
                 CanvasScaler s = GetComponent<CanvasScaler>();
-                return s != null && s.enabled && renderMode != RenderMode.WorldSpace ? s.ScaleFor(Screen.width, Screen.height) : m_ScaleFactor;
+                return s != null && s.enabled ? s.ScaleFor(Screen.width, Screen.height) : 1;
             }
-            set => m_ScaleFactor = value;
         }
     }
 }
@@ -147,8 +134,8 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public partial class CanvasScaler : UnityEngine.EventSystems.UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1 }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0 }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public ScreenMatchMode screenMatchMode { get; set; }
@@ -160,12 +147,7 @@ namespace UnityEngine.UI
         {
             if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return scaleFactor;
             float w = width / referenceResolution.x, h = height / referenceResolution.y;
-            switch (screenMatchMode)
-            {
-                case ScreenMatchMode.Expand: return Math.Min(w, h);
-                case ScreenMatchMode.Shrink: return Math.Max(w, h);
-                default: return (float)Math.Pow(2, Mathf.Lerp((float)Math.Log(w, 2), (float)Math.Log(h, 2), matchWidthOrHeight));
-            }
+            return (float)Math.Pow(2, Mathf.Lerp((float)Math.Log(w, 2), (float)Math.Log(h, 2), matchWidthOrHeight));
         }
     }
 }

@@ -48,7 +48,7 @@ namespace UnityEngine.SceneManagement
     {
         static readonly List<(string name, Action build)> buildScenes = new List<(string, Action)>();
         internal static readonly List<SceneData> loaded = new List<SceneData>();
-        static readonly List<(Action run, AsyncOperation op)> pending = new List<(Action, AsyncOperation)>();
+        static readonly List<Action> pending = new List<Action>();
         static SceneData active, loading;
         internal static readonly SceneData DontDestroyScene = new SceneData("DontDestroyOnLoad", -1) { loaded = true };
 
@@ -56,15 +56,8 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        // Adds a scene to the build list (or replaces the one of that name); its build index is its place in the
-        // list. build creates its objects.
-        public static int Register(string name, Action build)
-        {
-            int index = IndexOf(name);
-            if (index >= 0) { buildScenes[index] = (name, build); return index; }
-            buildScenes.Add((name, build));
-            return buildScenes.Count - 1;
-        }
+        // Adds a scene to the build list; its build index is its place in the list. build creates its objects.
+        public static void Register(string name, Action build) => buildScenes.Add((name, build));
 
         public static int sceneCountInBuildSettings => buildScenes.Count;
         public static Scene GetActiveScene() => new Scene(ActiveData());
@@ -97,12 +90,10 @@ namespace UnityEngine.SceneManagement
             Move(go, scene.Data);
         }
 
-        static int IndexOf(string sceneName) => buildScenes.FindIndex(s => s.name == sceneName || "Assets/Scenes/" + s.name + ".unity" == sceneName);
+        static int IndexOf(string sceneName) => buildScenes.FindIndex(s => s.name == sceneName);
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(IndexOf(sceneName), mode, sceneName);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(sceneBuildIndex, mode, "#" + sceneBuildIndex);
+        public static void LoadScene(string sceneName) => Queue(IndexOf(sceneName), LoadSceneMode.Single, sceneName);
+        public static void LoadScene(int sceneBuildIndex) => Queue(sceneBuildIndex, LoadSceneMode.Single, "#" + sceneBuildIndex);
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Queue(sceneBuildIndex, mode, "#" + sceneBuildIndex);
 
         static AsyncOperation Queue(int index, LoadSceneMode mode, string asked)
@@ -112,27 +103,24 @@ namespace UnityEngine.SceneManagement
                 Debug.LogError($"Scene '{asked}' couldn't be loaded because it has not been added to the build settings.");
                 return null;
             }
-            AsyncOperation op = new AsyncOperation();
-            pending.Add((() => Load(index, mode), op));
-            return op;
+            pending.Add(() => Load(index, mode));
+            return new AsyncOperation();
         }
 
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             if (!scene.isLoaded || scene.Data == DontDestroyScene || loaded.Count < 2) return null;
-            AsyncOperation op = new AsyncOperation();
-            pending.Add((() => Unload(scene.Data), op));
-            return op;
+            pending.Add(() => Unload(scene.Data));
+            return new AsyncOperation();
         }
 
         internal static void RunPending()
         {
             while (pending.Count > 0)
             {
-                (Action run, AsyncOperation op) = pending[0];
+                Action run = pending[0];
                 pending.RemoveAt(0);
                 run();
-                op.isDone = true;
             }
         }
 

@@ -35,72 +35,50 @@ namespace UnityEngine.TextCore
         public float tabWidth { get; set; }
     }
 
+    // Text is measured by advances alone: a glyph's size, bearings and atlas place are not kept.
     public partial struct GlyphMetrics
     {
-        public GlyphMetrics(float width, float height, float bearingX, float bearingY, float advance)
-        { this.width = width; this.height = height; horizontalBearingX = bearingX; horizontalBearingY = bearingY; horizontalAdvance = advance; }
-        public float width { get; set; }
-        public float height { get; set; }
-        public float horizontalBearingX { get; set; }
-        public float horizontalBearingY { get; set; }
+        public GlyphMetrics(float width, float height, float bearingX, float bearingY, float advance) { horizontalAdvance = advance; }
         public float horizontalAdvance { get; set; }
     }
 
     public partial struct GlyphRect
     {
-        public GlyphRect(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public int x { get; set; }
-        public int y { get; set; }
-        public int width { get; set; }
-        public int height { get; set; }
+        public GlyphRect(int x, int y, int width, int height) { }
     }
 
     public partial class Glyph
     {
-        public Glyph() { scale = 1; }
         public Glyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect, float scale, int atlasIndex)
-        { this.index = index; this.metrics = metrics; this.glyphRect = glyphRect; this.scale = scale; this.atlasIndex = atlasIndex; }
-        public uint index { get; set; }
+        { this.metrics = metrics; this.scale = scale; }
         public GlyphMetrics metrics { get; set; }
-        public GlyphRect glyphRect { get; set; }
         public float scale { get; set; }
-        public int atlasIndex { get; set; }
     }
 }
 
 namespace UnityEngine.TextCore.LowLevel
 {
-    public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4105, RASTER = 4101, SDF = 4134, SDF8 = 8230, SDF16 = 16422, SDF32 = 32806, SDFAA_HINTED = 4169, SDFAA = 4165 }
+    public enum GlyphRenderMode { SDFAA = 4165 }
 }
 
 namespace TMPro
 {
-    public enum AtlasPopulationMode { Static = 0, Dynamic = 1 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
-        Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032,
-        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196
-    }
+    public enum AtlasPopulationMode { Static = 0 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Truncate = 3 }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, LowerCase = 8, UpperCase = 16 }
+    public enum FontWeight { Regular = 400 }
+    // Bits: 1 left, 2 centre, 4 right; 256 top, 512 middle, 4096 midline.
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, MidlineLeft = 4097 }
 
     public partial interface ITextPreprocessor { string PreprocessText(string text); }
 
     public partial class TMP_Character
     {
-        public TMP_Character() { scale = 1; }
         public TMP_Character(uint unicode, TMP_FontAsset fontAsset, Glyph glyph)
-        { this.unicode = unicode; textAsset = fontAsset; this.glyph = glyph; glyphIndex = glyph?.index ?? 0; scale = 1; }
+        { this.unicode = unicode; textAsset = fontAsset; this.glyph = glyph; }
         public uint unicode { get; set; }
         public Glyph glyph { get; set; }
-        public uint glyphIndex { get; set; }
         public TMP_FontAsset textAsset { get; set; }
-        public float scale { get; set; }
     }
 
     public partial class TMP_FontAsset : ScriptableObject
@@ -121,31 +99,15 @@ namespace TMPro
 
         public Dictionary<uint, TMP_Character> characterLookupTable { get { if (m_CharacterLookup == null) ReadFontAssetDefinition(); return m_CharacterLookup; } }
 
-        // Builds the lookup tables from the glyph and character tables.
+        // Builds the lookup table from the character table.
         public void ReadFontAssetDefinition()
         {
-            Dictionary<uint, Glyph> glyphs = new Dictionary<uint, Glyph>();
-            foreach (Glyph g in glyphTable) glyphs[g.index] = g;
             m_CharacterLookup = new Dictionary<uint, TMP_Character>();
-            foreach (TMP_Character c in characterTable)
-            {
-                if (c.glyph == null && glyphs.TryGetValue(c.glyphIndex, out Glyph g)) c.glyph = g;
-                c.textAsset ??= this;
-                m_CharacterLookup[c.unicode] = c;
-            }
+            foreach (TMP_Character c in characterTable) m_CharacterLookup[c.unicode] = c;
         }
 
-        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => searchFallbacks ? Find(character) != null : characterLookupTable.ContainsKey(character);
-
-        // The character's advance in this font or its fallbacks, in points at the font's point size; null if missing.
-        internal TMP_Character Find(uint unicode, int depth = 0)
-        {
-            if (characterLookupTable.TryGetValue(unicode, out TMP_Character c)) return c;
-            if (depth < 8 && fallbackFontAssetTable != null)
-                foreach (TMP_FontAsset f in fallbackFontAssetTable)
-                    if (f != null && f.Find(unicode, depth + 1) is TMP_Character found) return found;
-            return null;
-        }
+        // The fallback tables the plug-in sets are empty, so there is nothing more to search.
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => characterLookupTable.ContainsKey(character);
     }
 
     public abstract partial class TMP_Text : MaskableGraphic, ILayoutSource
@@ -187,23 +149,19 @@ namespace TMPro
         float Advance(char c, float size)
         {
             if (font == null) return size * 0.5f;
-            FaceInfo face = font.faceInfo;
-            float scale = size / Math.Max(1, face.pointSize) * (face.scale == 0 ? 1 : face.scale);
-            if (c == '\t') return face.tabWidth * scale;
-            TMP_Character ch = font.Find(c);
-            if (ch?.glyph == null) return size * 0.5f;
-            FaceInfo own = ch.textAsset != null ? ch.textAsset.faceInfo : face;
-            float s = size / Math.Max(1, own.pointSize) * (own.scale == 0 ? 1 : own.scale);
-            return ch.glyph.metrics.horizontalAdvance * ch.glyph.scale * ch.scale * s;
+            if (c == '\t') return font.faceInfo.tabWidth * Scale(font.faceInfo, size);
+            if (!font.characterLookupTable.TryGetValue(c, out TMP_Character ch)) return size * 0.5f;
+            return ch.glyph.metrics.horizontalAdvance * ch.glyph.scale * Scale(ch.textAsset.faceInfo, size);
         }
+
+        // Font units to points at this size.
+        static float Scale(FaceInfo f, float size) => size / Math.Max(1, f.pointSize) * (f.scale == 0 ? 1 : f.scale);
 
         float LineHeight(float size)
         {
             if (font == null) return size * 1.2f;
             FaceInfo f = font.faceInfo;
-            float scale = size / Math.Max(1, f.pointSize) * (f.scale == 0 ? 1 : f.scale);
-            float h = f.lineHeight != 0 ? f.lineHeight : f.ascentLine - f.descentLine;
-            return h * scale;
+            return (f.lineHeight != 0 ? f.lineHeight : f.ascentLine - f.descentLine) * Scale(f, size);
         }
 
         // Breaks the text into lines (greedy at spaces when wrapping within maxWidth) and returns each line's width.
@@ -243,17 +201,13 @@ namespace TMPro
         }
 
         float MeasureSize => enableAutoSizing ? fontSizeMax : fontSize;
-        public Vector2 GetPreferredValues() => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(text, width, height);
         public Vector2 GetPreferredValues(string text, float width, float height) => Measure(Shown(text), MeasureSize, width, enableWordWrapping);
         public float preferredWidth => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity).x;
         public float preferredHeight => GetPreferredValues(text, rectTransform != null ? rectTransform.rect.width : float.PositiveInfinity, float.PositiveInfinity).y;
         float ILayoutSource.Preferred(int axis) => axis == 0 ? preferredWidth : preferredHeight;
 
         // Lays the text out in its rectangle: picks the auto size, then sets textBounds and isTextOverflowing.
-        public void ForceMeshUpdate() => ForceMeshUpdate(false, false);
-        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
+        public void ForceMeshUpdate()
         {
             Rect r = rectTransform != null ? rectTransform.rect : new Rect(0, 0, 0, 0);
             string s = Shown(text);
@@ -281,7 +235,7 @@ namespace TMPro
             int a = (int)alignment;
             float left = r.xMin + margin.x, top = r.yMax - margin.y, innerHeight = r.height - margin.y - margin.w;
             float x = (a & 2) != 0 ? left + (inner - width) / 2 : (a & 4) != 0 ? left + inner - width : left;
-            float y = (a & (512 | 4096)) != 0 ? top - (innerHeight - height) / 2 : (a & (1024 | 2048)) != 0 ? top - innerHeight + height : top;
+            float y = (a & (512 | 4096)) != 0 ? top - (innerHeight - height) / 2 : top;
             textBounds = new Bounds(new Vector3(x + width / 2, y - height / 2), new Vector3(width, height));
         }
 

@@ -13,17 +13,7 @@ namespace UnityEngine
     {
         public bool cull { get; set; }
         // The alphas of the canvas groups above this renderer, multiplied.
-        public float GetInheritedAlpha()
-        {
-            float a = 1;
-            foreach (CanvasGroup g in GetComponentsInParent<CanvasGroup>(true))
-            {
-                if (!g.enabled) continue;
-                a *= g.alpha;
-                if (g.ignoreParentGroups) break;
-            }
-            return a;
-        }
+        public float GetInheritedAlpha() => CanvasGroup.Above(this).Aggregate(1f, (a, g) => a * g.alpha);
     }
 
     public sealed partial class CanvasGroup : Behaviour
@@ -32,6 +22,17 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
+
+        // The enabled groups that apply to c, from c upward, ending at one that ignores its parents.
+        internal static IEnumerable<CanvasGroup> Above(Component c)
+        {
+            foreach (CanvasGroup g in c.GetComponentsInParent<CanvasGroup>(true))
+            {
+                if (!g.enabled) continue;
+                yield return g;
+                if (g.ignoreParentGroups) yield break;
+            }
+        }
     }
 
     public partial class Canvas
@@ -50,7 +51,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local);
@@ -61,7 +61,8 @@ namespace UnityEngine
         // Bounds of child's rectangle and those of its descendants, in root's local space.
         public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
         {
-            Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), max = -min;
+            Bounds b = default;
+            bool any = false;
             Vector3[] corners = new Vector3[4];
             foreach (RectTransform rt in child.GetComponentsInChildren<RectTransform>(false))
             {
@@ -69,14 +70,11 @@ namespace UnityEngine
                 foreach (Vector3 c in corners)
                 {
                     Vector3 p = root.InverseTransformPoint(c);
-                    min = new Vector3(Math.Min(min.x, p.x), Math.Min(min.y, p.y), Math.Min(min.z, p.z));
-                    max = new Vector3(Math.Max(max.x, p.x), Math.Max(max.y, p.y), Math.Max(max.z, p.z));
+                    if (any) b.Encapsulate(p); else { b = new Bounds(p, Vector3.zero); any = true; }
                 }
             }
-            if (min.x > max.x) return new Bounds(Vector3.zero, Vector3.zero);
-            return new Bounds((min + max) / 2, max - min);
+            return b;
         }
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
     }
 
 }
@@ -86,46 +84,34 @@ namespace UnityEngine.EventSystems
     public partial interface IEventSystemHandler { }
     public partial interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public partial interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public partial interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public partial interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public partial interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public partial interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
     public partial interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public partial interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public partial interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public partial interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public partial interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public partial interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
     public partial class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
-        internal EventSystem currentInputModule;
-        public bool used { get; private set; }
-        public void Use() => used = true;
-        public void Reset() => used = false;
-        public GameObject selectedObject { get => currentInputModule?.currentSelectedGameObject; set => currentInputModule?.SetSelectedGameObject(value); }
+        // Nothing here asks whether an event was used.
+        public void Use() { }
     }
 
     public partial class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public PointerEventData(EventSystem eventSystem) { }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public InputButton button { get; set; }
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public bool dragging { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
     }
 
     public partial struct RaycastResult
     {
         public GameObject gameObject { get; set; }
-        public BaseRaycaster module { get; set; }
         public int depth;
         public int sortingOrder;
     }
@@ -160,26 +146,16 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    // Reads the stand-in Mouse each frame: pointer enter/exit, down/up/click, scroll and drag go to the handlers
+    // Reads the stand-in Mouse each frame: pointer enter/exit, click, scroll and drag go to the handlers
     // under the pointer, as the engine's input module sends them.
     public partial class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> systems = new List<EventSystem>();
         public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
         [NonSerialized] PointerEventData pointer;
 
         protected override void OnEnable() { systems.Add(this); if (current == null) current = this; }
         protected override void OnDisable() { systems.Remove(this); if (current == this) current = systems.LastOrDefault(); }
-
-        public void SetSelectedGameObject(GameObject selected)
-        {
-            if (selected == currentSelectedGameObject) return;
-            BaseEventData data = new BaseEventData(this);
-            ExecuteEvents.Execute<IDeselectHandler>(currentSelectedGameObject, data, (h, d) => h.OnDeselect(d));
-            currentSelectedGameObject = selected;
-            ExecuteEvents.Execute<ISelectHandler>(selected, data, (h, d) => h.OnSelect(d));
-        }
 
         // All raycast targets under eventData.position, topmost first.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
@@ -195,7 +171,6 @@ namespace UnityEngine.EventSystems
         {
             List<RaycastResult> hits = new List<RaycastResult>();
             RaycastAll(data, hits);
-            data.pointerCurrentRaycast = hits.FirstOrDefault();
             return hits.Count > 0 ? hits[0].gameObject : null;
         }
 
@@ -203,10 +178,8 @@ namespace UnityEngine.EventSystems
         {
             if (current != this) return;
             Mouse mouse = Mouse.current;
-            if (mouse == null) return;
             pointer ??= new PointerEventData(this);
             PointerEventData data = pointer;
-            data.Reset();
             Vector2 position = mouse.position.ReadValue();
             data.delta = position - data.position;
             data.position = position;
@@ -221,11 +194,9 @@ namespace UnityEngine.EventSystems
             }
             if (mouse.leftButton.wasPressedThisFrame)
             {
-                data.pointerPress = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(hit, data, (h, d) => h.OnPointerDown((PointerEventData)d))
-                    ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
+                data.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
                 data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(hit);
                 ExecuteEvents.Execute<IInitializePotentialDragHandler>(data.pointerDrag, data, (h, d) => h.OnInitializePotentialDrag((PointerEventData)d));
-                if (hit != currentSelectedGameObject) SetSelectedGameObject(null);
             }
             if (mouse.leftButton.isPressed && data.pointerDrag != null && data.delta != Vector2.zero)
             {
@@ -234,12 +205,9 @@ namespace UnityEngine.EventSystems
             }
             if (mouse.leftButton.wasReleasedThisFrame)
             {
-                ExecuteEvents.Execute<IPointerUpHandler>(data.pointerPress, data, (h, d) => h.OnPointerUp((PointerEventData)d));
                 GameObject click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
                 if (click != null && click == data.pointerPress)
-                {
                     ExecuteEvents.Execute<IPointerClickHandler>(click, data, (h, d) => h.OnPointerClick((PointerEventData)d));
-                }
                 if (data.dragging) ExecuteEvents.Execute<IEndDragHandler>(data.pointerDrag, data, (h, d) => h.OnEndDrag((PointerEventData)d));
                 data.pointerPress = null; data.pointerDrag = null; data.dragging = false;
             }
@@ -275,7 +243,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public partial class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
+        public enum BlockingObjects { None = 0 }
         public bool ignoreReversedGraphics { get; set; } = true;
         public BlockingObjects blockingObjects { get; set; }
         public LayerMask blockingMask { get; set; } = -1;
@@ -287,16 +255,15 @@ namespace UnityEngine.UI
         {
             Canvas c = canvas;
             if (c == null || !c.isActiveAndEnabled) return;
-            Camera cam = c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera;
             int depth = 0;
             foreach (Graphic g in c.GetComponentsInChildren<Graphic>(false))
             {
                 depth++;
                 // Graphics under a nested canvas belong to that canvas's raycaster.
                 if (!g.raycastTarget || !g.isActiveAndEnabled || g.canvasRenderer.cull || g.canvas != c) continue;
-                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position, cam)) continue;
-                if (!g.RaycastAllowed(eventData.position, cam)) continue;
-                resultAppendList.Add(new RaycastResult { gameObject = g.gameObject, module = this, depth = depth, sortingOrder = SortOrder });
+                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position, null)) continue;
+                if (!g.RaycastAllowed(eventData.position)) continue;
+                resultAppendList.Add(new RaycastResult { gameObject = g.gameObject, depth = depth, sortingOrder = SortOrder });
             }
         }
     }
@@ -321,17 +288,13 @@ namespace UnityEngine.UI
         public virtual void SetMaterialDirty() { }
 
         // Canvas groups that block raycasts and masks that clip the point.
-        internal bool RaycastAllowed(Vector2 screenPoint, Camera cam)
+        internal bool RaycastAllowed(Vector2 screenPoint)
         {
-            foreach (CanvasGroup g in GetComponentsInParent<CanvasGroup>(true))
-            {
-                if (g.enabled && !g.blocksRaycasts) return false;
-                if (g.enabled && g.ignoreParentGroups) break;
-            }
+            if (CanvasGroup.Above(this).Any(g => !g.blocksRaycasts)) return false;
             for (Transform t = transform.parent; t != null; t = t.parent)
             {
                 bool clips = t.TryGetComponent(out RectMask2D m2) && m2.isActiveAndEnabled || t.TryGetComponent(out Mask m) && m.isActiveAndEnabled;
-                if (clips && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, screenPoint, cam)) return false;
+                if (clips && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, screenPoint, null)) return false;
             }
             return true;
         }
@@ -341,7 +304,7 @@ namespace UnityEngine.UI
 
     public partial class Image : MaskableGraphic, ILayoutSource
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
+        public enum Type { Simple = 0, Sliced = 1 }
         public Sprite sprite { get; set; }
         public Sprite overrideSprite { get => m_Override != null ? m_Override : sprite; set => m_Override = value; }
         Sprite m_Override;
@@ -373,29 +336,19 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get; set; }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         // Not interactable inside a canvas group that is not.
-        public virtual bool IsInteractable()
-        {
-            if (!interactable) return false;
-            foreach (CanvasGroup g in GetComponentsInParent<CanvasGroup>(true))
-            {
-                if (g.enabled && !g.interactable) return false;
-                if (g.enabled && g.ignoreParentGroups) break;
-            }
-            return true;
-        }
+        public virtual bool IsInteractable() => interactable && CanvasGroup.Above(this).All(g => g.interactable);
     }
 
     public partial class Button : Selectable, IPointerClickHandler
     {
         [Serializable] public partial class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-        void Press() { if (IsActive() && IsInteractable()) onClick.Invoke(); }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
+        public virtual void OnPointerClick(PointerEventData eventData) { if (IsActive() && IsInteractable()) onClick.Invoke(); }
     }
 
     public partial class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
+        public enum Direction { BottomToTop = 2 }
         float m_Value;
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }
@@ -414,9 +367,7 @@ namespace UnityEngine.UI
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public bool inertia { get; set; } = true;
         public float decelerationRate { get; set; } = 0.135f;
-        public float scrollSensitivity { get; set; } = 1;
         public Scrollbar verticalScrollbar { get; set; }
-        public Vector2 velocity { get; set; }
         Vector2 dragStartPointer, dragStartContent;
         bool dragging;
 
@@ -454,22 +405,13 @@ namespace UnityEngine.UI
 
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
 
-        public void StopMovement() => velocity = Vector2.zero;
+        // No inertia is simulated, so there is nothing to stop.
+        public void StopMovement() { }
 
-        public virtual void OnScroll(PointerEventData data)
-        {
-            if (!IsActive() || content == null) return;
-            Vector2 delta = data.scrollDelta; delta.y *= -1;
-            if (vertical && !horizontal && Math.Abs(delta.x) > Math.Abs(delta.y)) delta.y = delta.x;
-            if (horizontal && !vertical && Math.Abs(delta.y) > Math.Abs(delta.x)) delta.x = delta.y;
-            Vector2 p = content.anchoredPosition;
-            if (horizontal) p.x += delta.x * scrollSensitivity;
-            if (vertical) p.y += delta.y * scrollSensitivity;
-            content.anchoredPosition = p;
-            Clamp();
-        }
+        // The plug-in's one scroll view scrolls by its own wheel handling and never calls this.
+        public virtual void OnScroll(PointerEventData data) { }
 
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => velocity = Vector2.zero;
+        public virtual void OnInitializePotentialDrag(PointerEventData eventData) { }
         public virtual void OnBeginDrag(PointerEventData eventData)
         {
             if (!IsActive() || content == null) return;
@@ -496,13 +438,6 @@ namespace UnityEngine.UI
         protected virtual void LateUpdate()
         {
             if (content == null) return;
-            if (!dragging && inertia && velocity != Vector2.zero)
-            {
-                float dt = Time.unscaledDeltaTime;
-                content.anchoredPosition += velocity * dt;
-                velocity *= (float)Math.Pow(decelerationRate, dt);
-                if (velocity.magnitude < 1) velocity = Vector2.zero;
-            }
             if (movementType != MovementType.Unrestricted && !dragging) Clamp();
             Bounds(out Bounds c, out Rect v);
             if (verticalScrollbar != null)
