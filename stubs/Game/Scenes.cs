@@ -68,6 +68,8 @@ public static partial class GameScenes
     static void Persistent()
     {
         if (SteamManager.instance != null) return;
+        // A new game session: no player of an earlier one is left.
+        PlayerHandler.Get().PlayerList().Clear();
         GameObject steam = new GameObject("SteamManager");
         steam.SetActive(false);
         SteamManager manager = steam.AddComponent<SteamManager>();

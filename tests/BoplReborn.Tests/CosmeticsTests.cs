@@ -34,8 +34,6 @@ public class CosmeticsTests
     // The local lobby from the main menu's Play, with the first seats joined.
     static CharacterSelectBox[] Lobby(PluginRun run, int seats)
     {
-        // The stand-in game keeps its players across runs; a freshly started game has none.
-        PlayerHandler.Get().PlayerList().Clear();
         GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
         run.Frames(2);
         return Seats(seats);

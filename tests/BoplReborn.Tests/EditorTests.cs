@@ -20,15 +20,6 @@ public class EditorTests
     static TextMeshProUGUI[] Shown() => Object.FindObjectsOfType<TextMeshProUGUI>().Where(label => label.gameObject.activeInHierarchy).ToArray();
     static bool Shows(string text) => Shown().Any(label => label.text == text);
 
-    // A mouse click on the centre of the last-drawn button labelled so, then two frames.
-    static void Click(PluginRun run, string text)
-    {
-        var corners = new Vector3[4];
-        var button = Shown().Last(label => label.text == text).GetComponentInParent<CallOnHover>().gameObject;
-        button.GetComponentsInChildren<Image>().First(image => image.raycastTarget).rectTransform.GetWorldCorners(corners);
-        Mouse.current.Click((corners[0] + corners[2]) / 2);
-        run.Frames(2);
-    }
 
     static string Config(PluginRun run, string key) =>
         File.ReadAllLines(Path.Combine(run.Config, PluginRun.CoreConfig)).Single(line => line.StartsWith(key + " = "))[(key.Length + 3)..];
@@ -72,40 +63,40 @@ public class EditorTests
             Assert.All(Boxes[0].selectables.OfType<SelectAbility>(), selector => Assert.Same(grid.abilityIcons, selector.abilityIcons));
             Assert.All(new[] { "Modes", "Match settings", "Maps", "Random Pool" }, text => Assert.True(Shows(text)));
 
-            Click(run, "Modes");
-            Click(run, "Draft");
+            run.Click("Modes");
+            run.Click("Draft");
             Assert.StartsWith("reborn.mode.draft|", Config(run, "Mode"));
             Assert.True(Shows("Take turns choosing abilities") && Shows("Bans per player"));
-            Click(run, "On");
+            run.Click("On");
             Assert.False(rules.Mode.DraftBans);
             Assert.Equal(rules.Mode.Serialize(), Config(run, "Mode"));
             Assert.False(Shows("On"));
-            Click(run, "Back");
+            run.Click("Back");
 
-            Click(run, "Match settings");
+            run.Click("Match settings");
             var before = Config(run, "Rules");
-            Click(run, "No limit");
+            run.Click("No limit");
             Assert.NotEqual(before, Config(run, "Rules"));
             Assert.False(Shows("No limit"));
-            Click(run, "Back");
-            Click(run, "Match settings");
+            run.Click("Back");
+            run.Click("Match settings");
             Assert.Equal(rules.Draft.Serialize(), Config(run, "Rules"));
             Assert.False(Shows("No limit"));
-            Click(run, "Back");
+            run.Click("Back");
 
             var first = rules.Abilities.First(id => !DiagnosticSession.IsChineseAbility(id));
-            Click(run, "Random Pool");
+            run.Click("Random Pool");
             Assert.True(Shows("Allowed pool"));
-            Click(run, rules.AbilityLabel(first));
+            run.Click(rules.AbilityLabel(first));
             Assert.Null(rules.Draft.Abilities);
             Assert.Equal(rules.Abilities.Where(id => id != first).Order(), rules.Draft.RandomAbilities!.Order());
             Assert.Equal(rules.Draft.Serialize(), Config(run, "Rules"));
-            Click(run, "Back");
+            run.Click("Back");
 
-            Click(run, "Maps");
-            Click(run, "Disable all");
+            run.Click("Maps");
+            run.Click("Disable all");
             Assert.True(Shows("Select an arena to start"));
-            Click(run, "Back");
+            run.Click("Back");
             Ready(run);
             Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
             Assert.True(Shows("Enable at least one arena"));
@@ -122,39 +113,39 @@ public class EditorTests
         try
         {
             var rules = LocalMatchRules.Instance!;
-            Click(run, "Match settings");
-            Click(run, "Presets");
-            Click(run, "Low Gravity");
+            run.Click("Match settings");
+            run.Click("Presets");
+            run.Click("Low Gravity");
             Assert.Equal(rules.BuiltIns[2].Serialize(), Config(run, "Rules"));
-            Click(run, "New");
+            run.Click("New");
             Keyboard.current.Type("Duel!");
             run.Frames(2);
-            Click(run, "Save");
+            run.Click("Save");
             Assert.Equal(Name("Duel") + rules.BuiltIns[2].Serialize(), Config(run, "Presets"));
-            Click(run, "New");
+            run.Click("New");
             Keyboard.current.Type("Duel");
             run.Frames(2);
-            Click(run, "Save");
+            run.Click("Save");
             Assert.True(Shows("Use a unique preset name"));
             Keyboard.current.Type("X");
             run.Frames(2);
-            Click(run, "Save");
+            run.Click("Save");
             Assert.Equal(new[] { "Duel", "DuelX" }, rules.Presets.Names);
-            Click(run, "Rename");
-            Click(run, "Erase letter");
+            run.Click("Rename");
+            run.Click("Erase letter");
             Keyboard.current.Type("Y");
             run.Frames(2);
-            Click(run, "Save");
+            run.Click("Save");
             Assert.Equal(new[] { "Duel", "DuelY" }, rules.Presets.Names);
-            Click(run, "Restore defaults");
+            run.Click("Restore defaults");
             Assert.Equal(MatchRules.Vanilla.Serialize(), Config(run, "Rules"));
-            Click(run, "Load");
+            run.Click("Load");
             Assert.Equal(rules.BuiltIns[2].Serialize(), Config(run, "Rules"));
             var saved = Config(run, "Presets");
-            Click(run, "Delete");
+            run.Click("Delete");
             Assert.Equal(new[] { "Duel" }, rules.Presets.Names);
             Assert.NotEqual(saved, Config(run, "Presets"));
-            Click(run, "Restore last");
+            run.Click("Restore last");
             Assert.Equal(new[] { "Duel", "DuelY" }, rules.Presets.Names);
             Assert.Equal(saved, Config(run, "Presets"));
         }
@@ -206,28 +197,28 @@ public class EditorTests
     public void ModSettingsFromTheMainMenuAreWrittenToTheConfigFile()
     {
         using var run = new PluginRun();
-        Click(run, "Mod settings");
+        run.Click("Mod settings");
         Assert.False(Shows("Player limit"));
-        Click(run, "Modes");
-        Click(run, "Chaos");
+        run.Click("Modes");
+        run.Click("Chaos");
         Assert.StartsWith("reborn.mode.chaos|", Config(run, "Mode"));
         Assert.True(Shows("Slots replaced"));
-        Click(run, "Back");
-        Click(run, "Match settings");
-        Click(run, "No limit");
+        run.Click("Back");
+        run.Click("Match settings");
+        run.Click("No limit");
         Assert.Equal(MatchRules.Vanilla.With(wins: 1).Serialize(), Config(run, "Rules"));
-        Click(run, "Back");
-        Click(run, "On");
+        run.Click("Back");
+        run.Click("On");
         Assert.Equal("false", Config(run, "ShowHints"));
-        Click(run, "Graphics and sound");
-        Click(run, "On");
+        run.Click("Graphics and sound");
+        run.Click("On");
         Assert.Equal("false", Config(run, "DecorativeTrails"));
-        Click(run, "Previews and sound");
-        Click(run, "On");
+        run.Click("Previews and sound");
+        run.Click("On");
         Assert.Equal("false", Config(run, "ModeWarningSound"));
-        Click(run, "Back");
-        Click(run, "Back");
-        Click(run, "Back");
+        run.Click("Back");
+        run.Click("Back");
+        run.Click("Back");
         Assert.False(Shows("Training hints"));
         Assert.True(Shows("Mod settings"));
     }
@@ -245,25 +236,25 @@ public class EditorTests
     {
         using var run = new PluginRun(folder => Arena(Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "plugins", "Maps")).FullName, 41, "Test Isle"));
         var maps = Path.Combine(run.Folder, "BepInEx", "plugins", "Maps");
-        Click(run, "Get maps");
+        run.Click("Get maps");
         Assert.True(Shows("Choose one or more map ZIP files."));
-        Click(run, "Import ZIP");
+        run.Click("Import ZIP");
         Assert.True(Shows("Could not open the ZIP file picker."));
         Arena(maps, 42, "Other Isle");
-        Click(run, "Refresh catalogue");
+        run.Click("Refresh catalogue");
         Assert.True(Shows("Map folder checked"));
-        Click(run, "Back");
+        run.Click("Back");
         Assert.True(Shows("Arenas 7") && Shows("Other Isle"));
-        Click(run, "Custom");
+        run.Click("Custom");
         Assert.True(Shows("Arenas 2") && !Shows("Level1"));
-        Click(run, "Test Isle");
+        run.Click("Test Isle");
         Assert.True(Shows("Local only"));
-        Click(run, "Remove map");
-        Click(run, "Confirm removal");
+        run.Click("Remove map");
+        run.Click("Confirm removal");
         Assert.False(File.Exists(Path.Combine(maps, "Test Isle.zip")));
         Assert.True(Shows("Arenas 1") && !Shows("Test Isle"));
-        Click(run, "All");
-        Click(run, "Search");
+        run.Click("All");
+        run.Click("Search");
         Keyboard.current.Type("aster");
         run.Frames(2);
         Assert.True(Shows("Arenas 1") && Shows("Asteroid Field"));

@@ -46,20 +46,10 @@ public class LocalMatchRulesTests
     static void Lobby(PluginRun run)
     {
         SteamManager.instance.dlc.SetOwnedForTest(true);
-        PlayerHandler.Get().PlayerList().Clear();
         GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
         run.Frames(2);
     }
 
-    // A mouse click on the centre of the last button labelled so: a stepper's centre steps up.
-    static void Click(PluginRun run, string text)
-    {
-        var corners = new Vector3[4];
-        var label = Object.FindObjectsOfType<TextMeshProUGUI>().Last(label => label.text == text && label.gameObject.activeInHierarchy);
-        label.GetComponentInParent<CallOnHover>().GetComponentsInChildren<Image>().First(image => image.raycastTarget).rectTransform.GetWorldCorners(corners);
-        Mouse.current.Click((corners[0] + corners[2]) / 2);
-        run.Frames(2);
-    }
 
     static SlimeController[] Slimes() => Object.FindObjectsOfType<SlimeController>().Where(s => s.HasSpawned).OrderBy(s => s.playerNumber).ToArray();
 
@@ -137,9 +127,9 @@ public class LocalMatchRulesTests
         try
         {
             Lobby(run);
-            Click(run, "Match settings");
-            Click(run, "No limit");
-            Click(run, "Back");
+            run.Click("Match settings");
+            run.Click("No limit");
+            run.Click("Back");
             var slimes = StartMatch(run);
             Assert.Equal(1, LocalMatchRules.Instance!.Frozen!.Wins);
             Assert.True(Kill(slimes[1], Constants.ENVIRONMENTAL_PLAYER_ID));

@@ -18,13 +18,6 @@ public class MenuTests
     static MainMenu Menu => GameObject.Find("mainMenu_leaveACTIVE").GetComponent<MainMenu>();
     static GameObject? Overlay => GameObject.Find("Reborn information");
 
-    // The screen point at the centre of a control's frame, where the event system's raycast finds it.
-    static Vector2 Centre(GameObject control)
-    {
-        var corners = new Vector3[4];
-        control.GetComponentsInChildren<Image>().First(image => image.raycastTarget).rectTransform.GetWorldCorners(corners);
-        return (corners[0] + corners[2]) / 2;
-    }
 
     static string[] Texts(GameObject root) => root.GetComponentsInChildren<TextMeshProUGUI>().Select(label => label.text).ToArray();
 
@@ -59,7 +52,7 @@ public class MenuTests
             Assert.Equal("a?b", play.textPreprocessor.PreprocessText("a\U0001F600b"));
 
             // Mouse: a click on the Info frame opens the overlay and disables the menu; Escape closes it.
-            Mouse.current.Click(Centre(GameObject.Find("Info")));
+            Mouse.current.Click(PluginRun.Centre(GameObject.Find("Info")));
             run.Frames(3);
             Assert.NotNull(Overlay);
             Assert.False(Menu.IsEnabled);
@@ -108,7 +101,7 @@ public class MenuTests
             foreach (var note in notes) Assert.Contains(note[..note.IndexOf(" <!-- ru: ")], shown);
             Covered(Overlay!);
 
-            Mouse.current.Click(Centre(Overlay!.transform.Find("Information card/About").gameObject));
+            Mouse.current.Click(PluginRun.Centre(Overlay!.transform.Find("Information card/About").gameObject));
             run.Frames(3);
             shown = Texts(Overlay!);
             Assert.Contains("Welcome to Bopl Reborn", shown);
@@ -119,7 +112,7 @@ public class MenuTests
             // One wheel notch glides over several frames instead of jumping.
             var scroll = Overlay!.GetComponentInChildren<InformationScroll>();
             Assert.Equal(1f, scroll.verticalNormalizedPosition);
-            Mouse.current.MoveTo(Centre(scroll.gameObject));
+            Mouse.current.MoveTo(PluginRun.Centre(scroll.gameObject));
             Mouse.current.Scroll(new Vector2(0, -1));
             var positions = new List<float>();
             for (var frame = 0; frame < 6; frame++) { run.Frames(1); positions.Add(scroll.verticalNormalizedPosition); }
@@ -129,12 +122,12 @@ public class MenuTests
 
             // In Russian the Changelog tab shows each note's translation.
             Settings.Get().Language = Language.RU;
-            Mouse.current.Click(Centre(Overlay!.transform.Find("Information card/Changelog").gameObject));
+            Mouse.current.Click(PluginRun.Centre(Overlay!.transform.Find("Information card/Changelog").gameObject));
             run.Frames(3);
             shown = Texts(Overlay!);
             foreach (var note in notes) Assert.Contains("- " + note[(note.IndexOf("<!-- ru: ") + 9)..note.LastIndexOf(" -->")], shown);
             Covered(Overlay!);
-            Mouse.current.Click(Centre(Overlay!.transform.Find("Information card/About").gameObject));
+            Mouse.current.Click(PluginRun.Centre(Overlay!.transform.Find("Information card/About").gameObject));
             run.Frames(3);
             Assert.Contains("Знакомьтесь: Bopl Reborn", Texts(Overlay!));
             Covered(Overlay!);

@@ -25,7 +25,6 @@ public class ModeTests : IDisposable
     {
         var run = new PluginRun(PluginRun.Configured("[Reborn.Rules]\nMode = " + mode.Serialize() + "\nTrainingArena = vanilla.map.level1\n"));
         SteamManager.instance.dlc.SetOwnedForTest(true);
-        PlayerHandler.Get().PlayerList().Clear();
         GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
         run.Frames(2);
         var boxes = Object.FindObjectsOfType<CharacterSelectHandler>().Single().characterSelectBoxes.Take(seats).ToArray();
