@@ -259,6 +259,8 @@ namespace BoplReborn.Abilities
             }
             slots[slot] = behavior;
             player.CurrentAbilities[slot] = choice.associatedGameObject;
+            // The next round's HUD is built from the icons.
+            if (player.AbilityIcons != null && slot < player.AbilityIcons.Count) player.AbilityIcons[slot] = choice.sprite;
             // A timer at or above the cooldown leaves nothing remaining. With nothing kept, one
             // raw unit past the cooldown makes the new ability ready at once.
             cooldowns[slot] = behavior.GetCooldown() - keptCooldown +

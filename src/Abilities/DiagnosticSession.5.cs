@@ -83,6 +83,8 @@ sealed partial class DiagnosticSession : IDisposable {
             match = false;
             candidates = null;
             rules.Clear();
+            // A match's end loads no level after it, so its round state is cleared here.
+            ResetModeRound();
             return;
         }
         // && binds tighter than ||. The session resets when none of the three protections hold,

@@ -280,8 +280,9 @@ namespace BoplReborn.Abilities
             var choice = filter == 0 ? all : filter == 1 ? rules.VanillaAbilities.ToArray() : rules.RebornAbilities.ToArray();
             var shown = choice.Where(id => !DiagnosticSession.IsChineseAbility(id)).ToArray();
             var labels = new[] { T("All", "Все"), T("Vanilla", "Ваниль"), "Reborn" };
-            // Wraps the filter both ways, so going left from "All" selects "Reborn".
-            Cell(labels[filter], delta => { int next = filter + delta; offset = filter = next < 0 ? labels.Length - 1 : next % labels.Length; Redraw(); }, 0, 4, 0.77f);
+            // Wraps the filter both ways, so going left from "All" selects "Reborn"; a new filter
+            // starts at the first page.
+            Cell(labels[filter], delta => { int next = filter + delta; filter = next < 0 ? labels.Length - 1 : next % labels.Length; offset = 0; Redraw(); }, 0, 4, 0.77f);
             // Adds the vanilla abilities and rebuilds the list in available order rather than in
             // click order.
             Cell(T("+ Vanilla", "+ Ваниль"), delta => { foreach(var id in rules.VanillaAbilities)if(!DiagnosticSession.IsChineseAbility(id))allowed.Add(id); draft = draft.With(abilities:available.Where(allowed.Contains).ToArray()); Redraw(); changed(); }, 1, 4, 0.77f, disabled:!CanEditRoom);

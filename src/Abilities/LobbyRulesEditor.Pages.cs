@@ -444,7 +444,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             .77f, .27f, null, selected == "", .084f, .22f);
         int pageSize = ArenaRows(visibleMaps, id => id == selected, id =>
         {
-            rules.TrainingArena = id; trainingArenaPicker = false; page = 5; Redraw();
+            trainingArenaPicker = false; page = 5; Redraw(); training?.ReloadTraining(id);
         }, id => rules.RotationIssue(id, Core.GameMode.Training, false, false, 4) == null);
         Pager(visibleMaps.Length, T("Training arenas", "Арены тренировки"), pageSize);
     }

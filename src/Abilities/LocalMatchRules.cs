@@ -161,7 +161,13 @@ internal sealed class LocalMatchRules : IDisposable
         loader = null;
         try { loader = ArenaMapLoader.Find(); }
         catch (Exception error) { DiagnosticSession.LogFailure("map_loader_unavailable", error); }
-        custom = loader?.Arenas.ToDictionary(arena => arena.Id, StringComparer.Ordinal) ?? new(StringComparer.Ordinal);
+        // The map plug-in keeps a removed archive's arena in memory until the next start, so a
+        // community arena counts only while its file is in the map folder.
+        var folder = ArenaMapLoader.InstalledFolder;
+        var installed = folder == null || !System.IO.Directory.Exists(folder) ? null
+            : ArenaArchives.Files(folder).Select(ArenaArchives.TryMetadata).OfType<ArenaArchives.MapInfo>().Select(info => info.MapUUID).ToHashSet();
+        custom = loader?.Arenas.Where(arena => arena.Bundled || installed?.Contains(arena.Uuid) != false)
+            .ToDictionary(arena => arena.Id, StringComparer.Ordinal) ?? new(StringComparer.Ordinal);
         maps = stock.Concat(custom.Keys.OrderBy(id => id, StringComparer.Ordinal)).ToArray();
         mapsLoaded = true;
     }

@@ -91,6 +91,9 @@ public class EditorTests
             Assert.Null(rules.Draft.Abilities);
             Assert.Equal(rules.Abilities.Where(id => id != first).Order(), rules.Draft.RandomAbilities!.Order());
             Assert.Equal(rules.Draft.Serialize(), Config(run, "Rules"));
+            // A new filter starts at the first page.
+            run.Click("All");
+            Assert.True(Shows("Vanilla") && Shown().Any(label => label.text.StartsWith("Random 1/")));
             run.Click("Back");
 
             run.Click("Maps");
@@ -227,7 +230,7 @@ public class EditorTests
     {
         using var zip = ZipFile.Open(Path.Combine(maps, name + ".zip"), ZipArchiveMode.Create);
         foreach (var (entry, text) in new[] { ("MetaData.json", $"{{\"MapUUID\":{uuid},\"MapName\":\"{name}\",\"MapType\":\"grass\",\"Author\":\"tester\"}}"),
-            ("map.json", "{\"platforms\":[{\"x\":-4,\"y\":-2,\"width\":6,\"height\":2}],\"teamSpawns\":[{\"x\":-4,\"y\":0},{\"x\":5,\"y\":2}]}") })
+            ("map.boplmap", "{\"platforms\":[{\"x\":-4,\"y\":-2,\"width\":6,\"height\":2}],\"teamSpawns\":[{\"x\":-4,\"y\":0},{\"x\":5,\"y\":2}]}") })
             using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(text);
     }
 
@@ -252,6 +255,11 @@ public class EditorTests
         run.Click("Remove map");
         run.Click("Confirm removal");
         Assert.False(File.Exists(Path.Combine(maps, "Test Isle.zip")));
+        Assert.True(Shows("Arenas 1") && !Shows("Test Isle"));
+        // Opened again, the page still leaves the removed arena out.
+        run.Click("Back");
+        run.Click("Maps");
+        run.Click("Custom");
         Assert.True(Shows("Arenas 1") && !Shows("Test Isle"));
         run.Click("All");
         run.Click("Search");

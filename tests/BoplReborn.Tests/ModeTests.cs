@@ -20,13 +20,19 @@ public class ModeTests : IDisposable
     // The plug-in's modes need the extended catalogue, which the test's own call owns.
     public void Dispose() => SteamManager.instance?.dlc.SetOwnedForTest(false);
 
-    // The mode as [Reborn.Rules] Mode in the config (Training on the first level), then a local match of the first seats started from the lobby.
-    static PluginRun Match(ModeSettings mode, int seats)
+    // The mode (and the match rules) as [Reborn.Rules] in the config (Training on the first level), then a local match of the first seats started from the lobby.
+    static PluginRun Match(ModeSettings mode, int seats, string rules = "")
     {
-        var run = new PluginRun(PluginRun.Configured("[Reborn.Rules]\nMode = " + mode.Serialize() + "\nTrainingArena = vanilla.map.level1\n"));
+        var run = new PluginRun(PluginRun.Configured("[Reborn.Rules]\nMode = " + mode.Serialize() + "\nTrainingArena = vanilla.map.level1\n" + rules));
         SteamManager.instance.dlc.SetOwnedForTest(true);
         GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
         run.Frames(2);
+        Start(run, seats);
+        return run;
+    }
+
+    static void Start(PluginRun run, int seats)
+    {
         var boxes = Object.FindObjectsOfType<CharacterSelectHandler>().Single().characterSelectBoxes.Take(seats).ToArray();
         foreach (var box in boxes) box.OnEnterSelect();
         foreach (var box in boxes) box.OnEnterReady();
@@ -34,14 +40,13 @@ public class ModeTests : IDisposable
         CharacterSelectHandler.TryStartGame();
         run.Frames(2);
         started = Updater.SimulationTicks;
-        return run;
     }
 
     static int started;
-    // Runs the match to a time in seconds, six ticks a frame.
+    // Runs the match to a time in seconds, six ticks a frame, or until it ends.
     static void RunTo(double seconds)
     {
-        while (Updater.SimulationTicks - started < seconds * 60) HostRun.RunFrames(1, 0.1f);
+        for (int frame = 0; frame < 1000 && Updater.SimulationTicks - started < seconds * 60; frame++) HostRun.RunFrames(1, 0.1f);
     }
 
     static TextMeshProUGUI? Warning() => GameObject.Find("Round countdown")?.GetComponent<TextMeshProUGUI>();
@@ -65,13 +70,21 @@ public class ModeTests : IDisposable
         Assert.False(Warning()!.enabled);
         for (int i = 0; i < players.Count; i++)
             Assert.Single(Slots(players[i]).Where((name, slot) => name != before[i][slot]));
+        // The next round's HUD shows the icons of the swapped abilities.
+        string[][] Hud() => Object.FindObjectsOfType<SlimeController>().OrderBy(slime => slime.playerNumber).Select(slime => slime.AbilityReadyIndicators.Select(indicator => indicator.GetSpriteRen().sprite.name).ToArray()).ToArray();
+        var hud = Hud();
+        var first = Object.FindObjectsOfType<SlimeController>().First();
+        first.GetPlayerCollision().killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, false, true, CauseOfDeath.Other);
+        for (int frame = 0; frame < 600 && first != null; frame++) run.Frames(1);
+        Assert.True(first == null);
+        Assert.Equal(hud, Hud());
     }
 
     [Fact]
     public void SurvivalWaterRisesByStagesWithWarningAndDangerLineAndDrownsAPlayer()
     {
         // From 5 s the water rises 4 units a stage at one unit a second, with a 3 s warning before each stage.
-        using var run = Match(new ModeSettings(GameMode.Survival, waterDelay: 5, waterSpeed: 100, waterLimit: 20), 2);
+        using var run = Match(new ModeSettings(GameMode.Survival, waterDelay: 5, waterSpeed: 100, waterLimit: 20), 2, "Rules = " + MatchRules.Vanilla.With(wins: 1).Serialize() + "\n");
         var players = PlayerHandler.Get().PlayerList();
         // Player 2 stands on the high platform, player 1 on the low one at -1.5.
         Object.FindObjectsOfType<SlimeController>().Single(slime => slime.playerNumber == 2).GetPlayerBody().position = new Vec2((Fix)8, (Fix)7);
@@ -96,6 +109,13 @@ public class ModeTests : IDisposable
         // At -1.5 the water takes player 1, and player 2 wins the round.
         RunTo(22);
         Assert.Equal(new[] { 0, 1 }, players.Select(player => player.GamesWon));
+        // The win ends the match; the next one's water art rises with its water again.
+        run.Frames(3);
+        Assert.Equal("CharacterSelect", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Start(run, 2);
+        Assert.Equal("Level1", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        RunTo(7);
+        Assert.InRange(GameObject.Find("WaterGradient").transform.localPosition.y, -10.1f, -9.9f);
     }
 
     static void Click(string text) => Object.FindObjectsOfType<CallOnHover>().First(button => button.GetComponentInChildren<TextMeshProUGUI>(true)?.text == text).onClick.Invoke();
