@@ -136,9 +136,13 @@ public static partial class GameScenes
         return canvas;
     }
 
-    static Transform Button(string name, Transform parent, string text, Action click)
+    // A lobby's Back sits in the top-left corner, clear of Start and Find players.
+    static readonly Vector2 BackCorner = new Vector2(-860, 490);
+
+    static Transform Button(string name, Transform parent, string text, Action click, Vector2 at = default)
     {
         Transform button = Node(name, parent, typeof(Image), typeof(CallOnHover));
+        ((RectTransform)button).anchoredPosition = at;
         Label("Text", button, text);
         if (click != null) button.GetComponent<CallOnHover>().onClick.AddListener(() => click());
         return button;
@@ -232,18 +236,18 @@ public static partial class GameScenes
         CharacterSelectHandler handler = owner.AddComponent<CharacterSelectHandler>();
         handler.characterSelectBoxes = new CharacterSelectBox[4];
         for (int i = 0; i < 4; i++) handler.characterSelectBoxes[i] = Seat(canvas, i);
-        handler.startButton = StartButton(canvas, "StartButton", "Start", CharacterSelectHandler.TryStartGame, out handler.startText);
+        handler.startButton = StartButton(canvas, "StartButton", "Start", CharacterSelectHandler.TryStartGame, new Vector2(0, -400), out handler.startText);
         handler.blue = new Color32(37, 154, 226, 255);
         handler.darkBlue = new Color32(20, 74, 115, 255);
         handler.orange = new Color32(238, 164, 32, 255);
         handler.fadeSpeed = 6f;
-        Button("Back", canvas, "Back", () => SceneManager.LoadScene("MainMenu"));
+        Button("Back", canvas, "Back", () => SceneManager.LoadScene("MainMenu"), BackCorner);
         owner.SetActive(true);
     }
 
-    static AnimateInOutUI StartButton(Transform canvas, string name, string text, Action click, out TextMeshProUGUI label)
+    static AnimateInOutUI StartButton(Transform canvas, string name, string text, Action click, Vector2 at, out TextMeshProUGUI label)
     {
-        Transform button = Button(name, canvas, text, click);
+        Transform button = Button(name, canvas, text, click, at);
         // The lobby's buttons carry the game's button art.
         button.GetComponent<Image>().sprite = Art(name);
         button.gameObject.SetActive(false);
@@ -273,14 +277,14 @@ public static partial class GameScenes
             box.characters[0].material = colors.colors[i + 1].playerMaterial;
             handler.networkPlayerBoxes[i] = box;
         }
-        handler.startButton = StartButton(canvas, "StartButton", "Start", () => CharacterSelectHandler_online.TryStartGame(true), out handler.startText);
+        handler.startButton = StartButton(canvas, "StartButton", "Start", () => CharacterSelectHandler_online.TryStartGame(true), new Vector2(300, -400), out handler.startText);
         TextMeshProUGUI findLabel;
-        handler.findPlayersButton = StartButton(canvas, "FindPlayersButton", "Find players", SteamManager.instance.StartMatchmaking, out findLabel);
+        handler.findPlayersButton = StartButton(canvas, "FindPlayersButton", "Find players", SteamManager.instance.StartMatchmaking, new Vector2(-300, -400), out findLabel);
         handler.blue = new Color32(37, 154, 226, 255);
         handler.darkBlue = new Color32(20, 74, 115, 255);
         handler.orange = new Color32(238, 164, 32, 255);
         handler.fadeSpeed = 6f;
-        Button("Back", canvas, "Back", () => { SteamManager.instance.LeaveLobby(); SceneManager.LoadScene("MainMenu"); });
+        Button("Back", canvas, "Back", () => { SteamManager.instance.LeaveLobby(); SceneManager.LoadScene("MainMenu"); }, BackCorner);
         owner.SetActive(true);
     }
 

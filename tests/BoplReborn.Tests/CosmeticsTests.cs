@@ -55,7 +55,7 @@ public class CosmeticsTests
             boxes[i].OnEnterReady();
         }
         run.Frames(2);
-        CharacterSelectHandler.TryStartGame();
+        run.Click("Start");
         run.Frames(2);
         Assert.Equal("Level1", SceneManager.GetActiveScene().name);
     }

@@ -40,7 +40,7 @@ public class EditorTests
     {
         foreach (var box in Boxes.Take(2)) { box.OnEnterSelect(); box.OnEnterReady(); }
         run.Frames(3);
-        CharacterSelectHandler.TryStartGame();
+        run.Click("Start");
         run.Frames(2);
     }
 

@@ -36,7 +36,7 @@ public class MapTests
         run.Frames(2);
         foreach (var box in Object.FindObjectsOfType<CharacterSelectHandler>().Single().characterSelectBoxes.Take(2)) { box.OnEnterSelect(); box.OnEnterReady(); }
         run.Frames(3);
-        CharacterSelectHandler.TryStartGame();
+        run.Click("Start");
         run.Frames(2);
     }
 

@@ -38,7 +38,7 @@ public class LocalMatchRulesTests
             boxes[i].OnEnterReady();
         }
         run.Frames(2);
-        CharacterSelectHandler.TryStartGame();
+        run.Click("Start");
         run.Frames(2);
         return Slimes();
     }

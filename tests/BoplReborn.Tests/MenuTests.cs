@@ -178,7 +178,7 @@ public class MenuTests
             var handler = UnityEngine.Object.FindObjectsOfType<CharacterSelectHandler>().Single();
             foreach (var box in handler.characterSelectBoxes.Take(2)) { box.OnEnterSelect(); box.OnEnterReady(); }
             run.Frames(2);
-            CharacterSelectHandler.TryStartGame();
+            run.Click("Start");
             run.Frames(5);
             Assert.Equal("Level1", SceneManager.GetActiveScene().name);
             GameSessionHandler.LeaveGame(false, true);

@@ -31,7 +31,7 @@ public class ModeTests : IDisposable
         foreach (var box in boxes) box.OnEnterSelect();
         foreach (var box in boxes) box.OnEnterReady();
         run.Frames(2);
-        CharacterSelectHandler.TryStartGame();
+        run.Click("Start");
         run.Frames(2);
         started = Updater.SimulationTicks;
         return run;

@@ -116,7 +116,7 @@ public class OnlineTests
             Click("Back");
             Deliver(run, 'A', ack);
             Assert.Contains($"event=d10_ack revision=1 sender={Peer.Id} all=True", run.Log);
-            GameObject.Find("StartButton").GetComponent<CallOnHover>().onClick.Invoke();
+            run.Click("Start");
             run.Frames(1);
             Assert.Equal("Level1", SceneManager.GetActiveScene().name);
             // The commit names the acknowledged revision and the exact start request the peer was sent.
