@@ -383,6 +383,10 @@ namespace UnityEngine.UI
             content.GetWorldCorners(corners);
             contentBounds = new Bounds(View.InverseTransformPoint(corners[0]), Vector3.zero);
             contentBounds.Encapsulate(View.InverseTransformPoint(corners[2]));
+            // Content shorter than the view counts as the view's height, grown from its pivot, as the engine
+            // counts it: clamped, it stays where its pivot puts it (a top pivot keeps it at the top).
+            float excess = view.height - contentBounds.size.y;
+            if (excess > 0) contentBounds = new Bounds(contentBounds.center - new Vector3(0, excess * (content.pivot.y - 0.5f)), new Vector3(contentBounds.size.x, view.height));
         }
 
         float GetNormalized(int axis)

@@ -19,6 +19,8 @@ public class MenuTests
     static GameObject? Overlay => GameObject.Find("Reborn information");
 
 
+    static float Top(RectTransform rect) { var corners = new Vector3[4]; rect.GetWorldCorners(corners); return corners[1].y; }
+
     static string[] Texts(GameObject root) => root.GetComponentsInChildren<TextMeshProUGUI>().Select(label => label.text).ToArray();
 
     // Every label the plug-in styled keeps its text through the font's glyph filter: no letter becomes "?".
@@ -100,6 +102,9 @@ public class MenuTests
             Assert.Contains("0.12.0-rc4-40", shown);
             foreach (var note in notes) Assert.Contains(note[..note.IndexOf(" <!-- ru: ")], shown);
             Covered(Overlay!);
+            // The changelog, shorter than its view, starts at the view's top.
+            var scroll = Overlay!.GetComponentInChildren<InformationScroll>();
+            Assert.Equal(Top(scroll.viewport), Top(scroll.content), 1);
 
             Mouse.current.Click(PluginRun.Centre(Overlay!.transform.Find("Information card/About").gameObject));
             run.Frames(3);
@@ -110,7 +115,6 @@ public class MenuTests
             Covered(Overlay!);
 
             // One wheel notch glides over several frames instead of jumping.
-            var scroll = Overlay!.GetComponentInChildren<InformationScroll>();
             Assert.Equal(1f, scroll.verticalNormalizedPosition);
             Mouse.current.MoveTo(PluginRun.Centre(scroll.gameObject));
             Mouse.current.Scroll(new Vector2(0, -1));
