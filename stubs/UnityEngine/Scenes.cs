@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's scenes (UnityEngine.SceneManagement). Scenes are not files: the game stand-in
+// Stand-in for the Unity engine's scenes and scene utilities (UnityEngine.SceneManagement). Scenes are not files: the game stand-in
 // registers each one, in build order, with SceneManager.Register(string name, Action build), a function that creates
 // its objects. LoadScene/LoadSceneAsync/UnloadSceneAsync take effect at the start of the next frame (PlayerLoop.RunFrame).
 using System;
@@ -60,6 +60,9 @@ namespace UnityEngine.SceneManagement
         public static void Register(string name, Action build) => buildScenes.Add((name, build));
 
         public static int sceneCountInBuildSettings => buildScenes.Count;
+        // The engine's scene path form; "" past the build list, as the engine answers.
+        internal static string ScenePath(int buildIndex) =>
+            buildIndex >= 0 && buildIndex < buildScenes.Count ? "Assets/Scenes/" + buildScenes[buildIndex].name + ".unity" : "";
         public static Scene GetActiveScene() => new Scene(ActiveData());
         static SceneData ActiveData()
         {
@@ -157,5 +160,10 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject root in DontDestroyScene.roots.ToArray()) Object.DestroyImmediate(root);
             active = null;
         }
+    }
+
+    public static partial class SceneUtility
+    {
+        public static string GetScenePathByBuildIndex(int buildIndex) => SceneManager.ScenePath(buildIndex);
     }
 }
