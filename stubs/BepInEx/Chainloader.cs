@@ -29,7 +29,7 @@ namespace BepInEx.Bootstrap
                 {
                     BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (found.ContainsKey(metadata.GUID) || PluginInfos.ContainsKey(metadata.GUID)) { log.LogWarning($"Skipping {type.FullName}: {metadata.GUID} is already loaded"); continue; }
-                    found[metadata.GUID] = (type, new PluginInfo { Metadata = metadata, Location = file });
+                    found[metadata.GUID] = (type, new PluginInfo { Metadata = metadata });
                 }
 
             // Depth-first over the GUIDs in order: every dependency present starts first (the plug-ins here have only soft ones).

@@ -15,7 +15,6 @@ namespace Steamworks.Data
     public partial struct NetIdentity
     {
         public SteamId SteamId { get; set; }
-        public static implicit operator NetIdentity(SteamId id) => new NetIdentity { SteamId = id };
     }
 
     public partial struct Lobby

@@ -299,12 +299,6 @@ namespace UnityEngine
             for (int i = 0; i < values.Length && i < data.Length; i++) data[(start + i) % data.Length] = values[i];
             return true;
         }
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            for (int i = 0; i < values.Length; i++) values[i] = data[(start + i) % data.Length];
-            return true;
-        }
     }
 
     // Nothing is heard: a clip plays for its length in game time.

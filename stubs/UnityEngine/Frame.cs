@@ -97,8 +97,6 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
-
     public static partial class Application
     {
         // Set by the host: the game's data folder (<Game>_Data).
@@ -124,14 +122,12 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        static void Write(LogType type, object message)
+        static void Write(string type, object message)
         {
             string text = message?.ToString() ?? "Null";
             Console.WriteLine($"[Unity {type}] {text}");
         }
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
+        public static void LogError(object message) => Write("Error", message);
+        public static void LogException(Exception exception) => Write("Exception", exception);
     }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine.InputSystem
             d.MakeCurrent();
             return d;
         }
-        public static void RemoveDevice(InputDevice device) { devices.Remove(device); device.Forget(); }
 
         // Applies queued input states; the frame loop calls this at the start of each frame.
         internal static void Update()
@@ -75,7 +74,6 @@ namespace UnityEngine.InputSystem
     public partial class InputDevice : InputControl
     {
         internal virtual void MakeCurrent() { }
-        internal virtual void Forget() { }
         internal override void Apply() { foreach (InputControl c in controls) c.Apply(); }
         internal InputControl Find(string controlPath)
         {
@@ -112,7 +110,6 @@ namespace UnityEngine.InputSystem
             return n.StartsWith("Digit") ? n.Substring(5) : n.EndsWith("Arrow") ? n.Replace("Arrow", " Arrow") : n;
         }
         internal override void MakeCurrent() => current = this;
-        internal override void Forget() { if (current == this) current = null; }
 
         public KeyControl this[Key key] => key == Key.None ? throw new ArgumentOutOfRangeException(nameof(key)) : keys[(int)key];
         public KeyControl enterKey => this[Key.Enter];
@@ -125,7 +122,6 @@ namespace UnityEngine.InputSystem
 
         // Host and test input: the state takes effect at the start of the next frame.
         public void Press(Key key) => this[key].Press();
-        public void Release(Key key) => this[key].Release();
         public void Tap(Key key) => this[key].Tap();
         // Queues text; each character reaches onTextInput at the start of the next frame.
         public void Type(string text) { foreach (char c in text) typed.Enqueue(c); }
@@ -145,7 +141,6 @@ namespace UnityEngine.InputSystem
         public Vector2Control scroll { get; }
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
-        public ButtonControl middleButton { get; }
 
         public Mouse()
         {
@@ -154,10 +149,8 @@ namespace UnityEngine.InputSystem
             scroll = Add(new Vector2Control { resets = true }, "scroll", "Scroll");
             leftButton = Add(new ButtonControl(), "leftButton", "Left Button", "LMB");
             rightButton = Add(new ButtonControl(), "rightButton", "Right Button", "RMB");
-            middleButton = Add(new ButtonControl(), "middleButton", "Middle Button", "MMB");
         }
         internal override void MakeCurrent() => current = this;
-        internal override void Forget() { if (current == this) current = null; }
 
         // Host and test input, effective at the start of the next frame.
         public void MoveTo(Vector2 screenPoint) => position.Set(screenPoint);
@@ -187,10 +180,7 @@ namespace UnityEngine.InputSystem
             dpad = Add(new DpadControl(), "dpad", "D-Pad");
         }
         internal override void MakeCurrent() => current = this;
-        internal override void Forget() { if (current == this) current = InputSystem.devices.OfType<Gamepad>().LastOrDefault(); }
     }
-
-    public enum InputActionType { Value = 0, Button = 1, PassThrough = 2 }
 
     public partial class InputAction
     {
@@ -201,17 +191,11 @@ namespace UnityEngine.InputSystem
         public bool enabled { get; private set; }
         public event Action<CallbackContext> performed;
 
+        public InputAction(string name) { this.name = name; }
         // Bindings are control paths: "<Keyboard>/enter", "<Gamepad>/buttonSouth", "<Gamepad>/dpad", "<Mouse>/leftButton".
-        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
-        {
-            this.name = name;
-            if (binding != null) AddBinding(binding);
-        }
         public void AddBinding(string path) => bindingPaths.Add(path);
         public void Enable() { if (!enabled) { enabled = true; InputSystem.actions.Add(this); } }
-        public void Disable() { if (enabled) { enabled = false; InputSystem.actions.Remove(this); } }
 
-        public bool triggered => performedFrame == Time.frameCount;
         public bool WasPressedThisFrame() => performedFrame == Time.frameCount;
         public T ReadValue<T>() where T : struct => value is T t ? t : default;
 

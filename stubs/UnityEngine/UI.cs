@@ -334,7 +334,6 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         // Not interactable inside a canvas group that is not.
         public virtual bool IsInteractable() => interactable && CanvasGroup.Above(this).All(g => g.interactable);
     }
