@@ -37,7 +37,7 @@ public class ModeTests : IDisposable
         foreach (var box in boxes) box.OnEnterSelect();
         foreach (var box in boxes) box.OnEnterReady();
         run.Frames(2);
-        CharacterSelectHandler.TryStartGame();
+        run.Click("Start");
         run.Frames(2);
         started = Updater.SimulationTicks;
     }
