@@ -1,4 +1,4 @@
-// Stand-in for the game: the match loop, its session, level bounds, platforms and pickups.
+// Stand-in for the game: the match loop, its session, level bounds, platforms, pickups, the ability spawner and sudden death.
 using System.Collections.Generic;
 using BoplFixedMath;
 using UnityEngine;
@@ -177,6 +177,70 @@ public partial class DynamicAbilityPickup : MonoUpdatable
         if (icons == null || icons.sprites.Count == 0) return;
         NamedSprite pick = RandomAbility.GetRandomAbilityPrefab(icons, icons);
         InitPickup(pick.associatedGameObject, pick.sprite, Vec2.zero);
+    }
+
+    static DynamicAbilityPickup template;
+
+    // The pickup every slime drops, kept as an asset under an inactive holder.
+    internal static DynamicAbilityPickup Template()
+    {
+        if (template != null) return template;
+        GameObject assets = new GameObject("PickupPrefabs");
+        assets.SetActive(false);
+        Object.DontDestroyOnLoad(assets);
+        GameObject pickup = new GameObject("AbilityPickup", typeof(FixTransform));
+        pickup.transform.SetParent(assets.transform, false);
+        new GameObject("Icon", typeof(SpriteRenderer)).transform.SetParent(pickup.transform, false);
+        return template = pickup.AddComponent<DynamicAbilityPickup>();
+    }
+
+    void Awake() { Updater.RegisterUpdatable(this); }
+
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        Vec2 position = GetComponent<FixTransform>().position;
+        foreach (SlimeController slime in FindObjectsOfType<SlimeController>())
+        {
+            Player player = PlayerHandler.Get().GetPlayer(slime.playerNumber);
+            if (player == null || !player.IsAlive || !slime.HasSpawned || slime.isAbilitylessClone || Vec2.SqrMagnitude(slime.GetPos() - position) > Fix.One) continue;
+            // A free slot takes the ability; with all three full it replaces the first.
+            slime.AddAdditionalAbility(player.CurrentAbilities.Count < 3 ? player.CurrentAbilities.Count : 0, abilityIcon, abilityPrefab);
+            Updater.DestroyFix(gameObject);
+            return;
+        }
+    }
+}
+
+// Drops a random ability at its place every interval.
+public partial class AbilitySpawner : MonoUpdatable
+{
+    public Fix spawnInterval = (Fix)8;
+    Fix elapsed;
+
+    void Awake() { Updater.RegisterUpdatable(this); }
+
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        if ((elapsed += simDeltaTime) < spawnInterval) return;
+        elapsed = Fix.Zero;
+        NamedSpriteList icons = SteamManager.instance != null ? SteamManager.instance.abilityIcons : null;
+        if (icons == null || icons.sprites.Count < 3) return;
+        NamedSprite pick = RandomAbility.GetRandomAbilityPrefab(icons, icons);
+        FixTransform.InstantiateFixed(DynamicAbilityPickup.Template(), GetComponent<FixTransform>().position, Fix.Zero).InitPickup(pick.associatedGameObject, pick.sprite, Vec2.zero);
+    }
+}
+
+// Once a round has lasted startTime seconds, the water rises until the last players drown.
+public partial class SuddenDeath : MonoUpdatable
+{
+    public Fix startTime = (Fix)90, riseSpeed = (Fix)4;
+    Fix elapsed;
+
+    void Awake() { Updater.RegisterUpdatable(this); }
+
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        if ((elapsed += simDeltaTime) >= startTime) SceneBounds.WaterHeight += riseSpeed * simDeltaTime;
     }
 }
 

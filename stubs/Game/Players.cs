@@ -224,6 +224,11 @@ public partial class SlimeController : MonoUpdatable
         }
         if (index < AbilityReadyIndicators.Length && AbilityReadyIndicators[index] != null) AbilityReadyIndicators[index].SetSprite(icon, true);
     }
+    internal void EquipPickups(NamedSpriteList catalogue)
+    {
+        abilityPickupPrefab = DynamicAbilityPickup.Template();
+        abilityIconsFull = catalogue;
+    }
     public void DropAbilities()
     {
         if (abilityPickupPrefab == null || abilityIconsFull == null) return;
@@ -274,13 +279,21 @@ public partial class PlayerBody : MonoUpdatable
     public void AddForce(Vec2 force) { externalVelocity += force; }
 }
 
-public partial class Rope : MonoBehaviour { }
+public partial class Rope : MonoBehaviour
+{
+    // The points the rope runs through, from its anchor to the body hanging on it.
+    public List<Vec2> points = new List<Vec2>();
+
+    public void Cut() { Destroy(gameObject); }
+}
 
 public partial class PlayerPhysics : MonoUpdatable
 {
     public Fix radius = Fix.One / (Fix)2;
     public Fix Speed = (Fix)20, jumpStrength = (Fix)40;
     public Fix gravity_modifier = Fix.One, gravity_accel = (Fix)60, gravity_maxFallSpeed = (Fix)60;
+    // Speed gained a second toward the input, speed lost a second without input, and the share of both in the air.
+    public Fix acceleration = (Fix)400, braking = (Fix)400, airControl = Fix.One / (Fix)2;
     public Fix inverseMass01 = Fix.One;
     public Fix LocalPlatformPos;
     public Fix groundedSpeed { get; private set; }
@@ -297,6 +310,11 @@ public partial class PlayerPhysics : MonoUpdatable
         Fix fall = body.externalVelocity.y - gravity_accel * gravity_modifier * simDeltaTime;
         if (fall < -gravity_maxFallSpeed) fall = -gravity_maxFallSpeed;
         body.externalVelocity = new Vec2(body.externalVelocity.x, fall);
+    }
+    Fix Accelerate(Fix current, Fix target, Fix simDeltaTime)
+    {
+        Fix step = (target == Fix.Zero ? braking : acceleration) * (IsGrounded() ? Fix.One : airControl) * simDeltaTime;
+        return target > current ? Fix.Min(target, current + step) : Fix.Max(target, current - step);
     }
     public void Move(Vec2 input, Fix simDeltaTime, bool jump)
     {
