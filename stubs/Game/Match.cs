@@ -130,10 +130,11 @@ public partial class StickyRoundedRectangle : MonoUpdatable
     public DPhysicsRoundedRect DPhysicsShape() { return GetComponent<DPhysicsRoundedRect>(); }
     public BoplBody GetGroundBody() { return GetComponent<BoplBody>(); }
     Vec2 Center() { FixTransform fix = GetComponent<FixTransform>(); return fix != null ? fix.position : Vec2.zero; }
+    // The surface normal: from the nearest point of the inner box toward the position.
     public Vec2 currentNormal(Vec2 position)
     {
-        Vec2 away = position - Center();
-        return away == Vec2.zero ? Vec2.up : Vec2.NormalizedSafe(away);
+        DetPhysics.Closest(DPhysicsShape().Outline(), position, out Vec2 normal, out _);
+        return normal;
     }
     public Vec2 currentNormal(PlayerBody body) { return currentNormal(body.position); }
     public Vec2 forwardsDirection(PlayerBody body) { Vec2 n = currentNormal(body); return new Vec2(n.y, -n.x); }
@@ -382,13 +383,15 @@ static partial class SlimeFactory
 {
     internal static GameObject Create(Vec2 position)
     {
-        GameObject slime = new GameObject("Player", typeof(FixTransform), typeof(PlayerBody), typeof(PlayerPhysics), typeof(PlayerCollision), typeof(SlimeController));
+        GameObject slime = new GameObject("Player", typeof(FixTransform), typeof(PlayerBody), typeof(PlayerPhysics), typeof(DPhysicsCircle), typeof(PlayerCollision), typeof(SlimeController));
         GameObject face = new GameObject("Sprite", typeof(SpriteRenderer));
         face.transform.SetParent(slime.transform, false);
         face.GetComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
         new GameObject("SlimeTrailBlob", typeof(SpriteRenderer), typeof(SlimeTrailHandler)).transform.SetParent(slime.transform, false);
         SlimeController controller = slime.GetComponent<SlimeController>();
         controller.playerPhysics = slime.GetComponent<PlayerPhysics>();
+        // The collider the physics meets the slime by: immovable, as the slime's own step moves it.
+        slime.GetComponent<DPhysicsCircle>().radius = controller.playerPhysics.radius;
         controller.EquipPickups(SteamManager.instance != null ? SteamManager.instance.abilityIcons : null);
         controller.AbilityReadyIndicators = new AbilityReadyIndicator[3];
         for (int i = 0; i < 3; i++)

@@ -300,14 +300,14 @@ public partial class DPhysicsRoundedRect : DPhysicsCollider
     public Fix halfWidth = Fix.One, halfHeight = Fix.One / (Fix)2, radius = Fix.One / (Fix)4;
 
     internal override PhysicsBodyList List => DetPhysics.Get().roundedRects;
-    internal override RoundedRect Measure(int index)
+    internal override RoundedRect Measure(int index) => DetPhysics.Get().roundedRects.shapes[index] = Outline();
+    // The inner box where the simulation holds it, and the radius around it.
+    internal RoundedRect Outline()
     {
-        PhysicsBodyList<RoundedRect> list = DetPhysics.Get().roundedRects;
-        PhysicsBody body = list.physicsBodies[index];
         Fix scale = Scale, round = radius * scale;
-        return list.shapes[index] = new RoundedRect
+        return new RoundedRect
         {
-            center = body.position, rotation = body.rotation, radius = round,
+            center = position, rotation = rotation, radius = round,
             halfWidth = Fix.Max(Fix.Zero, halfWidth * scale - round), halfHeight = Fix.Max(Fix.Zero, halfHeight * scale - round),
         };
     }

@@ -185,7 +185,7 @@ public partial class DetPhysics
     }
 
     // Signed distance from p to the shape's outline, with the outward normal toward p and the nearest outline point.
-    static Fix Closest(RoundedRect shape, Vec2 p, out Vec2 normal, out Vec2 point)
+    internal static Fix Closest(RoundedRect shape, Vec2 p, out Vec2 normal, out Vec2 point)
     {
         Vec2 turn = new Vec2(shape.rotation);
         Vec2 local = Vec2.ComplexMul(p - shape.center, new Vec2(turn.x, -turn.y));

@@ -291,13 +291,15 @@ public partial class PlayerPhysics : MonoUpdatable
 {
     public Fix radius = Fix.One / (Fix)2;
     public Fix Speed = (Fix)20, jumpStrength = (Fix)40;
-    public Fix gravity_modifier = Fix.One, gravity_accel = (Fix)60, gravity_maxFallSpeed = (Fix)60;
+    // Each step gravity adds gravity_accel to the fall speed, less a drag of gravity_accel / gravity_maxFallSpeed of it: a fall settles just under gravity_maxFallSpeed.
+    public Fix gravity_modifier = Fix.One, gravity_accel = Fix.One, gravity_maxFallSpeed = (Fix)60;
     // Speed gained a second toward the input, speed lost a second without input, and the share of both in the air.
     public Fix acceleration = (Fix)400, braking = (Fix)400, airControl = Fix.One / (Fix)2;
     public Fix inverseMass01 = Fix.One;
     public Fix LocalPlatformPos;
     public Fix groundedSpeed { get; private set; }
     StickyRoundedRectangle ground;
+    void Awake() { Updater.RegisterUpdatable(this); }
     public PlayerBody GetPlayerBody() { return GetComponent<PlayerBody>(); }
     public bool IsGrounded() { return ground != null; }
     public StickyRoundedRectangle getAttachedGround() { return ground; }
@@ -307,22 +309,28 @@ public partial class PlayerPhysics : MonoUpdatable
     {
         PlayerBody body = GetPlayerBody();
         if (body == null || IsGrounded()) return;
-        Fix fall = body.externalVelocity.y - gravity_accel * gravity_modifier * simDeltaTime;
-        if (fall < -gravity_maxFallSpeed) fall = -gravity_maxFallSpeed;
-        body.externalVelocity = new Vec2(body.externalVelocity.x, fall);
+        Fix pull = gravity_accel * gravity_modifier, fall = body.selfImposedVelocity.y - pull;
+        body.selfImposedVelocity = new Vec2(body.selfImposedVelocity.x, fall - fall * (pull / gravity_maxFallSpeed));
     }
     Fix Accelerate(Fix current, Fix target, Fix simDeltaTime)
     {
         Fix step = (target == Fix.Zero ? braking : acceleration) * (IsGrounded() ? Fix.One : airControl) * simDeltaTime;
         return target > current ? Fix.Min(target, current + step) : Fix.Max(target, current - step);
     }
+    // The input's part: walking and jumping. The body moves in the step that follows.
     public void Move(Vec2 input, Fix simDeltaTime, bool jump)
     {
         PlayerBody body = GetPlayerBody();
         if (body == null) return;
         body.selfImposedVelocity = new Vec2(Accelerate(body.selfImposedVelocity.x, input.x * Speed, simDeltaTime), body.selfImposedVelocity.y);
         if (IsGrounded()) groundedSpeed = body.selfImposedVelocity.x;
-        if (jump && IsGrounded()) { UnGround(true, true); body.externalVelocity = new Vec2(body.externalVelocity.x, jumpStrength); }
+        if (jump && IsGrounded()) { UnGround(true, true); body.selfImposedVelocity = new Vec2(body.selfImposedVelocity.x, jumpStrength); }
+    }
+    // Each tick the body falls, moves, lands on the platform below it, and takes its collider along.
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        PlayerBody body = GetPlayerBody();
+        if (body == null) return;
         AddGravityFactor(simDeltaTime);
         Vec2 step = body.Velocity * simDeltaTime;
         ground = null;
@@ -333,6 +341,7 @@ public partial class PlayerPhysics : MonoUpdatable
             if (ground != null)
             {
                 step = new Vec2(step.x, hit.nearPos.y + radius - body.position.y);
+                body.selfImposedVelocity = new Vec2(body.selfImposedVelocity.x, Fix.Zero);
                 body.externalVelocity = new Vec2(body.externalVelocity.x, Fix.Zero);
                 LocalPlatformPos = body.position.x - hit.pp.fixTrans.position.x;
             }
@@ -340,6 +349,8 @@ public partial class PlayerPhysics : MonoUpdatable
         body.position = body.position + step;
         FixTransform anchor = GetComponent<FixTransform>();
         if (anchor != null) anchor.position = body.position;
+        DPhysicsCollider shape = GetComponent<DPhysicsCollider>();
+        if (shape != null) shape.position = body.position;
         if (!SceneBounds.IsInSceneBounds(body.position) || body.position.y < SceneBounds.WaterHeight)
         {
             PlayerCollision collision = GetComponent<PlayerCollision>();
@@ -348,9 +359,12 @@ public partial class PlayerPhysics : MonoUpdatable
     }
 }
 
-public partial class PlayerCollision : MonoBehaviour
+// Hears its body's contacts: each one goes through KillPlayerOnCollision.
+public partial class PlayerCollision : MonoBehaviour, ICollisionCallback
 {
     public bool IsInvulnerable;
+    void Awake() { DPhysicsCollider shape = GetComponent<DPhysicsCollider>(); if (shape != null) shape.RegisterCollisionCallback(this); }
+    void ICollisionCallback.OnCollide(CollisionInformation collision) { KillPlayerOnCollision(collision); }
     public bool killPlayer(int idOfKiller, bool isPlayerClone, bool forceKill, CauseOfDeath causeOfDeath)
     {
         if (IsInvulnerable && !forceKill) return false;
@@ -371,9 +385,13 @@ public partial class PlayerCollision : MonoBehaviour
         slime.gameObject.SetActive(false);
         return true;
     }
+    // A shot kills the player it touches, unless the player fired it and it may not hurt its owner; other contacts are harmless.
     public bool KillPlayerOnCollision(CollisionInformation collision)
     {
-        return killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, false, false, CauseOfDeath.Other);
+        Projectile shot = collision.colliderPP.fixTrans != null ? collision.colliderPP.fixTrans.GetComponent<Projectile>() : null;
+        SlimeController slime = GetComponent<SlimeController>();
+        if (shot == null || slime == null || (shot.ownerId == slime.playerNumber && !shot.canHurtOwner)) return false;
+        return killPlayer(shot.ownerId, false, false, CauseOfDeath.Other);
     }
     public SlimeController SpawnClone(Player player, SlimeController original, Vec2 position)
     {

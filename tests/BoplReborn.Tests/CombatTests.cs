@@ -202,7 +202,7 @@ public class CombatMatchTests
         // Half-second cooldowns, forms and statuses, and a Random Pool of two plug-in abilities.
         using var run = new PluginRun(PluginRun.Configured(
             "[Development.Abilities]\nAllowedRandomIds = reborn.seal, reborn.brake\n" + string.Concat(CombatCatalog.Kinds.Select(kind =>
-                $"[Development.Combat.{kind}]\nCooldownMs = 500\nDurationMs = {(kind is CombatKind.Kite or CombatKind.Porcupine or CombatKind.Bolas or CombatKind.Seal ? 500 : CombatBalance.Default(kind).Duration)}\n"))));
+                $"[Development.Combat.{kind}]\nCooldownMs = 500\nDurationMs = {(kind is CombatKind.Kite or CombatKind.Porcupine or CombatKind.Bolas or CombatKind.Seal or CombatKind.Pinball or CombatKind.Compass ? 500 : CombatBalance.Default(kind).Duration)}\n"))));
         SteamManager.instance.dlc.SetOwnedForTest(true);
         try
         {
@@ -233,24 +233,33 @@ public class CombatMatchTests
             Assert.Equal(new[] { "reborn.brake", "reborn.seal" }, Enumerable.Range(0, 20).Select(_ => RandomAbility.GetRandomAbilityPrefab(catalogue, catalogue).name).Distinct().OrderBy(n => n));
             Assert.All(Enumerable.Range(0, 5), _ => Assert.Equal("reborn.seal", RandomAbility.GetRandomAbilityPrefab(catalogue, catalogue, brake.sprite).name));
 
-            // The third player dies and drops the seal; the second walks over and takes it.
-            slimes[2].GetPlayerCollision().killPlayer(1, false, true, CauseOfDeath.Other);
+            var caster = players[0]; var slime = slimes[0];
+            void Press(int slot) { caster.buttons[slot] = true; run.Frames(1); caster.buttons[slot] = false; run.Frames(20); }
+            void Give(int slot, string id) { var entry = catalogue.sprites[catalogue.IndexOf(id)]; slime.AddAdditionalAbility(slot, entry.sprite, entry.associatedGameObject); }
+
+            // The first player's Pinball kills the third, who drops the seal; once the ball is spent the second walks over and takes it.
+            caster.aim = new Vec2(Fix.One, Fix.Zero);
+            Give(0, "reborn.pinball");
+            Press(0);
+            Assert.False(players[2].IsAlive);
+            run.Frames(15);
             players[1].move = new Vec2(-Fix.One, Fix.Zero);
             for (int frame = 0; frame < 60 && players[1].CurrentAbilities[0].name != "reborn.seal"; frame++) run.Frames(1);
+            players[1].move = Vec2.zero;
             Assert.Equal("reborn.seal", players[1].CurrentAbilities[0].name);
             Assert.Equal("seal-hud", slimes[1].AbilityReadyIndicators[0].GetSpriteRen().sprite.name);
 
-            // Bolas slows the hit player's input by its Strength, Seal blocks a ready slot; both run out.
-            Assert.True(DiagnosticSession.ApplyStatus(CombatKind.Bolas, players[0].Id, slimes[1], DiagnosticSession.Balance(CombatKind.Bolas), null!, null!, false));
-            Assert.False(DiagnosticSession.ApplyStatus(CombatKind.Bolas, players[0].Id, slimes[1], DiagnosticSession.Balance(CombatKind.Bolas), null!, null!, false));
-            Assert.False(DiagnosticSession.ApplyStatus(CombatKind.Seal, players[1].Id, slimes[1], DiagnosticSession.Balance(CombatKind.Seal), null!, null!, false));
-            Assert.True(DiagnosticSession.ApplyStatus(CombatKind.Seal, players[0].Id, slimes[1], DiagnosticSession.Balance(CombatKind.Seal), null!, null!, false));
+            // A Bolas shot slows the second player's walk by its Strength, a Seal shot blocks a ready slot; both run out.
+            Give(0, "reborn.bolas");
+            Press(0);
             players[1].move = new Vec2(Fix.One, Fix.Zero);
-            run.Frames(10); // the walk speeds up over a few ticks
+            run.Frames(10);
             Assert.Equal(8.0, (double)slimes[1].GetPlayerBody().selfImposedVelocity.x, 2);
-            Assert.Equal((false, true), (slimes[1].isAbilityCastable(0), slimes[1].isAbilityCastable(1)));
             players[1].move = Vec2.zero;
-            run.Frames(25);
+            Give(0, "reborn.seal");
+            Press(0);
+            Assert.Equal((false, true), (slimes[1].isAbilityCastable(0), slimes[1].isAbilityCastable(1)));
+            run.Frames(30);
             Assert.True(slimes[1].isAbilityCastable(0));
             players[1].move = new Vec2(Fix.One, Fix.Zero);
             run.Frames(10);
@@ -261,24 +270,29 @@ public class CombatMatchTests
             // sit on the aim: a moving platform, then a rock.
             var platform = Body(new Vec2((Fix)(-8.5), (Fix)(-1.5)), true);
             var rock = Body(new Vec2((Fix)(-10.5), (Fix)(-1.5)), false);
-            var caster = players[0]; var slime = slimes[0];
             run.Frames(60);
-            void Press(int slot) { caster.buttons[slot] = true; run.Frames(1); caster.buttons[slot] = false; run.Frames(20); }
             // Slip first, for Eraser to take off; Orbit after every aimed kind (it carries the rock off);
-            // the forms and the Hammer's recoil move the caster, so they come last.
-            foreach (var kind in CombatCatalog.Kinds.OrderBy(kind => kind switch { CombatKind.Slip or CombatKind.Eraser => -1, CombatKind.Orbit => 1, CombatKind.Kite or CombatKind.Porcupine => 2, CombatKind.Hammer => 3, _ => 0 }))
+            // the Compass lifts the caster, so the Kite starts in the air; the forms and the Hammer's recoil move the caster, so they come last.
+            foreach (var kind in CombatCatalog.Kinds.OrderBy(kind => kind switch { CombatKind.Slip or CombatKind.Eraser => -1, CombatKind.Orbit or CombatKind.Compass => 1, CombatKind.Kite or CombatKind.Porcupine => 2, CombatKind.Hammer => 3, _ => 0 }))
             {
                 var id = CombatBalance.Id(kind);
-                var entry = catalogue.sprites[catalogue.IndexOf(id)];
-                slime.AddAdditionalAbility(0, entry.sprite, entry.associatedGameObject);
+                Give(0, id);
                 Assert.Equal(id["reborn.".Length..] + "-hud", slime.AbilityReadyIndicators[0].GetSpriteRen().sprite.name);
                 bool shot = CombatBalance.IsStatusShot(kind) || kind is CombatKind.Pinball or CombatKind.Boomerang or CombatKind.Sawblade or CombatKind.Decoy;
-                caster.aim = shot ? new Vec2((Fix)(-3), (Fix)2) : new Vec2(-Fix.One, Fix.Zero);
+                // The Conveyor goes on the floor under the caster, the Compass pulls up.
+                caster.aim = shot ? new Vec2((Fix)(-3), (Fix)2) : kind switch { CombatKind.Conveyor => -Vec2.up, CombatKind.Compass => Vec2.up, _ => new Vec2(-Fix.One, Fix.Zero) };
                 if (kind == CombatKind.TimeDebt) Press(1); // a cooling slot to borrow
+                var from = slime.GetPos();
                 Press(0);
                 var ability = slime.GetComponentsInChildren<CombatAbility>(true).FirstOrDefault(a => a.Kind == kind);
                 if (ability == null)
-                    Assert.True(slime.GetComponentsInChildren<NativeSlimeForm>(true).Single(f => f.name.StartsWith(id)).gameObject.activeSelf, id);
+                {
+                    var form = slime.GetComponentsInChildren<NativeSlimeForm>(true).Single(f => f.name.StartsWith(id));
+                    // The form's own body moves each tick.
+                    var at = form.GetComponent<PlayerBody>().position;
+                    run.Frames(1);
+                    Assert.True(form.gameObject.activeSelf && at != form.GetComponent<PlayerBody>().position, id);
+                }
                 else if (CombatBalance.UsesRecast(kind))
                 {
                     Assert.True(ability.Active, id);
@@ -287,6 +301,14 @@ public class CombatMatchTests
                 // A refused cast hands the slot back at once; a cast one keeps it cooling.
                 if (kind != CombatKind.Rebound) Assert.False(slime.isAbilityReady(0), id);
                 if (shot) Assert.NotEmpty(kind == CombatKind.Decoy ? UnityEngine.Object.FindObjectsOfType<DecoyActor>() : UnityEngine.Object.FindObjectsOfType<PinballActor>());
+                if (kind == CombatKind.Compass) Assert.True(slime.GetPos().y > from.y + Fix.One);
+                if (kind == CombatKind.Conveyor)
+                {
+                    // A rock on the belt is driven along the floor.
+                    var load = Body(from + new Vec2((Fix)1.2, (Fix)(-0.1)), false).GetComponent<BoplBody>();
+                    run.Frames(10);
+                    Assert.True(load.velocity.x > Fix.One && load.velocity.y == Fix.Zero, load.velocity.ToString());
+                }
                 if (kind == CombatKind.Mirror)
                 {
                     // The mirror stands 1.5 to the caster's left, facing left: a shot reflects four times, then passes.

@@ -83,11 +83,11 @@ public class LocalMatchRulesTests
             physics.UnGround(false, false);
             physics.Move(-Right, Updater.SimDeltaTime, false);
             Near(-200.0 / 60, body.selfImposedVelocity.x);
-            // Gravity 60 falls at 30 a second.
+            // Half the gravity: 0.5 a step, less its drag of 0.5 / 60.
             physics.UnGround(false, false);
-            body.externalVelocity = Vec2.zero;
+            body.selfImposedVelocity = Vec2.zero;
             physics.AddGravityFactor(Updater.SimDeltaTime);
-            Near(-0.5, body.externalVelocity.y);
+            Near(-0.5 * 119 / 120, body.selfImposedVelocity.y);
 
             // Half the cooldown: a 1 s ability is ready 0.7 s into the round, and again 0.6 s after a cast.
             Assert.True(slimes[1].isAbilityReady(1));
