@@ -313,7 +313,8 @@ public partial class GameSessionHandler : MonoBehaviour
     [SerializeField] private Vec2[] teamSpawns = { new Vec2((Fix)(-6), Fix.Zero), new Vec2((Fix)6, Fix.Zero), new Vec2((Fix)(-2), Fix.Zero), new Vec2((Fix)2, Fix.Zero) };
     bool roundOver;
 
-    void Awake() { instance = this; }
+    // A round's handler loads only while a match goes on: it ticks, and has not ended.
+    void Awake() { instance = this; gameEnded = Updater.gameHasStopped = false; }
     void Start() { SpawnPlayers(); }
     public static bool HasGameEnded() { return gameEnded; }
     public void SpawnPlayers()
@@ -358,7 +359,8 @@ public partial class GameSessionHandler : MonoBehaviour
     {
         foreach (Player player in PlayerHandler.Get().PlayerList())
             if (player.GamesWon >= winsToEndGame) gameEnded = true;
-        if (gameEnded) return;
+        // An ended match stops: no more ticks, no more pickups.
+        if (gameEnded) { Updater.gameHasStopped = true; return; }
         GameSession.SetCurrentLevel(GameSession.NextLevel());
         LoadNextLevelScene();
     }
