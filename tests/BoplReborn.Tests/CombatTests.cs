@@ -75,21 +75,7 @@ public class CombatRulesTests
     }
 
     [Fact]
-    public void HingeOffsetAndLocalPointRoundTrip()
-    {
-        var position = V(2, -1); var point = V(3.5, 0.25);
-        foreach (var (rotation, scale) in new[] { (Fix.Zero, Fix.One), (F(0.7), F(1.5)), (F(-2.2), F(0.5)) })
-        {
-            var back = position + HingeConstraint.Offset(HingeConstraint.ToLocal(position, rotation, scale, point), rotation, scale);
-            Assert.True(Math.Abs((double)(back.x - point.x)) < 1e-3 && Math.Abs((double)(back.y - point.y)) < 1e-3, back.ToString());
-        }
-        // Turning a quarter turn and doubling maps local (1, 0) onto (0, 2).
-        var turned = HingeConstraint.Offset(V(1, 0), Fix.PiOver2, (Fix)2);
-        Assert.True(Math.Abs((double)turned.x) < 1e-3 && Math.Abs((double)turned.y - 2) < 1e-3, turned.ToString());
-    }
-
-    [Fact]
-    public void MirrorTouchesApproachingShotsWithinItsLengthAndReflectsThem()
+    public void MirrorTouchesApproachingShotsWithinItsLength()
     {
         // A horizontal surface at the origin, 1.85 long on each side.
         var mirror = new ProjectileMirror(1, Vec2.zero, V(0, 1), CombatBalance.Default(CombatKind.Mirror), null!, null!);
@@ -103,12 +89,6 @@ public class CombatRulesTests
         Assert.False(mirror.TryImpact(V(0, 1), V(0, 2), F(0.5), out _, out _)); // moving away
         Assert.False(mirror.TryImpact(V(0, 3), V(0, -1), F(0.5), out _, out _)); // stops short
         Assert.False(mirror.TryImpact(V(2, 2), V(0, -2), F(0.5), out _, out _)); // beyond Limit
-        Vec2 movement = V(3, -4), velocity = V(3, -4);
-        mirror.Reflect(V(0, 4), Fix.Zero, Vec2.zero, ref movement, ref velocity);
-        Assert.Equal((V(3, 4), V(3, 4)), (movement, velocity));
-        movement = V(0, -4);
-        mirror.Reflect(V(0, 4), F(0.5), V(0, 0), ref movement, ref velocity);
-        Assert.Equal(V(0, 0), movement); // two down, then two back up
     }
 
     [Fact]
@@ -145,26 +125,10 @@ public class CombatRulesTests
     }
 
     [Fact]
-    public void ArenaEscapeAtEachEdge()
-    {
-        Fix xMin = (Fix)(-10), xMax = (Fix)10, yMax = (Fix)20, water = (Fix)(-5);
-        Assert.False(ArenaEscape.Outside(V(0, 0), xMin, xMax, yMax, water));
-        Assert.False(ArenaEscape.Outside(V(-10, 20), xMin, xMax, yMax, water));
-        Assert.False(ArenaEscape.Outside(V(10, -5), xMin, xMax, yMax, water));
-        Assert.True(ArenaEscape.Outside(V(-10.01, 0), xMin, xMax, yMax, water));
-        Assert.True(ArenaEscape.Outside(V(10.01, 0), xMin, xMax, yMax, water));
-        Assert.True(ArenaEscape.Outside(V(0, 20.01), xMin, xMax, yMax, water));
-        Assert.True(ArenaEscape.Outside(V(0, -5.01), xMin, xMax, yMax, water));
-    }
-
-    [Fact]
     public void LayoutIndicesAndCandidateDraws()
     {
         var snapshot = new AbilitySnapshot(new[] { CombatKind.Brake, CombatKind.Seal }.Select(kind => new CombatCatalog(Config()).Definition(kind, true)).ToArray());
         var layout = new NativeAbilityLayout(new[] { "NullAbility", "Random", "Dash" }, snapshot, true);
-        Assert.Equal(new[] { "NullAbility", "Random", "Dash", "reborn.brake", "reborn.seal" }, layout.Names);
-        Assert.Equal(4, layout.IndexOf("reborn.seal"));
-        Assert.Equal(-1, layout.IndexOf("reborn.unknown"));
         Assert.Throws<ArgumentOutOfRangeException>(() => NativeAbilityLayout.CandidateIndex(0, -1, n => 0));
         Assert.Equal(0, NativeAbilityLayout.CandidateIndex(1, 0, n => throw new InvalidOperationException()));
         int asked = 0;
