@@ -1,4 +1,4 @@
-// Stand-in for the game: the match loop, its session, level bounds, platforms and pickups.
+// Stand-in for the game: the match loop, its session, level bounds, platforms, pickups, the ability spawner and sudden death.
 using System.Collections.Generic;
 using BoplFixedMath;
 using UnityEngine;
@@ -130,10 +130,11 @@ public partial class StickyRoundedRectangle : MonoUpdatable
     public DPhysicsRoundedRect DPhysicsShape() { return GetComponent<DPhysicsRoundedRect>(); }
     public BoplBody GetGroundBody() { return GetComponent<BoplBody>(); }
     Vec2 Center() { FixTransform fix = GetComponent<FixTransform>(); return fix != null ? fix.position : Vec2.zero; }
+    // The surface normal: from the nearest point of the inner box toward the position.
     public Vec2 currentNormal(Vec2 position)
     {
-        Vec2 away = position - Center();
-        return away == Vec2.zero ? Vec2.up : Vec2.NormalizedSafe(away);
+        DetPhysics.Closest(DPhysicsShape().Outline(), position, out Vec2 normal, out _);
+        return normal;
     }
     public Vec2 currentNormal(PlayerBody body) { return currentNormal(body.position); }
     public Vec2 forwardsDirection(PlayerBody body) { Vec2 n = currentNormal(body); return new Vec2(n.y, -n.x); }
@@ -177,6 +178,70 @@ public partial class DynamicAbilityPickup : MonoUpdatable
         if (icons == null || icons.sprites.Count == 0) return;
         NamedSprite pick = RandomAbility.GetRandomAbilityPrefab(icons, icons);
         InitPickup(pick.associatedGameObject, pick.sprite, Vec2.zero);
+    }
+
+    static DynamicAbilityPickup template;
+
+    // The pickup every slime drops, kept as an asset under an inactive holder.
+    internal static DynamicAbilityPickup Template()
+    {
+        if (template != null) return template;
+        GameObject assets = new GameObject("PickupPrefabs");
+        assets.SetActive(false);
+        Object.DontDestroyOnLoad(assets);
+        GameObject pickup = new GameObject("AbilityPickup", typeof(FixTransform));
+        pickup.transform.SetParent(assets.transform, false);
+        new GameObject("Icon", typeof(SpriteRenderer)).transform.SetParent(pickup.transform, false);
+        return template = pickup.AddComponent<DynamicAbilityPickup>();
+    }
+
+    void Awake() { Updater.RegisterUpdatable(this); }
+
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        Vec2 position = GetComponent<FixTransform>().position;
+        foreach (SlimeController slime in FindObjectsOfType<SlimeController>())
+        {
+            Player player = PlayerHandler.Get().GetPlayer(slime.playerNumber);
+            if (player == null || !player.IsAlive || !slime.HasSpawned || slime.isAbilitylessClone || Vec2.SqrMagnitude(slime.GetPos() - position) > Fix.One) continue;
+            // A free slot takes the ability; with all three full it replaces the first.
+            slime.AddAdditionalAbility(player.CurrentAbilities.Count < 3 ? player.CurrentAbilities.Count : 0, abilityIcon, abilityPrefab);
+            Updater.DestroyFix(gameObject);
+            return;
+        }
+    }
+}
+
+// Drops a random ability at its place every interval.
+public partial class AbilitySpawner : MonoUpdatable
+{
+    public Fix spawnInterval = (Fix)8;
+    Fix elapsed;
+
+    void Awake() { Updater.RegisterUpdatable(this); }
+
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        if ((elapsed += simDeltaTime) < spawnInterval) return;
+        elapsed = Fix.Zero;
+        NamedSpriteList icons = SteamManager.instance != null ? SteamManager.instance.abilityIcons : null;
+        if (icons == null || icons.sprites.Count < 3) return;
+        NamedSprite pick = RandomAbility.GetRandomAbilityPrefab(icons, icons);
+        FixTransform.InstantiateFixed(DynamicAbilityPickup.Template(), GetComponent<FixTransform>().position, Fix.Zero).InitPickup(pick.associatedGameObject, pick.sprite, Vec2.zero);
+    }
+}
+
+// Once a round has lasted startTime seconds, the water rises until the last players drown.
+public partial class SuddenDeath : MonoUpdatable
+{
+    public Fix startTime = (Fix)90, riseSpeed = (Fix)4;
+    Fix elapsed;
+
+    void Awake() { Updater.RegisterUpdatable(this); }
+
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        if ((elapsed += simDeltaTime) >= startTime) SceneBounds.WaterHeight += riseSpeed * simDeltaTime;
     }
 }
 
@@ -248,7 +313,8 @@ public partial class GameSessionHandler : MonoBehaviour
     [SerializeField] private Vec2[] teamSpawns = { new Vec2((Fix)(-6), Fix.Zero), new Vec2((Fix)6, Fix.Zero), new Vec2((Fix)(-2), Fix.Zero), new Vec2((Fix)2, Fix.Zero) };
     bool roundOver;
 
-    void Awake() { instance = this; }
+    // A round's handler loads only while a match goes on: it ticks, and has not ended.
+    void Awake() { instance = this; gameEnded = Updater.gameHasStopped = false; }
     void Start() { SpawnPlayers(); }
     public static bool HasGameEnded() { return gameEnded; }
     public void SpawnPlayers()
@@ -293,7 +359,8 @@ public partial class GameSessionHandler : MonoBehaviour
     {
         foreach (Player player in PlayerHandler.Get().PlayerList())
             if (player.GamesWon >= winsToEndGame) gameEnded = true;
-        if (gameEnded) return;
+        // An ended match stops: no more ticks, no more pickups.
+        if (gameEnded) { Updater.gameHasStopped = true; return; }
         GameSession.SetCurrentLevel(GameSession.NextLevel());
         LoadNextLevelScene();
     }
@@ -318,13 +385,15 @@ static partial class SlimeFactory
 {
     internal static GameObject Create(Vec2 position)
     {
-        GameObject slime = new GameObject("Player", typeof(FixTransform), typeof(PlayerBody), typeof(PlayerPhysics), typeof(PlayerCollision), typeof(SlimeController));
+        GameObject slime = new GameObject("Player", typeof(FixTransform), typeof(PlayerBody), typeof(PlayerPhysics), typeof(DPhysicsCircle), typeof(PlayerCollision), typeof(SlimeController));
         GameObject face = new GameObject("Sprite", typeof(SpriteRenderer));
         face.transform.SetParent(slime.transform, false);
         face.GetComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
         new GameObject("SlimeTrailBlob", typeof(SpriteRenderer), typeof(SlimeTrailHandler)).transform.SetParent(slime.transform, false);
         SlimeController controller = slime.GetComponent<SlimeController>();
         controller.playerPhysics = slime.GetComponent<PlayerPhysics>();
+        // The collider the physics meets the slime by: immovable, as the slime's own step moves it.
+        slime.GetComponent<DPhysicsCircle>().radius = controller.playerPhysics.radius;
         controller.EquipPickups(SteamManager.instance != null ? SteamManager.instance.abilityIcons : null);
         controller.AbilityReadyIndicators = new AbilityReadyIndicator[3];
         for (int i = 0; i < 3; i++)
