@@ -63,7 +63,7 @@ internal static class CombatArt
             CombatKind.Hammer => Load("impact-world", 100, scope),
             _ => CombatBalance.IsStatusShot(kind) ? Load(name + "-burst", 100, scope) : null
         };
-        // Mark exists only for status shots and Trail only for Hammer; callers must accept null in
+        // Mark exists only for status shots and Signal only for Hammer; callers must accept null in
         // both.
         return (
             icon,

@@ -170,7 +170,7 @@ internal sealed partial class DiagnosticSession : IDisposable
         private static void FreezePool()
         {
             var session = current;
-            // The pool is frozen once per round (PreLevelLoad clears it); later calls keep the first candidate set.
+            // The pool is frozen once per session; later calls keep the first candidate set.
             if (!CanCast || session?.catalog == null || session.candidates is not null) return;
             var nativeLayout = session.layout;
             // The first two layout entries never enter the pool, matching the indices 0 and 1 that

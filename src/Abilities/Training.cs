@@ -118,7 +118,7 @@ namespace BoplReborn.Abilities
         /// Only dynamic, non-composite bodies whose inverse mass lies between the two bounds may
         /// take part; this is rechecked every tick through Active.
         /// </summary>
-        internal static bool Eligible(PhysicsParent target) { return PhysicsExpansion.Dynamic(target, false) && target.monobehaviourCollider.inverseMass >= CombatCatalog.Fixed(25) && target.monobehaviourCollider.inverseMass <= (Fix)10L && !target.monobehaviourCollider.GetBody().IsComposite(); }
+        internal static bool Eligible(PhysicsParent target) { return PhysicsExpansion.Dynamic(target, false) && target.monobehaviourCollider.inverseMass >= CombatCatalog.Fixed(25) && target.monobehaviourCollider.inverseMass <= 10L && !target.monobehaviourCollider.GetBody().IsComposite(); }
         internal bool Touches(IPhysicsCollider body) { return donor.monobehaviourCollider == body || receiver.monobehaviourCollider == body; }
         /// <summary>
         /// The transfer stops once time runs out, either body stops qualifying, or the owner is not
@@ -128,7 +128,7 @@ namespace BoplReborn.Abilities
         internal bool Step(Fix step)
         {
             if (!Active) return false;
-            Vec2 center = (donor.monobehaviourCollider.position + receiver.monobehaviourCollider.position) / (Fix)2;
+            Vec2 center = (donor.monobehaviourCollider.position + receiver.monobehaviourCollider.position) / 2;
             // The timer runs at the owner's fixed step times the local object time scale at the
             // midpoint.
             remaining -= GameTime.FixedDeltaTime(Owner, step) * DiagnosticSession.ObjectTimerScale(center);
@@ -236,11 +236,11 @@ namespace BoplReborn.Abilities
             remaining -= delta; if (remaining <= Fix.Zero) { Leave(); return; }
             if (kind == CombatKind.Porcupine || physics.IsGrounded()) { physics.Move(alive.InputVector(), step, true); return; }
             // Airborne: steer the horizontal velocity toward the input direction.
-            var input = alive.InputVector().x; if (input != Fix.Zero) facingRight = input > Fix.Zero;
+            var input = alive.InputVector().x; if (input != 0) facingRight = input > 0;
             // Horizontal speed moves toward input times 7, changing by at most 12 times delta per
             // tick. Example: from rest with input 1 and delta 0.02 it gains 0.24 per tick,
             // reaching 7 after about 29 ticks.
-            Fix target = input * (Fix)7, maximum = (Fix)12 * delta; var velocity = body.selfImposedVelocity;
+            Fix target = input * 7, maximum = (Fix)12 * delta; var velocity = body.selfImposedVelocity;
             velocity.x += CombatAbility.Clamp(target - velocity.x, -maximum, maximum); body.selfImposedVelocity = velocity;
         }
         internal Fix GlideGravity { get { return CombatCatalog.Fixed(DiagnosticSession.Balance(CombatKind.Kite).Strength); } }
@@ -279,7 +279,7 @@ namespace BoplReborn.Abilities
             // parent.
             return hit.hierarchyNumber != 0 && transform != null && !transform.IsDestroyed
                 && body != null && body.initHasBeenCalled && !body.IsDestroyed && body.inverseMass > Fix.Zero
-                && transform.GetComponentInParent<PlayerCollision>() == null && (!small || (transform.Scale <= (Fix)2
+                && transform.GetComponentInParent<PlayerCollision>() == null && (!small || (transform.Scale <= 2
                     && transform.GetComponentInParent<StickyRoundedRectangle>() == null && transform.GetComponentInParent<BoplBody>() != null));
         }
         /// <summary>Steers a body along a circle of the given radius around the center.</summary>
@@ -292,7 +292,7 @@ namespace BoplReborn.Abilities
             // The desired change combines carried velocity, a tangential speed of 10 and a pull of
             // 3 per unit of radius error, minus current velocity. Example: distance 5 on radius 3
             // pulls inward by 6.
-            Vec2 desired = velocity + tangent * (Fix)10 - radial * ((Vec2.Magnitude(offset) - radius) * (Fix)3) - shape.velocity;
+            Vec2 desired = velocity + tangent * 10 - radial * ((Vec2.Magnitude(offset) - radius) * 3) - shape.velocity;
             // Each step's correction is capped at maxCorrection times step.
             Fix correction = CombatAbility.Clamp(Vec2.Magnitude(desired) * acceleration * step, Fix.Zero, maxCorrection * step);
             shape.velocity += Vec2.NormalizedSafe(desired) * correction;
@@ -302,10 +302,10 @@ namespace BoplReborn.Abilities
             Vec2 between = second.position - first.position; Fix distance = Vec2.Magnitude(between);
             // The spring breaks past three times rest plus 2, for example beyond 14 for rest 4. At
             // zero distance there is no direction, so it stays but pushes nothing.
-            if (distance > rest * (Fix)3 + (Fix)2) return false; if (distance == Fix.Zero) return true;
+            if (distance > rest * 3 + 2) return false; if (distance == Fix.Zero) return true;
             Vec2 direction = between / distance; Fix closing = Vec2.Dot(second.velocity - first.velocity, direction);
             // Closing speed times 2 damps the spring; the total is clamped to plus or minus cap.
-            Fix force = CombatAbility.Clamp((distance - rest) * strength + closing * (Fix)2, -cap, cap); Vec2 impulse = direction * (force * step);
+            Fix force = CombatAbility.Clamp((distance - rest) * strength + closing * 2, -cap, cap); Vec2 impulse = direction * (force * step);
             // Equal and opposite impulses, each scaled by inverse mass, so a stretched spring
             // pulls the ends together.
             first.velocity += impulse * first.inverseMass; second.velocity -= impulse * second.inverseMass; return true;
@@ -334,7 +334,7 @@ namespace BoplReborn.Abilities
             var player = PlayerHandler.Get(); if (player == null || player.GetPlayer(Owner)?.IsAlive != true || !PhysicsExpansion.Dynamic(first, false) || !PhysicsExpansion.Dynamic(second, false)) return false;
             // With no time passing the link stays but nothing is stepped.
             Fix delta = GameTime.FixedDeltaTime(Owner, step); if (delta <= Fix.Zero) return true;
-            var center = (first.monobehaviourCollider.position + second.monobehaviourCollider.position) / (Fix)2; remaining -= delta * DiagnosticSession.ObjectTimerScale(center);
+            var center = (first.monobehaviourCollider.position + second.monobehaviourCollider.position) / 2; remaining -= delta * DiagnosticSession.ObjectTimerScale(center);
             // A momentum link applies no spring and ends only on timeout; a spring link also ends
             // when Spring reports it broke.
             return remaining > Fix.Zero && (sharesMomentum || PhysicsExpansion.Spring(first.monobehaviourCollider, second.monobehaviourCollider, rest, strength, cap, delta));

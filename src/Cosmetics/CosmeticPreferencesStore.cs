@@ -14,13 +14,13 @@ internal sealed class CosmeticPreferencesStore
 {
     readonly string path;
 
-    public CosmeticPreferencesStore(string path) => this.path = path;
+    internal CosmeticPreferencesStore(string path) => this.path = path;
 
     /// <summary>
     /// A missing file gives the defaults. A file with any line that does not parse also gives the
     /// defaults, with invalid set, so nothing half-read is used.
     /// </summary>
-    public CosmeticPreferences Load(out bool invalid)
+    internal CosmeticPreferences Load(out bool invalid)
     {
         invalid = false;
         if (!File.Exists(path))
@@ -67,7 +67,7 @@ internal sealed class CosmeticPreferencesStore
     }
 
     // IOException and UnauthorizedAccessException reach the caller.
-    public void Save(CosmeticPreferences value)
+    internal void Save(CosmeticPreferences value)
     {
         var lines = new List<string>();
         for (int seat = 0; seat < value.Personal.Length; seat++)

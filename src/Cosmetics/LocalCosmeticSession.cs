@@ -10,13 +10,13 @@ internal sealed class LocalCosmeticSession
 {
     readonly Dictionary<int, (uint Color, int? Source)> choices = new();
 
-    public bool Active { get; private set; }
+    internal bool Active { get; private set; }
 
     /// <summary>
     /// players pairs each player number with its lobby seat; the seat's saved colour id becomes the
     /// player's choice. Classic preferences start a session with no personal colours.
     /// </summary>
-    public void Begin(IEnumerable<(int Player, int Seat)> players, CosmeticPreferences preferences)
+    internal void Begin(IEnumerable<(int Player, int Seat)> players, CosmeticPreferences preferences)
     {
         Clear();
         foreach (var (player, seat) in players)
@@ -29,7 +29,7 @@ internal sealed class LocalCosmeticSession
     /// Online, only presets count: they are the only ids that reach every peer, so each machine
     /// paints the same players the same way. An empty id means no choice.
     /// </summary>
-    public void BeginOnline(IEnumerable<(int Id, string ColorId)> players)
+    internal void BeginOnline(IEnumerable<(int Id, string ColorId)> players)
     {
         Clear();
         foreach (var (player, id) in players)
@@ -51,10 +51,10 @@ internal sealed class LocalCosmeticSession
     /// <summary>
     /// skipVanilla leaves out choices backed by a vanilla slot, skipRgb presets and custom colours.
     /// </summary>
-    public bool TryChoice(int player, bool skipVanilla, bool skipRgb, out (uint Color, int? Source) choice) =>
+    internal bool TryChoice(int player, bool skipVanilla, bool skipRgb, out (uint Color, int? Source) choice) =>
         choices.TryGetValue(player, out choice) && !(skipVanilla && choice.Source != null) && !(skipRgb && choice.Source == null);
 
-    public void Clear()
+    internal void Clear()
     {
         choices.Clear();
         Active = false;

@@ -95,7 +95,7 @@ internal sealed class TickTraceModule : IRebornModule
     public void Dispose()
     {
         if (active == this) active = null;
-        harmony.UnpatchAll(harmony.Id);
+        harmony.UnpatchSelf();
         trace?.Dispose();
         trace = null;
     }

@@ -22,7 +22,7 @@ internal sealed class CosmeticPanel : MonoBehaviour
     readonly Dictionary<Image, (Material Original, Material Painted)> painted = new();
     SelectColor focus;
 
-    public void Setup(CosmeticsModule owner)
+    internal void Setup(CosmeticsModule owner)
     {
         module = owner;
         picks = owner.Preferences.Personal.ToArray();
@@ -36,7 +36,7 @@ internal sealed class CosmeticPanel : MonoBehaviour
     /// Handled unless the seat is unknown, the game has no colours, or Classic keeps the game's own
     /// cycling. A vanilla pick is also selected on the game's selector, so the game's state agrees.
     /// </summary>
-    public bool MoveColor(SelectColor selector, bool forward)
+    internal bool MoveColor(SelectColor selector, bool forward)
     {
         int seat = Seat(selector);
         if (seat < 0 || selector.playerColors == null || module.Preferences.Classic)
@@ -66,7 +66,7 @@ internal sealed class CosmeticPanel : MonoBehaviour
     /// Shows the seat's pick: a vanilla pick through the game's own selection, a preset or custom
     /// colour on a painted copy of the selected material.
     /// </summary>
-    public void RefreshInline(SelectColor selector)
+    internal void RefreshInline(SelectColor selector)
     {
         int seat = Seat(selector);
         if (seat < 0)
@@ -109,7 +109,7 @@ internal sealed class CosmeticPanel : MonoBehaviour
     /// Saves the picks when they differ from the preferences. A copy is saved, so a failed write
     /// leaves the module's preferences as they were, and the next save tries again.
     /// </summary>
-    public void SaveInlinePicks()
+    internal void SaveInlinePicks()
     {
         if (module == null || module.Preferences.Personal.SequenceEqual(picks))
             return;
@@ -143,7 +143,7 @@ internal sealed class CosmeticPanel : MonoBehaviour
         }
     }
 
-    public void Remove()
+    internal void Remove()
     {
         foreach (Image image in painted.Keys.ToArray())
             Release(image);

@@ -19,7 +19,7 @@ namespace BoplFixedMath
 
         static Fix Saturate(Int128 raw) => FromRaw(raw > long.MaxValue ? long.MaxValue : raw < long.MinValue ? long.MinValue : (long)raw);
 
-        public static explicit operator Fix(long value) => FromRaw(value << 32);
+        public static implicit operator Fix(long value) => FromRaw(value << 32);
         public static explicit operator Fix(double value) => FromRaw((long)Math.Round(value * 4294967296.0));
         public static explicit operator double(Fix value) => value.m_rawValue / 4294967296.0;
         public static explicit operator float(Fix value) => (float)(value.m_rawValue / 4294967296.0);
