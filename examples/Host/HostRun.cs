@@ -22,7 +22,10 @@ public static class HostRun
     static string standInBuild = "";
 
     // A test may leave some stand-in plug-ins out, as a player who never installed them.
-    public static void Start(string runFolder, params string[] leaveOut)
+    public static void Start(string runFolder, params string[] leaveOut) => Start(runFolder, null, leaveOut);
+
+    // A test may also lay out another game build than the stand-in's, as a player on another version.
+    public static void Start(string runFolder, string? gameBuild, string[] leaveOut)
     {
         var managed = Path.Combine(runFolder, "Game_Data", "Managed");
         Directory.CreateDirectory(managed);
@@ -30,7 +33,7 @@ public static class HostRun
         var plugins = Path.Combine(runFolder, "BepInEx", "plugins");
         Directory.CreateDirectory(plugins);
         var game = typeof(GameSessionHandler).Assembly.Location;
-        File.Copy(game, Path.Combine(managed, "Assembly-CSharp.dll"), true);
+        File.Copy(gameBuild ?? game, Path.Combine(managed, "Assembly-CSharp.dll"), true);
         foreach (var plugin in Plugins.Except(leaveOut)) File.Copy(Path.Combine(AppContext.BaseDirectory, plugin), Path.Combine(plugins, plugin), true);
         Application.dataPath = Path.Combine(runFolder, "Game_Data");
         Paths.SetRoot(runFolder);

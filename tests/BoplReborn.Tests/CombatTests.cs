@@ -168,134 +168,130 @@ public class CombatMatchTests
             "[Development.Abilities]\nAllowedRandomIds = reborn.seal, reborn.brake\n" + string.Concat(CombatCatalog.Kinds.Select(kind =>
                 $"[Development.Combat.{kind}]\nCooldownMs = 500\nDurationMs = {(kind is CombatKind.Kite or CombatKind.Porcupine or CombatKind.Bolas or CombatKind.Seal or CombatKind.Pinball or CombatKind.Compass ? 500 : CombatBalance.Default(kind).Duration)}\n"))));
         SteamManager.instance.dlc.SetOwnedForTest(true);
-        try
+        GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
+        run.Frames(2);
+        var boxes = UnityEngine.Object.FindObjectsOfType<CharacterSelectHandler>()[0].characterSelectBoxes;
+        var catalogue = boxes[0].abilityGrid.abilityIcons;
+        Assert.Equal(31 + 27, catalogue.sprites.Count);
+        void Choose(CharacterSelectBox box, int slot, int index) { box.SetSelected(slot); box.EnterAbilityGrid(); box.CloseAbilityGrid(index); }
+        for (int seat = 0; seat < 3; seat++)
         {
-            GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
-            run.Frames(2);
-            var boxes = UnityEngine.Object.FindObjectsOfType<CharacterSelectHandler>()[0].characterSelectBoxes;
-            var catalogue = boxes[0].abilityGrid.abilityIcons;
-            Assert.Equal(31 + 27, catalogue.sprites.Count);
-            void Choose(CharacterSelectBox box, int slot, int index) { box.SetSelected(slot); box.EnterAbilityGrid(); box.CloseAbilityGrid(index); }
-            for (int seat = 0; seat < 3; seat++)
-            {
-                boxes[seat].OnEnterSelect();
-                Choose(boxes[seat], 1, catalogue.IndexOf(seat == 2 ? "reborn.seal" : "reborn.brake"));
-                // The third player carries the seal alone.
-                for (int slot = 2; seat == 2 && slot < 4; slot++) Choose(boxes[seat], slot, 0);
-                boxes[seat].OnEnterReady();
-            }
-            run.Frames(3);
-            CharacterSelectHandler.TryStartGame();
-            run.Frames(30);
-            Assert.Equal("Level1", SceneManager.GetActiveScene().name);
-            var players = PlayerHandler.Get().PlayerList();
-            var slimes = players.Select(p => UnityEngine.Object.FindObjectsOfType<SlimeController>().First(s => s.playerNumber == p.Id)).ToArray();
-            Assert.Equal("reborn.brake", players[0].CurrentAbilities[0].name);
-
-            // Random draws come from the frozen pool, and avoid the sprite they are given.
-            var brake = catalogue.sprites[catalogue.IndexOf("reborn.brake")];
-            Assert.Equal(new[] { "reborn.brake", "reborn.seal" }, Enumerable.Range(0, 20).Select(_ => RandomAbility.GetRandomAbilityPrefab(catalogue, catalogue).name).Distinct().OrderBy(n => n));
-            Assert.All(Enumerable.Range(0, 5), _ => Assert.Equal("reborn.seal", RandomAbility.GetRandomAbilityPrefab(catalogue, catalogue, brake.sprite).name));
-
-            var caster = players[0]; var slime = slimes[0];
-            void Press(int slot) { caster.buttons[slot] = true; run.Frames(1); caster.buttons[slot] = false; run.Frames(20); }
-            void Give(int slot, string id) { var entry = catalogue.sprites[catalogue.IndexOf(id)]; slime.AddAdditionalAbility(slot, entry.sprite, entry.associatedGameObject); }
-
-            // The first player's Pinball kills the third, who drops the seal; once the ball is spent the second walks over and takes it.
-            caster.aim = new Vec2(Fix.One, Fix.Zero);
-            Give(0, "reborn.pinball");
-            Press(0);
-            Assert.False(players[2].IsAlive);
-            run.Frames(15);
-            players[1].move = new Vec2(-Fix.One, Fix.Zero);
-            for (int frame = 0; frame < 60 && players[1].CurrentAbilities[0].name != "reborn.seal"; frame++) run.Frames(1);
-            players[1].move = Vec2.zero;
-            Assert.Equal("reborn.seal", players[1].CurrentAbilities[0].name);
-            Assert.Equal("seal-hud", slimes[1].AbilityReadyIndicators[0].GetSpriteRen().sprite.name);
-
-            // A Bolas shot slows the second player's walk by its Strength, a Seal shot blocks a ready slot; both run out.
-            Give(0, "reborn.bolas");
-            Press(0);
-            players[1].move = new Vec2(Fix.One, Fix.Zero);
-            run.Frames(10);
-            Assert.Equal(8.0, (double)slimes[1].GetPlayerBody().selfImposedVelocity.x, 2);
-            players[1].move = Vec2.zero;
-            Give(0, "reborn.seal");
-            Press(0);
-            Assert.Equal((false, true), (slimes[1].isAbilityCastable(0), slimes[1].isAbilityCastable(1)));
-            run.Frames(30);
-            Assert.True(slimes[1].isAbilityCastable(0));
-            players[1].move = new Vec2(Fix.One, Fix.Zero);
-            run.Frames(10);
-            Assert.Equal(20.0, (double)slimes[1].GetPlayerBody().selfImposedVelocity.x, 2);
-            players[1].move = Vec2.zero;
-
-            // Each kind, picked up into the first slot, shows its HUD sprite and is cast; the targets
-            // sit on the aim: a moving platform, then a rock.
-            var platform = Body(new Vec2((Fix)(-8.5), (Fix)(-1.5)), true);
-            var rock = Body(new Vec2((Fix)(-10.5), (Fix)(-1.5)), false);
-            run.Frames(60);
-            // Slip first, for Eraser to take off; Orbit after every aimed kind (it carries the rock off);
-            // the Compass lifts the caster, so the Kite starts in the air; the forms and the Hammer's recoil move the caster, so they come last.
-            foreach (var kind in CombatCatalog.Kinds.OrderBy(kind => kind switch { CombatKind.Slip or CombatKind.Eraser => -1, CombatKind.Orbit or CombatKind.Compass => 1, CombatKind.Kite or CombatKind.Porcupine => 2, CombatKind.Hammer => 3, _ => 0 }))
-            {
-                var id = CombatBalance.Id(kind);
-                Give(0, id);
-                Assert.Equal(id["reborn.".Length..] + "-hud", slime.AbilityReadyIndicators[0].GetSpriteRen().sprite.name);
-                bool shot = CombatBalance.IsStatusShot(kind) || kind is CombatKind.Pinball or CombatKind.Boomerang or CombatKind.Sawblade or CombatKind.Decoy;
-                // The Conveyor goes on the floor under the caster, the Compass pulls up.
-                caster.aim = shot ? new Vec2((Fix)(-3), (Fix)2) : kind switch { CombatKind.Conveyor => -Vec2.up, CombatKind.Compass => Vec2.up, _ => new Vec2(-Fix.One, Fix.Zero) };
-                if (kind == CombatKind.TimeDebt) Press(1); // a cooling slot to borrow
-                var from = slime.GetPos();
-                Press(0);
-                var ability = slime.GetComponentsInChildren<CombatAbility>(true).FirstOrDefault(a => a.Kind == kind);
-                if (ability == null)
-                {
-                    var form = slime.GetComponentsInChildren<NativeSlimeForm>(true).Single(f => f.name.StartsWith(id));
-                    // The form's own body moves each tick.
-                    var at = form.GetComponent<PlayerBody>().position;
-                    run.Frames(1);
-                    Assert.True(form.gameObject.activeSelf && at != form.GetComponent<PlayerBody>().position, id);
-                }
-                else if (CombatBalance.UsesRecast(kind))
-                {
-                    Assert.True(ability.Active, id);
-                    if (kind != CombatKind.Rebound) { Press(0); Assert.False(ability.Active, id); }
-                }
-                // A refused cast hands the slot back at once; a cast one keeps it cooling.
-                if (kind != CombatKind.Rebound) Assert.False(slime.isAbilityReady(0), id);
-                if (shot) Assert.NotEmpty(kind == CombatKind.Decoy ? UnityEngine.Object.FindObjectsOfType<DecoyActor>() : UnityEngine.Object.FindObjectsOfType<PinballActor>());
-                if (kind == CombatKind.Compass) Assert.True(slime.GetPos().y > from.y + Fix.One);
-                if (kind == CombatKind.Conveyor)
-                {
-                    // A rock on the belt is driven along the floor.
-                    var load = Body(from + new Vec2((Fix)1.2, (Fix)(-0.1)), false).GetComponent<BoplBody>();
-                    run.Frames(10);
-                    Assert.True(load.velocity.x > Fix.One && load.velocity.y == Fix.Zero, load.velocity.ToString());
-                }
-                if (kind == CombatKind.Mirror)
-                {
-                    // The mirror stands 1.5 to the caster's left, facing left: a shot reflects four times, then passes.
-                    var parent = new PhysicsParent { fixTrans = new GameObject("shot", typeof(FixTransform), typeof(Projectile)).GetComponent<FixTransform>(), hierarchyNumber = 999 };
-                    var bounces = Enumerable.Range(0, 5).Count(_ =>
-                    {
-                        Vec2 movement = new Vec2((Fix)2, Fix.Zero), velocity = movement;
-                        DiagnosticSession.ReflectProjectile(parent, new Circle { center = new Vec2((Fix)(-9), (Fix)(-1.5)), radius = (Fix)0.4 }, ref movement, ref velocity);
-                        return velocity.x < Fix.Zero;
-                    });
-                    Assert.Equal(4, bounces);
-                }
-                run.Frames(15);
-            }
-            Assert.True(caster.IsAlive);
-            Assert.DoesNotContain("combat_cast_failed", run.Log);
-            // A hinge holds for its duration (0.09 s: five ticks), and never for a player who is gone.
-            HingeConstraint Pin(int owner) => new(owner, platform.GetComponent<DPhysicsRoundedRect>().GetPhysicsParent(), Vec2.zero,
-                new RaycastInformation { pp = rock.GetComponent<DPhysicsCircle>().GetPhysicsParent(), nearPos = rock.GetComponent<BoplBody>().position }, new CombatBalance(100, 90, 1000, 1000, 0), null!);
-            var pin = Pin(caster.Id);
-            Assert.Equal(5, Enumerable.Range(0, 30).TakeWhile(_ => pin.Step(Updater.SimDeltaTime)).Count());
-            Assert.False(Pin(players[2].Id).Step(Updater.SimDeltaTime));
+            boxes[seat].OnEnterSelect();
+            Choose(boxes[seat], 1, catalogue.IndexOf(seat == 2 ? "reborn.seal" : "reborn.brake"));
+            // The third player carries the seal alone.
+            for (int slot = 2; seat == 2 && slot < 4; slot++) Choose(boxes[seat], slot, 0);
+            boxes[seat].OnEnterReady();
         }
-        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+        run.Frames(3);
+        CharacterSelectHandler.TryStartGame();
+        run.Frames(30);
+        Assert.Equal("Level1", SceneManager.GetActiveScene().name);
+        var players = PlayerHandler.Get().PlayerList();
+        var slimes = players.Select(p => UnityEngine.Object.FindObjectsOfType<SlimeController>().First(s => s.playerNumber == p.Id)).ToArray();
+        Assert.Equal("reborn.brake", players[0].CurrentAbilities[0].name);
+
+        // Random draws come from the frozen pool, and avoid the sprite they are given.
+        var brake = catalogue.sprites[catalogue.IndexOf("reborn.brake")];
+        Assert.Equal(new[] { "reborn.brake", "reborn.seal" }, Enumerable.Range(0, 20).Select(_ => RandomAbility.GetRandomAbilityPrefab(catalogue, catalogue).name).Distinct().OrderBy(n => n));
+        Assert.All(Enumerable.Range(0, 5), _ => Assert.Equal("reborn.seal", RandomAbility.GetRandomAbilityPrefab(catalogue, catalogue, brake.sprite).name));
+
+        var caster = players[0]; var slime = slimes[0];
+        void Press(int slot) { caster.buttons[slot] = true; run.Frames(1); caster.buttons[slot] = false; run.Frames(20); }
+        void Give(int slot, string id) { var entry = catalogue.sprites[catalogue.IndexOf(id)]; slime.AddAdditionalAbility(slot, entry.sprite, entry.associatedGameObject); }
+
+        // The first player's Pinball kills the third, who drops the seal; once the ball is spent the second walks over and takes it.
+        caster.aim = new Vec2(Fix.One, Fix.Zero);
+        Give(0, "reborn.pinball");
+        Press(0);
+        Assert.False(players[2].IsAlive);
+        run.Frames(15);
+        players[1].move = new Vec2(-Fix.One, Fix.Zero);
+        for (int frame = 0; frame < 60 && players[1].CurrentAbilities[0].name != "reborn.seal"; frame++) run.Frames(1);
+        players[1].move = Vec2.zero;
+        Assert.Equal("reborn.seal", players[1].CurrentAbilities[0].name);
+        Assert.Equal("seal-hud", slimes[1].AbilityReadyIndicators[0].GetSpriteRen().sprite.name);
+
+        // A Bolas shot slows the second player's walk by its Strength, a Seal shot blocks a ready slot; both run out.
+        Give(0, "reborn.bolas");
+        Press(0);
+        players[1].move = new Vec2(Fix.One, Fix.Zero);
+        run.Frames(10);
+        Assert.Equal(8.0, (double)slimes[1].GetPlayerBody().selfImposedVelocity.x, 2);
+        players[1].move = Vec2.zero;
+        Give(0, "reborn.seal");
+        Press(0);
+        Assert.Equal((false, true), (slimes[1].isAbilityCastable(0), slimes[1].isAbilityCastable(1)));
+        run.Frames(30);
+        Assert.True(slimes[1].isAbilityCastable(0));
+        players[1].move = new Vec2(Fix.One, Fix.Zero);
+        run.Frames(10);
+        Assert.Equal(20.0, (double)slimes[1].GetPlayerBody().selfImposedVelocity.x, 2);
+        players[1].move = Vec2.zero;
+
+        // Each kind, picked up into the first slot, shows its HUD sprite and is cast; the targets
+        // sit on the aim: a moving platform, then a rock.
+        var platform = Body(new Vec2((Fix)(-8.5), (Fix)(-1.5)), true);
+        var rock = Body(new Vec2((Fix)(-10.5), (Fix)(-1.5)), false);
+        run.Frames(60);
+        // Slip first, for Eraser to take off; Orbit after every aimed kind (it carries the rock off);
+        // the Compass lifts the caster, so the Kite starts in the air; the forms and the Hammer's recoil move the caster, so they come last.
+        foreach (var kind in CombatCatalog.Kinds.OrderBy(kind => kind switch { CombatKind.Slip or CombatKind.Eraser => -1, CombatKind.Orbit or CombatKind.Compass => 1, CombatKind.Kite or CombatKind.Porcupine => 2, CombatKind.Hammer => 3, _ => 0 }))
+        {
+            var id = CombatBalance.Id(kind);
+            Give(0, id);
+            Assert.Equal(id["reborn.".Length..] + "-hud", slime.AbilityReadyIndicators[0].GetSpriteRen().sprite.name);
+            bool shot = CombatBalance.IsStatusShot(kind) || kind is CombatKind.Pinball or CombatKind.Boomerang or CombatKind.Sawblade or CombatKind.Decoy;
+            // The Conveyor goes on the floor under the caster, the Compass pulls up.
+            caster.aim = shot ? new Vec2((Fix)(-3), (Fix)2) : kind switch { CombatKind.Conveyor => -Vec2.up, CombatKind.Compass => Vec2.up, _ => new Vec2(-Fix.One, Fix.Zero) };
+            if (kind == CombatKind.TimeDebt) Press(1); // a cooling slot to borrow
+            var from = slime.GetPos();
+            Press(0);
+            var ability = slime.GetComponentsInChildren<CombatAbility>(true).FirstOrDefault(a => a.Kind == kind);
+            if (ability == null)
+            {
+                var form = slime.GetComponentsInChildren<NativeSlimeForm>(true).Single(f => f.name.StartsWith(id));
+                // The form's own body moves each tick.
+                var at = form.GetComponent<PlayerBody>().position;
+                run.Frames(1);
+                Assert.True(form.gameObject.activeSelf && at != form.GetComponent<PlayerBody>().position, id);
+            }
+            else if (CombatBalance.UsesRecast(kind))
+            {
+                Assert.True(ability.Active, id);
+                if (kind != CombatKind.Rebound) { Press(0); Assert.False(ability.Active, id); }
+            }
+            // A refused cast hands the slot back at once; a cast one keeps it cooling.
+            if (kind != CombatKind.Rebound) Assert.False(slime.isAbilityReady(0), id);
+            if (shot) Assert.NotEmpty(kind == CombatKind.Decoy ? UnityEngine.Object.FindObjectsOfType<DecoyActor>() : UnityEngine.Object.FindObjectsOfType<PinballActor>());
+            if (kind == CombatKind.Compass) Assert.True(slime.GetPos().y > from.y + Fix.One);
+            if (kind == CombatKind.Conveyor)
+            {
+                // A rock on the belt is driven along the floor.
+                var load = Body(from + new Vec2((Fix)1.2, (Fix)(-0.1)), false).GetComponent<BoplBody>();
+                run.Frames(10);
+                Assert.True(load.velocity.x > Fix.One && load.velocity.y == Fix.Zero, load.velocity.ToString());
+            }
+            if (kind == CombatKind.Mirror)
+            {
+                // The mirror stands 1.5 to the caster's left, facing left: a shot reflects four times, then passes.
+                var parent = new PhysicsParent { fixTrans = new GameObject("shot", typeof(FixTransform), typeof(Projectile)).GetComponent<FixTransform>(), hierarchyNumber = 999 };
+                var bounces = Enumerable.Range(0, 5).Count(_ =>
+                {
+                    Vec2 movement = new Vec2((Fix)2, Fix.Zero), velocity = movement;
+                    DiagnosticSession.ReflectProjectile(parent, new Circle { center = new Vec2((Fix)(-9), (Fix)(-1.5)), radius = (Fix)0.4 }, ref movement, ref velocity);
+                    return velocity.x < Fix.Zero;
+                });
+                Assert.Equal(4, bounces);
+            }
+            run.Frames(15);
+        }
+        Assert.True(caster.IsAlive);
+        Assert.DoesNotContain("combat_cast_failed", run.Log);
+        // A hinge holds for its duration (0.09 s: five ticks), and never for a player who is gone.
+        HingeConstraint Pin(int owner) => new(owner, platform.GetComponent<DPhysicsRoundedRect>().GetPhysicsParent(), Vec2.zero,
+            new RaycastInformation { pp = rock.GetComponent<DPhysicsCircle>().GetPhysicsParent(), nearPos = rock.GetComponent<BoplBody>().position }, new CombatBalance(100, 90, 1000, 1000, 0), null!);
+        var pin = Pin(caster.Id);
+        Assert.Equal(5, Enumerable.Range(0, 30).TakeWhile(_ => pin.Step(Updater.SimDeltaTime)).Count());
+        Assert.False(Pin(players[2].Id).Step(Updater.SimDeltaTime));
     }
 }

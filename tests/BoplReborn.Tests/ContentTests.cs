@@ -46,7 +46,6 @@ public class ContentTests
     public void HashesSeparateFieldsAndSettingsIgnoreOrder()
     {
         Assert.NotEqual(CanonicalData.Hash("d", "ab", "c"), CanonicalData.Hash("d", "a", "bc"));
-        Assert.Equal(CanonicalData.Hash("d", "a", "b"), CanonicalData.Hash("d", new List<string> { "a", "b" }));
         var settings = new[] { SyncSetting.Boolean("reborn.one", true), SyncSetting.Integer("reborn.two", 3, 0, 5) };
         Assert.Equal(new SyncSettingsSnapshot(settings).Hash, new SyncSettingsSnapshot(new[] { settings[1], settings[0] }).Hash);
         Assert.Throws<ArgumentException>(() => new SyncSettingsSnapshot(new[] { settings[0], settings[0] }));

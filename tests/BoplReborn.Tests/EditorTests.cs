@@ -24,7 +24,7 @@ public class EditorTests
     static string Config(PluginRun run, string key) =>
         File.ReadAllLines(Path.Combine(run.Config, PluginRun.CoreConfig)).Single(line => line.StartsWith(key + " = "))[(key.Length + 3)..];
 
-    // The main menu's Play with the DLC owned or not (the stand-in's owner persists, so it is given back).
+    // The main menu's Play with the DLC owned or not.
     static PluginRun Lobby(bool dlc, string? rules = null)
     {
         var run = new PluginRun(rules == null ? null : PluginRun.Configured("[Reborn.Rules]\nMode = " + rules + "\n"));
@@ -54,57 +54,53 @@ public class EditorTests
             Assert.False(Shows("Modes"));
         }
         using var run = Lobby(true);
-        try
-        {
-            var rules = LocalMatchRules.Instance!;
-            var grid = Boxes[0].abilityGrid;
-            Assert.Equal(native + rules.RebornAbilities.Count, grid.abilityIcons.sprites.Count);
-            Assert.Equal(grid.abilityIcons.sprites.Count, grid.GetComponentsInChildren<AbilityGridEntry>(true).Count(tile => tile.gameObject.activeSelf));
-            Assert.All(Boxes[0].selectables.OfType<SelectAbility>(), selector => Assert.Same(grid.abilityIcons, selector.abilityIcons));
-            Assert.All(new[] { "Modes", "Match settings", "Maps", "Random Pool" }, text => Assert.True(Shows(text)));
+        var rules = LocalMatchRules.Instance!;
+        var grid = Boxes[0].abilityGrid;
+        Assert.Equal(native + rules.RebornAbilities.Count, grid.abilityIcons.sprites.Count);
+        Assert.Equal(grid.abilityIcons.sprites.Count, grid.GetComponentsInChildren<AbilityGridEntry>(true).Count(tile => tile.gameObject.activeSelf));
+        Assert.All(Boxes[0].selectables.OfType<SelectAbility>(), selector => Assert.Same(grid.abilityIcons, selector.abilityIcons));
+        Assert.All(new[] { "Modes", "Match settings", "Maps", "Random Pool" }, text => Assert.True(Shows(text)));
 
-            run.Click("Modes");
-            run.Click("Draft");
-            Assert.StartsWith("reborn.mode.draft|", Config(run, "Mode"));
-            Assert.True(Shows("Take turns choosing abilities") && Shows("Bans per player"));
-            run.Click("On");
-            Assert.False(rules.Mode.DraftBans);
-            Assert.Equal(rules.Mode.Serialize(), Config(run, "Mode"));
-            Assert.False(Shows("On"));
-            run.Click("Back");
+        run.Click("Modes");
+        run.Click("Draft");
+        Assert.StartsWith("reborn.mode.draft|", Config(run, "Mode"));
+        Assert.True(Shows("Take turns choosing abilities") && Shows("Bans per player"));
+        run.Click("On");
+        Assert.False(rules.Mode.DraftBans);
+        Assert.Equal(rules.Mode.Serialize(), Config(run, "Mode"));
+        Assert.False(Shows("On"));
+        run.Click("Back");
 
-            run.Click("Match settings");
-            var before = Config(run, "Rules");
-            run.Click("No limit");
-            Assert.NotEqual(before, Config(run, "Rules"));
-            Assert.False(Shows("No limit"));
-            run.Click("Back");
-            run.Click("Match settings");
-            Assert.Equal(rules.Draft.Serialize(), Config(run, "Rules"));
-            Assert.False(Shows("No limit"));
-            run.Click("Back");
+        run.Click("Match settings");
+        var before = Config(run, "Rules");
+        run.Click("No limit");
+        Assert.NotEqual(before, Config(run, "Rules"));
+        Assert.False(Shows("No limit"));
+        run.Click("Back");
+        run.Click("Match settings");
+        Assert.Equal(rules.Draft.Serialize(), Config(run, "Rules"));
+        Assert.False(Shows("No limit"));
+        run.Click("Back");
 
-            var first = rules.Abilities.First(id => !DiagnosticSession.IsChineseAbility(id));
-            run.Click("Random Pool");
-            Assert.True(Shows("Allowed pool"));
-            run.Click(rules.AbilityLabel(first));
-            Assert.Null(rules.Draft.Abilities);
-            Assert.Equal(rules.Abilities.Where(id => id != first).Order(), rules.Draft.RandomAbilities!.Order());
-            Assert.Equal(rules.Draft.Serialize(), Config(run, "Rules"));
-            // A new filter starts at the first page.
-            run.Click("All");
-            Assert.True(Shows("Vanilla") && Shown().Any(label => label.text.StartsWith("Random 1/")));
-            run.Click("Back");
+        var first = rules.Abilities.First(id => !DiagnosticSession.IsChineseAbility(id));
+        run.Click("Random Pool");
+        Assert.True(Shows("Allowed pool"));
+        run.Click(rules.AbilityLabel(first));
+        Assert.Null(rules.Draft.Abilities);
+        Assert.Equal(rules.Abilities.Where(id => id != first).Order(), rules.Draft.RandomAbilities!.Order());
+        Assert.Equal(rules.Draft.Serialize(), Config(run, "Rules"));
+        // A new filter starts at the first page.
+        run.Click("All");
+        Assert.True(Shows("Vanilla") && Shown().Any(label => label.text.StartsWith("Random 1/")));
+        run.Click("Back");
 
-            run.Click("Maps");
-            run.Click("Disable all");
-            Assert.True(Shows("Select an arena to start"));
-            run.Click("Back");
-            Ready(run);
-            Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
-            Assert.True(Shows("Enable at least one arena"));
-        }
-        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+        run.Click("Maps");
+        run.Click("Disable all");
+        Assert.True(Shows("Select an arena to start"));
+        run.Click("Back");
+        Ready(run);
+        Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
+        Assert.True(Shows("Enable at least one arena"));
     }
 
     static string Name(string name) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(name)) + ":";
@@ -113,87 +109,79 @@ public class EditorTests
     public void PresetsAreSavedRenamedDeletedAndRestored()
     {
         using var run = Lobby(true);
-        try
-        {
-            var rules = LocalMatchRules.Instance!;
-            run.Click("Match settings");
-            run.Click("Presets");
-            run.Click("Low Gravity");
-            Assert.Equal(rules.BuiltIns[2].Serialize(), Config(run, "Rules"));
-            run.Click("New");
-            Keyboard.current.Type("Duel!");
-            run.Frames(2);
-            run.Click("Save");
-            Assert.Equal(Name("Duel") + rules.BuiltIns[2].Serialize(), Config(run, "Presets"));
-            run.Click("New");
-            Keyboard.current.Type("Duel");
-            run.Frames(2);
-            run.Click("Save");
-            Assert.True(Shows("Use a unique preset name"));
-            Keyboard.current.Type("X");
-            run.Frames(2);
-            run.Click("Save");
-            Assert.Equal(new[] { "Duel", "DuelX" }, rules.Presets.Names);
-            run.Click("Rename");
-            run.Click("Erase letter");
-            Keyboard.current.Type("Y");
-            run.Frames(2);
-            run.Click("Save");
-            Assert.Equal(new[] { "Duel", "DuelY" }, rules.Presets.Names);
-            run.Click("Restore defaults");
-            Assert.Equal(MatchRules.Vanilla.Serialize(), Config(run, "Rules"));
-            run.Click("Load");
-            Assert.Equal(rules.BuiltIns[2].Serialize(), Config(run, "Rules"));
-            var saved = Config(run, "Presets");
-            run.Click("Delete");
-            Assert.Equal(new[] { "Duel" }, rules.Presets.Names);
-            Assert.NotEqual(saved, Config(run, "Presets"));
-            run.Click("Restore last");
-            Assert.Equal(new[] { "Duel", "DuelY" }, rules.Presets.Names);
-            Assert.Equal(saved, Config(run, "Presets"));
-        }
-        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+        var rules = LocalMatchRules.Instance!;
+        run.Click("Match settings");
+        run.Click("Presets");
+        run.Click("Low Gravity");
+        Assert.Equal(rules.BuiltIns[2].Serialize(), Config(run, "Rules"));
+        run.Click("New");
+        Keyboard.current.Type("Duel!");
+        run.Frames(2);
+        run.Click("Save");
+        Assert.Equal(Name("Duel") + rules.BuiltIns[2].Serialize(), Config(run, "Presets"));
+        run.Click("New");
+        Keyboard.current.Type("Duel");
+        run.Frames(2);
+        run.Click("Save");
+        Assert.True(Shows("Use a unique preset name"));
+        Keyboard.current.Type("X");
+        run.Frames(2);
+        run.Click("Save");
+        Assert.Equal(new[] { "Duel", "DuelX" }, rules.Presets.Names);
+        run.Click("Rename");
+        run.Click("Erase letter");
+        Keyboard.current.Type("Y");
+        run.Frames(2);
+        run.Click("Save");
+        Assert.Equal(new[] { "Duel", "DuelY" }, rules.Presets.Names);
+        run.Click("Restore defaults");
+        Assert.Equal(MatchRules.Vanilla.Serialize(), Config(run, "Rules"));
+        run.Click("Load");
+        Assert.Equal(rules.BuiltIns[2].Serialize(), Config(run, "Rules"));
+        var saved = Config(run, "Presets");
+        run.Click("Delete");
+        Assert.Equal(new[] { "Duel" }, rules.Presets.Names);
+        Assert.NotEqual(saved, Config(run, "Presets"));
+        run.Click("Restore last");
+        Assert.Equal(new[] { "Duel", "DuelY" }, rules.Presets.Names);
+        Assert.Equal(saved, Config(run, "Presets"));
     }
 
     [Fact]
     public void LocalDraftBansAndPicksInTurnWithATimeoutThenStarts()
     {
         using var run = Lobby(true, new ModeSettings(GameMode.Draft, pickSeconds: 5, banSeconds: 5, bansPerPlayer: 1).Serialize());
-        try
+        var boxes = Boxes;
+        Ready(run);
+        Assert.Contains("draft_start players=2 bots=0", run.Log);
+        Assert.True(Shows("P1 Bans 1 5 sec."));
+        Assert.Equal(new[] { CharSelectMenu.AbilityGrid, CharSelectMenu.Ready }, boxes.Take(2).Select(box => box.menuState));
+        boxes[0].CloseAbilityGrid(5);
+        run.Frames(2);
+        var banned = LocalMatchRules.AbilityId(boxes[0].abilityGrid.abilityIcons.sprites[5].name);
+        Assert.Contains($"draft_ban id={banned} player=1", run.Log);
+        // Player 2's grid crosses out the ban and the Random tile, which no one may ban.
+        Assert.Equal(2, boxes[1].abilityGrid.GetComponentsInChildren<TextMeshProUGUI>().Count(label => label.text == "X"));
+        run.Frames(5 * 60 + 2);
+        Assert.Contains("player=2", run.Log[run.Log.LastIndexOf("draft_ban")..]);
+        Assert.True(Shows("P1 Pick 5 sec."));
+        boxes[0].CloseAbilityGrid(5);
+        run.Frames(2);
+        Assert.Equal(CharSelectMenu.AbilityGrid, boxes[0].menuState);
+        var picks = new[] { new System.Collections.Generic.List<int>(), new() };
+        for (var index = 10; index < 16; index++)
         {
-            var boxes = Boxes;
-            Ready(run);
-            Assert.Contains("draft_start players=2 bots=0", run.Log);
-            Assert.True(Shows("P1 Bans 1 5 sec."));
-            Assert.Equal(new[] { CharSelectMenu.AbilityGrid, CharSelectMenu.Ready }, boxes.Take(2).Select(box => box.menuState));
-            boxes[0].CloseAbilityGrid(5);
+            var seat = Array.FindIndex(boxes, box => box.menuState == CharSelectMenu.AbilityGrid);
+            boxes[seat].CloseAbilityGrid(index);
+            picks[seat].Add(index);
             run.Frames(2);
-            var banned = LocalMatchRules.AbilityId(boxes[0].abilityGrid.abilityIcons.sprites[5].name);
-            Assert.Contains($"draft_ban id={banned} player=1", run.Log);
-            // Player 2's grid crosses out the ban and the Random tile, which no one may ban.
-            Assert.Equal(2, boxes[1].abilityGrid.GetComponentsInChildren<TextMeshProUGUI>().Count(label => label.text == "X"));
-            run.Frames(5 * 60 + 2);
-            Assert.Contains("player=2", run.Log[run.Log.LastIndexOf("draft_ban")..]);
-            Assert.True(Shows("P1 Pick 5 sec."));
-            boxes[0].CloseAbilityGrid(5);
-            run.Frames(2);
-            Assert.Equal(CharSelectMenu.AbilityGrid, boxes[0].menuState);
-            var picks = new[] { new System.Collections.Generic.List<int>(), new() };
-            for (var index = 10; index < 16; index++)
-            {
-                var seat = Array.FindIndex(boxes, box => box.menuState == CharSelectMenu.AbilityGrid);
-                boxes[seat].CloseAbilityGrid(index);
-                picks[seat].Add(index);
-                run.Frames(2);
-            }
-            Assert.Contains("draft_complete seats=1,2 actions=8", run.Log);
-            run.Frames(3);
-            Assert.Equal("Level1", SceneManager.GetActiveScene().name);
-            var icons = boxes[0].abilityGrid.abilityIcons.sprites;
-            foreach (var player in PlayerHandler.Get().PlayerList())
-                Assert.Equal(picks[player.Id - 1].Select(index => icons[index].sprite), player.AbilityIcons);
         }
-        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+        Assert.Contains("draft_complete seats=1,2 actions=8", run.Log);
+        run.Frames(3);
+        Assert.Equal("Level1", SceneManager.GetActiveScene().name);
+        var icons = boxes[0].abilityGrid.abilityIcons.sprites;
+        foreach (var player in PlayerHandler.Get().PlayerList())
+            Assert.Equal(picks[player.Id - 1].Select(index => icons[index].sprite), player.AbilityIcons);
     }
 
     [Fact]

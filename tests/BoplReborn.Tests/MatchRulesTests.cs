@@ -116,7 +116,6 @@ public class LocalMatchRulesTests
         finally
         {
             Settings.Get().GameMode = GameModeSelection.FFA;
-            SteamManager.instance.dlc.SetOwnedForTest(false);
         }
     }
 
@@ -143,21 +142,17 @@ public class LocalMatchRulesTests
     public void WinsSetInTheLobbyEditorEndTheNextMatchBackInTheLobby()
     {
         using var run = Run("");
-        try
-        {
-            Lobby(run);
-            run.Click("Match settings");
-            run.Click("No limit");
-            run.Click("Back");
-            var slimes = StartMatch(run);
-            Assert.Equal(1, LocalMatchRules.Instance!.Frozen!.Wins);
-            Assert.True(Kill(slimes[1], Constants.ENVIRONMENTAL_PLAYER_ID));
-            run.Frames(3);
-            Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
-            Assert.Contains("match_won wins=1", run.Log);
-            Assert.Null(LocalMatchRules.Instance.Frozen);
-        }
-        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+        Lobby(run);
+        run.Click("Match settings");
+        run.Click("No limit");
+        run.Click("Back");
+        var slimes = StartMatch(run);
+        Assert.Equal(1, LocalMatchRules.Instance!.Frozen!.Wins);
+        Assert.True(Kill(slimes[1], Constants.ENVIRONMENTAL_PLAYER_ID));
+        run.Frames(3);
+        Assert.Equal("CharacterSelect", SceneManager.GetActiveScene().name);
+        Assert.Contains("match_won wins=1", run.Log);
+        Assert.Null(LocalMatchRules.Instance.Frozen);
     }
 
     [Fact]
@@ -201,53 +196,45 @@ public class LocalMatchRulesTests
         Assert.Equal("missing", rules.RotationIssue("user.map.9", GameMode.Reborn, false, false, 4));
         Assert.Equal("seats", rules.RotationIssue(Level1, GameMode.Reborn, false, false, 5));
         Assert.Null(rules.RotationIssue(Level1, GameMode.Reborn, false, false, 4));
-        try
+        var played = new List<string?>();
+        var slimes = StartMatch(run);
+        for (int round = 0; round < 4; round++)
         {
-            var played = new List<string?>();
-            var slimes = StartMatch(run);
-            for (int round = 0; round < 4; round++)
-            {
-                played.Add(rules.CurrentArena);
-                Assert.Equal(rules.CurrentArena == Level3 ? "Level3" : "Level1", SceneManager.GetActiveScene().name);
-                Assert.True(Kill(slimes[1], Constants.ENVIRONMENTAL_PLAYER_ID));
-                run.Frames(3);
-                slimes = Slimes();
-            }
-            // A shuffled bag: each arena of the pool once before any repeats.
-            Assert.Equal(new[] { Isle, Level3 }, played.Take(2).Order());
-            Assert.Equal(new[] { Isle, Level3 }, played.Skip(2).Order());
+            played.Add(rules.CurrentArena);
+            Assert.Equal(rules.CurrentArena == Level3 ? "Level3" : "Level1", SceneManager.GetActiveScene().name);
+            Assert.True(Kill(slimes[1], Constants.ENVIRONMENTAL_PLAYER_ID));
+            run.Frames(3);
+            slimes = Slimes();
         }
-        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+        // A shuffled bag: each arena of the pool once before any repeats.
+        Assert.Equal(new[] { Isle, Level3 }, played.Take(2).Order());
+        Assert.Equal(new[] { Isle, Level3 }, played.Skip(2).Order());
     }
 
     [Fact]
     public void ClassicPlaysTheVanillaRulesAndTrainingItsOwnOnTheChosenArena()
     {
         var draft = MatchRules.Vanilla.With(wins: 3, speed: 200, abilities: new[] { "vanilla.dash", "vanilla.grenade", "vanilla.bow" }, maps: new[] { Level1 });
-        try
+        using (var run = Run("Mode = " + new ModeSettings(GameMode.Classic).Serialize() + "\n" + Rules(draft)))
         {
-            using (var run = Run("Mode = " + new ModeSettings(GameMode.Classic).Serialize() + "\n" + Rules(draft)))
-            {
-                var slimes = StartMatch(run);
-                var rules = LocalMatchRules.Instance!;
-                Assert.Equal(rules.VanillaAbilities.Order(), rules.Frozen!.Abilities);
-                Assert.Equal(0, rules.Frozen.Wins);
-                Near(20, slimes[0].playerPhysics.Speed);
-            }
-            using (var run = Run("Mode = " + new ModeSettings(GameMode.Training).Serialize() + "\nTrainingArena = " + Level3 + "\n" + Rules(draft)))
-            {
-                var slimes = StartMatch(run);
-                var rules = LocalMatchRules.Instance!;
-                Assert.Equal(("Level3", Level3), (SceneManager.GetActiveScene().name, rules.CurrentArena));
-                Assert.Equal((0, false), (rules.Frozen!.Wins, rules.Frozen.Drops));
-                Assert.Null(rules.Frozen.Maps);
-                Near(40, slimes[0].playerPhysics.Speed);
-                // Infinite abilities: ready again on the next tick.
-                slimes[0].EnterAbility(1);
-                run.Frames(1);
-                Assert.True(slimes[0].isAbilityReady(1));
-            }
+            var slimes = StartMatch(run);
+            var rules = LocalMatchRules.Instance!;
+            Assert.Equal(rules.VanillaAbilities.Order(), rules.Frozen!.Abilities);
+            Assert.Equal(0, rules.Frozen.Wins);
+            Near(20, slimes[0].playerPhysics.Speed);
         }
-        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+        using (var run = Run("Mode = " + new ModeSettings(GameMode.Training).Serialize() + "\nTrainingArena = " + Level3 + "\n" + Rules(draft)))
+        {
+            var slimes = StartMatch(run);
+            var rules = LocalMatchRules.Instance!;
+            Assert.Equal(("Level3", Level3), (SceneManager.GetActiveScene().name, rules.CurrentArena));
+            Assert.Equal((0, false), (rules.Frozen!.Wins, rules.Frozen.Drops));
+            Assert.Null(rules.Frozen.Maps);
+            Near(40, slimes[0].playerPhysics.Speed);
+            // Infinite abilities: ready again on the next tick.
+            slimes[0].EnterAbility(1);
+            run.Frames(1);
+            Assert.True(slimes[0].isAbilityReady(1));
+        }
     }
 }

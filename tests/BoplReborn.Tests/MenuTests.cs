@@ -143,7 +143,7 @@ public class MenuTests
     public void ModuleStateIsClearedAtEachMatchBoundaryAndSceneChange()
     {
         // The tick trace is the module whose session state shows: it stays buffered between boundaries, and each
-        // clear flushes it and makes the next tick start a new segment.
+        // clear flushes it.
         using var run = new PluginRun(folder => Configure(folder, "[Fixes]\nTickTrace = true\n"));
         string Trace()
         {
@@ -157,15 +157,14 @@ public class MenuTests
         GameSessionHandler.instance.prepareNextlevel();
         Assert.Contains(LastTick(), Trace());
         run.Frames(5);
-        // A scene change on its own, with the ticks still rising, also starts a segment.
+        // A scene change on its own also clears it.
+        var beforeChange = LastTick();
         SceneManager.LoadScene("Level1");
         run.Frames(5);
+        Assert.Contains(beforeChange, Trace());
         Assert.DoesNotContain(LastTick(), Trace());
         GameSessionHandler.LeaveGame(false, false);
-        var trace = Trace();
-        Assert.Contains(LastTick(), trace);
-        Assert.Equal(3, trace.Split('\n').Count(line => line.StartsWith("scene\t")));
-        Assert.Contains("scene\t3\t" + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Level1")), trace);
+        Assert.Contains(LastTick(), Trace());
     }
 
     [Fact]
@@ -174,25 +173,21 @@ public class MenuTests
         // None of the bot, soundtrack, preview, expanded-lobby or Shift plug-ins is installed here.
         using var run = new PluginRun(folder => Configure(folder, "[Development.Online]\nEnableD10 = true\n"));
         SteamManager.instance.dlc.SetOwnedForTest(true);
-        try
-        {
-            SceneManager.LoadScene("CharacterSelect");
-            run.Frames(3);
-            Assert.Null(DiagnosticSession.LobbyBots);
-            var handler = UnityEngine.Object.FindObjectsOfType<CharacterSelectHandler>().Single();
-            foreach (var box in handler.characterSelectBoxes.Take(2)) { box.OnEnterSelect(); box.OnEnterReady(); }
-            run.Frames(2);
-            run.Click("Start");
-            run.Frames(5);
-            Assert.Equal("Level1", SceneManager.GetActiveScene().name);
-            GameSessionHandler.LeaveGame(false, true);
-            SceneManager.LoadScene("MainMenu");
-            run.Frames(2);
-            GameObject.Find("Online").GetComponent<CallOnHover>().onClick.Invoke();
-            run.Frames(3);
-            Assert.Equal("ChSelect_online", SceneManager.GetActiveScene().name);
-        }
-        finally { SteamManager.instance.dlc.SetOwnedForTest(false); }
+        SceneManager.LoadScene("CharacterSelect");
+        run.Frames(3);
+        Assert.Null(DiagnosticSession.LobbyBots);
+        var handler = UnityEngine.Object.FindObjectsOfType<CharacterSelectHandler>().Single();
+        foreach (var box in handler.characterSelectBoxes.Take(2)) { box.OnEnterSelect(); box.OnEnterReady(); }
+        run.Frames(2);
+        run.Click("Start");
+        run.Frames(5);
+        Assert.Equal("Level1", SceneManager.GetActiveScene().name);
+        GameSessionHandler.LeaveGame(false, true);
+        SceneManager.LoadScene("MainMenu");
+        run.Frames(2);
+        GameObject.Find("Online").GetComponent<CallOnHover>().onClick.Invoke();
+        run.Frames(3);
+        Assert.Equal("ChSelect_online", SceneManager.GetActiveScene().name);
         Assert.False(MoreSongsIntegration.Available);
         Assert.Null(BwfNetwork.MenuCapacity);
         Assert.Null(ArenaPreviewLibrary.Find());

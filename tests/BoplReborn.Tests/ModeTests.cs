@@ -15,11 +15,8 @@ using Object = UnityEngine.Object;
 namespace BoplReborn.Tests;
 
 [Collection("plugin")]
-public class ModeTests : IDisposable
+public class ModeTests
 {
-    // The plug-in's modes need the extended catalogue, which the test's own call owns.
-    public void Dispose() => SteamManager.instance?.dlc.SetOwnedForTest(false);
-
     // The mode (and the match rules) as [Reborn.Rules] in the config (Training on the first level), then a local match of the first seats started from the lobby.
     static PluginRun Match(ModeSettings mode, int seats, string rules = "")
     {

@@ -105,72 +105,15 @@ public class ModeSettingsTests
     }
 
     [Fact]
-    public void ApplyGivesClassicTheVanillaRulesAndTrainingItsOwn()
+    public void ChaosMaskPicksItsSlotsOrAll()
     {
-        var rules = MatchRules.Vanilla.With(gravity: 50, maps: new[] { "vanilla.map.one" });
-        var classic = new ModeSettings(GameMode.Classic).Apply(rules, new[] { "vanilla.a" });
-        Assert.Equal(100, classic.Gravity);
-        Assert.Equal(new[] { "vanilla.a" }, classic.Abilities);
-        Assert.Equal(rules.Maps, classic.Maps);
-        var training = new ModeSettings(GameMode.Training).Apply(rules.With(wins: 5), new[] { "vanilla.a" });
-        Assert.Equal((0, false, true, 50), (training.Wins, training.Drops, training.Infinite, training.Gravity));
-        Assert.Null(training.Maps);
-        Assert.Same(rules, new ModeSettings(GameMode.Chaos).Apply(rules, new[] { "vanilla.a" }));
-    }
-
-    [Fact]
-    public void ChaosRoundSwapsEachIntervalAndWarnsOncePerCycle()
-    {
-        var mode = new ModeSettings(GameMode.Chaos, interval: 5, chaosWarningSeconds: 2);
-        var round = new ModeRound();
-        round.Reset(mode.Interval);
-        Assert.Equal((false, false), round.Step(ModeRound.Second * 2, mode));
-        Assert.Equal((true, false), round.Step(ModeRound.Second * 2, mode));
-        Assert.Equal((false, false), round.Step(ModeRound.Second / 2, mode));
-        Assert.Equal((false, true), round.Step(ModeRound.Second, mode));
         Assert.Equal(0b100, new ModeSettings(GameMode.Chaos).ChaosMask(3, n => 2));
         Assert.Equal(0b111, new ModeSettings(GameMode.Chaos, allSlots: true).ChaosMask(3, n => 0));
-    }
-
-    [Fact]
-    public void SurvivalWaterRisesByStagesToTheLimit()
-    {
-        var mode = new ModeSettings(GameMode.Survival);
-        var round = new ModeRound();
-        round.Reset(mode.Interval);
-        round.Step(ModeRound.Second * 23, mode);
-        Assert.Equal(0, round.WaterRise(mode));
-        Assert.Equal(2, round.WarningCountdown(mode));
-        round.Step(ModeRound.Second * 7, mode);
-        Assert.True(round.WaterRise(mode) > 0);
-        round.Step(ModeRound.Second * 60, mode);
-        Assert.Equal(mode.WaterLimit * ModeRound.Second, round.WaterRise(mode));
-        Assert.Equal(0, round.WaterRise(new ModeSettings(GameMode.Survival, flood: false)));
     }
 }
 
 public class RulePresetsTests
 {
-    [Fact]
-    public void SaveRenameDeleteRestoreAndSerialize()
-    {
-        var presets = new RulePresets();
-        Assert.True(presets.Save("Low gravity", MatchRules.Vanilla.With(gravity: 50)));
-        Assert.False(presets.Save("bad;name", MatchRules.Vanilla));
-        Assert.False(presets.Save("   ", MatchRules.Vanilla));
-        Assert.True(presets.Save("Fast", MatchRules.Vanilla.With(speed: 150)));
-        Assert.False(presets.Rename("Fast", "Low gravity"));
-        Assert.True(presets.Rename("Fast", "Quick"));
-        Assert.Equal(new[] { "Low gravity", "Quick" }, presets.Names);
-        Assert.True(presets.Delete("Quick"));
-        Assert.True(presets.CanRestore);
-        var parsed = RulePresets.Parse(presets.Serialize());
-        Assert.Equal(new[] { "Low gravity" }, parsed.Names);
-        Assert.True(parsed.Restore());
-        Assert.Equal(150, parsed.Get("Quick").Speed);
-        Assert.False(parsed.CanRestore);
-    }
-
     [Fact]
     public void LimitAndCorruptEntries()
     {

@@ -33,6 +33,27 @@ public class StartTests
         .SelectMany(method => HarmonyLib.Harmony.GetPatchInfo(method).Owners).Where(owner => owner.StartsWith("boplreborn")).Distinct().ToArray();
 
     [Fact]
+    public void AnotherGameBuildIsRefused()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var build = Path.Combine(folder, "other-build.dll");
+        File.WriteAllBytes(build, File.ReadAllBytes(typeof(GameSessionHandler).Assembly.Location).Append((byte)0).ToArray());
+        HostRun.Start(folder, build, new string[0]);
+        try
+        {
+            var log = File.ReadAllText(Path.Combine(folder, "BepInEx", "LogOutput.log"));
+            Assert.Contains("component=core event=unsupported_build", log);
+            Assert.DoesNotContain("event=initialized", log);
+            Assert.Empty(PatchOwners());
+        }
+        finally
+        {
+            HostRun.Quit();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public void DisabledByConfigInstallsNothing()
     {
         using var run = new PluginRun(PluginRun.Configured("[General]\nEnabled = false\n"));

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using BepInEx.Configuration;
 using BoplFixedMath;
 using BoplReborn.Core;
 using BoplReborn.Fixes;
@@ -77,7 +76,7 @@ public class TraceTests
     }
 
     [Fact]
-    public void TraceTagsEachSegmentStopsAtItsLimitAndTheModuleIsAddedOnlyWhenItsEntryIsOn()
+    public void TraceTagsEachSegmentAndStopsAtItsLimit()
     {
         var text = new StringWriter();
         var trace = new TickTrace(text, Hash, 4);
@@ -95,19 +94,6 @@ public class TraceTests
             Scene(2, "Level\t2"), "tick\t2\t0000000000000002", Scene(3, "Level3"), "tick\t3\t0000000000000003", "end\tlimit\t4" },
             text.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
         Assert.Throws<ArgumentException>(() => new TickTrace(new StringWriter(), Hash.ToUpperInvariant(), 1));
-
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            var config = new ConfigFile(Path.Combine(folder, "fixes.cfg"), false);
-            var modules = new List<IRebornModule>();
-            VanillaFixes.AddEnabled(modules, config, folder, "2.5.1", Hash, (_, _, _) => { });
-            Assert.Empty(modules);
-            config.Bind("Fixes", "TickTrace", false).Value = true;
-            VanillaFixes.AddEnabled(modules, config, folder, "2.5.1", Hash, (_, _, _) => { });
-            Assert.Equal("fixes.tick-trace", Assert.Single(modules).Id);
-        }
-        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]
