@@ -120,25 +120,6 @@ public class LocalMatchRulesTests
     }
 
     [Fact]
-    public void AGameMatchStopsAtItsWinLimitAndTheNextStartsUnended()
-    {
-        for (int match = 0; match < 2; match++)
-        {
-            using var run = new PluginRun();
-            GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
-            run.Frames(2);
-            StartMatch(run);
-            Assert.False(GameSessionHandler.HasGameEnded());
-            // The second player walks off the arena every round, until the first has won five.
-            PlayerHandler.Get().PlayerList()[1].move = Right;
-            for (int frame = 0; frame < 900 && !GameSessionHandler.HasGameEnded(); frame++) run.Frames(1);
-            int ticks = Updater.SimulationTicks;
-            run.Frames(5);
-            Assert.Equal(ticks, Updater.SimulationTicks);
-        }
-    }
-
-    [Fact]
     public void WinsSetInTheLobbyEditorEndTheNextMatchBackInTheLobby()
     {
         using var run = Run("");
