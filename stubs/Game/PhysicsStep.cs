@@ -149,10 +149,14 @@ public partial class DetPhysics
         ref PhysicsBody first = ref a.Body;
         ref PhysicsBody second = ref b.Body;
         Fix total = first.inverseMass + second.inverseMass;
-        if (total <= Fix.Zero || a.Parent.hierarchyNumber == b.Parent.hierarchyNumber) return;
+        // Of two immovable bodies only players' (a slime and a form) touch: each hears the contact, neither is pushed.
+        bool immovable = total <= Fix.Zero;
+        if (a.Parent.hierarchyNumber == b.Parent.hierarchyNumber || immovable && (a.collider.GetComponent<PlayerCollision>() == null || b.collider.GetComponent<PlayerCollision>() == null)) return;
         Fix reach = a.shape.radius + Fix.Min(a.shape.halfWidth, a.shape.halfHeight);
         Fix depth = reach - Closest(b.shape, a.shape.center, out Vec2 normal, out Vec2 point);
         if (depth < -Slop) return;
+        contacts.Add(new Contact { first = a.collider, second = b.collider, firstParent = a.Parent, secondParent = b.Parent, normal = normal, point = point });
+        if (immovable) return;
         if (depth > Fix.Zero)
         {
             Vec2 apart = normal * (depth / total);
@@ -181,7 +185,6 @@ public partial class DetPhysics
                 second.velocity += along * second.inverseMass;
             }
         }
-        contacts.Add(new Contact { first = a.collider, second = b.collider, firstParent = a.Parent, secondParent = b.Parent, normal = normal, point = point });
     }
 
     // Signed distance from p to the shape's outline, with the outward normal toward p and the nearest outline point.

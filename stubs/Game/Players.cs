@@ -293,8 +293,8 @@ public partial class PlayerPhysics : MonoUpdatable
     public Fix Speed = (Fix)20, jumpStrength = (Fix)40;
     // Each step gravity adds gravity_accel to the fall speed, less a drag of gravity_accel / gravity_maxFallSpeed of it: a fall settles just under gravity_maxFallSpeed.
     public Fix gravity_modifier = Fix.One, gravity_accel = Fix.One, gravity_maxFallSpeed = (Fix)60;
-    // Speed gained a second toward the input, speed lost a second without input, and the share of both in the air.
-    public Fix acceleration = (Fix)400, braking = (Fix)400, airControl = Fix.One / (Fix)2;
+    // Speed gained a second toward the input, speed lost a second without input, and the share of both in the air and on ice.
+    public Fix acceleration = (Fix)400, braking = (Fix)400, airControl = Fix.One / (Fix)2, iceControl = Fix.One / (Fix)8;
     public Fix inverseMass01 = Fix.One;
     public Fix LocalPlatformPos;
     public Fix groundedSpeed { get; private set; }
@@ -314,7 +314,7 @@ public partial class PlayerPhysics : MonoUpdatable
     }
     Fix Accelerate(Fix current, Fix target, Fix simDeltaTime)
     {
-        Fix step = (target == Fix.Zero ? braking : acceleration) * (IsGrounded() ? Fix.One : airControl) * simDeltaTime;
+        Fix step = (target == Fix.Zero ? braking : acceleration) * (!IsGrounded() ? airControl : ground.isIcePlatform ? iceControl : Fix.One) * simDeltaTime;
         return target > current ? Fix.Min(target, current + step) : Fix.Max(target, current - step);
     }
     // The input's part: walking and jumping. The body moves in the step that follows.
@@ -342,7 +342,9 @@ public partial class PlayerPhysics : MonoUpdatable
             {
                 step = new Vec2(step.x, hit.nearPos.y + radius - body.position.y);
                 body.selfImposedVelocity = new Vec2(body.selfImposedVelocity.x, Fix.Zero);
-                body.externalVelocity = new Vec2(body.externalVelocity.x, Fix.Zero);
+                // The ground's grip slows a knockback's sideways speed as it slows a walk, and a moving surface carries the body along it.
+                body.externalVelocity = new Vec2(Accelerate(body.externalVelocity.x, Fix.Zero, simDeltaTime), Fix.Zero);
+                step += ground.forwardsDirection(body) * (ground.externalForceAlongSurface(body) * simDeltaTime);
                 LocalPlatformPos = body.position.x - hit.pp.fixTrans.position.x;
             }
         }
@@ -385,11 +387,15 @@ public partial class PlayerCollision : MonoBehaviour, ICollisionCallback
         slime.gameObject.SetActive(false);
         return true;
     }
-    // A shot kills the player it touches, unless the player fired it and it may not hurt its owner; other contacts are harmless.
+    // A shot kills the player it touches, unless the player fired it and it may not hurt its owner; so does another
+    // player's form that kills on contact. Other contacts are harmless.
     public bool KillPlayerOnCollision(CollisionInformation collision)
     {
         Projectile shot = collision.colliderPP.fixTrans != null ? collision.colliderPP.fixTrans.GetComponent<Projectile>() : null;
+        Ability form = collision.colliderPP.fixTrans != null ? collision.colliderPP.fixTrans.GetComponent<Ability>() : null;
         SlimeController slime = GetComponent<SlimeController>();
+        PlayerInfo owner = form != null && form.KillPlayersOnContact ? form.GetPlayerInfo() : null;
+        if (owner != null && slime != null && owner.playerId != slime.playerNumber) return killPlayer(owner.playerId, false, false, CauseOfDeath.Other);
         if (shot == null || slime == null || (shot.ownerId == slime.playerNumber && !shot.canHurtOwner)) return false;
         return killPlayer(shot.ownerId, false, false, CauseOfDeath.Other);
     }

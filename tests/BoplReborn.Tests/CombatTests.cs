@@ -148,7 +148,7 @@ public class CombatRulesTests
 [Collection("plugin")]
 public class CombatMatchTests
 {
-    static GameObject Body(Vec2 at, bool platform)
+    internal static GameObject Body(Vec2 at, bool platform)
     {
         var body = new GameObject("body");
         body.SetActive(false);
@@ -241,8 +241,8 @@ public class CombatMatchTests
             Give(0, id);
             Assert.Equal(id["reborn.".Length..] + "-hud", slime.AbilityReadyIndicators[0].GetSpriteRen().sprite.name);
             bool shot = CombatBalance.IsStatusShot(kind) || kind is CombatKind.Pinball or CombatKind.Boomerang or CombatKind.Sawblade or CombatKind.Decoy;
-            // The Conveyor goes on the floor under the caster, the Compass pulls up.
-            caster.aim = shot ? new Vec2((Fix)(-3), (Fix)2) : kind switch { CombatKind.Conveyor => -Vec2.up, CombatKind.Compass => Vec2.up, _ => new Vec2(-Fix.One, Fix.Zero) };
+            // The Compass pulls up.
+            caster.aim = shot ? new Vec2((Fix)(-3), (Fix)2) : kind switch { CombatKind.Compass => Vec2.up, _ => new Vec2(-Fix.One, Fix.Zero) };
             if (kind == CombatKind.TimeDebt) Press(1); // a cooling slot to borrow
             var from = slime.GetPos();
             Press(0);
@@ -264,13 +264,6 @@ public class CombatMatchTests
             if (kind != CombatKind.Rebound) Assert.False(slime.isAbilityReady(0), id);
             if (shot) Assert.NotEmpty(kind == CombatKind.Decoy ? UnityEngine.Object.FindObjectsOfType<DecoyActor>() : UnityEngine.Object.FindObjectsOfType<PinballActor>());
             if (kind == CombatKind.Compass) Assert.True(slime.GetPos().y > from.y + Fix.One);
-            if (kind == CombatKind.Conveyor)
-            {
-                // A rock on the belt is driven along the floor.
-                var load = Body(from + new Vec2((Fix)1.2, (Fix)(-0.1)), false).GetComponent<BoplBody>();
-                run.Frames(10);
-                Assert.True(load.velocity.x > Fix.One && load.velocity.y == Fix.Zero, load.velocity.ToString());
-            }
             if (kind == CombatKind.Mirror)
             {
                 // The mirror stands 1.5 to the caster's left, facing left: a shot reflects four times, then passes.
@@ -293,5 +286,77 @@ public class CombatMatchTests
         var pin = Pin(caster.Id);
         Assert.Equal(5, Enumerable.Range(0, 30).TakeWhile(_ => pin.Step(Updater.SimDeltaTime)).Count());
         Assert.False(Pin(players[2].Id).Step(Updater.SimDeltaTime));
+    }
+}
+
+[Collection("plugin")]
+public class SurfaceTests
+{
+    // A local match of two started with a mouse click on Start, the first player holding the kind (half-second cooldown) in its first slot.
+    static PluginRun Duel(CombatKind kind, out Player[] players, out SlimeController[] slimes)
+    {
+        var run = new PluginRun(PluginRun.Configured($"[Development.Combat.{kind}]\nCooldownMs = 500\n"));
+        SteamManager.instance.dlc.SetOwnedForTest(true);
+        GameObject.Find("Play").GetComponent<CallOnHover>().onClick.Invoke();
+        run.Frames(2);
+        var boxes = UnityEngine.Object.FindObjectsOfType<CharacterSelectHandler>()[0].characterSelectBoxes;
+        foreach (var box in boxes.Take(2)) box.OnEnterSelect();
+        boxes[0].SetSelected(1); boxes[0].EnterAbilityGrid(); boxes[0].CloseAbilityGrid(boxes[0].abilityGrid.abilityIcons.IndexOf(CombatBalance.Id(kind)));
+        foreach (var box in boxes.Take(2)) box.OnEnterReady();
+        run.Frames(2);
+        run.Click("Start");
+        run.Frames(40);
+        players = PlayerHandler.Get().PlayerList().ToArray();
+        var all = UnityEngine.Object.FindObjectsOfType<SlimeController>();
+        slimes = players.Select(p => all.First(s => s.playerNumber == p.Id)).ToArray();
+        return run;
+    }
+
+    static void Press(PluginRun run, Player player) { player.buttons[0] = true; run.Frames(1); player.buttons[0] = false; }
+
+    [Fact]
+    public void APlayerStandingOnItsConveyorIsCarriedAlongIt()
+    {
+        using var run = Duel(CombatKind.Conveyor, out var players, out var slimes);
+        players[0].aim = -Vec2.up;
+        Press(run, players[0]);
+        var from = slimes[0].GetPos();
+        run.Frames(20);
+        Assert.True(slimes[0].GetPos().x > from.x + Fix.One, slimes[0].GetPos().ToString());
+        // A rock on the belt behind it is driven along the floor.
+        var load = CombatMatchTests.Body(from + new Vec2((Fix)(-1.2), (Fix)(-0.1)), false).GetComponent<BoplBody>();
+        run.Frames(10);
+        Assert.True(load.velocity.x > Fix.One && load.velocity.y == Fix.Zero, load.velocity.ToString());
+    }
+
+    [Fact]
+    public void AfterSlipAPlayerSlidesFartherThanOnPlainGround()
+    {
+        using var run = Duel(CombatKind.Slip, out var players, out var slimes);
+        // How far the first player slides on after a walk of 40 ticks that way.
+        Fix Slide(int direction)
+        {
+            players[0].move = new Vec2((Fix)direction, Fix.Zero);
+            run.Frames(40);
+            players[0].move = Vec2.zero;
+            var from = slimes[0].GetPos().x;
+            run.Frames(60);
+            return Fix.Abs(slimes[0].GetPos().x - from);
+        }
+        var plain = Slide(1);
+        players[0].aim = -Vec2.up;
+        Press(run, players[0]);
+        Assert.True(Slide(-1) > plain * (Fix)3, plain.ToString());
+    }
+
+    [Fact]
+    public void APorcupineWalkingIntoAnotherPlayerKillsIt()
+    {
+        using var run = Duel(CombatKind.Porcupine, out var players, out var slimes);
+        players[0].move = new Vec2(Fix.One, Fix.Zero);
+        for (int frame = 0; frame < 60 && players[1].Position.x - slimes[0].GetPos().x > (Fix)1.5; frame++) run.Frames(1);
+        Press(run, players[0]);
+        for (int frame = 0; frame < 10 && players[1].IsAlive; frame++) run.Frames(1);
+        Assert.Equal((true, false), (players[0].IsAlive, players[1].IsAlive));
     }
 }
