@@ -16,7 +16,8 @@ namespace BoplReborn.Abilities
     internal sealed class BotlLobby : IDisposable
     {
         private const string Id = "com.Shayos.BoplBotl";
-        private readonly Harmony patches = new Harmony("boplreborn.bots.qa");
+        // Each instance patches under its own id, so UnpatchSelf removes only its own hooks.
+        private readonly Harmony patches = new Harmony("boplreborn.bots.qa." + Guid.NewGuid().ToString("N"));
         private readonly bool[] slots;
         private static BotlLobby installed;
         private static List<Player> stashed;

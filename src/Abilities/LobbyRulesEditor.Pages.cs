@@ -440,7 +440,10 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         string selected = rules.TrainingArena;
         string[] visibleMaps = ArenaFilters(maps);
         // An empty string stands for a random arena and highlights this cell.
-        Cell(T("Random arena", "Случайная арена"), _ => rules.TrainingArena = "", 0, 1,
+        Cell(T("Random arena", "Случайная арена"), _ =>
+        {
+            trainingArenaPicker = false; page = 5; Redraw(); training?.ReloadTraining("");
+        }, 0, 1,
             .77f, .27f, null, selected == "", .084f, .22f);
         int pageSize = ArenaRows(visibleMaps, id => id == selected, id =>
         {

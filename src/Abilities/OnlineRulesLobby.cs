@@ -880,7 +880,7 @@ namespace BoplReborn.Abilities
             {
                 DiagnosticSession.Log("d10_start_rejected stage=rules reason=invalid_experimental_rules");
                 // If revalidation returns no message, the generic "pool" error is shown.
-                rules.Editor?.ShowError(snapshot.Rules.Validate(rules.Abilities, rules.Maps,
+                rules.Editor?.ShowError(snapshot.Rules.Validate(rules.Abilities, Maps,
                     System.Array.Empty<string>(), packet.nrOfAbilites, false) ?? "pool");
                 return false;
             }
