@@ -170,8 +170,10 @@ internal sealed class OnlineRoomRules
     {if(sender!=Owner||!IsMember(sender)||Frozen!=null||
         snapshot.Mode.Mode==GameMode.Training||
         snapshot.Revision<=(Current?.Revision??0))return false;
-        // A newer snapshot voids any offered start built on the old revision.
-        Current=snapshot;pendingStart=null;return true;}
+        // A newer snapshot voids any offered start and the acknowledgements of the old revision;
+        // the owner's own stands, as on Publish.
+        Current=snapshot;pendingStart=null;acknowledged.Clear();acknowledged.Add(Owner);
+        return true;}
 
     /// <summary>
     /// HashSet.Add makes a repeated acknowledgement return false.

@@ -82,6 +82,12 @@ public class RoomTests
         Assert.True(room.Receive(Owner, new OnlineRoomRules.Snapshot(2, Classic, MatchRules.Vanilla)));
         Assert.False(room.Receive(Owner, new OnlineRoomRules.Snapshot(2, Classic, MatchRules.Vanilla)));
         Assert.False(room.Receive(Peer, new OnlineRoomRules.Snapshot(3, Classic, MatchRules.Vanilla)));
+        // A newer revision needs the members' acknowledgements again.
+        Assert.True(room.Acknowledge(Peer, room.Current!.Acknowledgement));
+        Assert.True(room.Receive(Owner, new OnlineRoomRules.Snapshot(3, Classic, MatchRules.Vanilla.With(wins: 2))));
+        Assert.False(room.AllAcknowledged);
+        Assert.True(room.Acknowledge(Peer, room.Current!.Acknowledgement));
+        Assert.True(room.AllAcknowledged);
         Assert.True(OnlineRoomRules.CanEditLobby(1, Owner, Owner));
         Assert.False(OnlineRoomRules.CanEditLobby(1, Owner, Peer));
     }
