@@ -316,10 +316,10 @@ internal sealed class MainMenuBranding : MonoBehaviour
             // Placed just below the logo's lower edge, with the gap scaled to screen height.
             versionRect.anchoredPosition = new Vector2(0, -height * .5f - size.y * (beta ? .05f : .023f));
         }
-        foreach (var (rect, text, ratio, art, _, en, ru) in buttons)
+        foreach (var (rect, text, share, art, _, en, ru) in buttons)
         {
             if (languageChanged && en.Length != 0) text.text = language == Language.RU ? ru : en;
-            Vector2 available = Vector2.Scale(size, ratio);
+            Vector2 available = Vector2.Scale(size, share);
             // Fit Art inside the box while keeping its aspect. At 1920x1080 a .289 x .094 box is
             // 554.9 x 101.5; with a 400 x 100 reference, scale = min(1.387, 1.015), so the frame
             // is 406 x 101.5.

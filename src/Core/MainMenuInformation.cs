@@ -25,25 +25,25 @@ internal sealed class MainMenuInformation : MonoBehaviour {
     private readonly List<(Image image, TextMeshProUGUI label, Action action)> buttons = new();
     private readonly List<Sprite> ownedSprites = new(); private readonly List<Texture2D> ownedTextures = new();
     private readonly Sprite[] stats = new Sprite[6];
-    private MainMenu owner; private RectTransform root, panel, content; private InformationScroll scroll; private TextMeshProUGUI font;
+    private MainMenu owner; private RectTransform root, panel, content; private InformationScroll scroll; private TextMeshProUGUI nativeText;
     private Sprite buttonArt, panelArt; private InputAction move, accept, cancel;
     private int tab, focus, entered; private bool closed; private Vector2 measured; private float unit;
     private AbilityScope abilityArt;
 
-    internal static void Open(MainMenu owner, RectTransform root, Image art, TextMeshProUGUI font) {
+    internal static void Open(MainMenu owner, RectTransform root, Image art, TextMeshProUGUI nativeText) {
         // Nothing opens while the owning menu is disabled. Opening disables it, and Close enables
         // it again.
         if (!owner.IsEnabled) return;
         var rootCanvas = root.GetComponentInParent<Canvas>().rootCanvas.transform;
         var slot = MainMenuBranding.Slot(rootCanvas, "Reborn information", Vector2.zero, Vector2.one);
-        slot.SetAsLastSibling(); slot.gameObject.AddComponent<MainMenuInformation>().Create(owner, slot, art, font);
+        slot.SetAsLastSibling(); slot.gameObject.AddComponent<MainMenuInformation>().Create(owner, slot, art, nativeText);
         owner.DisableAll(); AudioManager.Get()?.Play("menuWhoosh1");
     }
 
     private void Create(MainMenu menu, RectTransform rect, Image art, TextMeshProUGUI source) {
         // The opening frame is recorded so input arriving in the same frame is ignored. Otherwise
         // the press that opened the overlay could also click or close it.
-        owner = menu; root = rect; font = source; buttonArt = art.sprite; entered = Time.frameCount;
+        owner = menu; root = rect; nativeText = source; buttonArt = art.sprite; entered = Time.frameCount;
         root.gameObject.AddComponent<Image>().color = new Color32(19, 65, 115, 136);
         panelArt = LoadPanel();
         panel = Slot(root, "Information card", Vector2.one * .5f, new Vector2(0, 0));
@@ -137,18 +137,18 @@ internal sealed class MainMenuInformation : MonoBehaviour {
                 // Only consecutive notes with the same group are merged. If a version's notes
                 // alternate between dev and release, the same heading appears more than once.
                 if (groups.Count == 0 || groups[^1].version != group) groups.Add((group, new List<string>()));
-                int language = text.IndexOf("<!-- en: ", StringComparison.Ordinal); bool english = language >= 0;
-                if (!english) language = text.IndexOf("<!-- ru: ", StringComparison.Ordinal);
+                int marker = text.IndexOf("<!-- en: ", StringComparison.Ordinal); bool english = marker >= 0;
+                if (!english) marker = text.IndexOf("<!-- ru: ", StringComparison.Ordinal);
                 // A note may carry a translation as "<!-- en: ... -->" or "<!-- ru: ... -->" at
                 // its very end. When the setting matches the marker's language, the comment body
-                // is kept: language + 9 skips the 9-character marker, and the length drops it plus
+                // is kept: marker + 9 skips the 9-character marker, and the length drops it plus
                 // the 3-character "-->". Otherwise the text before the marker is kept. Example: "A
-                // <!-- en: B -->" has language 2 and length 16, so Substring(11, 2) gives "B ",
+                // <!-- en: B -->" has marker 2 and length 16, so Substring(11, 2) gives "B ",
                 // trimmed to "B".
-                if (language >= 0 && text.EndsWith("-->", StringComparison.Ordinal))
+                if (marker >= 0 && text.EndsWith("-->", StringComparison.Ordinal))
                     text = (Settings.Get().Language == Language.EN) == english
-                        ? text.Substring(language + 9, text.Length - language - 12).Trim()
-                        : text.Substring(0, language).TrimEnd();
+                        ? text.Substring(marker + 9, text.Length - marker - 12).Trim()
+                        : text.Substring(0, marker).TrimEnd();
                 // The Dev prefix is cut only if it is still at the start after the language
                 // choice. Its length includes the trailing whitespace character.
                 if (developmentMatch.Success && text.StartsWith("Dev.", StringComparison.Ordinal)) text = text.Substring(developmentMatch.Length);
@@ -337,7 +337,7 @@ internal sealed class MainMenuInformation : MonoBehaviour {
         label.fontSizeMin=Units(size*.65f); label.fontSizeMax=Units(size); label.overflowMode=TextOverflowModes.Truncate; label.enableWordWrapping=false; return label;
     }
     private TextMeshProUGUI MakeLabel(RectTransform slot,string text,float size) {
-        var label=slot.gameObject.AddComponent<TextMeshProUGUI>(); label.font=font.font; label.fontSharedMaterial=font.fontSharedMaterial;
+        var label=slot.gameObject.AddComponent<TextMeshProUGUI>(); label.font=nativeText.font; label.fontSharedMaterial=nativeText.fontSharedMaterial;
         // Rich text is off, so note text containing angle brackets is shown literally.
         label.fontStyle=FontStyles.Normal; label.color=Ink; label.fontSize=Units(size); label.raycastTarget=false; label.richText=false;
         RebornTypography.Apply(label, null); label.text=text; return label;

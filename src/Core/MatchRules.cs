@@ -196,21 +196,21 @@ internal sealed class MatchRules {
         var parts = text.Split('|');
         // Versions are told apart by field count: 13, 16, 17 and 21 fields are versions 1 to 4.
         // Field 0 must name the same version.
-        var totalFields = parts.Length switch { 13 => 1, 16 => 2, 17 => 3, 21 => 4, _ => 0 };
-        if (totalFields == 0) throw new FormatException("Match Rules field count.");
+        var version = parts.Length switch { 13 => 1, 16 => 2, 17 => 3, 21 => 4, _ => 0 };
+        if (version == 0) throw new FormatException("Match Rules field count.");
         // NumberStyles.None rejects signs and spaces, so negative values fail here. Range checks
         // come later, in the constructor.
-        var flags = parts.Take(10).Select(part => int.Parse(part, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-        if (flags[0] != totalFields || flags.Skip(7).Any(value => value > 1)) throw new FormatException("Match Rules format or flags.");
+        var numbers = parts.Take(10).Select(part => int.Parse(part, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        if (numbers[0] != version || numbers.Skip(7).Any(value => value > 1)) throw new FormatException("Match Rules format or flags.");
         // Fields missing from older versions default to 100, and sudden death defaults to 0.
-        int MovementPercent(int index) => parts.Length <= index ? 100 : int.Parse(parts[index], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
+        int Percent(int index) => parts.Length <= index ? 100 : int.Parse(parts[index], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture);
         return new MatchRules(
-            flags[1], flags[2], flags[3], flags[4], flags[5], flags[6],
-            flags[7] == 1, flags[8] == 1, flags[9] == 1,
+            numbers[1], numbers[2], numbers[3], numbers[4], numbers[5], numbers[6],
+            numbers[7] == 1, numbers[8] == 1, numbers[9] == 1,
             Decode(parts[10]), Decode(parts[11]), Decode(parts[12]),
-            MovementPercent(13), MovementPercent(14), MovementPercent(15),
-            totalFields >= 3 ? int.Parse(parts[16], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture) : 0,
-            MovementPercent(17), MovementPercent(18), MovementPercent(19), MovementPercent(20)
+            Percent(13), Percent(14), Percent(15),
+            version >= 3 ? int.Parse(parts[16], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture) : 0,
+            Percent(17), Percent(18), Percent(19), Percent(20)
         );
     }
 

@@ -184,20 +184,20 @@ internal sealed class ModeRound {
         var limit = mode.WaterLimit * Second;
         var fifth = limit / SurvivalStages;
         // Rise time of one fifth, rounded up: 2.4 units at 25 percent take 9.6 s.
-        var secondFifth = (fifth * 100 + mode.WaterSpeed - 1) / mode.WaterSpeed;
-        var oldWarning = mode.SurvivalWarningSeconds * Second;
+        var riseTime = (fifth * 100 + mode.WaterSpeed - 1) / mode.WaterSpeed;
+        var pause = mode.SurvivalWarningSeconds * Second;
         var afterDelay = Elapsed - mode.WaterDelay * Second;
         // Before the delay, the countdown is the time until the first rise.
         if (afterDelay < 0) return (0, -afterDelay, 0);
-        if (afterDelay < secondFifth) return (0, 0, afterDelay * mode.WaterSpeed / 100);
-        var stageLength = secondFifth + oldWarning;
-        var sinceStage = afterDelay - secondFifth;
+        if (afterDelay < riseTime) return (0, 0, afterDelay * mode.WaterSpeed / 100);
+        var stageLength = riseTime + pause;
+        var sinceStage = afterDelay - riseTime;
         var stage = sinceStage / stageLength + 1;
         // From stage 5 on, the water stays at the full limit.
         if (stage >= SurvivalStages) return (SurvivalStages, 0, limit);
         // A negative offset means the pause before this stage's rise. Its size is the countdown,
         // and the water holds at stage times fifth.
-        var offset = sinceStage % stageLength - oldWarning;
+        var offset = sinceStage % stageLength - pause;
         var start = stage * fifth;
         return ((int)stage, Math.Max(0, -offset), start + Math.Max(0, offset) * mode.WaterSpeed / 100);
     }

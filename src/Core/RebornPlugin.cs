@@ -81,7 +81,7 @@ public sealed class RebornPlugin : BaseUnityPlugin
         {
             BundledArenas.Install(
                 System.IO.Path.Combine(BepInEx.Paths.PluginPath, "Maps"),
-                n => Logger.LogWarning("Bundled arena differs from the profile copy: " + n));
+                name => Logger.LogWarning("Bundled arena differs from the profile copy: " + name));
         }
         catch (Exception exception) { Report("maps", "bundled_install_failed", exception); }
 
