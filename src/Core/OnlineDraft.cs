@@ -20,7 +20,7 @@ internal sealed class OnlineDraft {
     internal OnlineDraft(IEnumerable<ulong> members, IEnumerable<string> abilities, ModeSettings mode, int slots, Guid epoch) {
         players = members.OrderBy(id => id).ToArray();
         if (players.Length < 2 || players.Length > 16) throw new ArgumentOutOfRangeException(nameof(members));
-        pool = abilities.Where(id => id != "vanilla.random").Distinct(StringComparer.Ordinal).OrderBy(id => id, StringComparer.Ordinal).ToArray();
+        pool = abilities.Where(id => id != DraftSequence.RandomId).Distinct(StringComparer.Ordinal).OrderBy(id => id, StringComparer.Ordinal).ToArray();
         this.slots = slots;
         // Bans are capped so that one ability stays unbanned. For example, 10 abilities and 4
         // players allow at most 9 / 4 = 2 bans each.
@@ -38,7 +38,7 @@ internal sealed class OnlineDraft {
     internal int Turn => actions.Count;
     internal int Slot => sequence.Slot;
     internal int RemainingBans => sequence.RemainingBans;
-    internal IEnumerable<string> Tiles => pool.Append("vanilla.random");
+    internal IEnumerable<string> Tiles => pool.Append(DraftSequence.RandomId);
     internal DraftBlock Block(string id) => sequence.Block(id);
 
     internal bool Choose(ulong player, int turn, string id) {

@@ -134,13 +134,13 @@ internal sealed class OnlineRoomRules
     internal string Envelope(char kind,string payload)=>
         Epoch.ToString("N")+"\n"+kind+payload;
     /// <summary>
-    /// 16034 is the 34-char header plus MaxWireCharacters. Messages from another epoch or from
-    /// non-members are dropped.
+    /// A message holds at most the 34-char header plus MaxWireCharacters. Messages from another
+    /// epoch or from non-members are dropped.
     /// </summary>
     internal bool ReadEnvelope(ulong sender,string message,out char kind,
         out string payload)
     {kind=default;payload="";if(!IsMember(sender)||
-        message.Length<34||message.Length>16034||message[32]!='\n'||
+        message.Length<34||message.Length>34+MaxWireCharacters||message[32]!='\n'||
         !Guid.TryParseExact(message[..32],"N",out var epoch)||epoch!=Epoch)
             return false;
         kind=message[33];payload=message[34..];return true;}

@@ -98,7 +98,7 @@ public sealed class RebornPlugin : BaseUnityPlugin
         var content = registry.Seal();
         var compatibility = new CompatibilityProfile(
             ModVersion,
-            "2.5.1",
+            BuildCompatibility.GameVersion,
             assemblyHash,
             0,
             content.Hash,
@@ -112,7 +112,7 @@ public sealed class RebornPlugin : BaseUnityPlugin
         modules = new ModuleHost(Report);
         var enabled = new System.Collections.Generic.List<IRebornModule>();
         Fixes.VanillaFixes.AddEnabled(enabled, Config, BepInEx.Paths.ConfigPath,
-                "2.5.1", assemblyHash, Report);
+                BuildCompatibility.GameVersion, assemblyHash, Report);
         Cosmetics.CosmeticsModule.AddEnabled(enabled, Config, Report);
         modules.Initialize(enabled);
         // Per-match clearing is hooked only when some module is active.
