@@ -204,10 +204,10 @@ internal sealed class MainMenuBranding : MonoBehaviour
     {
         var (normal, hover, foreground) = group switch
         {
-            Group.Play => ((Color32)new Color32(38, 190, 165, 255), (Color32)new Color32(106, 229, 199, 255), (Color32)new Color32(12, 81, 79, 255)),
-            Group.Tools => ((Color32)new Color32(255, 198, 54, 255), (Color32)new Color32(255, 228, 126, 255), (Color32)new Color32(92, 57, 10, 255)),
-            Group.Extras => ((Color32)new Color32(231, 79, 145, 255), (Color32)new Color32(255, 152, 195, 255), (Color32)new Color32(93, 25, 67, 255)),
-            _ => ((Color32)new Color32(176, 104, 222, 255), (Color32)new Color32(215, 163, 248, 255), (Color32)new Color32(68, 27, 103, 255)),
+            Group.Play => (new Color32(38, 190, 165, 255), new Color32(106, 229, 199, 255), new Color32(12, 81, 79, 255)),
+            Group.Tools => (new Color32(255, 198, 54, 255), new Color32(255, 228, 126, 255), new Color32(92, 57, 10, 255)),
+            Group.Extras => (new Color32(231, 79, 145, 255), new Color32(255, 152, 195, 255), new Color32(93, 25, 67, 255)),
+            _ => (new Color32(176, 104, 222, 255), new Color32(215, 163, 248, 255), new Color32(68, 27, 103, 255)),
         };
         void Set(string field, object value)
         {
@@ -283,8 +283,7 @@ internal sealed class MainMenuBranding : MonoBehaviour
         if (source == null) return null;
         using MemoryStream buffer = new MemoryStream();
         source.CopyTo(buffer);
-        Texture2D decoded = new Texture2D(2, 2, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear };
-        image = decoded;
+        image = new Texture2D(2, 2, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear };
         // The texture is handed out before LoadImage, so OnDestroy frees it even when decoding
         // fails and no sprite is returned. LoadImage resizes the 2x2 placeholder; passing true
         // frees the CPU copy after upload.

@@ -303,7 +303,7 @@ internal sealed class MainMenuInformation : MonoBehaviour {
         slot.gameObject.AddComponent<LayoutElement>().minHeight = Units(size * 1.36f); return label;
     }
     private void FixedControl(string text, int index, float w, float h, Action action) {
-        var position = positions[index]; Control(Slot(panel, text, position, new Vector2(w,h)), text, action);
+        Control(Slot(panel, text, positions[index], new Vector2(w,h)), text, action);
     }
     private void Control(RectTransform slot, string text, Action action) {
         var image = slot.gameObject.AddComponent<Image>(); image.sprite = buttonArt; image.preserveAspect = true;

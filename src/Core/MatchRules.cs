@@ -147,13 +147,12 @@ internal sealed class MatchRules {
     );
 
     internal static IReadOnlyList<MatchRules> BuiltIns(IEnumerable<string> vanilla, IEnumerable<string> reborn) {
-        var baseline = Vanilla;
         return Array.AsReadOnly(new[]{
-            baseline.With(abilities: vanilla),
-            baseline.With(abilities: vanilla.Concat(reborn)),
-            baseline.With(gravity: 50),
-            baseline.With(cooldown: 50),
-            baseline.With(size: 150),
+            Vanilla.With(abilities: vanilla),
+            Vanilla.With(abilities: vanilla.Concat(reborn)),
+            Vanilla.With(gravity: 50),
+            Vanilla.With(cooldown: 50),
+            Vanilla.With(size: 150),
         });
     }
 

@@ -55,8 +55,8 @@ internal sealed class ModeSettings(GameMode mode = GameMode.Reborn, int interval
     /// passed in. Every mode except Classic and Training keeps the rules as they are.
     /// </summary>
     internal MatchRules Apply(MatchRules rules, IEnumerable<string> vanilla) => Mode switch {
-        GameMode.Classic => MatchRules.Vanilla.With(null, null, null, null, null, null, null, null, null, abilities: vanilla, maps: rules.Maps, null, null, null, null, false),
-        GameMode.Training => rules.With(wins: 0, null, null, null, null, null, null, drops: false, infinite: true, null, null, null, null, null, null, true),
+        GameMode.Classic => MatchRules.Vanilla.With(abilities: vanilla, maps: rules.Maps),
+        GameMode.Training => rules.With(wins: 0, drops: false, infinite: true, clearMaps: true),
         _ => rules
     };
 
