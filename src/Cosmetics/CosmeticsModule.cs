@@ -84,7 +84,7 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
 
     public void Initialize()
     {
-        ContentSnapshot artwork = Palette.CreateLocalCatalog();
+        ContentSnapshot catalog = Palette.CreateLocalCatalog();
         preferences = store.Load(out bool invalid);
         // Custom colours are stripped from the loaded preferences on every start.
         preferences.RemoveCustomColors();
@@ -145,7 +145,7 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
         // Set only after every hook is installed. If any Patch call throws, active stays null and
         // the hooks already installed return early.
         active = this;
-        report(Id, $"catalog size={Palette.Vanilla.Count + artwork.Added.Count} vanilla={Palette.Vanilla.Count} reborn={artwork.Added.Count} local_hash={artwork.Hash}", null);
+        report(Id, $"catalog size={Palette.Vanilla.Count + catalog.Added.Count} vanilla={Palette.Vanilla.Count} reborn={catalog.Added.Count} local_hash={catalog.Hash}", null);
         report(Id, "hooks_installed", null);
     }
 
@@ -547,13 +547,13 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
         if (module == null || !CanUse || __result == null)
             return;
         Material vanilla = __0.Color;
-        Material portable = VisualMaterialFor(__0.Id, vanilla);
+        Material personal = VisualMaterialFor(__0.Id, vanilla);
         // Same material means the player has no choice, so the clone keeps vanilla visuals.
-        if (portable == vanilla)
+        if (personal == vanilla)
             return;
         SpriteRenderer sprite = __result.GetPlayerSprite();
         if (sprite != null)
-            sprite.sharedMaterial = portable;
+            sprite.sharedMaterial = personal;
         SlimeTrailHandler trail = __result.GetComponentInChildren<SlimeTrailHandler>(true);
         if (trail != null)
             module.PaintTrails(trail);
@@ -721,13 +721,13 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
     internal static bool Supports(Material material) =>
         material != null && material.HasProperty(MainColor) && material.HasProperty(ShadowColor);
 
-    static (Color Main, Color Shadow) Shades(Material material, uint rgb, Material original = null)
+    static (Color Main, Color Shadow) Shades(Material material, uint rgb, Material source = null)
     {
         // With no source material, the shadow is the chosen colour and the main colour is 26% of
         // the way toward a fixed grey. 0xFF0000 gives main ≈ (0.834, 0.078, 0.083). With a source,
         // both colours are copied from it. Alpha always comes from the target material.
-        Color shadow = original == null ? ToColor(rgb) : original.GetColor(ShadowColor);
-        Color main = original == null ? Color.Lerp(shadow, new(0.36f, 0.30f, 0.32f), 0.26f) : original.GetColor(MainColor);
+        Color shadow = source == null ? ToColor(rgb) : source.GetColor(ShadowColor);
+        Color main = source == null ? Color.Lerp(shadow, new(0.36f, 0.30f, 0.32f), 0.26f) : source.GetColor(MainColor);
         if (material.HasProperty(MainColor))
             main.a = material.GetColor(MainColor).a;
         if (material.HasProperty(ShadowColor))
