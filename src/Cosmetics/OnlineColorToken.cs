@@ -4,8 +4,8 @@ namespace BoplReborn.Cosmetics{
 /// Only preset ids are published. Anything else is sent as "-", which Decode rejects because it
 /// lacks the "1:" prefix.
 /// </summary>
-internal static class OnlineColorToken{const string Version="1:";internal static string Encode(string id){uint p;return TryPreset(id,out p)?Version+id:"-";}
-internal static string Decode(string value){if(value==null||value.Length>70||!value.StartsWith(Version,StringComparison.Ordinal))return null;var id=value.Substring(Version.Length);uint p;return TryPreset(id,out p)?id:null;}
+internal static class OnlineColorToken{const string Version="1:";internal static string Encode(string id){return TryPreset(id,out _)?Version+id:"-";}
+internal static string Decode(string value){if(value==null||value.Length>70||!value.StartsWith(Version,StringComparison.Ordinal))return null;var id=value.Substring(Version.Length);return TryPreset(id,out _)?id:null;}
 /// <summary>
 /// Empty or null member data keeps the previous choice. Any other value replaces it, and an invalid
 /// one yields null.

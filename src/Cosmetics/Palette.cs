@@ -25,7 +25,7 @@ namespace BoplReborn.Cosmetics
             // Counts distinct pigments against the preset count. Registration has already run by
             // this point, but the exception stops Seal.
             if (System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(Presets,
-                    (Func<(string Id, string Name, uint Pigment), uint>)(preset => preset.Pigment)))) !=
+                    preset => preset.Pigment))) !=
                 Presets.Count)
                 throw new System.InvalidOperationException("Duplicate local swatches.");
             return registry.Seal();
