@@ -67,17 +67,17 @@ previews[image]=(original,painted,id);image.material=painted;image.SetMaterialDi
 internal void PaintAvatarBorder(Image image,string choice){
 if(image==null)return;
 // Drop a stale tint when the rendered material has changed.
-var tracked=avatarBorders.TryGetValue(image,out var original);
+var tracked=avatarBorders.TryGetValue(image,out var tint);
 var material=image.materialForRendering;
-if(tracked&&original.Target!=material){RestoreAvatarBorder(original);avatarBorders.Remove(image);tracked=false;}
+if(tracked&&tint.Target!=material){RestoreAvatarBorder(tint);avatarBorders.Remove(image);tracked=false;}
 if(material==null||!material.HasProperty(AvatarBorder)||!OnlineColorToken.TryPreset(choice,out var pigment)){
-if(tracked){RestoreAvatarBorder(original);avatarBorders.Remove(image);}return;}
+if(tracked){RestoreAvatarBorder(tint);avatarBorders.Remove(image);}return;}
 // Keep the saved original while our own paint is still in place. RGB only:
 // never replace player opacity.
 var live=material.GetColor(AvatarBorder);
 // While the live colour still equals our paint, the saved original is kept. Otherwise the colour
 // changed under us and becomes the new original.
-var originalColor=tracked&&live==original.Painted?original.Original:live;
+var originalColor=tracked&&live==tint.Painted?tint.Original:live;
 var painted=CosmeticsModule.ToColor(pigment);painted.a=originalColor.a;
 if(live!=painted)material.SetColor(AvatarBorder,painted);
 avatarBorders[image]=(material,originalColor,painted);}
