@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace BoplReborn.Abilities
 {
-    /// <summary>D10.7 transport and authority boundary inside the chainless vanilla browser.</summary>
+    /// <summary>Transport and authority boundary inside the chainless vanilla browser.</summary>
     internal sealed class OnlineRulesLobby : System.IDisposable
     {
         private const string Transport = "com.entwinedteam.entwined";
@@ -330,7 +330,7 @@ namespace BoplReborn.Abilities
             return true;
         }
 
-        /// <summary>Resolve D11's additional seats through their BWF contract.</summary>
+        /// <summary>Resolve the additional seats through their BWF contract.</summary>
         internal int ExpandedChoice(ulong player, int slot, int original, int slots, bool starting = true)
         {
             OnlineRoomRules.Snapshot snapshot = starting ? room.Current : room.Frozen;
