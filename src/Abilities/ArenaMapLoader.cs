@@ -275,8 +275,8 @@ internal sealed class ArenaMapLoader : IDisposable
         using var catalogue = typeof(ArenaMapLoader).Assembly
             .GetManifestResourceStream("Reborn.ArenaCatalog.tsv");
         if (catalogue is null) throw new InvalidOperationException("Reborn online arena catalogue is missing.");
-        using var logged = new StreamReader(catalogue);
-        var expected = new HashSet<string>(logged.ReadToEnd().Split(new[] { '\r','\n' },
+        using var reader = new StreamReader(catalogue);
+        var expected = new HashSet<string>(reader.ReadToEnd().Split(new[] { '\r','\n' },
             StringSplitOptions.RemoveEmptyEntries), StringComparer.Ordinal);
         var loaded = (ZipArchive[])archives.GetValue(null)!;
         foreach (var arena in Arenas)

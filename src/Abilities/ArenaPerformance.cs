@@ -58,9 +58,9 @@ internal sealed class ArenaPerformance {
 
 	internal void Physics(long start) {
 		// The value is in milliseconds: timestamp ticks times 1000 over Stopwatch.Frequency.
-		var seconds = (Stopwatch.GetTimestamp() - start) * (1000d / Stopwatch.Frequency);
-		physicsTime += seconds;
-		physicsMax = Math.Max(physicsMax, seconds);
+		var elapsed = (Stopwatch.GetTimestamp() - start) * (1000d / Stopwatch.Frequency);
+		physicsTime += elapsed;
+		physicsMax = Math.Max(physicsMax, elapsed);
 		ticks++;
 	}
 

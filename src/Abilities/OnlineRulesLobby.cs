@@ -97,22 +97,22 @@ namespace BoplReborn.Abilities
                 DiagnosticSession.Log("d10_round_rejected stage=host reason=arena_or_roster");
                 return false;
             }
-            string text = PacketHash(encoded);
+            string wireHash = PacketHash(encoded);
             // Re-offering the initial start packet or the previous round's packet must not advance
             // the round counter. Doing so would desync clients, which expect exactly roundNumber +
             // 1.
-            if (text == initialPacketHash || text == lastRoundPacket) return false;
+            if (wireHash == initialPacketHash || wireHash == lastRoundPacket) return false;
             // The counter is incremented before broadcast. Starting from 0, the first round sent
             // is 1, and a client accepts it only while its own roundNumber is 0.
             int next = ++roundNumber;
             string payload = next.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                + "\n" + text + "\n" + canonical;
+                + "\n" + wireHash + "\n" + canonical;
             foreach (SteamConnection player in SteamManager.instance.connectedPlayers)
                 send(player.Connection, room.Envelope('R', payload));
-            lastRoundPacket = text;
+            lastRoundPacket = wireHash;
             lastNativeRoundPacket = PacketHash(packet);
             rules.SetRoundArena(actual);
-            DiagnosticSession.Log($"d10_online_arena round={next} id={actual} packet={text}");
+            DiagnosticSession.Log($"d10_online_arena round={next} id={actual} packet={wireHash}");
             return true;
         }
 
@@ -155,8 +155,8 @@ namespace BoplReborn.Abilities
             string native = PacketHash(packet);
             // When wire bytes are supplied they are what the host hashed, so they are compared
             // instead of the re-encoded native packet.
-            string text = wire == null ? native : PacketHash(wire);
-            if (!nextRound.HasValue || text != nextRound.Value.Packet ||
+            string wireHash = wire == null ? native : PacketHash(wire);
+            if (!nextRound.HasValue || wireHash != nextRound.Value.Packet ||
                 !room.MatchesRoster(players ?? NativePlayers(packet))) return false;
             (int number, string _, string arena) = nextRound.Value;
             OnlineRoomRules.Snapshot frozen = room.Frozen;
@@ -165,11 +165,11 @@ namespace BoplReborn.Abilities
             if (resolved == null || packet.nrOfPlayers > 4 && !rules.SupportsEight(resolved))
                 return false;
             roundNumber = number;
-            lastRoundPacket = text;
+            lastRoundPacket = wireHash;
             lastNativeRoundPacket = native;
             nextRound = null;
             rules.SetRoundArena(resolved);
-            DiagnosticSession.Log($"d10_online_arena round={roundNumber} id={resolved} packet={text}");
+            DiagnosticSession.Log($"d10_online_arena round={roundNumber} id={resolved} packet={wireHash}");
             return true;
         }
 
@@ -996,15 +996,15 @@ namespace BoplReborn.Abilities
             Poll(true);
             if (!GovernsStart) return true;
             string native = PacketHash(packet);
-            string text = wire == null ? native : PacketHash(wire);
+            string wireHash = wire == null ? native : PacketHash(wire);
             ulong[] players = expandedPlayers ?? NativePlayers(packet);
-            bool allow = Admitted && room.CanConsumeStart(unchecked((ulong)SteamClient.SteamId), text, players);
+            bool allow = Admitted && room.CanConsumeStart(unchecked((ulong)SteamClient.SteamId), wireHash, players);
             if (allow && room.Current is { } arenaSnapshot && UsesArenaCommit(arenaSnapshot))
                 allow = rules.ResolveOnlineArena(room.PendingStart?.Arena ?? "", packet.currentLevel,
                     arenaSnapshot.Rules, arenaSnapshot.Mode.Mode, OwnsMaps, packet.nrOfPlayers) != null;
             if (allow && room.Current?.Mode.Mode == GameMode.Draft)
                 allow = AssignDraft(ref packet) && PacketHash(packet) == native;
-            if (allow && expandedPlayers != null) expandedStart = (native, text, players);
+            if (allow && expandedPlayers != null) expandedStart = (native, wireHash, players);
             if (!allow) DiagnosticSession.Log($"d10_start_rejected stage=incoming sequence={packet.seqNum}");
             return allow;
         }
