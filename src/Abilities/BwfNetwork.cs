@@ -196,11 +196,11 @@ namespace BoplReborn.Abilities
         /// </summary>
         private ulong[] Players(StartRequestPacket packet, IEnumerable<object> extras)
         {
-            if (packet.nrOfPlayers <= 4)
+            if (packet.nrOfPlayers <= OnlineRulesLobby.NativeSeatLimit)
                 return OnlineRulesLobby.NativePlayers(packet);
             if (packet.nrOfPlayers > LiveSeatLimit) return Array.Empty<ulong>();
             var ordered = extras.OrderBy(item => (int)slot.GetValue(item)).ToArray();
-            if (ordered.Length != packet.nrOfPlayers - 4 ||
+            if (ordered.Length != packet.nrOfPlayers - OnlineRulesLobby.NativeSeatLimit ||
                 ordered.Where((item, index) => (int)slot.GetValue(item) != index + 5).Any()) return Array.Empty<ulong>();
             return new[] { packet.p1_id, packet.p2_id, packet.p3_id, packet.p4_id }
                 .Concat(ordered.Select(item => (ulong)peer.GetValue(item))).ToArray();
@@ -289,7 +289,7 @@ namespace BoplReborn.Abilities
             __result = false;
             // Sizes must fit one to four extras: 105 + 2 + 14 = 121 bytes minimum, 105 + 2 + 56 =
             // 163 maximum. The sender must own the lobby.
-            if (__1 < BaseSize + 2 + ExtraSize || __1 > BaseSize + 2 + 4 * ExtraSize ||
+            if (__1 < BaseSize + 2 + ExtraSize || __1 > BaseSize + 2 + OnlineRulesLobby.MaxExpandedPeers * ExtraSize ||
                 SteamManager.instance == null ||
                 !SteamManager.instance.currentLobby.IsOwnedBy(__2.SteamId)) return false;
             var bytes = new byte[__1];

@@ -90,7 +90,7 @@ namespace BoplReborn.Abilities
             string canonical = rules.ArenaIdentity(actual);
             if (!SteamManager.LocalPlayerIsLobbyOwner || !IsHost || !ConnectionsMatchRoster() ||
                 !room.MatchesRoster(expandedPlayers ?? NativePlayers(packet)) ||
-                packet.nrOfPlayers > 4 && !rules.SupportsEight(actual) ||
+                packet.nrOfPlayers > NativeSeatLimit && !rules.SupportsEight(actual) ||
                 rules.ResolveOnlineArena(canonical, packet.currentLevel, frozen.Rules,
                     frozen.Mode.Mode, OwnsMaps, packet.nrOfPlayers) == null)
             {
@@ -162,7 +162,7 @@ namespace BoplReborn.Abilities
             OnlineRoomRules.Snapshot frozen = room.Frozen;
             string resolved = rules.ResolveOnlineArena(arena, packet.currentLevel,
                 frozen.Rules, frozen.Mode.Mode, OwnsMaps, packet.nrOfPlayers);
-            if (resolved == null || packet.nrOfPlayers > 4 && !rules.SupportsEight(resolved))
+            if (resolved == null || packet.nrOfPlayers > NativeSeatLimit && !rules.SupportsEight(resolved))
                 return false;
             roundNumber = number;
             lastRoundPacket = wireHash;
@@ -176,7 +176,7 @@ namespace BoplReborn.Abilities
         internal Vec2 ExpandedSpawn(int ordinal, Vec2 stock)
         {
             // Expanded spawns apply only with a committed arena and more than four players.
-            return CommittedArena && SteamManager.startParameters.nrOfPlayers > 4
+            return CommittedArena && SteamManager.startParameters.nrOfPlayers > NativeSeatLimit
                 ? rules.ExpandedSpawn(ordinal, stock)
                 : stock;
         }
@@ -559,7 +559,7 @@ namespace BoplReborn.Abilities
             // Peers with any difference are reported as a mismatch by CheckPeers.
             fingerprint = CanonicalData.Hash("boplreborn.d10.peers.v2",
                 RebornPlugin.FullVersion, "2.5.1", "06a154af64ad962e534587058219fb94216c5ce53605bb9af5f77cb433a4ae07",
-                8.ToString(CultureInfo.InvariantCulture), mods, abilities,
+                OnlineRoomRules.Protocol.ToString(CultureInfo.InvariantCulture), mods, abilities,
                 arenas, balanceHash, ExperimentEnabled ? "experimental-on" : "experimental-off",
                 OwnsMaps ? "maps-on" : "maps-off", OwnsExpanded ? "bwf-on" : "bwf-off");
             DiagnosticSession.Log(
@@ -682,7 +682,7 @@ namespace BoplReborn.Abilities
             if (members.Length < 2 || !members.Contains(owner) || !members.Contains(local))
                 return OnlineLobbyStatus.WaitingForPlayers;
             // The member cap is 4, or 8 when expanded seats are owned.
-            if (members.Length > (OwnsExpanded ? 8 : 4)) return OnlineLobbyStatus.PeerMismatch;
+            if (members.Length > (OwnsExpanded ? BwfNetwork.LiveSeatLimit : NativeSeatLimit)) return OnlineLobbyStatus.PeerMismatch;
             bool waiting = false;
             foreach (Steamworks.Friend friend in friends)
             {
@@ -862,7 +862,7 @@ namespace BoplReborn.Abilities
             }
             // More than four players requires expanded seats, owned maps and an explicit map list
             // in which every arena supports eight.
-            if (packet.nrOfPlayers > 4 && (!OwnsExpanded || !OwnsMaps || snapshot.Rules.Maps == null
+            if (packet.nrOfPlayers > NativeSeatLimit && (!OwnsExpanded || !OwnsMaps || snapshot.Rules.Maps == null
                 || snapshot.Rules.Maps.Any(id => !rules.SupportsEight(id))))
             {
                 rules.Editor?.ShowError("expanded_maps");
