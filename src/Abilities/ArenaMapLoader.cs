@@ -202,11 +202,11 @@ internal sealed class ArenaMapLoader : IDisposable
             !(Harmony.GetPatchInfo(AccessTools.DeclaredMethod(typeof(CharacterSelectHandler),
                 "TryStartGame_inner")) is { } lobbyPatches &&
               lobbyPatches.Prefixes.Any(patch => patch.PatchMethod == lobbyPrefix &&
-                  patch.owner == "com.MLT.MapLoader")) ||
+                  patch.owner == ArenaMapNetwork.Loader)) ||
             !(Harmony.GetPatchInfo(AccessTools.DeclaredMethod(typeof(GameSession),
                 "RandomBagLevel")) is { } rotationPatches &&
               rotationPatches.Prefixes.Any(patch => patch.PatchMethod == rotationPrefix &&
-                  patch.owner == "com.MLT.MapLoader")))
+                  patch.owner == ArenaMapNetwork.Loader)))
         {
             throw new InvalidOperationException("Map Loader rotation hooks differ from 1.2.0.");
         }
@@ -237,7 +237,7 @@ internal sealed class ArenaMapLoader : IDisposable
 
     internal static Type? InstalledLoader()
     {
-        if (!Chainloader.PluginInfos.TryGetValue("com.MLT.MapLoader", out var info)) return null;
+        if (!Chainloader.PluginInfos.TryGetValue(ArenaMapNetwork.Loader, out var info)) return null;
         // Only version 1.2.0 is accepted, since the hooks and fields above are matched against it.
         if (info.Metadata.Version != new Version(1, 2, 0))
         {

@@ -418,7 +418,7 @@ internal sealed class StockArenaPreviewCapture
 
     internal static void Install(Harmony harmony)
     {
-        if (!Chainloader.PluginInfos.TryGetValue("com.pmod.mappreviewgenerator", out var info)
+        if (!Chainloader.PluginInfos.TryGetValue(ArenaMapNetwork.Preview, out var info)
             || info.Instance == null) return;
         var assembly = info.Instance.GetType().Assembly;
         // Unknown harness versions keep the bridge absent.

@@ -448,13 +448,13 @@ namespace BoplReborn.Abilities
         }
 
         private static bool AllowedPlugin(string key, bool guardedProviders, bool guardedMaps) =>
-            key == Plugin || key == Transport || key == "com.reallybaddev.MoreSongs"
-            || guardedProviders && (key == "com.deeroot.boplwithfriends"
-                || key == "local.boplarsenal.possession" || key == "com.Shayos.BoplBotl"
-                || key == "com.geddesworks.fixedmorebopl" || key == "com.geddesworks.boplmorecolors")
-            || guardedMaps && (key == "com.MLT.MapLoader"
-                || key == "com.David_Loves_JellyCar_Worlds.PlatformApi"
-                || key == "com.pmod.mappreviewgenerator");
+            key == Plugin || key == Transport || key == MoreSongsIntegration.Id
+            || guardedProviders && (key == BwfNetwork.Id
+                || key == OnlineProviderGuards.Shift || key == OnlineProviderGuards.Botl
+                || key == OnlineProviderGuards.FixedLocal || key == OnlineProviderGuards.MoreTeams)
+            || guardedMaps && (key == ArenaMapNetwork.Loader
+                || key == ArenaMapNetwork.Platform
+                || key == ArenaMapNetwork.Preview);
 
         internal void Register()
         {
@@ -464,10 +464,10 @@ namespace BoplReborn.Abilities
             var plugins = BepInEx.Bootstrap.Chainloader.PluginInfos;
             try
             {
-                if (plugins.ContainsKey("com.reallybaddev.MoreSongs"))
+                if (plugins.ContainsKey(MoreSongsIntegration.Id))
                 {
-                    ArenaMapNetwork.Verify("com.reallybaddev.MoreSongs",
-                        "1cfd148f63d55e8cd4538fa001b38d0acb7280799b62c6ba70ae3a3d395ea701");
+                    ArenaMapNetwork.Verify(MoreSongsIntegration.Id,
+                        MoreSongsIntegration.Digest);
                     try { MoreSongsIntegration.Recover(); }
                     catch (System.Exception e) { DiagnosticSession.LogFailure("moresongs_recovery_failed", e); }
                 }
@@ -489,9 +489,9 @@ namespace BoplReborn.Abilities
                 DiagnosticSession.Log("d10_plugins_blocked owners=" + string.Join(",", owners));
                 // The possession plugin takes precedence over the map loader, which takes
                 // precedence over any other extra plugin.
-                SetStatus(owners.Contains("local.boplarsenal.possession")
+                SetStatus(owners.Contains(OnlineProviderGuards.Shift)
                     ? OnlineLobbyStatus.ShiftLoaded
-                    : owners.Contains("com.MLT.MapLoader") ? OnlineLobbyStatus.MapLoaderConflict
+                    : owners.Contains(ArenaMapNetwork.Loader) ? OnlineLobbyStatus.MapLoaderConflict
                     : OnlineLobbyStatus.ExtraMods);
                 return;
             }
