@@ -33,12 +33,12 @@ internal static class CombatArt
 
     internal static (
         Sprite Icon,
-        Sprite ReadyGlow,
-        Sprite Sparkle,
-        Sprite Aura,
+        Sprite HudIcon,
+        Sprite World,
+        Sprite Impact,
         Sprite Mark,
-        Sprite Signal,
-        AudioClip[] Sound
+        Sprite Swing,
+        AudioClip[] Sounds
     ) Create(CombatKind kind, AbilityScope scope)
     {
         string name = CombatBalance.Id(kind)["reborn.".Length..];
@@ -63,7 +63,7 @@ internal static class CombatArt
             CombatKind.Hammer => Load("impact-world", 100, scope),
             _ => CombatBalance.IsStatusShot(kind) ? Load(name + "-burst", 100, scope) : null
         };
-        // Mark exists only for status shots and Signal only for Hammer; callers must accept null in
+        // Mark exists only for status shots and Swing only for Hammer; callers must accept null in
         // both.
         return (
             icon,

@@ -144,9 +144,9 @@ namespace BoplReborn.Abilities
             // ability object is made.
             if (kind is CombatKind.Kite or CombatKind.Porcupine)
             {
-                GameObject nativeForm = NativeSlimeForm.Create(kind, nativeDash, art.Sparkle,
-                    art.Sound[0], art.Sound[2], Fixed(Get(kind).Cooldown), scope.Objects);
-                DiagnosticSession.RegisterHud(art.Icon, art.ReadyGlow);
+                GameObject nativeForm = NativeSlimeForm.Create(kind, nativeDash, art.World,
+                    art.Sounds[0], art.Sounds[2], Fixed(Get(kind).Cooldown), scope.Objects);
+                DiagnosticSession.RegisterHud(art.Icon, art.HudIcon);
                 return (nativeForm, art.Icon);
             }
             var go = new GameObject(name);
@@ -160,13 +160,13 @@ namespace BoplReborn.Abilities
             instant.SetCoolDown(Fixed(Get(kind).Cooldown));
             instant.funcOnEnter = new UnityEvent();
             var runtime = go.AddComponent<CombatAbility>();
-            runtime.Configure(kind, art.Sparkle, art.Aura, art.Signal, targetMarker, art.Sound);
-            DiagnosticSession.RegisterHud(art.Icon, art.ReadyGlow);
+            runtime.Configure(kind, art.World, art.Impact, art.Swing, targetMarker, art.Sounds);
+            DiagnosticSession.RegisterHud(art.Icon, art.HudIcon);
             if (kind is CombatKind.Pinball or CombatKind.Boomerang or CombatKind.Sawblade || CombatBalance.IsStatusShot(kind))
-                runtime.Projectile = PinballActor.Template(art.Sparkle, art.Sound[1], scope.Objects,
-                    kind, art.Item5, art.Aura, art.Sound[2]);
+                runtime.Projectile = PinballActor.Template(art.World, art.Sounds[1], scope.Objects,
+                    kind, art.Mark, art.Impact, art.Sounds[2]);
             if (kind == CombatKind.Decoy)
-                runtime.Projectile = DecoyActor.Template(art.Sparkle, art.Sound[1], scope.Objects);
+                runtime.Projectile = DecoyActor.Template(art.World, art.Sounds[1], scope.Objects);
             return (go, art.Icon);
         }
     }
