@@ -414,20 +414,20 @@ public sealed class CombatAbility : MonoBehaviour
                 return;
             case CombatKind.Gyroscope:
                 var lockHit = AimedHit(owner, 0, 12);
-                var lock0 = lockHit.pp.monobehaviourCollider;
+                var locked = lockHit.pp.monobehaviourCollider;
                 // A body that already has a gyroscope cannot be locked a second time.
-                if (lock0 == null || !lockHit.pp.Dynamic(false) || DiagnosticSession.HasGyroscope(lock0))
+                if (locked == null || !lockHit.pp.Dynamic(false) || DiagnosticSession.HasGyroscope(locked))
                 {
                     Reject("gyro_no_dynamic_target");
                     return;
                 }
-                target = lock0;
+                target = locked;
                 targetOrder = lockHit.pp.hierarchyNumber;
                 // The current rotation becomes the angle Stabilize holds.
-                targetAngle = lock0.rotation;
+                targetAngle = locked.rotation;
                 Found(lockHit.pp, "lock");
                 Activate();
-                Cue(lock0.position, 0, 1.5f, true);
+                Cue(locked.position, 0, 1.5f, true);
                 ShowIndicator(lockHit.pp.fixTrans, 1.7f, 140f);
                 return;
             case CombatKind.Orbit:

@@ -204,7 +204,7 @@ namespace BoplReborn.Abilities
                 // The attack reaches full level after 1/330 s, about 3 ms. The release then falls
                 // quadratically to zero at the last sample.
                 double envelope = Math.Min(1, time * 330) * release * release;
-                double phase_ = 2 * Math.PI * frequency * time * (1 + sweep * progress);
+                double angle = 2 * Math.PI * frequency * time * (1 + sweep * progress);
                 // A 32-bit linear congruential step. unchecked makes it wrap modulo 2^32 instead
                 // of throwing.
                 noise = unchecked(noise * 1664525U + 1013904223U);
@@ -213,8 +213,8 @@ namespace BoplReborn.Abilities
                 // The first difference tilts the noise toward high frequencies for a hiss rather
                 // than a rumble.
                 double filtered = random - previous; previous = random;
-                double tone = Math.Sin(phase_);
-                double body = Math.Sin(phase_ * (bright ? 2.73 : low ? .51 : 2.01)) * (bright ? .4 : .23);
+                double tone = Math.Sin(angle);
+                double body = Math.Sin(angle * (bright ? 2.73 : low ? .51 : 2.01)) * (bright ? .4 : .23);
                 double air = filtered * Math.Exp(-time * (cast ? 44 : 91)) * (glide ? .38 : cast ? .27 : .13);
                 if (glide) tone *= .65;
                 // The 0.2 gain keeps the summed tone, body and noise peak well below 1.
