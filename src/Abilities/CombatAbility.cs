@@ -67,7 +67,7 @@ public sealed class CombatAbility : MonoBehaviour
 
     private Fix anchorGroundPosition;
 
-    private GameObject? anchorMarker;
+    private GameObject? marker;
 
     private SpriteRenderer? timedMarker;
 
@@ -535,14 +535,14 @@ public sealed class CombatAbility : MonoBehaviour
                 Activate();
                 if (world != null)
                 {
-                    anchorMarker = new GameObject("Reborn timer field");
-                    anchorMarker.transform.position = (Vector3)timerCenter;
+                    marker = new GameObject("Reborn timer field");
+                    marker.transform.position = (Vector3)timerCenter;
                     // The sprite is scaled so it spans the field diameter, 2·Limit, whatever the
                     // sprite's own size.
                     var radius = (float)CombatCatalog.Fixed(balance.Limit) * 2f;
-                    anchorMarker.transform.localScale = new Vector3(radius / world.bounds.size.x,
+                    marker.transform.localScale = new Vector3(radius / world.bounds.size.x,
                         radius / world.bounds.size.y, 1f);
-                    timedMarker = AddTimedMarker(anchorMarker, world, true);
+                    timedMarker = AddTimedMarker(marker, world, true);
                     timedMarker.color = new Color(1f, 1f, 1f, 0.58f);
                 }
                 Cue(timerCenter, 0, 0.8f, true);
@@ -587,9 +587,9 @@ public sealed class CombatAbility : MonoBehaviour
                 Activate();
                 if (world != null)
                 {
-                    anchorMarker = new GameObject("Reborn time anchor marker");
-                    anchorMarker.transform.position = (Vector3)anchor.Position;
-                    timedMarker = AddTimedMarker(anchorMarker, world, false);
+                    marker = new GameObject("Reborn time anchor marker");
+                    marker.transform.position = (Vector3)anchor.Position;
+                    timedMarker = AddTimedMarker(marker, world, false);
                 }
                 Cue(anchor.Position, 0, 1.2f, false);
                 Event("EFFECT_APPLIED", "phase=anchor_stored");
@@ -870,15 +870,15 @@ public sealed class CombatAbility : MonoBehaviour
             return;
         }
         var normal = (Vector2)platform.currentNormal(hit.nearPos);
-        anchorMarker = new GameObject("Reborn slip coating");
+        marker = new GameObject("Reborn slip coating");
         // Parented to the platform so the coating moves with it. It is lifted 0.05 along the
         // normal and turned so its up axis follows the normal.
-        anchorMarker.transform.SetParent(hit.pp.fixTrans.transform, false);
+        marker.transform.SetParent(hit.pp.fixTrans.transform, false);
         Vector3 position = (Vector3)hit.nearPos + (Vector3)(normal * 0.05f);
         var rotation = Mathf.Atan2(-normal.x, normal.y) * Mathf.Rad2Deg;
-        anchorMarker.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, 0f, rotation));
-        anchorMarker.transform.localScale = new Vector3(1.6f, 0.48f, 1f);
-        var renderer = anchorMarker.AddComponent<SpriteRenderer>();
+        marker.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, 0f, rotation));
+        marker.transform.localScale = new Vector3(1.6f, 0.48f, 1f);
+        var renderer = marker.AddComponent<SpriteRenderer>();
         renderer.sprite = world;
         renderer.sortingOrder = 4;
     }
@@ -971,9 +971,9 @@ public sealed class CombatAbility : MonoBehaviour
             End(false, "target_lost");
             return;
         }
-        if (kind == CombatKind.TimeAnchor && anchorMarker != null)
+        if (kind == CombatKind.TimeAnchor && marker != null)
         {
-            anchorMarker.transform.position = (Vector3)AnchorPosition(owner.slimeController.playerPhysics.radius);
+            marker.transform.position = (Vector3)AnchorPosition(owner.slimeController.playerPhysics.radius);
         }
         remaining -= elapsed;
         if (hammerSwing != null)
@@ -997,7 +997,7 @@ public sealed class CombatAbility : MonoBehaviour
         {
             Strike();
         }
-        if (kind == CombatKind.Slip && anchorMarker != null)
+        if (kind == CombatKind.Slip && marker != null)
         {
             Cue(slipCuePosition, 2, 0.45f, false);
         }
@@ -1156,7 +1156,7 @@ public sealed class CombatAbility : MonoBehaviour
         // End may run several times, for example from OnDestroy after a cast already ended. Events
         // are only logged when there was something to end.
         var hadState = remaining != Fix.Zero || hammerSwing != null || indicator != null
-            || anchorMarker != null || startCooldown;
+            || marker != null || startCooldown;
         if (hadState)
         {
             Event("EFFECT_ENDED", $"reason={reason} cooldown_reset={startCooldown}");
@@ -1180,11 +1180,11 @@ public sealed class CombatAbility : MonoBehaviour
         anchorGround = null;
         anchorGroundPosition = Fix.Zero;
         hourglassCenter = Vec2.zero;
-        if (anchorMarker != null)
+        if (marker != null)
         {
-            UnityEngine.Object.Destroy(anchorMarker);
+            UnityEngine.Object.Destroy(marker);
         }
-        anchorMarker = null;
+        marker = null;
         timedMarker = null;
         slipperyPlatform = null;
         selectingSpring = false;
