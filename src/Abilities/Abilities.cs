@@ -384,8 +384,6 @@ internal sealed class AbilityLifecycle<TContext>
     }
     private void Release(AbilityEnd reason)
     {
-        // Close ownership before invoking teardown so nested/repeated resolution
-        // sees an empty scope rather than releasing the same objects again.
         var owned = scope;
         // Ownership is cleared before teardown, so a nested or repeated Finish or Fail sees no
         // scope and cannot release the same objects twice.

@@ -572,7 +572,7 @@ public sealed class CombatAbility : MonoBehaviour
                 var remembered = grounding == null || !grounding.IsGrounded()
                     ? null : grounding.getAttachedGround();
                 // The ground is only remembered if the player is grounded at store time.
-                if (remembered != null && remembered != null && !remembered.IsDestroyed)
+                if (remembered != null && !remembered.IsDestroyed)
                 {
                     anchorGround = remembered;
                     anchorGroundPosition = grounding!.LocalPlatformPos;

@@ -356,9 +356,8 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
         if (circle == null) return;
         // Targets are visited in player-number order. The first one whose status actually applies
         // ends the shot, so a single shot never marks two players.
-        foreach (var currentTarget in targets.Values)
+        foreach (var target in targets.Values)
         {
-            var target = currentTarget;
             if (target == null) continue;
             // Set.Add returns true only the first time, so each target's stale report is logged
             // once.
