@@ -134,18 +134,18 @@ namespace BoplReborn.Abilities
         internal CombatBalance PreviewBalance(CombatKind kind) => settings[kind]();
 
         internal (GameObject Prefab, Sprite Icon) Create(CombatKind kind,
-            AbilityDevelopmentRound scope,
+            AbilityDevelopmentRound round,
             GameObject nativeDash,
             Sprite targetMarker)
         {
             string name = CombatBalance.Id(kind);
-            var art = CombatArt.Create(kind, scope.Objects);
+            var art = CombatArt.Create(kind, round.Objects);
             // These two kinds reuse the native dash slime form and return before the generic
             // ability object is made.
             if (kind is CombatKind.Kite or CombatKind.Porcupine)
             {
                 GameObject nativeForm = NativeSlimeForm.Create(kind, nativeDash, art.World,
-                    art.Sounds[0], art.Sounds[2], Fixed(Get(kind).Cooldown), scope.Objects);
+                    art.Sounds[0], art.Sounds[2], Fixed(Get(kind).Cooldown), round.Objects);
                 DiagnosticSession.RegisterHud(art.Icon, art.HudIcon);
                 return (nativeForm, art.Icon);
             }
@@ -154,7 +154,7 @@ namespace BoplReborn.Abilities
             // and the scope owns its destruction.
             go.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(go);
-            scope.Objects.Own(() => UnityEngine.Object.Destroy(go));
+            round.Objects.Own(() => UnityEngine.Object.Destroy(go));
             go.AddComponent<FixTransform>();
             var instant = go.AddComponent<InstantAbility>();
             instant.SetCoolDown(Fixed(Get(kind).Cooldown));
@@ -163,10 +163,10 @@ namespace BoplReborn.Abilities
             runtime.Configure(kind, art.World, art.Impact, art.Swing, targetMarker, art.Sounds);
             DiagnosticSession.RegisterHud(art.Icon, art.HudIcon);
             if (kind is CombatKind.Pinball or CombatKind.Boomerang or CombatKind.Sawblade || CombatBalance.IsStatusShot(kind))
-                runtime.Projectile = PinballActor.Template(art.World, art.Sounds[1], scope.Objects,
+                runtime.Projectile = PinballActor.Template(art.World, art.Sounds[1], round.Objects,
                     kind, art.Mark, art.Impact, art.Sounds[2]);
             if (kind == CombatKind.Decoy)
-                runtime.Projectile = DecoyActor.Template(art.World, art.Sounds[1], scope.Objects);
+                runtime.Projectile = DecoyActor.Template(art.World, art.Sounds[1], round.Objects);
             return (go, art.Icon);
         }
     }
