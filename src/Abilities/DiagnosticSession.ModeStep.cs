@@ -475,7 +475,7 @@ namespace BoplReborn.Abilities
         /// <summary>
         /// This is true when any pending swap belongs to a local player.
         /// </summary>
-        private bool hq() {
+        private bool HasLocalPendingSwap() {
             if (swaps.Count == 0) {
                 return false;
             }

@@ -372,7 +372,7 @@ internal sealed partial class DiagnosticSession : IDisposable
         bool ended = GameSessionHandler.HasGameEnded();
         int seconds = ended ? 0 : rules.Round.WarningCountdown(mode);
         // -1 marks a chaos swap waiting on the current cast. It shows text but plays no sound.
-        if (seconds == 0 && mode.Mode == GameMode.Chaos && mode.Warning && !ended && hq())
+        if (seconds == 0 && mode.Mode == GameMode.Chaos && mode.Warning && !ended && HasLocalPendingSwap())
         {
             seconds = -1;
         }
