@@ -515,9 +515,9 @@ internal sealed partial class DiagnosticSession : IDisposable
                 throw new InvalidOperationException("Training requires the lobby artwork and arena Canvas.");
             }
             var artwork = trainingArtwork.Value;
-            CallOnHover rules = artwork.rules;
-            TextMeshProUGUI mode = artwork.mode;
-            Image arena = artwork.arena;
+            CallOnHover button = artwork.button;
+            TextMeshProUGUI label = artwork.label;
+            Image backdrop = artwork.backdrop;
             ownerObject = new GameObject("Reborn Training HUD", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
             Canvas canvas = ownerObject.GetComponent<Canvas>();
             canvas.renderMode = source.renderMode;
@@ -536,9 +536,9 @@ internal sealed partial class DiagnosticSession : IDisposable
             scaler.referencePixelsPerUnit = sourceScaler.referencePixelsPerUnit;
             scaler.scaleFactor = sourceScaler.scaleFactor;
             trainingEditor = ownerObject.AddComponent<LobbyRulesEditor>();
-            trainingEditor.AttachTraining(canvas, rules, mode, arena, this.rules, trainingInput, this);
+            trainingEditor.AttachTraining(canvas, button, label, backdrop, rules, trainingInput, this);
             Log($"training_ui_attached active={canvas.isActiveAndEnabled} hints={trainingInput.ShowHints} " +
-                $"sprite={rules.GetComponent<Image>().overrideSprite.name} font={mode.font.name} size={mode.fontSize}");
+                $"sprite={button.GetComponent<Image>().overrideSprite.name} font={label.font.name} size={label.fontSize}");
         }
         catch (Exception error)
         {

@@ -101,7 +101,7 @@ internal sealed partial class DiagnosticSession : IDisposable {
   internal const int MaxTrainingTargets = 4;
   private readonly TrainingInput trainingInput;
   private LobbyRulesEditor trainingEditor;
-  private (GameObject owner, CallOnHover rules, TextMeshProUGUI mode, Image arena)? trainingArtwork;
+  private (GameObject owner, CallOnHover button, TextMeshProUGUI label, Image backdrop)? trainingArtwork;
   private bool trainingUiUnavailable;
   private bool changingTrainingArena;
   private Fix visibleWaterRise;
