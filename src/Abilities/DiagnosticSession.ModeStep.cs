@@ -16,7 +16,7 @@ namespace BoplReborn.Abilities
     {
         private static readonly AccessTools.FieldRef<SlimeController, List<AbilityMonoBehaviour>> Slots = AccessTools.FieldRefAccess<SlimeController, List<AbilityMonoBehaviour>>("abilities");
         private static readonly AccessTools.FieldRef<SlimeController, BoplFixedMath.Fix[]> Cooldowns = AccessTools.FieldRefAccess<SlimeController, BoplFixedMath.Fix[]>("abilityCooldownTimers");
-        private static readonly (int Particles, int Shadow, bool Reflect, int Dust, int Judge, int Chromatic)[] GraphicsProfiles =
+        private static readonly (int EffectsLimit, int EffectsScale, bool DecorativeTrails, int CameraShake, int ThumbnailPercent, int PreviewReadFrames)[] GraphicsProfiles =
         {
             (4, 75, false, 40, 50, 4),
             (8, 90, true, 75, 100, 2),
@@ -505,7 +505,7 @@ namespace BoplReborn.Abilities
             internal DiagnosticSession Session;
             internal long TimedAt;
             internal List<MassChange> Masses;
-            internal List<(DPhysicsRoundedRect Collider, Fix X, Fix Y, Fix Width, Fix Height)> Friction;
+            internal List<(DPhysicsRoundedRect shape, Fix static0, Fix kinetic0, Fix static1, Fix kinetic1)> Friction;
         }
     }
     public sealed class HammerSwing : MonoBehaviour {

@@ -577,10 +577,10 @@ namespace BoplReborn.Abilities
             // another changes the sum. Null forms, effects, decoys and balls are skipped but still
             // counted.
             sum.Add(session.swaps.Count);
-            foreach ((int target, int owner) in session.swaps)
+            foreach ((int player, int mask) in session.swaps)
             {
-                sum.Add(target);
-                sum.Add(owner);
+                sum.Add(player);
+                sum.Add(mask);
             }
             sum.Add(session.statuses.Count);
             foreach (PlayerStatus status in session.statuses) status.Sample(ref sum);

@@ -40,14 +40,14 @@ internal sealed partial class DiagnosticSession : IDisposable {
   private readonly List<SpringTether> momentum = new List<SpringTether>();
   private readonly List<NativeSlimeForm> forms = new List<NativeSlimeForm>();
   private List<MassChange> freeMassChanges;
-  private List<(DPhysicsRoundedRect Target, Fix Friction, Fix Static, Fix Rebound, Fix Restitution)> freeFrictionChanges;
+  private List<(DPhysicsRoundedRect shape, Fix static0, Fix kinetic0, Fix static1, Fix kinetic1)> freeFrictionChanges;
   private readonly List<CombatAbility> effects = new List<CombatAbility>();
   private readonly List<PlatformConveyor> conveyors = new List<PlatformConveyor>();
   private readonly List<ProjectileMirror> mirrors = new List<ProjectileMirror>();
   /// <summary>
   /// A sorted dictionary iterates in key order rather than insertion order.
   /// </summary>
-  private readonly SortedDictionary<int, (Projectile Shot, int Owner)> mirrorReflections = new SortedDictionary<int, (Projectile, int)>();
+  private readonly SortedDictionary<int, (Projectile Shot, int Count)> mirrorReflections = new SortedDictionary<int, (Projectile, int)>();
   private readonly List<int> expiredReflections = new List<int>();
   private readonly List<DecoyActor> decoys = new List<DecoyActor>();
   private readonly List<PinballActor> balls = new List<PinballActor>();
@@ -70,8 +70,8 @@ internal sealed partial class DiagnosticSession : IDisposable {
   /// </summary>
   private readonly SortedDictionary<int, int> swaps = new SortedDictionary<int, int>();
   private readonly List<DynamicAbilityPickup> trainingProps = new List<DynamicAbilityPickup>();
-  private readonly List<(Transform Property, Vector3 Scale)> survivalWater = new List<(Transform, Vector3)>();
-  private readonly Dictionary<int, (List<GameObject> Images, List<Sprite> Originals)> trainingLoadout = new Dictionary<int, (List<GameObject>, List<Sprite>)>();
+  private readonly List<(Transform Art, Vector3 OriginalPosition)> survivalWater = new List<(Transform, Vector3)>();
+  private readonly Dictionary<int, (List<GameObject> Abilities, List<Sprite> Icons)> trainingLoadout = new Dictionary<int, (List<GameObject>, List<Sprite>)>();
   private readonly Dictionary<int, Vec2> trainingStarts = new Dictionary<int, Vec2>();
   internal readonly ConfigEntry<int> EffectsLimit, EffectsScale, EffectsVolume;
   internal readonly ConfigEntry<bool> ModeWarningSound, DecorativeTrails, ExtendedSoundtrack;
@@ -113,7 +113,7 @@ internal sealed partial class DiagnosticSession : IDisposable {
   private GameObject warningCanvas;
   private int displayedWarning, displayedWarningCycle;
   private float retryWarningHudAt;
-  private (int Owner, Vec2 Position, StickyRoundedRectangle Platform, Vec2 LocalPosition, Fix Height, Fix HalfWidth)? lastSafeTraining;
+  private (int Owner, Vec2 Position, StickyRoundedRectangle Platform, Vec2 PlatformPosition, Fix PlatformRotation, Fix PlatformScale)? lastSafeTraining;
   internal DiagnosticSession(ConfigFile config, Action<string, string, Exception> report) {
     this.report = report;
     // The value is read once here, so changing this setting takes effect only in a new session.
