@@ -329,7 +329,7 @@ sealed partial class DiagnosticSession : IDisposable {
             session.rules.Editor?.ShowError("draft_pool");
             return;
         }
-        var sequence = turn.Sequence.Player;
+        var playerIndex = turn.Sequence.Player;
         var phase = turn.Sequence.Phase;
         var slotIndex = turn.Sequence.Slot;
         var remaining = turn.Sequence.RemainingBans;
@@ -337,7 +337,7 @@ sealed partial class DiagnosticSession : IDisposable {
         // sequence on. If any sequence field or OpenPending changed, the timeout pick landed. If
         // nothing changed it was refused, and the draft is cancelled.
         player.CloseAbilityGrid(index);
-        if(turn.Sequence.Player != sequence || turn.Sequence.Phase != phase ||
+        if(turn.Sequence.Player != playerIndex || turn.Sequence.Phase != phase ||
             turn.Sequence.Slot != slotIndex || turn.Sequence.RemainingBans != remaining ||
             turn.OpenPending) return;
         session.ClearDraft();

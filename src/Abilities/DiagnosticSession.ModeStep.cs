@@ -74,7 +74,7 @@ namespace BoplReborn.Abilities
                         var current = swaps.TryGetValue(player.Id, out int existing) ? existing : 0;
                         // New slots are OR-ed into a pending mask, so slots queued while the
                         // player was busy are not lost.
-                        swaps[player.Id] = current | mode.ChaosMask(slots.Count, _ => Updater.RandomInt(0, _));
+                        swaps[player.Id] = current | mode.ChaosMask(slots.Count, count => Updater.RandomInt(0, count));
                     }
                     // A busy player keeps the mask in swaps, and it is tried again on a later
                     // step.
@@ -88,7 +88,7 @@ namespace BoplReborn.Abilities
                             continue;
                         }
                         int current = PoolIndex(pool, player.CurrentAbilities[slot]);
-                        int chosen = NativeAbilityLayout.CandidateIndex(pool.Count, current, _ => Updater.RandomInt(0, _));
+                        int chosen = NativeAbilityLayout.CandidateIndex(pool.Count, current, count => Updater.RandomInt(0, count));
                         ReplaceSlot(player, controller, slot, pool[chosen], mode.KeepCooldown);
                     }
                 }

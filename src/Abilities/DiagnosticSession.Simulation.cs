@@ -289,11 +289,11 @@ namespace BoplReborn.Abilities
                 ref PhysicsBody body = ref bodies.physicsBodies[index];
                 // Both friction values are multiplied by the effect's SurfaceFriction. The
                 // originals are recorded so RestoreSlip can undo the change.
-                Fix schedule = body.staticFriction * effect.SurfaceFriction;
+                Fix staticFriction = body.staticFriction * effect.SurfaceFriction;
                 Fix kinetic = body.dynamicFriction * effect.SurfaceFriction;
                 __state ??= Borrow(ref freeFrictionChanges);
-                __state.Add((shape, body.staticFriction, body.dynamicFriction, schedule, kinetic));
-                body.staticFriction = schedule;
+                __state.Add((shape, body.staticFriction, body.dynamicFriction, staticFriction, kinetic));
+                body.staticFriction = staticFriction;
                 body.dynamicFriction = kinetic;
             }
         }
