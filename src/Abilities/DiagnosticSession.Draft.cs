@@ -350,7 +350,7 @@ sealed partial class DiagnosticSession : IDisposable {
         turn.Accepted = null;
         if(player != turn.Players[turn.Sequence.Player] || player.menuState != CharSelectMenu.AbilityGrid ||
             index < 1 || layout == null || index >= layout.Names.Count) return false;
-        var id = index == 1 ? "vanilla.random" : LocalMatchRules.AbilityId(layout.Names[index]);
+        var id = index == 1 ? DraftSequence.RandomId : LocalMatchRules.AbilityId(layout.Names[index]);
         if(turn.Sequence.Block(id) != DraftBlock.None ||
             !turn.Indices.TryGetValue(id, out var expected) || expected != index) return false;
         var slot = DraftSlot(player, turn.Sequence.Slot);
@@ -518,7 +518,7 @@ sealed partial class DiagnosticSession : IDisposable {
     /// A frozen ability list, when present, limits the choices further.
     /// </summary>
     internal IReadOnlyList<NamedSprite> TrainingChoices => catalog == null || layout == null
-        ? (IReadOnlyList<NamedSprite>)Array.Empty<NamedSprite>()
+        ? Array.Empty<NamedSprite>()
         : catalog.sprites.Skip(2).Where(choice => choice.name != TestProjectileId &&
             choice.associatedGameObject != null && (rules.Frozen?.Abilities == null ||
             rules.Frozen.Abilities.Contains(LocalMatchRules.AbilityId(choice.name)))).ToArray();
@@ -527,7 +527,7 @@ sealed partial class DiagnosticSession : IDisposable {
     /// At most four training targets may exist at once.
     /// </summary>
     internal bool CanPlaceTrainingTarget => TrainingPlayer != null &&
-        TrainingTargetCount < 4 && TrainingTargetPrefab != null;
+        TrainingTargetCount < MaxTrainingTargets && TrainingTargetPrefab != null;
     internal bool HasTrainingPickups => trainingProps.Any(pickup => pickup != null && !pickup.IsDestroyed);
 
     GameObject TrainingTargetPrefab => catalog?.sprites.FirstOrDefault(item => item.name == CombatBalance.Id(CombatKind.Decoy))

@@ -272,13 +272,12 @@ internal sealed partial class DiagnosticSession : IDisposable
     internal static bool TryOnlineMatchColor(ulong player, out string id) { id = null; return current?.onlineRoom.TryMatchColor(player, out id) == true; }
     internal static byte OnlineAbilityIndex(string id)
     {
-        int old = 1;
         // A "vanilla." id is mapped back to its stock name before lookup. First throws if no stock
         // name produces that id.
         int? expanded = current?.layout?.IndexOf(id.StartsWith("vanilla.", StringComparison.Ordinal)
             ? AbilitySnapshot.VanillaNames.First(name => LocalMatchRules.AbilityId(name) == id) : id);
         // Missing layout or unknown id (-1) both resolve to at least 1.
-        return (byte)Math.Max(old, expanded ?? 1);
+        return (byte)Math.Max(1, expanded ?? 1);
     }
     internal static Sprite OnlineDraftIcon(string id) => current?.catalog?.sprites[OnlineAbilityIndex(id)].sprite;
     internal static string OnlineAbilityName(int index)

@@ -187,7 +187,7 @@ namespace BoplReborn.Abilities
                     break;
                 case TrainingAction.PlaceTarget:
                     var target = TrainingTargetPrefab;
-                    if (target != null && TrainingTargetCount < 4) {
+                    if (target != null && TrainingTargetCount < MaxTrainingTargets) {
                         DecoyActor.PlaceTrainingTarget(target, player, slime);
                     }
                     break;
