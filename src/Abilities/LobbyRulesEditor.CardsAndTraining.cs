@@ -88,15 +88,15 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             // divides by zero.
             int index = (nextPreviewCard + offset) % cards;
             ArenaCard card = arenaCards[index];
-            var (level, bundled) = cardLevels[index];
+            var (level, custom) = cardLevels[index];
             // A negative level means the arena isn't loaded until restart, so no preview is
             // requested.
-            Sprite? artwork = level < 0 ? null : arenaPreviews.GetPreview(level, !InTraining && !online, bundled);
+            Sprite? artwork = level < 0 ? null : arenaPreviews.GetPreview(level, !InTraining && !online, custom);
             // Values are compared before assigning, to avoid dirtying the UI on every refresh.
             if (card.Preview.sprite != artwork) card.Preview.sprite = artwork;
             if (card.Preview.enabled != (artwork != null)) card.Preview.enabled = artwork != null;
             string status = level < 0 ? T("Restart to load", "После перезапуска")
-                : arenaPreviews.IsPreparing(level, bundled) ? T("Preparing preview", "Готовится снимок")
+                : arenaPreviews.IsPreparing(level, custom) ? T("Preparing preview", "Готовится снимок")
                 : T("No preview", "Нет снимка");
             if (artwork == null && card.PreviewStatus.text != status) card.PreviewStatus.text = status;
             if (card.PreviewStatus.gameObject.activeSelf != (artwork == null)) card.PreviewStatus.gameObject.SetActive(artwork == null);

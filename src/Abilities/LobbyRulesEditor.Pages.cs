@@ -57,7 +57,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         }
         // Cards only show as selected while editing the pool. In browse mode a click opens the
         // details page instead.
-        int page = ArenaRows(visibleMaps, id => !browseMaps && allowed.Contains(id), id =>
+        int pageSize = ArenaRows(visibleMaps, id => !browseMaps && allowed.Contains(id), id =>
         {
             if (browseMaps)
             {
@@ -74,7 +74,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             : allowed.Count == 0 ? T("Select an arena to start", "Включите арену для старта")
             : T("Selected", "Выбрано") + " " + allowed.Count + " / " + playable.Count;
         Caption(status, .5f, .181f, .6f, .042f, true);
-        Pager(visibleMaps.Length, T("Random arenas", "Случайные арены"), page);
+        Pager(visibleMaps.Length, T("Random arenas", "Случайные арены"), pageSize);
     }
 
     private void MapToolsPage()

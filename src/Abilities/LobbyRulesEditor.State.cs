@@ -82,9 +82,9 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
     private readonly List<Entry> navigation = new();
     private int page = 5;
     private int releaseTrainingOnFrame = -1, hintRevision = -1;
-    private readonly List<(Player Player, bool Active)> trainingPlayers = new();
+    private readonly List<(Player Player, bool Ignored)> trainingPlayers = new();
     private readonly List<ArenaCard> arenaCards = new();
-    private readonly List<(int Level, bool Selected)> cardLevels = new();
+    private readonly List<(int Level, bool Custom)> cardLevels = new();
 
     private void FitVisibleText(Entry entry)
     {
