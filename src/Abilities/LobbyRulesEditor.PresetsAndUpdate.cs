@@ -265,9 +265,9 @@ namespace BoplReborn.Abilities
             var mouse = Mouse.current;
             // The fallback pointer runs only when there is no EventSystem, a mouse exists and the
             // game is not paused.
-            bool leftButton = EventSystem.current == null && mouse != null && !GameSessionHandler.GameIsPaused;
+            bool pointerActive = EventSystem.current == null && mouse != null && !GameSessionHandler.GameIsPaused;
             CallOnHover current = null;
-            if (leftButton)
+            if (pointerActive)
             {
                 Vector2 point = mouse.position.ReadValue();
                 Camera camera = CanvasCamera();
@@ -299,7 +299,7 @@ namespace BoplReborn.Abilities
             }
             // Drops a pending press while the pointer is inactive, so a later release cannot
             // click.
-            if (!leftButton)
+            if (!pointerActive)
             {
                 fallbackPress = null;
                 return;
@@ -466,11 +466,11 @@ namespace BoplReborn.Abilities
                 {
                     lastLoggedPanel = panelKind;
                     var shown = navigation.Take(visibleEntries).Where(entry => !entry.ShowAbilityTile).ToArray();
-                    int covered = shown.Count(entry => entry.Border != null && entry.Border.isActiveAndEnabled
+                    int visibleButtons = shown.Count(entry => entry.Border != null && entry.Border.isActiveAndEnabled
                         && entry.Border.color.a * entry.Border.canvasRenderer.GetInheritedAlpha() > 0);
                     Image backing = InTraining ? panel.GetComponentInChildren<Image>() : modalBackdrop;
                     DiagnosticSession.Log($"lobby_panel_view scene={gameObject.scene.name} page={page} training={InTraining} "
-                        + $"visible_buttons={covered}/{shown.Length} backdrop={backing?.isActiveAndEnabled}");
+                        + $"visible_buttons={visibleButtons}/{shown.Length} backdrop={backing?.isActiveAndEnabled}");
                 }
             }
             if (InTraining || dock == null || !dock.gameObject.activeInHierarchy) return;

@@ -27,19 +27,19 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
     private Entry AddButton(Transform holder, string text, Action<int> action, bool dockButton = false, string hint = null)
     {
         holder.gameObject.SetActive(false);
-        GameObject gameObject = Instantiate(template, holder, false);
-        RectTransform root = (RectTransform)gameObject.transform;
+        GameObject button = Instantiate(template, holder, false);
+        RectTransform root = (RectTransform)button.transform;
         root.anchorMin = root.anchorMax = new(.5f, .5f); root.pivot = new(.5f, .5f);
         root.anchoredPosition = Vector2.zero; root.sizeDelta = nativeStart.rect.size;
-        if (gameObject.TryGetComponent(out CanvasGroup group)) { group.alpha = 1; group.interactable = true; group.blocksRaycasts = true; group.ignoreParentGroups = false; }
-        CallOnHover hover = gameObject.GetComponent<CallOnHover>();
-        foreach (MonoBehaviour behaviour in gameObject.GetComponentsInChildren<MonoBehaviour>(true))
+        if (button.TryGetComponent(out CanvasGroup group)) { group.alpha = 1; group.interactable = true; group.blocksRaycasts = true; group.ignoreParentGroups = false; }
+        CallOnHover hover = button.GetComponent<CallOnHover>();
+        foreach (MonoBehaviour behaviour in button.GetComponentsInChildren<MonoBehaviour>(true))
             if (behaviour is not Graphic && behaviour != hover)
             {
                 if (behaviour is AnimateInOutUI animator) { animator.enabled = !dockButton && animatePanel; animator.animatedTransforms = animator.enabled ? new[] { root } : Array.Empty<RectTransform>(); animator.autoCallAnimateInOnStart = animator.enabled; animator.startHeight = animator.endHeight = -17; }
                 else behaviour.enabled = false;
             }
-        TextMeshProUGUI label = gameObject.GetComponentInChildren<TextMeshProUGUI>(true);
+        TextMeshProUGUI label = button.GetComponentInChildren<TextMeshProUGUI>(true);
         if (label == null)
         {
             label = Instantiate(originalLabel, root, false);
@@ -55,7 +55,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         label.rectTransform.SetParent(textArea, false);
         label.rectTransform.localScale = Vector3.one;
         label.gameObject.SetActive(true);
-        Image graphic = gameObject.GetComponent<Image>();
+        Image graphic = button.GetComponent<Image>();
         graphic.raycastTarget = true;
         // Fresh events drop any listeners cloned from the template, so only the handlers added
         // below respond.
@@ -91,7 +91,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 CanvasCamera(), out Vector2 point)) right |= point.x < 0;
             entry.Activate(right ? -1 : 1);
         });
-        gameObject.SetActive(true); holder.gameObject.SetActive(true);
+        button.SetActive(true); holder.gameObject.SetActive(true);
         return entry;
     }
 
