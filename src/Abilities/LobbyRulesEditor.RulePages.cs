@@ -12,9 +12,9 @@ namespace BoplReborn.Abilities
         void ModePage()
         {
             var russian = DiagnosticSession.Russian;
-            var ModeSettings = SelectedMode;
+            var mode = SelectedMode;
             string description;
-            switch(ModeSettings.Mode)
+            switch(mode.Mode)
             {
                 case GameMode.Classic:
                     description = T("Original rules and abilities", "Оригинальные правила и способности");
@@ -38,57 +38,57 @@ namespace BoplReborn.Abilities
             var values = (GameMode[])Enum.GetValues(typeof(GameMode));
             for(int index = 0; index < values.Length; index++)
             {
-                var next = ModeSettings.With(values[index]);
+                var next = mode.With(values[index]);
                 // A three-column grid in enum order, where each further row sits 0.115 lower.
                 // Because && binds tighter than ||, the online support check applies only when
                 // online.
                 Cell(next.Name(russian), delta => Change(next), index % 3, 3, 0.885f - index / 3 * 0.115f, 0.256f,
-                    null, next.Mode == ModeSettings.Mode, 0.092f,
+                    null, next.Mode == mode.Mode, 0.092f,
                     disabled:!CanEditRoom || online && !OnlineRoomRules.Supports(next.Mode, onlineRoom?.ExperimentEnabled == true));
             }
-            if(ModeSettings.Mode == GameMode.Chaos)
+            if(mode.Mode == GameMode.Chaos)
             {
-                Rule(T("Interval", "Интервал"), Seconds(ModeSettings.Interval), delta => Change(ModeSettings.With(interval:Cycle(ModeSettings.Interval + delta, 5, 30))), 1, false, true);
+                Rule(T("Interval", "Интервал"), Seconds(mode.Interval), delta => Change(mode.With(interval:Cycle(mode.Interval + delta, 5, 30))), 1, false, true);
                 // When "All" is shown, stepping left passes 3 and stepping right passes 0.
                 // Otherwise the count wraps within 1..4. 4 means All, and 0 comes back to 1.
-                Rule(T("Slots replaced", "Сменяемые слоты"), ModeSettings.AllSlots ? T("All", "Все") : ModeSettings.ChaosSlotCount.ToString(),
-                    delta => { int slots = ModeSettings.AllSlots
+                Rule(T("Slots replaced", "Сменяемые слоты"), mode.AllSlots ? T("All", "Все") : mode.ChaosSlotCount.ToString(),
+                    delta => { int slots = mode.AllSlots
                         ? delta < 0 ? 3 : 0
-                        : Cycle(ModeSettings.ChaosSlotCount + delta, 1, 4);
-                        Change(ModeSettings.With(allSlots:slots > 3, chaosSlotCount:Math.Clamp(slots, 1, 3))); }, 2, false, true);
-                Toggle(T("Keep cooldown", "Сохранять перезарядку"), ModeSettings.KeepCooldown, delta => Change(ModeSettings.With(keepCooldown:!ModeSettings.KeepCooldown)), 3);
-                Toggle(T("Warning", "Предупреждение"), ModeSettings.Warning, delta => Change(ModeSettings.With(warning:!ModeSettings.Warning)), 4);
-                Rule(T("Warning time", "Время предупреждения"), Seconds(ModeSettings.ChaosWarningSeconds), delta => Change(ModeSettings.With(chaosWarningSeconds:Cycle(ModeSettings.ChaosWarningSeconds + delta, 1, 8))),
-                    5, false, true, !ModeSettings.Warning);
+                        : Cycle(mode.ChaosSlotCount + delta, 1, 4);
+                        Change(mode.With(allSlots:slots > 3, chaosSlotCount:Math.Clamp(slots, 1, 3))); }, 2, false, true);
+                Toggle(T("Keep cooldown", "Сохранять перезарядку"), mode.KeepCooldown, delta => Change(mode.With(keepCooldown:!mode.KeepCooldown)), 3);
+                Toggle(T("Warning", "Предупреждение"), mode.Warning, delta => Change(mode.With(warning:!mode.Warning)), 4);
+                Rule(T("Warning time", "Время предупреждения"), Seconds(mode.ChaosWarningSeconds), delta => Change(mode.With(chaosWarningSeconds:Cycle(mode.ChaosWarningSeconds + delta, 1, 8))),
+                    5, false, true, !mode.Warning);
             }
-            else if(ModeSettings.Mode == GameMode.Draft)
+            else if(mode.Mode == GameMode.Draft)
             {
-                Toggle(T("Random order", "Случайный порядок"), ModeSettings.ShuffleDraft, delta => Change(ModeSettings.With(shuffleDraft:!ModeSettings.ShuffleDraft)), 1);
-                Toggle(T("Ban phase", "Фаза банов"), ModeSettings.DraftBans, delta => Change(ModeSettings.With(draftBans:!ModeSettings.DraftBans)), 2);
-                Rule(T("Bans per player", "Банов на игрока"), ModeSettings.BansPerPlayer.ToString(),
-                    delta => Change(ModeSettings.With(bansPerPlayer:Cycle(ModeSettings.BansPerPlayer + delta, 0, 8))), 3, false, true, !ModeSettings.DraftBans);
-                Rule(T("Pick time", "Время выбора"), Seconds(ModeSettings.PickSeconds), delta => Change(ModeSettings.With(pickSeconds:Cycle(ModeSettings.PickSeconds + delta, 5, 60))), 4, false, true);
-                Rule(T("Ban time", "Время бана"), Seconds(ModeSettings.BanSeconds), delta => Change(ModeSettings.With(banSeconds:Cycle(ModeSettings.BanSeconds + delta, 5, 60))),
-                    5, false, true, !ModeSettings.DraftBans);
+                Toggle(T("Random order", "Случайный порядок"), mode.ShuffleDraft, delta => Change(mode.With(shuffleDraft:!mode.ShuffleDraft)), 1);
+                Toggle(T("Ban phase", "Фаза банов"), mode.DraftBans, delta => Change(mode.With(draftBans:!mode.DraftBans)), 2);
+                Rule(T("Bans per player", "Банов на игрока"), mode.BansPerPlayer.ToString(),
+                    delta => Change(mode.With(bansPerPlayer:Cycle(mode.BansPerPlayer + delta, 0, 8))), 3, false, true, !mode.DraftBans);
+                Rule(T("Pick time", "Время выбора"), Seconds(mode.PickSeconds), delta => Change(mode.With(pickSeconds:Cycle(mode.PickSeconds + delta, 5, 60))), 4, false, true);
+                Rule(T("Ban time", "Время бана"), Seconds(mode.BanSeconds), delta => Change(mode.With(banSeconds:Cycle(mode.BanSeconds + delta, 5, 60))),
+                    5, false, true, !mode.DraftBans);
             }
-            else if(ModeSettings.Mode == GameMode.Survival)
+            else if(mode.Mode == GameMode.Survival)
             {
-                Toggle(T("Rising hazard", "Подъём границы"), ModeSettings.Flood, delta => Change(ModeSettings.With(flood:!ModeSettings.Flood)), 1);
-                Rule(T("Delay", "Задержка"), Seconds(ModeSettings.WaterDelay), delta => Change(ModeSettings.With(waterDelay:Cycle(ModeSettings.WaterDelay + delta, 5, 90))), 2, false, true, !ModeSettings.Flood);
+                Toggle(T("Rising hazard", "Подъём границы"), mode.Flood, delta => Change(mode.With(flood:!mode.Flood)), 1);
+                Rule(T("Delay", "Задержка"), Seconds(mode.WaterDelay), delta => Change(mode.With(waterDelay:Cycle(mode.WaterDelay + delta, 5, 90))), 2, false, true, !mode.Flood);
                 // Steps by 10 within 5..100, so 95 + 10 wraps to 5.
-                Rule(T("Rise speed", "Скорость подъёма"), ModeSettings.WaterSpeed + "%", delta => Change(ModeSettings.With(waterSpeed:Cycle(ModeSettings.WaterSpeed + delta * 10, 5, 100))), 3, false, true, !ModeSettings.Flood);
-                Rule(T("Rise limit", "Предел подъёма"), ModeSettings.WaterLimit.ToString(),
-                    delta => Change(ModeSettings.With(waterLimit:Cycle(ModeSettings.WaterLimit + delta * 3, 2, 20))), 4, false, true, !ModeSettings.Flood);
+                Rule(T("Rise speed", "Скорость подъёма"), mode.WaterSpeed + "%", delta => Change(mode.With(waterSpeed:Cycle(mode.WaterSpeed + delta * 10, 5, 100))), 3, false, true, !mode.Flood);
+                Rule(T("Rise limit", "Предел подъёма"), mode.WaterLimit.ToString(),
+                    delta => Change(mode.With(waterLimit:Cycle(mode.WaterLimit + delta * 3, 2, 20))), 4, false, true, !mode.Flood);
                 // Uses Rule instead of Toggle because Toggle has no disabled parameter, and this
                 // row must grey out while the hazard is off.
-                Rule(T("Warning", "Предупреждение"), ModeSettings.SurvivalWarning
+                Rule(T("Warning", "Предупреждение"), mode.SurvivalWarning
                     ? T("On", "Вкл.") : T("Off", "Выкл."),
-                    delta => Change(ModeSettings.With(survivalWarning:!ModeSettings.SurvivalWarning)), 5, ModeSettings.SurvivalWarning, false, !ModeSettings.Flood);
-                Rule(T("Warning time", "Время предупреждения"), Seconds(ModeSettings.SurvivalWarningSeconds),
-                    delta => Change(ModeSettings.With(survivalWarningSeconds:Cycle(ModeSettings.SurvivalWarningSeconds + delta, 1, 8))),
-                    6, false, true, !ModeSettings.Flood || !ModeSettings.SurvivalWarning);
+                    delta => Change(mode.With(survivalWarning:!mode.SurvivalWarning)), 5, mode.SurvivalWarning, false, !mode.Flood);
+                Rule(T("Warning time", "Время предупреждения"), Seconds(mode.SurvivalWarningSeconds),
+                    delta => Change(mode.With(survivalWarningSeconds:Cycle(mode.SurvivalWarningSeconds + delta, 1, 8))),
+                    6, false, true, !mode.Flood || !mode.SurvivalWarning);
             }
-            else if(ModeSettings.Mode == GameMode.Training)
+            else if(mode.Mode == GameMode.Training)
             {
                 var selectedMap = rules.TrainingArena;
                 Rule(T("Training arena", "Арена тренировки"),
@@ -103,7 +103,7 @@ namespace BoplReborn.Abilities
                         // the delta. Adding choices.Length keeps the modulo non-negative when
                         // delta is -1.
                         index = index < 0 ? 0 : (index + delta + choices.Length) % choices.Length;
-                        Change(ModeSettings.With(), maps:rules.Maps.ToArray(), selectedMap:choices[index]);
+                        Change(mode.With(), maps:rules.Maps.ToArray(), selectedMap:choices[index]);
                     }, 1, hint: selectedMap == "" ? null : rules.MapLabel(selectedMap));
             }
             // Stored after the cells are drawn.
