@@ -210,7 +210,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             case 3:
                 Cell(T("Place target", "Поставить цель"), _ => RunTraining(TrainingAction.PlaceTarget), 0, 2, 0.73f, 0.4f, height: 0.105f, disabled: !training!.CanPlaceTrainingTarget);
                 Cell(T("Clear targets", "Удалить цели"), _ => RunTraining(TrainingAction.ClearTargets), 1, 2, 0.73f, 0.4f, height: 0.105f, disabled: training!.TrainingTargetCount == 0);
-                Caption(T("Targets", "Цели") + " " + training.TrainingTargetCount + " / " + 4, 0.5f, 0.6f, 0.5f, 0.07f);
+                Caption(T("Targets", "Цели") + " " + training.TrainingTargetCount + " / " + DiagnosticSession.MaxTrainingTargets, 0.5f, 0.6f, 0.5f, 0.07f);
                 Cell(T("Clear pickups", "Удалить предметы"), _ => RunTraining(TrainingAction.ClearPickups), 0, 1, 0.47f, 0.38f, height: 0.105f, disabled: !training.HasTrainingPickups);
                 break;
         }
@@ -336,7 +336,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         CloseTraining();
         training?.QueueTraining(command, choice);
     }
-    private void Pager(int count, string label, int pageSize = 8)
+    private void Pager(int count, string label, int pageSize = PageSize)
     {
         // Ceiling division, with at least one page. For example, 31 abilities at 15 per page gives
         // (31 + 14) / 15 = 3 pages. A count of 0 still yields 1 page, so no pager is drawn.

@@ -486,7 +486,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         {
             Caption(T("No arenas in this filter", "В этом фильтре нет арен"), .5f, .53f, .75f, .09f);
             // With an empty list the page size is still reported as 8 for the pager.
-            return 8;
+            return PageSize;
         }
         try
         {

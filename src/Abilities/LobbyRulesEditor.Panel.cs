@@ -147,7 +147,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             if (BwfNetwork.MenuCapacity is { } capacity)
                 Rule(T("Player limit", "Лимит игроков"), capacity.ToString(), delta =>
                 {
-                    BwfNetwork.SetMenuCapacity(Cycle(capacity + delta, 2, 8));
+                    BwfNetwork.SetMenuCapacity(Cycle(capacity + delta, 2, BwfNetwork.LiveSeatLimit));
                     Redraw();
                 }, 2, marked: false, stepper: true);
             Toggle(T("Training hints", "Подсказки тренировки"), DiagnosticSession.TrainingHintsEnabled,

@@ -290,7 +290,7 @@ namespace BoplReborn.Abilities
             // Switches between an empty list and every available ability.
             Cell(allowed.Count == available.Length ? T("Clear all", "Убрать все") : T("Enable all", "Включить все"), delta => { draft = draft.With(abilities:allowed.Count == available.Length ? Enumerable.Empty<string>().ToArray() : available); Redraw(); changed(); }, 3, 4, 0.77f, disabled:!CanEditRoom);
             // Pages of 8 abilities, laid out as two columns of four rows.
-            foreach(var row in shown.Skip(offset * 8).Take(8).Select((id, index) => (id, index)))
+            foreach(var row in shown.Skip(offset * PageSize).Take(PageSize).Select((id, index) => (id, index)))
             {
                 // Returns early when the room cannot be edited, in addition to the disabled flag.
                 // Under the "All" filter, removing the last allowed ability puts it back, so the
@@ -298,7 +298,7 @@ namespace BoplReborn.Abilities
                 var label = rules.AbilityLabel(row.id); Cell(label, delta => { if(!CanEditRoom)return; if(allowed.Remove(row.id)) { if(allowed.Count == 0 && filter == 0) allowed.Add(row.id); } else allowed.Add(row.id); draft = draft.With(abilities:available.Where(allowed.Contains).ToArray()); Redraw(); changed(); }, row.index % 2, 2, 0.655f - row.index / 2 * 0.104f, 0.45f, DiagnosticSession.AbilityDescription(row.id), allowed.Contains(row.id), 0.085f, disabled:!CanEditRoom);
             }
             Cell(editingRandom ? T("Allowed pool", "Доступный пул") : T("Random pool", "Случайный пул"), delta => { editingRandom = !editingRandom; Redraw(); }, 0, 1, 0.238f, 0.32f, height:0.08f);
-            Pager(shown.Length, editingRandom ? T("Random", "Случайные") : T("Allowed", "Доступные"), 8);
+            Pager(shown.Length, editingRandom ? T("Random", "Случайные") : T("Allowed", "Доступные"), PageSize);
             // The cells build each edit as abilities; the random pool commits that list as
             // randomAbilities and keeps the allowed list as it is.
             void changed() => Edit(editingRandom ? SelectedRules.With(randomAbilities:draft.Abilities) : draft);
