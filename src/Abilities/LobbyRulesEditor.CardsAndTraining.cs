@@ -252,7 +252,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             0.257f, 0.28f, height: 0.065f, disabled: slotCount == 0);
         // The rules are captured at draw time. "No cooldown" flips only Infinite, passing null for
         // every other argument, and reloads training.
-        BoplReborn.Core.MatchRules rulesForRound = rules.Frozen;
+        MatchRules rulesForRound = rules.Frozen;
         Cell(T("No cooldown", "Без КД"), _ => active.ReloadTraining(null, rulesForRound.With(null, null, null, null, null, null, null, null, !rulesForRound.Infinite)),
             1, 3, 0.257f, 0.28f, T("Applies on restart", "Применится с перезапуском"), rulesForRound.Infinite, 0.065f);
         Cell(T("Spawn pickup", "Создать предмет"), _ => RunTraining(TrainingAction.Pickup), 2, 3, 0.257f, 0.28f,

@@ -14,7 +14,7 @@ namespace BoplReborn.Abilities;
 
 public sealed partial class LobbyRulesEditor : MonoBehaviour
 {
-    private void MapPage(Core.MatchRules draft)
+    private void MapPage(MatchRules draft)
     {
         string[] maps = rules.Maps.Concat(pendingMaps.Keys)
             .Distinct(StringComparer.Ordinal).ToArray();
@@ -300,7 +300,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
     {
         // The issue check is chosen by context: Training mode in the picker, the room's own check
         // online, otherwise the current mode. Unknown or null issues show nothing.
-        string issue = trainingArenaPicker ? rules.RotationIssue(id, Core.GameMode.Training, false, false, 4)
+        string issue = trainingArenaPicker ? rules.RotationIssue(id, GameMode.Training, false, false, 4)
             : onlineRoom != null ? onlineRoom.ArenaIssue(id)
             : rules.RotationIssue(id, rules.Mode.Mode, false, false, 4);
         return issue switch
@@ -448,7 +448,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         int pageSize = ArenaRows(visibleMaps, id => id == selected, id =>
         {
             trainingArenaPicker = false; page = 5; Redraw(); training?.ReloadTraining(id);
-        }, id => rules.RotationIssue(id, Core.GameMode.Training, false, false, 4) == null);
+        }, id => rules.RotationIssue(id, GameMode.Training, false, false, 4) == null);
         Pager(visibleMaps.Length, T("Training arenas", "Арены тренировки"), pageSize);
     }
 
