@@ -224,7 +224,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
     }
 
     // Shown in lieu of the rules body while a room is joined but its host hasn't been
-    // confirmed as a Reborn+D10 participant. Back is the only escape, so the status
+    // confirmed as a Reborn participant with online rules. Back is the only escape, so the status
     // explains the wait instead of offering a host edit that would come up empty.
     private void OnlineStatusPage(OnlineLobbyStatus status)
     {

@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace BoplReborn.Abilities;
 
-// Reborn's lobby page is deliberately a private VS Theta layer. The native handler keeps its
+// Reborn's lobby page is deliberately a private layer. The native handler keeps its
 // game-mode selector and Start button; this page never overlaps either of those owners.
 public sealed partial class LobbyRulesEditor : MonoBehaviour
 {
