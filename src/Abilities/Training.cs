@@ -228,15 +228,15 @@ namespace BoplReborn.Abilities
         public override void UpdateSim(Fix step)
         {
             if (!active || ability == null || body == null || physics == null) return;
-            var info = ability.GetPlayerInfo(); int player = info.playerId; var alive = PlayerHandler.Get()?.GetPlayer(player);
+            var info = ability.GetPlayerInfo(); int player = info.playerId; var owner = PlayerHandler.Get()?.GetPlayer(player);
             // Finish ends the effect without ExitAbility or the finish cue.
-            if (!DiagnosticSession.CanCast || alive?.IsAlive != true) { Finish(); return; }
+            if (!DiagnosticSession.CanCast || owner?.IsAlive != true) { Finish(); return; }
             // A zero or negative step, for example while paused, freezes both timer and movement.
             Fix delta = GameTime.FixedDeltaTime(player, step); if (delta <= Fix.Zero) return;
             remaining -= delta; if (remaining <= Fix.Zero) { Leave(); return; }
-            if (kind == CombatKind.Porcupine || physics.IsGrounded()) { physics.Move(alive.InputVector(), step, true); return; }
+            if (kind == CombatKind.Porcupine || physics.IsGrounded()) { physics.Move(owner.InputVector(), step, true); return; }
             // Airborne: steer the horizontal velocity toward the input direction.
-            var input = alive.InputVector().x; if (input != 0) facingRight = input > 0;
+            var input = owner.InputVector().x; if (input != 0) facingRight = input > 0;
             // Horizontal speed moves toward input times 7, changing by at most 12 times delta per
             // tick. Example: from rest with input 1 and delta 0.02 it gains 0.24 per tick,
             // reaching 7 after about 29 ticks.
@@ -331,7 +331,7 @@ namespace BoplReborn.Abilities
         internal bool Connects(int a, int b) { return first.hierarchyNumber == a && second.hierarchyNumber == b || first.hierarchyNumber == b && second.hierarchyNumber == a; }
         internal bool Step(Fix step)
         {
-            var player = PlayerHandler.Get(); if (player == null || player.GetPlayer(Owner)?.IsAlive != true || !PhysicsExpansion.Dynamic(first, false) || !PhysicsExpansion.Dynamic(second, false)) return false;
+            var players = PlayerHandler.Get(); if (players == null || players.GetPlayer(Owner)?.IsAlive != true || !PhysicsExpansion.Dynamic(first, false) || !PhysicsExpansion.Dynamic(second, false)) return false;
             // With no time passing the link stays but nothing is stepped.
             Fix delta = GameTime.FixedDeltaTime(Owner, step); if (delta <= Fix.Zero) return true;
             var center = (first.monobehaviourCollider.position + second.monobehaviourCollider.position) / 2; remaining -= delta * DiagnosticSession.ObjectTimerScale(center);
