@@ -134,7 +134,7 @@ internal sealed class ArenaMapLoader : IDisposable
                 if (metadata is not null && metadata.MapUUID != 0)
                     parsed.Add((metadata, index));
             }
-            catch (ArgumentException) { DiagnosticSession.Log($"map_loader_rejected index={index} reason=metadata"); }
+            catch (ArgumentException) { AbilitySession.Log($"map_loader_rejected index={index} reason=metadata"); }
         }
         var duplicateIds = parsed.GroupBy(row => row.Metadata.RebornArenaId,
             StringComparer.Ordinal).Where(group => group.Count() > 1).Select(group => group.Key).ToHashSet(StringComparer.Ordinal);
@@ -160,7 +160,7 @@ internal sealed class ArenaMapLoader : IDisposable
                 level + 6 >= SceneManager.sceneCountInBuildSettings ||
                 string.IsNullOrWhiteSpace(meta.MapName))
             {
-                DiagnosticSession.Log($"map_loader_rejected id={meta.RebornArenaId} uuid={meta.MapUUID}"); continue;
+                AbilitySession.Log($"map_loader_rejected id={meta.RebornArenaId} uuid={meta.MapUUID}"); continue;
             }
             // The Russian name falls back to the English one, and Author falls back to
             // MapDeveloper. The geometry hash covers both the map and metadata JSON.
@@ -241,7 +241,7 @@ internal sealed class ArenaMapLoader : IDisposable
         // Only version 1.2.0 is accepted, since the hooks and fields above are matched against it.
         if (info.Metadata.Version != new Version(1, 2, 0))
         {
-            DiagnosticSession.Log($"map_loader_version_unsupported version={info.Metadata.Version}");
+            AbilitySession.Log($"map_loader_version_unsupported version={info.Metadata.Version}");
             return null;
         }
         return info.Instance.GetType();
@@ -304,7 +304,7 @@ internal sealed class ArenaMapLoader : IDisposable
             catch (Exception exception) when (exception is IOException or
                 InvalidDataException or ArgumentException or ObjectDisposedException)
             {
-                DiagnosticSession.Log($"d10_map_rejected id={arena.Id} reason=archive");
+                AbilitySession.Log($"d10_map_rejected id={arena.Id} reason=archive");
             }
         }
     }

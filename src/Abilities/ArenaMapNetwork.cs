@@ -12,7 +12,7 @@ namespace BoplReborn.Abilities;
 
 /// <summary>
 /// Checks the map plugins by file hash, then patches the map loader's own hooks so that they stand
-/// aside whenever DiagnosticSession owns the online map lifecycle.
+/// aside whenever AbilitySession owns the online map lifecycle.
 /// </summary>
 internal sealed class ArenaMapNetwork : IDisposable {
 	internal const string Loader = "com.MLT.MapLoader";
@@ -74,7 +74,7 @@ internal sealed class ArenaMapNetwork : IDisposable {
 	/// As a prefix, returning false skips the loader method completely.
 	/// </summary>
 	private static bool AllowLegacy() {
-		return !DiagnosticSession.OwnsOnlineMapLifecycle;
+		return !AbilitySession.OwnsOnlineMapLifecycle;
 	}
 
 	/// <summary>

@@ -95,7 +95,7 @@ internal sealed class ArenaPerformance {
 		if (frameTime < 10d && frames < milliseconds.Length) return;
 		var (fps, p95, p99) = Distribution(milliseconds, frames);
 		var graphics = Profiler.GetAllocatedMemoryForGraphicsDriver();
-		DiagnosticSession.Log(FormattableString.Invariant($"arena_perf id={id} mode={mode} samples={frames} seconds={frameTime:F2} fps={frames / frameTime:F1} fps_1pct_low={fps:F1} frame_p95_ms={p95:F2} frame_p99_ms={p99:F2} frame_max_ms={longestFrame * 1000d:F1} cpu_ms={Mean(cpuTime, cpuSamples)} gpu_ms={Mean(gpuTime, gpuSamples)} physics_ticks={ticks} physics_ms={Mean(physicsTime, ticks)} physics_max_ms={physicsMax:F2} gc_gen0={GC.CollectionCount(0) - gcAtStart} gc_major={GC.CollectionCount(GC.MaxGeneration) - majorGcAtStart} mono_delta_bytes={Profiler.GetMonoUsedSizeLong() - monoAtStart} process_rss_bytes={WorkingSet()} unity_allocated_bytes={Profiler.GetTotalAllocatedMemoryLong()} unity_graphics_bytes={BytesOrUnavailable(graphics)} peak_reborn_actors={peakRebornActors}"));
+		AbilitySession.Log(FormattableString.Invariant($"arena_perf id={id} mode={mode} samples={frames} seconds={frameTime:F2} fps={frames / frameTime:F1} fps_1pct_low={fps:F1} frame_p95_ms={p95:F2} frame_p99_ms={p99:F2} frame_max_ms={longestFrame * 1000d:F1} cpu_ms={Mean(cpuTime, cpuSamples)} gpu_ms={Mean(gpuTime, gpuSamples)} physics_ticks={ticks} physics_ms={Mean(physicsTime, ticks)} physics_max_ms={physicsMax:F2} gc_gen0={GC.CollectionCount(0) - gcAtStart} gc_major={GC.CollectionCount(GC.MaxGeneration) - majorGcAtStart} mono_delta_bytes={Profiler.GetMonoUsedSizeLong() - monoAtStart} process_rss_bytes={WorkingSet()} unity_allocated_bytes={Profiler.GetTotalAllocatedMemoryLong()} unity_graphics_bytes={BytesOrUnavailable(graphics)} peak_reborn_actors={peakRebornActors}"));
 		Reset(id);
 	}
 
@@ -225,7 +225,7 @@ internal static class ArenaPreviewIsolation {
 				existingTerrain.UnionWith(root.GetComponentsInChildren<StickyRoundedRectangle>(true));
 		}
 		expectedIndex = index;
-		if (DiagnosticSession.CombatDiagnostics) {
+		if (AbilitySession.CombatDiagnostics) {
 			loadTimer = Stopwatch.StartNew();
 			peakFrameMs = 0f;
 			managedBefore = UnityEngine.Profiling.Profiler.GetMonoUsedSizeLong();
@@ -304,7 +304,7 @@ internal static class ArenaPreviewIsolation {
 		if (loadTimer is not null) {
 			var managed = UnityEngine.Profiling.Profiler.GetMonoUsedSizeLong() - managedBefore;
 			var native = UnityEngine.Profiling.Profiler.GetTotalAllocatedMemoryLong() - nativeBefore;
-			DiagnosticSession.Log($"arena_preview_cycle scene={expectedIndex} " +
+			AbilitySession.Log($"arena_preview_cycle scene={expectedIndex} " +
 				$"elapsed_ms={loadTimer.ElapsedMilliseconds} " +
 				$"peak_frame_ms={peakFrameMs:0.0} mono_delta_bytes={managed} " +
 				$"unity_delta_bytes={native}");

@@ -370,7 +370,7 @@ internal sealed class ArenaPreviewLibrary : IDisposable
             }
             catch (Exception exception) when (exception is IOException || exception is InvalidDataException || exception is ObjectDisposedException)
             {
-                DiagnosticSession.Log($"arena_preview_hash_unavailable index={__0}");
+                AbilitySession.Log($"arena_preview_hash_unavailable index={__0}");
                 return "";
             }
         });
@@ -428,7 +428,7 @@ internal sealed class ArenaPreviewLibrary : IDisposable
         static bool Usable(float value) => Finite(value) && value > 0.05f;
         bool Failed(string reason)
         {
-            DiagnosticSession.Log($"arena_preview_failed domain={(custom ? "custom" : "stock")} id={index} reason={reason}");
+            AbilitySession.Log($"arena_preview_failed domain={(custom ? "custom" : "stock")} id={index} reason={reason}");
             return false;
         }
 
@@ -470,7 +470,7 @@ internal sealed class ArenaPreviewLibrary : IDisposable
         // RenderPreview frame only this capture. The finally block clears them even on failure.
         captureScene = scene;
         customBounds = bounds;
-        Stopwatch timer = DiagnosticSession.CombatDiagnostics ? Stopwatch.StartNew() : null;
+        Stopwatch timer = AbilitySession.CombatDiagnostics ? Stopwatch.StartNew() : null;
         try
         {
             // The layer argument is ignored, and CaptureLayer is always passed.
@@ -501,7 +501,7 @@ internal sealed class ArenaPreviewLibrary : IDisposable
             captureScene = default;
             if (timer != null)
             {
-                DiagnosticSession.Log($"arena_preview_capture index={index} ms={timer.ElapsedMilliseconds} texture_bytes={CaptureTextureBytes}");
+                AbilitySession.Log($"arena_preview_capture index={index} ms={timer.ElapsedMilliseconds} texture_bytes={CaptureTextureBytes}");
             }
         }
     }
@@ -718,7 +718,7 @@ internal sealed class ArenaPreviewLibrary : IDisposable
             return;
         }
         // Warming is throttled to one step per 0.35 s for each configured read frame.
-        nextWarm = Time.unscaledTime + 0.35f * (DiagnosticSession.PresentationSettings?.PreviewReadFrames.Value ?? 1);
+        nextWarm = Time.unscaledTime + 0.35f * (AbilitySession.PresentationSettings?.PreviewReadFrames.Value ?? 1);
         string folder = ArenaMapLoader.InstalledFolder;
         // The queue is built once. Imported maps come first, then bundled ones, ordered by Id.
         // Only imports carry a UUID to mark as completed.
@@ -791,7 +791,7 @@ internal sealed class ArenaPreviewLibrary : IDisposable
 
     private Sprite FromSeparatedCache(int id, bool custom, bool prepare)
     {
-        DiagnosticSession settings = DiagnosticSession.PresentationSettings;
+        AbilitySession settings = AbilitySession.PresentationSettings;
         int scale = settings?.ThumbnailPercent.Value ?? 100;
         (int, bool, int) key = (id, custom, scale);
         (int Id, bool Custom) unavailableKey = (id, custom);
@@ -934,7 +934,7 @@ internal sealed class ArenaPreviewLibrary : IDisposable
             {
                 UnityEngine.Object.Destroy(half);
             }
-            DiagnosticSession.Log("arena_preview_resize_failed reason=" + exception.GetType().Name);
+            AbilitySession.Log("arena_preview_resize_failed reason=" + exception.GetType().Name);
             return null;
         }
         finally

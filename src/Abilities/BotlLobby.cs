@@ -87,7 +87,7 @@ namespace BoplReborn.Abilities
         }
 
         private static void SetDraftLoadouts(List<Player> __1, int __state) =>
-            DiagnosticSession.ApplyBotDraft(__1, __state);
+            AbilitySession.ApplyBotDraft(__1, __state);
 
         /// <summary>
         /// Returning false skips the add-on's own button, so it is only created online or in
@@ -125,7 +125,7 @@ namespace BoplReborn.Abilities
                 owner.slots[i] = false;
                 changed = true;
             }
-            if (changed) DiagnosticSession.BotRosterChanged();
+            if (changed) AbilitySession.BotRosterChanged();
         }
 
         internal int SlotCount => slots.Length;
@@ -142,14 +142,14 @@ namespace BoplReborn.Abilities
         internal bool Toggle(int slot, bool available)
         {
             if (!CanEdit || !ToggleReservation(slots, slot, available)) return false;
-            DiagnosticSession.BotRosterChanged();
+            AbilitySession.BotRosterChanged();
             return true;
         }
 
         internal bool RemoveAll()
         {
             if (!CanEdit || !ClearReservations(slots)) return false;
-            DiagnosticSession.BotRosterChanged();
+            AbilitySession.BotRosterChanged();
             return true;
         }
 

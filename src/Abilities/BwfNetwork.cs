@@ -146,7 +146,7 @@ namespace BoplReborn.Abilities
 
         private static bool LogDebugToast(string __0)
         {
-            DiagnosticSession.Log($"bwf_test_notice message={__0}");
+            AbilitySession.Log($"bwf_test_notice message={__0}");
             return false;
         }
 
@@ -264,7 +264,7 @@ namespace BoplReborn.Abilities
                 item.operand is MethodInfo method && method.Name == "BuildStartPacket") + 1;
             if (index == 0) throw new InvalidOperationException("Missing BWF send boundary.");
             var accept = generator.DefineLabel();
-            DiagnosticSession.LabelInstruction(code[index], accept);
+            AbilitySession.LabelInstruction(code[index], accept);
             code.InsertRange(index, new[]
             {
                 new CodeInstruction(OpCodes.Dup),
@@ -322,7 +322,7 @@ namespace BoplReborn.Abilities
         }
 
         private static IEnumerable<CodeInstruction> RouteFirstScene(IEnumerable<CodeInstruction> source) =>
-            DiagnosticSession.RouteOnlineFirstScene(source);
+            AbilitySession.RouteOnlineFirstScene(source);
 
         /// <summary>
         /// Passes the spawn position through SpawnPosition just before the slime is instantiated.

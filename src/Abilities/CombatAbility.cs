@@ -217,13 +217,13 @@ public sealed class CombatAbility : MonoBehaviour
         {
             End(false);
             retryRequested = true;
-            DiagnosticSession.LogFailure("combat_cast_failed id=" + CombatBalance.Id(kind), error);
+            AbilitySession.LogFailure("combat_cast_failed id=" + CombatBalance.Id(kind), error);
         }
     }
 
     private void CastInternal()
     {
-        if (host == null || !DiagnosticSession.CanCast)
+        if (host == null || !AbilitySession.CanCast)
         {
             return;
         }
@@ -290,7 +290,7 @@ public sealed class CombatAbility : MonoBehaviour
                 return;
             }
             Found(hit.pp, "second");
-            if (!DiagnosticSession.AddHinge(PlayerId, hingeFirst, hingeFirstLocal, hit, balance, world))
+            if (!AbilitySession.AddHinge(PlayerId, hingeFirst, hingeFirstLocal, hit, balance, world))
             {
                 Reject("hinge_already_present");
                 return;
@@ -324,10 +324,10 @@ public sealed class CombatAbility : MonoBehaviour
             }
             Found(hit, "second");
             var ok = kind == CombatKind.Spring
-                ? DiagnosticSession.AddSpring(PlayerId, springFirst, hit, balance)
+                ? AbilitySession.AddSpring(PlayerId, springFirst, hit, balance)
                 : kind == CombatKind.MomentumLink
-                    ? DiagnosticSession.AddMomentumLink(PlayerId, springFirst, hit, balance)
-                    : DiagnosticSession.AddSiphon(PlayerId, springFirst, hit, balance, impact, sounds[2]);
+                    ? AbilitySession.AddMomentumLink(PlayerId, springFirst, hit, balance)
+                    : AbilitySession.AddSiphon(PlayerId, springFirst, hit, balance, impact, sounds[2]);
             if (!ok)
             {
                 Reject("link_unavailable");
@@ -360,7 +360,7 @@ public sealed class CombatAbility : MonoBehaviour
         // host.playerInfo and the state kept from the first press. owner, balance and aim are
         // refreshed only here, on a fresh cast, so a second press never overwrites them.
         owner = host.playerInfo;
-        balance = DiagnosticSession.Balance(kind);
+        balance = AbilitySession.Balance(kind);
         aim = Direction(owner);
         var body = Body;
         var active = ActiveRigidBody();
@@ -383,8 +383,8 @@ public sealed class CombatAbility : MonoBehaviour
                     {
                         GroundedSpeed(support) = Fix.Zero;
                     }
-                    DiagnosticSession.ConfirmBrake(body, before, PlayerId);
-                    if (DiagnosticSession.CombatDiagnostics)
+                    AbilitySession.ConfirmBrake(body, before, PlayerId);
+                    if (AbilitySession.CombatDiagnostics)
                     {
                         Event("EFFECT_APPLIED", $"speed_before={Vec2.Magnitude(before).m_rawValue} speed_after={Vec2.Magnitude(body.Velocity).m_rawValue}");
                     }
@@ -416,7 +416,7 @@ public sealed class CombatAbility : MonoBehaviour
                 var lockHit = AimedHit(owner, 0, 12);
                 var locked = lockHit.pp.monobehaviourCollider;
                 // A body that already has a gyroscope cannot be locked a second time.
-                if (locked == null || !lockHit.pp.Dynamic(false) || DiagnosticSession.HasGyroscope(locked))
+                if (locked == null || !lockHit.pp.Dynamic(false) || AbilitySession.HasGyroscope(locked))
                 {
                     Reject("gyro_no_dynamic_target");
                     return;
@@ -450,7 +450,7 @@ public sealed class CombatAbility : MonoBehaviour
                     {
                         continue;
                     }
-                    if (candidate.Dynamic(true) && !DiagnosticSession.ClaimsOrbit(candidate.hierarchyNumber))
+                    if (candidate.Dynamic(true) && !AbilitySession.ClaimsOrbit(candidate.hierarchyNumber))
                     {
                         orbiting.Add(candidate);
                         Found(candidate, "orbit");
@@ -477,7 +477,7 @@ public sealed class CombatAbility : MonoBehaviour
                 Cue(owner.position, 0, 1.2f, false);
                 return;
             case CombatKind.TimeDebt:
-                if (owner.slimeController != null && DiagnosticSession.BorrowCooldown(owner.slimeController, Slot, world))
+                if (owner.slimeController != null && AbilitySession.BorrowCooldown(owner.slimeController, Slot, world))
                 {
                     Cue(owner.position, 1, 1.1f, false);
                 }
@@ -489,7 +489,7 @@ public sealed class CombatAbility : MonoBehaviour
             case CombatKind.Mirror:
                 var projection = owner.position + aim * (owner.radius + (Fix)1);
                 if (world != null && aim != Vec2.zero && SceneBounds.IsInSceneBounds(projection)
-                    && DiagnosticSession.PlaceMirror(PlayerId, projection, aim, balance, world, sounds[1]))
+                    && AbilitySession.PlaceMirror(PlayerId, projection, aim, balance, world, sounds[1]))
                 {
                     CombatArt.PlaySound(sounds[0], projection, 0.4f);
                 }
@@ -500,7 +500,7 @@ public sealed class CombatAbility : MonoBehaviour
                 return;
             case CombatKind.Conveyor:
                 var surface = AimedPlatform(owner, (Fix)9);
-                if (world != null && DiagnosticSession.PlaceConveyor(PlayerId, surface, aim, balance, world))
+                if (world != null && AbilitySession.PlaceConveyor(PlayerId, surface, aim, balance, world))
                 {
                     Found(surface.pp, "surface");
                     CombatArt.PlaySound(sounds[0], surface.nearPos, 0.4f);
@@ -550,7 +550,7 @@ public sealed class CombatAbility : MonoBehaviour
                 return;
             case CombatKind.Eraser:
                 var erased = AimedHit(owner);
-                var count = DiagnosticSession.Erase(PlayerId, erased.pp);
+                var count = AbilitySession.Erase(PlayerId, erased.pp);
                 if (count > 0)
                 {
                     Found(erased.pp, "temporary_effects");
@@ -617,7 +617,7 @@ public sealed class CombatAbility : MonoBehaviour
                 var platform = slipSurface.pp.fixTrans == null ? null
                     : slipSurface.pp.fixTrans.GetComponentInParent<StickyRoundedRectangle>();
                 // A platform that is already slippery is refused.
-                if (platform == null || platform.IsDestroyed || DiagnosticSession.IsSlippery(platform))
+                if (platform == null || platform.IsDestroyed || AbilitySession.IsSlippery(platform))
                 {
                     Reject("slip_no_available_platform");
                     return;
@@ -748,7 +748,7 @@ public sealed class CombatAbility : MonoBehaviour
 
     private void Event(string phase, string details)
     {
-        DiagnosticSession.AbilityEvent(kind, PlayerId, phase, details);
+        AbilitySession.AbilityEvent(kind, PlayerId, phase, details);
     }
 
     private void Found(PhysicsParent hit, string stage)
@@ -854,7 +854,7 @@ public sealed class CombatAbility : MonoBehaviour
             var before = collider.velocity;
             collider.Orbit(user.position, user.Velocity, (Fix)3, elapsed,
                 CombatCatalog.Fixed(balance.Strength), CombatCatalog.Fixed(balance.Limit));
-            if (DiagnosticSession.CombatDiagnostics && !orbitProof && before != collider.velocity)
+            if (AbilitySession.CombatDiagnostics && !orbitProof && before != collider.velocity)
             {
                 orbitProof = true;
                 Event("EFFECT_APPLIED", $"target={body.hierarchyNumber} phase=velocity_changed");
@@ -901,7 +901,7 @@ public sealed class CombatAbility : MonoBehaviour
         }
         catch (Exception error)
         {
-            DiagnosticSession.Log("combat_indicator_failed type=" + error.GetType().Name);
+            AbilitySession.Log("combat_indicator_failed type=" + error.GetType().Name);
         }
     }
 
@@ -928,7 +928,7 @@ public sealed class CombatAbility : MonoBehaviour
         stored = Fix.Zero;
         angularProof = false;
         orbitProof = false;
-        DiagnosticSession.TrackCombat(this);
+        AbilitySession.TrackCombat(this);
     }
 
     internal void Tick(Fix step)
@@ -936,8 +936,8 @@ public sealed class CombatAbility : MonoBehaviour
         // Respawn keeps the GameObject alive but settles it as dead before combat
         // updates run; never let a second life inherit the previous cast.
         var player = PlayerHandler.Get()?.GetPlayer(owner.playerId);
-        if (player == null || !player.IsAlive || !DiagnosticSession.CanCast
-            || !DiagnosticSession.OwnsSlot(this, owner.slimeController))
+        if (player == null || !player.IsAlive || !AbilitySession.CanCast
+            || !AbilitySession.OwnsSlot(this, owner.slimeController))
         {
             End(false, "owner_or_slot_lost");
             return;
@@ -952,7 +952,7 @@ public sealed class CombatAbility : MonoBehaviour
         if (CombatBalance.UsesRecast(kind) && !released && !player.AbilityButtonIsDown(Slot))
         {
             released = true;
-            DiagnosticSession.ArmNativeRecast(this, owner.slimeController);
+            AbilitySession.ArmNativeRecast(this, owner.slimeController);
             Event("RECAST_READY", $"slot={Slot}");
         }
         // Losing a link, hinge, orbit or slip target ends the cast and starts the cooldown. A lost
@@ -1151,7 +1151,7 @@ public sealed class CombatAbility : MonoBehaviour
         {
             // The cooldown is reset before the state is cleared, while owner and the slot are
             // still valid.
-            DiagnosticSession.ResetCooldown(this, owner.slimeController);
+            AbilitySession.ResetCooldown(this, owner.slimeController);
         }
         // End may run several times, for example from OnDestroy after a cast already ended. Events
         // are only logged when there was something to end.
@@ -1192,7 +1192,7 @@ public sealed class CombatAbility : MonoBehaviour
         target = null;
         targetOrder = 0;
         released = false;
-        DiagnosticSession.UntrackCombat(this);
+        AbilitySession.UntrackCombat(this);
         if (hadState)
         {
             Event("CLEANUP", $"slot={Slot}");

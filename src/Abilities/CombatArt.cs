@@ -151,7 +151,7 @@ internal static class CombatArt
     )
     {
         if (sound != null) PlaySound(sound, position);
-        var session = DiagnosticSession.PresentationSettings;
+        var session = AbilitySession.PresentationSettings;
         // The setting is a percentage, e.g. 150 gives 1.5 times the size; with no settings it
         // stays at 100.
         size *= (session?.EffectsScale.Value ?? 100) * 0.01f;
@@ -218,7 +218,7 @@ internal static class CombatArt
                 return;
             }
         }
-        catch (Exception exception) { DiagnosticSession.LogFailure("combat_cue_failed", exception); }
+        catch (Exception exception) { AbilitySession.LogFailure("combat_cue_failed", exception); }
     }
 
     /// <summary>
@@ -227,7 +227,7 @@ internal static class CombatArt
     /// </summary>
     internal static void PlaySound(AudioClip sound, Vec2 position, float volume = 0.4f)
     {
-        volume *= (DiagnosticSession.PresentationSettings?.EffectsVolume.Value ?? 100) * 0.01f;
+        volume *= (AbilitySession.PresentationSettings?.EffectsVolume.Value ?? 100) * 0.01f;
         if (volume <= 0) return;
         try
         {
@@ -254,7 +254,7 @@ internal static class CombatArt
                 return;
             }
         }
-        catch (Exception exception) { DiagnosticSession.LogFailure("combat_audio_failed", exception); }
+        catch (Exception exception) { AbilitySession.LogFailure("combat_audio_failed", exception); }
     }
 
     /// <summary>

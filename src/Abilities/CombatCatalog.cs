@@ -146,7 +146,7 @@ namespace BoplReborn.Abilities
             {
                 GameObject nativeForm = NativeSlimeForm.Create(kind, nativeDash, art.World,
                     art.Sounds[0], art.Sounds[2], Fixed(Get(kind).Cooldown), round.Objects);
-                DiagnosticSession.RegisterHud(art.Icon, art.HudIcon);
+                AbilitySession.RegisterHud(art.Icon, art.HudIcon);
                 return (nativeForm, art.Icon);
             }
             var go = new GameObject(name);
@@ -161,7 +161,7 @@ namespace BoplReborn.Abilities
             instant.funcOnEnter = new UnityEvent();
             var runtime = go.AddComponent<CombatAbility>();
             runtime.Configure(kind, art.World, art.Impact, art.Swing, targetMarker, art.Sounds);
-            DiagnosticSession.RegisterHud(art.Icon, art.HudIcon);
+            AbilitySession.RegisterHud(art.Icon, art.HudIcon);
             if (kind is CombatKind.Pinball or CombatKind.Boomerang or CombatKind.Sawblade || CombatBalance.IsStatusShot(kind))
                 runtime.Projectile = PinballActor.Template(art.World, art.Sounds[1], round.Objects,
                     kind, art.Mark, art.Impact, art.Sounds[2]);
@@ -335,7 +335,7 @@ namespace BoplReborn.Abilities
         internal static bool Launch(GameObject prefab, PlayerInfo info, Vec2 heading, Fix lifetime, Fix speed)
         {
             if (info.EntrySprite == null || info.radius <= Fix.Zero || heading == Vec2.zero ||
-                !DiagnosticSession.CanSpawnDecoy(info.playerId)) return false;
+                !AbilitySession.CanSpawnDecoy(info.playerId)) return false;
             // The spawn point is two radii plus 0.15 ahead of the player's centre. With radius
             // 0.5, that is 1.15. Heading is used as given, so its length scales both this offset
             // and the start velocity.
@@ -394,7 +394,7 @@ namespace BoplReborn.Abilities
                 // runs only now, after owner, lifetime, sprite and radius are set. Awake registers
                 // the updater, and Init then hooks the collision callback.
                 instance.SetActive(true);
-                DiagnosticSession.TrackDecoy(actor);
+                AbilitySession.TrackDecoy(actor);
                 return true;
             }
             catch
@@ -428,13 +428,13 @@ namespace BoplReborn.Abilities
                 projectile.IsDestroyed || struck ||
                 (hit.colliderPP.fixTrans.TryGetComponent(out PinballActor pinball) && pinball.Nonlethal)) return;
             struck = true;
-            DiagnosticSession.AbilityEvent(CombatKind.Decoy, owner, "COLLISION",
+            AbilitySession.AbilityEvent(CombatKind.Decoy, owner, "COLLISION",
                 $"shot={hit.colliderPP.hierarchyNumber}");
         }
 
         public override void UpdateSim(Fix step)
         {
-            if (retired || !DiagnosticSession.CanCast || (!IsTrainingTarget &&
+            if (retired || !AbilitySession.CanCast || (!IsTrainingTarget &&
                 PlayerHandler.Get()?.GetPlayer(owner)?.IsAlive != true))
             {
                 Retire();
@@ -446,20 +446,20 @@ namespace BoplReborn.Abilities
             if (!registered)
             {
                 registered = true;
-                DiagnosticSession.AbilityEvent(CombatKind.Decoy, owner, "BODY_CREATED", $"hierarchy={HierarchyNumber}");
+                AbilitySession.AbilityEvent(CombatKind.Decoy, owner, "BODY_CREATED", $"hierarchy={HierarchyNumber}");
             }
             if (!IsTrainingTarget)
             {
                 // Time is scaled both for the owner and by a position-dependent factor, so the
                 // lifetime can stretch inside scaled areas.
                 Fix delta = GameTime.FixedDeltaTime(owner, step) *
-                    DiagnosticSession.ObjectTimerScale(circle.position);
+                    AbilitySession.ObjectTimerScale(circle.position);
                 remaining -= delta;
             }
             if (!struck && (IsTrainingTarget || remaining > Fix.Zero) && SceneBounds.IsInSceneBounds(circle.position))
                 return;
             if (burst != null) CombatArt.Cue(burst, pop, circle.position, 1.4f);
-            DiagnosticSession.AbilityEvent(CombatKind.Decoy, owner, "EFFECT_ENDED",
+            AbilitySession.AbilityEvent(CombatKind.Decoy, owner, "EFFECT_ENDED",
                 struck ? "reason=hit" : !IsTrainingTarget && remaining <= Fix.Zero ? "reason=elapsed" : "reason=out_of_bounds");
             Retire();
         }
@@ -490,10 +490,10 @@ namespace BoplReborn.Abilities
             retired = true;
             if (circle != null && listening && !circle.IsDestroyed)
                 circle.UnRegisterCollisionCallback(this);
-            DiagnosticSession.UntrackDecoy(this);
+            AbilitySession.UntrackDecoy(this);
             // CLEANUP is logged only when BODY_CREATED was, which keeps the two events paired.
             if (registered)
-                DiagnosticSession.AbilityEvent(CombatKind.Decoy, owner, "CLEANUP", $"hierarchy={HierarchyNumber}");
+                AbilitySession.AbilityEvent(CombatKind.Decoy, owner, "CLEANUP", $"hierarchy={HierarchyNumber}");
         }
 
         public override void OnDestroyUpdatable() => Detach();

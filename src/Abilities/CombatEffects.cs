@@ -53,7 +53,7 @@ internal sealed class HingeConstraint : IDisposable
         IPhysicsCollider a = first.monobehaviourCollider, b = second.monobehaviourCollider;
         Vec2 armA = Offset(firstLocal, a.rotation, first.fixTrans.Scale), armB = Offset(secondLocal, b.rotation, second.fixTrans.Scale);
         Vec2 pinned = a.position + armA, pivot = b.position + armB;
-        remaining -= delta * DiagnosticSession.ObjectTimerScale(pivot);
+        remaining -= delta * AbilitySession.ObjectTimerScale(pivot);
         if (remaining <= Fix.Zero) return false;
         // The pinned point is driven toward the pivot at stiffness per unit of gap, relative to the
         // pivot's own motion; the change is capped at cap × delta per tick.
@@ -80,7 +80,7 @@ internal sealed class HingeConstraint : IDisposable
     public void Dispose()
     {
         if (marker != null) UnityEngine.Object.Destroy(marker);
-        DiagnosticSession.AbilityEvent(CombatKind.Hinge, Owner, "CLEANUP",
+        AbilitySession.AbilityEvent(CombatKind.Hinge, Owner, "CLEANUP",
             "a=" + first.hierarchyNumber + " b=" + second.hierarchyNumber);
     }
 }
@@ -150,7 +150,7 @@ internal sealed class ProjectileMirror : IDisposable
     internal bool Step(Fix step)
     {
         if (PlayerHandler.Get()?.GetPlayer(Owner)?.IsAlive != true) return false;
-        remaining -= GameTime.FixedDeltaTime(Owner, step) * DiagnosticSession.ObjectTimerScale(position);
+        remaining -= GameTime.FixedDeltaTime(Owner, step) * AbilitySession.ObjectTimerScale(position);
         return remaining > Fix.Zero;
     }
 
@@ -164,12 +164,12 @@ internal sealed class ProjectileMirror : IDisposable
     public void Dispose()
     {
         if (marker != null) UnityEngine.Object.Destroy(marker);
-        DiagnosticSession.AbilityEvent(CombatKind.Mirror, Owner, "CLEANUP", "phase=surface_removed");
+        AbilitySession.AbilityEvent(CombatKind.Mirror, Owner, "CLEANUP", "phase=surface_removed");
     }
 
     /// <summary>
     /// Transpiler for DetPhysics.Simulate: each call that moves a circle by its step's movement is
-    /// preceded by DiagnosticSession.ReflectProjectile, which may bend that movement and the
+    /// preceded by AbilitySession.ReflectProjectile, which may bend that movement and the
     /// velocity at a mirror. Throws when Simulate has no such call, so a changed game is noticed.
     /// </summary>
     internal static IEnumerable<CodeInstruction> RouteCircleMovement(IEnumerable<CodeInstruction> instructions)
@@ -188,7 +188,7 @@ internal sealed class ProjectileMirror : IDisposable
     // Takes the place of DetPhysics.MoveCircle, with the same arguments.
     private static void MoveCircle(PhysicsParent parent, ref Circle circle, ref Vec2 movement, ref Vec2 velocity)
     {
-        DiagnosticSession.ReflectProjectile(parent, circle, ref movement, ref velocity);
+        AbilitySession.ReflectProjectile(parent, circle, ref movement, ref velocity);
         DetPhysics.MoveCircle(parent, ref circle, ref movement, ref velocity);
     }
 }
@@ -243,7 +243,7 @@ internal sealed class PlayerStatus : IDisposable
     public void Dispose()
     {
         if (mark != null) UnityEngine.Object.Destroy(mark.gameObject);
-        DiagnosticSession.AbilityEvent(Kind, SourceId, "CLEANUP", "target=" + PlayerId);
+        AbilitySession.AbilityEvent(Kind, SourceId, "CLEANUP", "target=" + PlayerId);
     }
 }
 

@@ -37,7 +37,7 @@ public sealed class SpringVisual : MonoBehaviour
         visual.line.startColor = new Color(0.99f, 0.77f, 0.32f);
         visual.line.endColor = new Color(0.85f, 0.4f, 0.22f);
         visual.line.sortingOrder = 5;
-        if (flowArt != null && (DiagnosticSession.PresentationSettings?.DecorativeTrails.Value ?? true))
+        if (flowArt != null && (AbilitySession.PresentationSettings?.DecorativeTrails.Value ?? true))
         {
             var motif = new GameObject("Siphon transfer");
             motif.transform.SetParent(owner.transform, false);
@@ -223,9 +223,9 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
                 // Drop any trail vertices recorded before activation so the first frame does not
                 // draw a streak.
                 trail.Clear();
-                trail.enabled = DiagnosticSession.PresentationSettings?.DecorativeTrails.Value ?? true;
+                trail.enabled = AbilitySession.PresentationSettings?.DecorativeTrails.Value ?? true;
             }
-            DiagnosticSession.TrackBall(actor);
+            AbilitySession.TrackBall(actor);
         }
         catch
         {
@@ -294,7 +294,7 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
     {
         // Retire as soon as casting is no longer allowed or the owner is not alive, whatever the
         // projectile kind.
-        if (retired || !(DiagnosticSession.CanCast && PlayerHandler.Get()?.GetPlayer(owner)?.IsAlive == true))
+        if (retired || !(AbilitySession.CanCast && PlayerHandler.Get()?.GetPlayer(owner)?.IsAlive == true))
         { Retire("owner_or_round_ended"); return; }
         // While the owner's time is stopped nothing ages or moves. Sim steps also wait until the
         // native circle has been initialized.
@@ -302,8 +302,8 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
         if (!loggedInit)
         {
             loggedInit = true;
-            if (DiagnosticSession.CombatDiagnostics)
-                DiagnosticSession.AbilityEvent(kind, owner, "BODY_CREATED",
+            if (AbilitySession.CombatDiagnostics)
+                AbilitySession.AbilityEvent(kind, owner, "BODY_CREATED",
                     $"hierarchy={HierarchyNumber} speed={Vec2.Magnitude(circle.velocity).m_rawValue} listener={listening}");
         }
         if (Nonlethal) { StepStatusShot(step); return; }
@@ -339,7 +339,7 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
         if (bounced > 0)
         {
             if (icon != null) CombatArt.Cue(icon, bounce, circle.position, 0.85f);
-            DiagnosticSession.AbilityEvent(kind, owner, "COLLISION",
+            AbilitySession.AbilityEvent(kind, owner, "COLLISION",
                 $"new_contacts={bounced} remaining={contacts.Remaining}");
         }
         if (Vec2.Magnitude(circle.velocity) > maxSpeed) circle.velocity = Vec2.NormalizedSafe(circle.velocity) * maxSpeed;
@@ -361,9 +361,9 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
             if (target == null) continue;
             // Set.Add returns true only the first time, so each target's stale report is logged
             // once.
-            bool reportStale = DiagnosticSession.CombatDiagnostics && reportedTargets.Add(target.playerNumber);
-            if (!DiagnosticSession.ApplyStatus(kind, owner, target, statusBalance, statusIcon, statusEnd, reportStale)) continue;
-            DiagnosticSession.AbilityEvent(kind, owner, "COLLISION",
+            bool reportStale = AbilitySession.CombatDiagnostics && reportedTargets.Add(target.playerNumber);
+            if (!AbilitySession.ApplyStatus(kind, owner, target, statusBalance, statusIcon, statusEnd, reportStale)) continue;
+            AbilitySession.AbilityEvent(kind, owner, "COLLISION",
                 $"target={target.playerNumber}");
             var hitPosition = target.GetPos();
             if (impactArt != null)
@@ -376,7 +376,7 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
         // When no status applied, the queue is emptied so only targets touched in a later tick are
         // tried again.
         targets.Clear();
-        remaining -= GameTime.FixedDeltaTime(owner, step) * DiagnosticSession.ObjectTimerScale(circle.position);
+        remaining -= GameTime.FixedDeltaTime(owner, step) * AbilitySession.ObjectTimerScale(circle.position);
         if (remaining <= Fix.Zero || hitTerrain || !SceneBounds.IsInSceneBounds(circle.position))
         {
             if (hitTerrain && impactArt != null) CombatArt.Cue(impactArt, bounce, circle.position, 0.8f);
@@ -390,7 +390,7 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
         // A zero or negative step (frozen time) neither ages nor steers the boomerang. Age uses
         // unscaled time, while the lifetime below is scaled by the local object timer.
         Fix elapsed = GameTime.FixedDeltaTime(owner, step); if (elapsed <= Fix.Zero) return; age += elapsed;
-        remaining -= elapsed * DiagnosticSession.ObjectTimerScale(circle.position); circle.angularVelocity = (Fix)12;
+        remaining -= elapsed * AbilitySession.ObjectTimerScale(circle.position); circle.angularVelocity = (Fix)12;
         if (age >= CombatCatalog.Fixed(650) || terrainContacts != 0)
         {
             Vec2 delta = owningPlayer.Position - circle.position;
@@ -422,19 +422,19 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
         // over a tether between samples. The last position is updated every tick, even when
         // nothing is cut.
         int cut = SawbladeCut.CutRopes(sawLastPosition, position, circle.radius)
-            + DiagnosticSession.CutSprings(sawLastPosition, position, circle.radius); sawLastPosition = position;
+            + AbilitySession.CutSprings(sawLastPosition, position, circle.radius); sawLastPosition = position;
         // Cutting tethers does not retire the blade. Only terrain, the timer or leaving the scene
         // does.
         if (cut > 0 || hitTerrain)
         {
             if (icon != null) CombatArt.Cue(icon, bounce, position, 0.85f);
-            DiagnosticSession.AbilityEvent(kind, owner, "COLLISION",
+            AbilitySession.AbilityEvent(kind, owner, "COLLISION",
                 $"tethers={cut} terrain={hitTerrain}");
         }
         circle.angularVelocity = (Fix)18;
         if (Vec2.SqrMagnitude(circle.velocity) > maxSpeed * maxSpeed)
             circle.velocity = Vec2.NormalizedSafe(circle.velocity) * maxSpeed;
-        remaining -= elapsed * DiagnosticSession.ObjectTimerScale(position);
+        remaining -= elapsed * AbilitySession.ObjectTimerScale(position);
         if (hitTerrain || remaining <= Fix.Zero || !SceneBounds.IsInSceneBounds(position))
             Retire(hitTerrain ? "terrain" : remaining <= Fix.Zero ? "elapsed" : "out_of_bounds");
     }
@@ -446,7 +446,7 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
     internal void Retire(string reason = "round_cleanup")
     {
         if (retired) return;
-        DiagnosticSession.AbilityEvent(kind, owner, "EFFECT_ENDED",
+        AbilitySession.AbilityEvent(kind, owner, "EFFECT_ENDED",
             $"reason={reason} hierarchy={HierarchyNumber}");
         Detach();
         BoplAbilityPhysics.Destroy(gameObject);
@@ -459,9 +459,9 @@ public sealed class PinballActor : MonoUpdatable, ICollisionCallback
     private void Detach()
     {
         if (retired) return; retired = true;
-        DiagnosticSession.UntrackBall(this);
+        AbilitySession.UntrackBall(this);
         if (listening && circle != null && !circle.IsDestroyed) circle.UnRegisterCollisionCallback(this);
-        if (loggedInit) DiagnosticSession.AbilityEvent(kind, owner, "CLEANUP", $"hierarchy={HierarchyNumber}");
+        if (loggedInit) AbilitySession.AbilityEvent(kind, owner, "CLEANUP", $"hierarchy={HierarchyNumber}");
     }
 
     public override void OnDestroyUpdatable() { Detach(); }
@@ -623,7 +623,7 @@ internal sealed class PlatformConveyor : IDisposable
     public void Dispose()
     {
         contacts.Clear(); if (marker != null) UnityEngine.Object.Destroy(marker);
-        DiagnosticSession.AbilityEvent(CombatKind.Conveyor, Owner, "CLEANUP", "phase=surface_removed");
+        AbilitySession.AbilityEvent(CombatKind.Conveyor, Owner, "CLEANUP", "phase=surface_removed");
     }
 }
 }

@@ -124,7 +124,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         {
             arenaPreviews?.Dispose();
             arenaPreviews = null;
-            DiagnosticSession.Log("map_preview_unsubscribe_failed error=" + error.GetType().Name);
+            AbilitySession.Log("map_preview_unsubscribe_failed error=" + error.GetType().Name);
         }
     }
     /// <summary>
@@ -133,14 +133,14 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
     /// </summary>
     private void DisableArenaPreviews(Exception error)
     {
-        DiagnosticSession.Log("map_preview_disabled error=" + error.GetType().Name);
+        AbilitySession.Log("map_preview_disabled error=" + error.GetType().Name);
         if (previewSubscribed)
         {
             previewSubscribed = false;
             try { arenaPreviews?.Unsubscribe(OnArenaPreviewReady); }
             catch (Exception unsubscribeError)
             {
-                DiagnosticSession.Log("map_preview_unsubscribe_failed error=" + unsubscribeError.GetType().Name);
+                AbilitySession.Log("map_preview_unsubscribe_failed error=" + unsubscribeError.GetType().Name);
             }
         }
         foreach (ArenaCard card in arenaCards)
@@ -210,14 +210,14 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             case 3:
                 Cell(T("Place target", "Поставить цель"), _ => RunTraining(TrainingAction.PlaceTarget), 0, 2, 0.73f, 0.4f, height: 0.105f, disabled: !training!.CanPlaceTrainingTarget);
                 Cell(T("Clear targets", "Удалить цели"), _ => RunTraining(TrainingAction.ClearTargets), 1, 2, 0.73f, 0.4f, height: 0.105f, disabled: training!.TrainingTargetCount == 0);
-                Caption(T("Targets", "Цели") + " " + training.TrainingTargetCount + " / " + DiagnosticSession.MaxTrainingTargets, 0.5f, 0.6f, 0.5f, 0.07f);
+                Caption(T("Targets", "Цели") + " " + training.TrainingTargetCount + " / " + AbilitySession.MaxTrainingTargets, 0.5f, 0.6f, 0.5f, 0.07f);
                 Cell(T("Clear pickups", "Удалить предметы"), _ => RunTraining(TrainingAction.ClearPickups), 0, 1, 0.47f, 0.38f, height: 0.105f, disabled: !training.HasTrainingPickups);
                 break;
         }
     }
     private void TrainingAbilityPage()
     {
-        DiagnosticSession active = training!;
+        AbilitySession active = training!;
         List<GameObject>? slots = active.TrainingPlayer?.CurrentAbilities;
         int slotCount = slots?.Count ?? 0;
         IReadOnlyList<NamedSprite> choices = active.TrainingChoices;
@@ -286,7 +286,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 DraftBlock.Banned => T("Banned", "Под запретом"),
                 _ => label,
             };
-            Sprite? icon = DiagnosticSession.OnlineDraftIcon(id);
+            Sprite? icon = AbilitySession.OnlineDraftIcon(id);
             string text = grid != null && icon != null ? "" : label;
             // Only clickable on the local player's turn and when the tile is available.
             Cell(text, _ => onlineRoom.PickDraft(id), index % 5, 5, 0.66f - index / 5 * 0.14f,

@@ -126,7 +126,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         catch (Exception error) when (error is System.ComponentModel.Win32Exception
             or DllNotFoundException or EntryPointNotFoundException || IsImportError(error))
         {
-            DiagnosticSession.LogFailure("map_picker_failed", error);
+            AbilitySession.LogFailure("map_picker_failed", error);
             archiveMessage = T("Could not open the ZIP file picker.", "Не удалось открыть окно выбора ZIP.");
             importError = error.Message;
             Redraw();
@@ -164,7 +164,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             catch (Exception error) when (IsImportError(error))
             {
                 importErrors++;
-                DiagnosticSession.LogFailure("map_import_failed", error);
+                AbilitySession.LogFailure("map_import_failed", error);
                 importError = T("Errors: ", "Ошибок: ") + importErrors + " · " + Path.GetFileName(path)
                     + "\n" + LocalImportError(error);
             }
@@ -174,7 +174,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         try { parser = ArenaMapLoader.CommunityMapParser(); }
         catch (InvalidOperationException error)
         {
-            DiagnosticSession.LogFailure("map_parser_unavailable", error);
+            AbilitySession.LogFailure("map_parser_unavailable", error);
             archiveMessage = T("Map Loader 1.2.0 is unavailable.", "Map Loader 1.2.0 недоступен.");
             pendingImport = null; importQueue.Clear(); Redraw(); return;
         }
@@ -251,12 +251,12 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
-            DiagnosticSession.Log("map_folder_scan_failed reason=" + error.GetType().Name);
+            AbilitySession.Log("map_folder_scan_failed reason=" + error.GetType().Name);
         }
     }
 
     private string ArenaTitle(string id) => pendingMaps.TryGetValue(id, out ArenaArchives.MapInfo metadata)
-        ? DiagnosticSession.Russian && !string.IsNullOrWhiteSpace(metadata.MapNameRU) ? metadata.MapNameRU : metadata.MapName
+        ? AbilitySession.Russian && !string.IsNullOrWhiteSpace(metadata.MapNameRU) ? metadata.MapNameRU : metadata.MapName
         : rules.MapLabel(id);
 
     /// <summary>
@@ -352,7 +352,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 }
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                 {
-                    DiagnosticSession.Log("map_remove_failed reason=" + error.GetType().Name + " detail=" + error.Message);
+                    AbilitySession.Log("map_remove_failed reason=" + error.GetType().Name + " detail=" + error.Message);
                     this.error = T("Could not remove the arena", "Не удалось убрать карту");
                     Redraw();
                 }

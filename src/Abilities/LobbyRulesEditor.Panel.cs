@@ -133,7 +133,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 }, 4, marked: false, stepper: true,
                 hint: T("Time before the arena's native sudden death", "Время до штатной внезапной смерти арены"));
             // The bots entry exists only offline and only when a bot controller is present.
-            if (!online && DiagnosticSession.LobbyBots != null)
+            if (!online && AbilitySession.LobbyBots != null)
                 Row(T("Bots", "Боты"), _ => ChangePage(7), 5);
         }
         else if (page == 1) PhysicsPage(draft, Edit);
@@ -150,18 +150,18 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                     BwfNetwork.SetMenuCapacity(Cycle(capacity + delta, 2, BwfNetwork.LiveSeatLimit));
                     Redraw();
                 }, 2, marked: false, stepper: true);
-            Toggle(T("Training hints", "Подсказки тренировки"), DiagnosticSession.TrainingHintsEnabled,
+            Toggle(T("Training hints", "Подсказки тренировки"), AbilitySession.TrainingHintsEnabled,
                 _ =>
                 {
-                    DiagnosticSession.TrainingHintsEnabled = !DiagnosticSession.TrainingHintsEnabled;
+                    AbilitySession.TrainingHintsEnabled = !AbilitySession.TrainingHintsEnabled;
                     Redraw();
                 }, 4);
-            if (DiagnosticSession.PresentationSettings != null)
+            if (AbilitySession.PresentationSettings != null)
                 Row(T("Graphics and sound", "Графика и звук"), _ => ChangePage(12), 5);
         }
         else if (page == 9 && homeMenu != null) MapToolsPage();
         else if ((page == 10 || page == 11) && homeMenu != null) MapDetailsPage();
-        else if (page == 12 && homeMenu != null && DiagnosticSession.PresentationSettings is { } graphicsSettings)
+        else if (page == 12 && homeMenu != null && AbilitySession.PresentationSettings is { } graphicsSettings)
         {
             var active = graphicsSettings.GraphicsProfile;
             Rule(T("Quality preset", "Пресет качества"), active switch
@@ -181,7 +181,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 delta => { graphicsSettings.CameraShake.Value = Cycle(graphicsSettings.CameraShake.Value + delta * 5, 0, 100); Redraw(); }, 4, false, true);
             Row(T("Previews and sound", "Превью и звук"), _ => ChangePage(13), 5);
         }
-        else if (page == 13 && homeMenu != null && DiagnosticSession.PresentationSettings is { } media)
+        else if (page == 13 && homeMenu != null && AbilitySession.PresentationSettings is { } media)
         {
             Rule(T("Preview resolution", "Качество превью"), media.ThumbnailPercent.Value + "%",
                 _ => { media.ThumbnailPercent.Value = media.ThumbnailPercent.Value == 100 ? 50 : 100; Redraw(); }, 0, false, true);
@@ -195,7 +195,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 Toggle(T("Extended soundtrack", "Расширенный саундтрек"), media.ExtendedSoundtrack.Value,
                     _ => { media.ExtendedSoundtrack.Value = !media.ExtendedSoundtrack.Value; Redraw(); }, 4);
         }
-        else if (page == 7 && DiagnosticSession.LobbyBots is { } bots)
+        else if (page == 7 && AbilitySession.LobbyBots is { } bots)
         {
             Caption($"{T("Bots", "Боты")} · {bots.Count}", 0.5f, 0.84f, 0.48f, 0.09f, true);
             // The loop is bounded by both counts, so indexing boxes never runs past its length.

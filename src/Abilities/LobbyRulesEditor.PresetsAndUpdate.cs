@@ -212,7 +212,7 @@ namespace BoplReborn.Abilities
             // runs before suppressSubmit, so a cancel press is never swallowed.
             if ((!homeMenu && GameLobby.isOnlineGame != online)
                 || GameLobby.isPlayingAReplay
-                || DiagnosticSession.ShiftPoolOpen
+                || AbilitySession.ShiftPoolOpen
                 || keyboard?.escapeKey.wasPressedThisFrame == true
                 || gamepad?.buttonEast.wasPressedThisFrame == true)
             { Back(); return; }
@@ -345,8 +345,8 @@ namespace BoplReborn.Abilities
         private void UpdateLobbyDock()
         {
             if (dock == null) return;
-            bool drafting = DiagnosticSession.DraftInProgress && draftPlayer >= 0;
-            bool show = !Opened && !DiagnosticSession.ShiftPoolOpen
+            bool drafting = AbilitySession.DraftInProgress && draftPlayer >= 0;
+            bool show = !Opened && !AbilitySession.ShiftPoolOpen
                 && (drafting || !NativeGridOpen) && dock.rect.width > 0 && dock.rect.height > 0;
             if (dock.gameObject.activeSelf != show)
             {
@@ -444,7 +444,7 @@ namespace BoplReborn.Abilities
                 foreach (var entry in visible)
                 {
                     VerifyTextBounds(entry.Title);
-                    if (DiagnosticSession.CombatDiagnostics) VerifyButtonBounds(entry);
+                    if (AbilitySession.CombatDiagnostics) VerifyButtonBounds(entry);
                 }
                 foreach (var card in arenaCards)
                 {
@@ -469,7 +469,7 @@ namespace BoplReborn.Abilities
                     int visibleButtons = shown.Count(entry => entry.Border != null && entry.Border.isActiveAndEnabled
                         && entry.Border.color.a * entry.Border.canvasRenderer.GetInheritedAlpha() > 0);
                     Image backing = InTraining ? panel.GetComponentInChildren<Image>() : modalBackdrop;
-                    DiagnosticSession.Log($"lobby_panel_view scene={gameObject.scene.name} page={page} training={InTraining} "
+                    AbilitySession.Log($"lobby_panel_view scene={gameObject.scene.name} page={page} training={InTraining} "
                         + $"visible_buttons={visibleButtons}/{shown.Length} backdrop={backing?.isActiveAndEnabled}");
                 }
             }
@@ -493,9 +493,9 @@ namespace BoplReborn.Abilities
             // Intersection of the canvas viewport and the screen safe area.
             var safe = new Rect(Vector2.Max(viewport.min, Screen.safeArea.min),
                                 Vector2.Min(viewport.max, Screen.safeArea.max) - Vector2.Max(viewport.min, Screen.safeArea.min));
-            if (DiagnosticSession.CombatDiagnostics)
+            if (AbilitySession.CombatDiagnostics)
             {
-                DiagnosticSession.Log($"lobby_native_layout scene={gameObject.scene.name} viewport={viewport} safe={safe} "
+                AbilitySession.Log($"lobby_native_layout scene={gameObject.scene.name} viewport={viewport} safe={safe} "
                     + $"canvas={canvas.rect.size} start={nativeStart.anchoredPosition} heading={lobbyHeading?.anchoredPosition} "
                     + $"slots={string.Join("/", boxes.Where(box => box != null).Select(box => box.transform.localPosition))}");
             }
@@ -520,7 +520,7 @@ namespace BoplReborn.Abilities
                 int masks = image.GetComponentsInParent<RectMask2D>(false).Length
                     + image.GetComponentsInParent<Mask>(false).Length;
                 var groups = image.GetComponentsInParent<CanvasGroup>(false);
-                DiagnosticSession.Log("lobby_control_view scene=" + gameObject.scene.name
+                AbilitySession.Log("lobby_control_view scene=" + gameObject.scene.name
                     + " text='" + entry.Title.text + "' "
                     + $"joined={joined} ready={ready} activeSelf={image.gameObject.activeSelf} activeInHierarchy={image.gameObject.activeInHierarchy} "
                     + $"anchors={rect.anchorMin}/{rect.anchorMax} pivot={rect.pivot} scale={rect.localScale} bounds={minPoint}/{maxPoint} "

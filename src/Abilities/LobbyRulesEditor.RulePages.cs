@@ -11,7 +11,7 @@ namespace BoplReborn.Abilities
     {
         void ModePage()
         {
-            var russian = DiagnosticSession.Russian;
+            var russian = AbilitySession.Russian;
             var mode = SelectedMode;
             string description;
             switch(mode.Mode)
@@ -97,7 +97,7 @@ namespace BoplReborn.Abilities
                         // The empty id is the Random entry and always stays first. The list is
                         // rebuilt on each click, so it follows the current rules.Maps.
                         var choices = new[] { "" }
-                            .Concat(rules.Maps.Where(map => !DiagnosticSession.IsChineseMap(map))).ToArray();
+                            .Concat(rules.Maps.Where(map => !AbilitySession.IsChineseMap(map))).ToArray();
                         var index = Array.IndexOf(choices, selectedMap);
                         // A map that is not in the list falls back to index 0 (Random), whatever
                         // the delta. Adding choices.Length keeps the modulo non-negative when
@@ -278,15 +278,15 @@ namespace BoplReborn.Abilities
             // Keeps the random pool a subset of what is allowed.
             allowed.IntersectWith(available);
             var choice = filter == 0 ? all : filter == 1 ? rules.VanillaAbilities.ToArray() : rules.RebornAbilities.ToArray();
-            var shown = choice.Where(id => !DiagnosticSession.IsChineseAbility(id)).ToArray();
+            var shown = choice.Where(id => !AbilitySession.IsChineseAbility(id)).ToArray();
             var labels = new[] { T("All", "Все"), T("Vanilla", "Ваниль"), "Reborn" };
             // Wraps the filter both ways, so going left from "All" selects "Reborn"; a new filter
             // starts at the first page.
             Cell(labels[filter], delta => { int next = filter + delta; filter = next < 0 ? labels.Length - 1 : next % labels.Length; offset = 0; Redraw(); }, 0, 4, 0.77f);
             // Adds the vanilla abilities and rebuilds the list in available order rather than in
             // click order.
-            Cell(T("+ Vanilla", "+ Ваниль"), delta => { foreach(var id in rules.VanillaAbilities)if(!DiagnosticSession.IsChineseAbility(id))allowed.Add(id); draft = draft.With(abilities:available.Where(allowed.Contains).ToArray()); Redraw(); changed(); }, 1, 4, 0.77f, disabled:!CanEditRoom);
-            Cell("+ Reborn", delta => { foreach(var id in rules.RebornAbilities)if(!DiagnosticSession.IsChineseAbility(id))allowed.Add(id); draft = draft.With(abilities:available.Where(allowed.Contains).ToArray()); Redraw(); changed(); }, 2, 4, 0.77f, disabled:!CanEditRoom);
+            Cell(T("+ Vanilla", "+ Ваниль"), delta => { foreach(var id in rules.VanillaAbilities)if(!AbilitySession.IsChineseAbility(id))allowed.Add(id); draft = draft.With(abilities:available.Where(allowed.Contains).ToArray()); Redraw(); changed(); }, 1, 4, 0.77f, disabled:!CanEditRoom);
+            Cell("+ Reborn", delta => { foreach(var id in rules.RebornAbilities)if(!AbilitySession.IsChineseAbility(id))allowed.Add(id); draft = draft.With(abilities:available.Where(allowed.Contains).ToArray()); Redraw(); changed(); }, 2, 4, 0.77f, disabled:!CanEditRoom);
             // Switches between an empty list and every available ability.
             Cell(allowed.Count == available.Length ? T("Clear all", "Убрать все") : T("Enable all", "Включить все"), delta => { draft = draft.With(abilities:allowed.Count == available.Length ? Enumerable.Empty<string>().ToArray() : available); Redraw(); changed(); }, 3, 4, 0.77f, disabled:!CanEditRoom);
             // Pages of 8 abilities, laid out as two columns of four rows.
@@ -295,7 +295,7 @@ namespace BoplReborn.Abilities
                 // Returns early when the room cannot be edited, in addition to the disabled flag.
                 // Under the "All" filter, removing the last allowed ability puts it back, so the
                 // pool never becomes empty.
-                var label = rules.AbilityLabel(row.id); Cell(label, delta => { if(!CanEditRoom)return; if(allowed.Remove(row.id)) { if(allowed.Count == 0 && filter == 0) allowed.Add(row.id); } else allowed.Add(row.id); draft = draft.With(abilities:available.Where(allowed.Contains).ToArray()); Redraw(); changed(); }, row.index % 2, 2, 0.655f - row.index / 2 * 0.104f, 0.45f, DiagnosticSession.AbilityDescription(row.id), allowed.Contains(row.id), 0.085f, disabled:!CanEditRoom);
+                var label = rules.AbilityLabel(row.id); Cell(label, delta => { if(!CanEditRoom)return; if(allowed.Remove(row.id)) { if(allowed.Count == 0 && filter == 0) allowed.Add(row.id); } else allowed.Add(row.id); draft = draft.With(abilities:available.Where(allowed.Contains).ToArray()); Redraw(); changed(); }, row.index % 2, 2, 0.655f - row.index / 2 * 0.104f, 0.45f, AbilitySession.AbilityDescription(row.id), allowed.Contains(row.id), 0.085f, disabled:!CanEditRoom);
             }
             Cell(editingRandom ? T("Allowed pool", "Доступный пул") : T("Random pool", "Случайный пул"), delta => { editingRandom = !editingRandom; Redraw(); }, 0, 1, 0.238f, 0.32f, height:0.08f);
             Pager(shown.Length, editingRandom ? T("Random", "Случайные") : T("Allowed", "Доступные"), PageSize);

@@ -139,7 +139,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         var r = canvas.rect;
         // This only logs and never moves the button.
         if (nonUniform || aspectMismatch || min.x < r.xMin || min.y < r.yMin || max.x > r.xMax || max.y > r.yMax)
-            DiagnosticSession.CombatLog("ui_button_bounds", $"text='{entry.Title.text}' aspect_ok={!aspectMismatch} uniform={!nonUniform} bounds={min}/{max}");
+            AbilitySession.CombatLog("ui_button_bounds", $"text='{entry.Title.text}' aspect_ok={!aspectMismatch} uniform={!nonUniform} bounds={min}/{max}");
     }
 
     private static void VerifyTextBounds(TMPro.TextMeshProUGUI label)
@@ -150,7 +150,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         const float epsilon = 1f;
         if (b.min.x < rect.xMin - epsilon || b.max.x > rect.xMax + epsilon ||
             b.min.y < rect.yMin - epsilon || b.max.y > rect.yMax + epsilon || label.isTextOverflowing)
-            DiagnosticSession.CombatLog("ui_text_fit", $"text='{label.text}' rect={rect.size} rendered={b.size} overflow={label.isTextOverflowing}");
+            AbilitySession.CombatLog("ui_text_fit", $"text='{label.text}' rect={rect.size} rendered={b.size} overflow={label.isTextOverflowing}");
     }
 
     private void ListenForName(Keyboard keyboard)

@@ -241,7 +241,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
     {
         // Opening is refused while another modal, replay, draft or frozen rule set owns the
         // screen.
-        if (Opened || ((homeMenu == null && GameLobby.isOnlineGame != online) || GameLobby.isPlayingAReplay || rules.Frozen != null || NativeGridOpen || DiagnosticSession.DraftInProgress || DiagnosticSession.ShiftPoolOpen)) return;
+        if (Opened || ((homeMenu == null && GameLobby.isOnlineGame != online) || GameLobby.isPlayingAReplay || rules.Frozen != null || NativeGridOpen || AbilitySession.DraftInProgress || AbilitySession.ShiftPoolOpen)) return;
         page = target;
         if (target == 3) ScanMapFolder();
         trainingArenaPicker = false; matchTabs = target == 0 || showMatchTabs; editingRandom = random; offset = focus = filter = 0; controllerFocus = homeMenu != null || dockFocus >= 0; HighlightDock(-1);
@@ -249,7 +249,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
         if (dock != null) dock.gameObject.SetActive(false); animatePanel = true; suppressSubmit = true;
         // A failed rebuild must not leave a modal on top of a usable match.
         try { Redraw(); } catch { Close(); throw; }
-        DiagnosticSession.Log($"lobby_panel_open scene={gameObject.scene.name} page={page} readonly={online} random={random}");
+        AbilitySession.Log($"lobby_panel_open scene={gameObject.scene.name} page={page} readonly={online} random={random}");
     }
 
     private void Close()

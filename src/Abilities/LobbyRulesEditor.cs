@@ -94,7 +94,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
     private bool destroyed;
     private Keyboard nameKeyboard;
     private TrainingInput trainingInput;
-    private DiagnosticSession training;
+    private AbilitySession training;
     private int trainingTab;
     private MatchRules trainingPhysicsDraft;
     private TextMeshProUGUI trainingHints;
@@ -135,8 +135,8 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
 
     private bool CanFocusDock => !destroyed && dock != null && dock.gameObject.activeInHierarchy &&
                                  GameLobby.isOnlineGame == online && !GameLobby.isPlayingAReplay &&
-                                 rules.Frozen == null && !DiagnosticSession.DraftInProgress &&
-                                 !DiagnosticSession.ShiftPoolOpen && !NativeGridOpen;
+                                 rules.Frozen == null && !AbilitySession.DraftInProgress &&
+                                 !AbilitySession.ShiftPoolOpen && !NativeGridOpen;
 
     private bool NativeGridOpen => boxes.Any(box => box != null && box.menuState == CharSelectMenu.AbilityGrid);
 
@@ -205,7 +205,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
     }
 
     internal void AttachTraining(Canvas nativeCanvas, CallOnHover button, TextMeshProUGUI label,
-        Image backdrop, LocalMatchRules state, TrainingInput input, DiagnosticSession session)
+        Image backdrop, LocalMatchRules state, TrainingInput input, AbilitySession session)
     {
         rules = state;
         trainingInput = input;
@@ -445,7 +445,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             }, dockButton: true);
         }
         inspectAfter = Time.unscaledTime + 1f;
-        DiagnosticSession.Log("lobby_controls_attached scene=" + gameObject.scene.name +
+        AbilitySession.Log("lobby_controls_attached scene=" + gameObject.scene.name +
             " parent=" + canvas.name + " " + $"live_start={start.anchoredPosition} " +
             $"authored_start={startPosition} dock={dock.anchoredPosition} controls={count}");
 
@@ -581,7 +581,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
             rect.yMin + (max.y - pixels.yMin) * scale.y);
     }
 
-    private static string T(string en, string ru) => DiagnosticSession.LobbyText(en, ru);
+    private static string T(string en, string ru) => AbilitySession.LobbyText(en, ru);
 
     /// <summary>
     /// Skips work when the value is unchanged. Labels styled by RebornTypography go through their
@@ -626,7 +626,7 @@ public sealed partial class LobbyRulesEditor : MonoBehaviour
                 // because the result is cached.
                 supported = !char.IsSurrogate(character) && checkedFont.HasCharacter(character, true, true);
                 supportedGlyphs.Add(character, supported);
-                if (!supported) DiagnosticSession.CombatLog("ui_missing_glyph",
+                if (!supported) AbilitySession.CombatLog("ui_missing_glyph",
                     $"font={checkedFont.name} code=U{(int)character:X4}");
             }
             if (supported) continue;

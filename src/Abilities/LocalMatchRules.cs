@@ -102,7 +102,7 @@ internal sealed class LocalMatchRules : IDisposable
         bag.Clear();
         // The rotation pool is the frozen map list less the arenas this mode can't play; a null
         // list leaves the rotation to the game.
-        pool = Frozen.Maps?.Where(id => RotationIssue(id, settings.Mode, GameLobby.isOnlineGame, DiagnosticSession.OwnsOnlineMapLifecycle, 4) == null).ToArray();
+        pool = Frozen.Maps?.Where(id => RotationIssue(id, settings.Mode, GameLobby.isOnlineGame, AbilitySession.OwnsOnlineMapLifecycle, 4) == null).ToArray();
     }
 
     internal void Clear()
@@ -141,7 +141,7 @@ internal sealed class LocalMatchRules : IDisposable
     internal IReadOnlyList<string> Abilities { get; }
 
     internal string AbilityLabel(string id) =>
-        DiagnosticSession.AbilityLabel(id) ?? AbilitySnapshot.VanillaNames.FirstOrDefault(name => AbilityId(name) == id) ?? id;
+        AbilitySession.AbilityLabel(id) ?? AbilitySnapshot.VanillaNames.FirstOrDefault(name => AbilityId(name) == id) ?? id;
 
     // Arenas
 
@@ -160,7 +160,7 @@ internal sealed class LocalMatchRules : IDisposable
         loader?.Dispose();
         loader = null;
         try { loader = ArenaMapLoader.Find(); }
-        catch (Exception error) { DiagnosticSession.LogFailure("map_loader_unavailable", error); }
+        catch (Exception error) { AbilitySession.LogFailure("map_loader_unavailable", error); }
         // The map plug-in keeps a removed archive's arena in memory until the next start, so a
         // community arena counts only while its file is in the map folder.
         var folder = ArenaMapLoader.InstalledFolder;
@@ -181,7 +181,7 @@ internal sealed class LocalMatchRules : IDisposable
     internal ArenaMapLoader.Arena? LoadedArena(string id) { EnsureMaps(); return custom.TryGetValue(id, out var arena) ? arena : null; }
 
     internal string MapLabel(string id) =>
-        LoadedArena(id) is { } arena ? DiagnosticSession.Russian ? arena.Russian : arena.English
+        LoadedArena(id) is { } arena ? AbilitySession.Russian ? arena.Russian : arena.English
         : stockLabels.TryGetValue(id, out var label) ? label : id;
 
     /// <summary>The preview key: the archive index for a custom arena, the level for a stock one.</summary>
@@ -340,7 +340,7 @@ internal sealed class LocalMatchRules : IDisposable
         EnsureMaps();
         if (loader == null) return false;
         try { loader.VerifyOnlineArchives(); return true; }
-        catch (InvalidOperationException error) { DiagnosticSession.LogFailure("d10_maps_unverified", error); return false; }
+        catch (InvalidOperationException error) { AbilitySession.LogFailure("d10_maps_unverified", error); return false; }
     }
 
     internal string NetworkArenaHash() => CanonicalData.Hash("boplreborn.d10.arenas.v1", Maps.Select(ArenaIdentity));
@@ -424,7 +424,7 @@ internal sealed class LocalMatchRules : IDisposable
     private static bool EndMatch()
     {
         if (Active is not { } rules || !rules.WinsReached(PlayerHandler.Get().PlayerList().Select(player => player.GamesWon).DefaultIfEmpty().Max())) return true;
-        DiagnosticSession.Log("match_won wins=" + rules.Wins);
+        AbilitySession.Log("match_won wins=" + rules.Wins);
         GameSessionHandler.LeaveGame(false, false);
         return false;
     }

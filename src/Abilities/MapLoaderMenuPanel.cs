@@ -11,7 +11,7 @@ namespace BoplReborn.Abilities
             // takes clicks.
             if (TryGetComponent(out Canvas canvas)) canvas.enabled = false;
             if (TryGetComponent(out GraphicRaycaster raycaster)) raycaster.enabled = false;
-            DiagnosticSession.Log("map_loader_menu_moved_to_reborn");
+            AbilitySession.Log("map_loader_menu_moved_to_reborn");
         }
     }
 }

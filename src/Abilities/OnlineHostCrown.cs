@@ -512,7 +512,7 @@ internal sealed class StockArenaPreviewCapture
         // Sets the generator's own running flag so the stock driver treats it as busy for the
         // whole capture.
         running() = true;
-        DiagnosticSession.Log("arena_preview_requested domain=" +
+        AbilitySession.Log("arena_preview_requested domain=" +
             (custom ? "custom" : "stock") + " id=" + id);
         try
         {

@@ -94,7 +94,7 @@ namespace BoplReborn.Abilities
                 rules.ResolveOnlineArena(canonical, packet.currentLevel, frozen.Rules,
                     frozen.Mode.Mode, OwnsMaps, packet.nrOfPlayers) == null)
             {
-                DiagnosticSession.Log("d10_round_rejected stage=host reason=arena_or_roster");
+                AbilitySession.Log("d10_round_rejected stage=host reason=arena_or_roster");
                 return false;
             }
             string wireHash = PacketHash(encoded);
@@ -112,7 +112,7 @@ namespace BoplReborn.Abilities
             lastRoundPacket = wireHash;
             lastNativeRoundPacket = PacketHash(packet);
             rules.SetRoundArena(actual);
-            DiagnosticSession.Log($"d10_online_arena round={next} id={actual} packet={wireHash}");
+            AbilitySession.Log($"d10_online_arena round={next} id={actual} packet={wireHash}");
             return true;
         }
 
@@ -169,7 +169,7 @@ namespace BoplReborn.Abilities
             lastNativeRoundPacket = native;
             nextRound = null;
             rules.SetRoundArena(resolved);
-            DiagnosticSession.Log($"d10_online_arena round={roundNumber} id={resolved} packet={wireHash}");
+            AbilitySession.Log($"d10_online_arena round={roundNumber} id={resolved} packet={wireHash}");
             return true;
         }
 
@@ -304,7 +304,7 @@ namespace BoplReborn.Abilities
         private bool AssignDraft(ref StartRequestPacket packet)
         {
             byte Slot(ulong player, int slot) =>
-                slot < draftSlots ? DiagnosticSession.OnlineAbilityIndex(
+                slot < draftSlots ? AbilitySession.OnlineAbilityIndex(
                     Draft.Pick(player, slot)) : (byte)0;
             // The packet's ability count must equal the drafted slot count. Slots beyond it are
             // written as 0.
@@ -338,11 +338,11 @@ namespace BoplReborn.Abilities
             if (slot >= slots) return 0;
             if (starting && snapshot?.Mode.Mode == GameMode.Draft)
                 return Draft?.Phase == DraftPhase.Complete
-                    ? DiagnosticSession.OnlineAbilityIndex(Draft.Pick(player, slot)) : -1;
+                    ? AbilitySession.OnlineAbilityIndex(Draft.Pick(player, slot)) : -1;
             // Non-Classic rounds after the start, or with no snapshot, read the index through the
             // online table. Otherwise it is a vanilla index, and out-of-range values give null.
             string name = !starting && (snapshot is not { Mode.Mode: GameMode.Classic })
-                ? DiagnosticSession.OnlineAbilityName(original)
+                ? AbilitySession.OnlineAbilityName(original)
                 : original >= 0 && original < AbilitySnapshot.VanillaNames.Count
                 ? AbilitySnapshot.VanillaNames[original] : null;
             IReadOnlyList<string> expected = snapshot?.Mode.Mode == GameMode.Classic
@@ -444,7 +444,7 @@ namespace BoplReborn.Abilities
         {
             if (Status == status) return;
             Status = status;
-            DiagnosticSession.Log($"d10_status state={status}");
+            AbilitySession.Log($"d10_status state={status}");
         }
 
         private static bool AllowedPlugin(string key, bool guardedProviders, bool guardedMaps) =>
@@ -469,7 +469,7 @@ namespace BoplReborn.Abilities
                     ArenaMapNetwork.Verify(MoreSongsIntegration.Id,
                         MoreSongsIntegration.Digest);
                     try { MoreSongsIntegration.Recover(); }
-                    catch (System.Exception e) { DiagnosticSession.LogFailure("moresongs_recovery_failed", e); }
+                    catch (System.Exception e) { AbilitySession.LogFailure("moresongs_recovery_failed", e); }
                 }
                 if (mapOptIn) mapNetwork = new ArenaMapNetwork();
                 if (expandedOptIn) { expanded = new BwfNetwork(this); providerGuards = new OnlineProviderGuards(this); }
@@ -477,7 +477,7 @@ namespace BoplReborn.Abilities
             catch (System.Exception e)
             {
                 SetStatus(OnlineLobbyStatus.AdapterConflict);
-                DiagnosticSession.LogFailure("d10_adapter_failed", e);
+                AbilitySession.LogFailure("d10_adapter_failed", e);
                 return;
             }
             // The allow list depends on what was actually constructed, so a failed opt-in leaves
@@ -486,7 +486,7 @@ namespace BoplReborn.Abilities
                 mapNetwork != null)).OrderBy(key => key, StringComparer.Ordinal).ToArray();
             if (owners.Length > 0)
             {
-                DiagnosticSession.Log("d10_plugins_blocked owners=" + string.Join(",", owners));
+                AbilitySession.Log("d10_plugins_blocked owners=" + string.Join(",", owners));
                 // The possession plugin takes precedence over the map loader, which takes
                 // precedence over any other extra plugin.
                 SetStatus(owners.Contains(OnlineProviderGuards.Shift)
@@ -509,7 +509,7 @@ namespace BoplReborn.Abilities
             catch (System.Exception e)
             {
                 SetStatus(OnlineLobbyStatus.TransportUnavailable);
-                DiagnosticSession.Log("d10_transport_disabled reason=" + e.GetType().Name);
+                AbilitySession.Log("d10_transport_disabled reason=" + e.GetType().Name);
             }
         }
 
@@ -525,7 +525,7 @@ namespace BoplReborn.Abilities
             // Keep every Entwined API use behind this noinline edge.
             send = typed.Send;
             channel = typed;
-            DiagnosticSession.Log("d10_transport_registered version=1.1.0");
+            AbilitySession.Log("d10_transport_registered version=1.1.0");
         }
 
         internal void BindCatalog(CharacterSelectHandler_online menu, string balanceHash,
@@ -562,7 +562,7 @@ namespace BoplReborn.Abilities
                 OnlineRoomRules.Protocol.ToString(CultureInfo.InvariantCulture), mods, abilities,
                 arenas, balanceHash, ExperimentEnabled ? "experimental-on" : "experimental-off",
                 OwnsMaps ? "maps-on" : "maps-off", OwnsExpanded ? "bwf-on" : "bwf-off");
-            DiagnosticSession.Log(
+            AbilitySession.Log(
                 $"d10_catalog protocol=8 mods={mods} abilities={abilities} maps={arenas} balance={balanceHash}");
         }
 
@@ -643,7 +643,7 @@ namespace BoplReborn.Abilities
                 room.SetRoom(id, owner, epoch, peers);
                 room.Publish(owner, EditorMode, EditorRules);
                 ResetReady();
-                DiagnosticSession.Log($"d10_room_host owner={owner} members={peers.Length} epoch={epoch:N}");
+                AbilitySession.Log($"d10_room_host owner={owner} members={peers.Length} epoch={epoch:N}");
             }
             else if (owner != local)
             {
@@ -706,7 +706,7 @@ namespace BoplReborn.Abilities
             if (!room.Publish(unchecked((ulong)SteamClient.SteamId), mode, draft)) return false;
             hostDraft = (mode, draft);
             ResetReady(); SendSnapshot();
-            DiagnosticSession.Log(
+            AbilitySession.Log(
                 $"d10_snapshot_published revision={room.Current.Revision} hash={room.Current.Hash}");
             return true;
         }
@@ -736,7 +736,7 @@ namespace BoplReborn.Abilities
                     break;
                 case 'A':
                     if (IsHost && room.Acknowledge(sender, payload))
-                        DiagnosticSession.Log(
+                        AbilitySession.Log(
                             $"d10_ack revision={room.Current.Revision} sender={sender} all={room.AllAcknowledged}");
                     break;
                 case 'C':
@@ -744,7 +744,7 @@ namespace BoplReborn.Abilities
                     OnlineRoomRules.StartCommit commit = OnlineRoomRules.StartCommit.Decode(payload);
                     if (commit != null && room.OfferStart(sender,
                         unchecked((ulong)SteamClient.SteamId), commit, ExperimentEnabled))
-                        DiagnosticSession.Log(
+                        AbilitySession.Log(
                             $"d10_start_offer_received revision={room.Current.Revision} packet={commit.PacketHash}");
                     break;
                 case 'D':
@@ -767,7 +767,7 @@ namespace BoplReborn.Abilities
                         Draft = null;
                         SetStatus(OnlineLobbyStatus.Ready);
                         ResetReady();
-                        DiagnosticSession.Log(
+                        AbilitySession.Log(
                             $"d10_snapshot_received revision={snapshot.Revision} hash={snapshot.Hash}");
                     }
                     // The acknowledgement is sent even when room.Receive rejects a repeated
@@ -878,7 +878,7 @@ namespace BoplReborn.Abilities
                 || snapshot.Rules.Validate(rules.Abilities, Maps,
                     System.Array.Empty<string>(), packet.nrOfAbilites, false) != null))
             {
-                DiagnosticSession.Log("d10_start_rejected stage=rules reason=invalid_experimental_rules");
+                AbilitySession.Log("d10_start_rejected stage=rules reason=invalid_experimental_rules");
                 // If revalidation returns no message, the generic "pool" error is shown.
                 rules.Editor?.ShowError(snapshot.Rules.Validate(rules.Abilities, Maps,
                     System.Array.Empty<string>(), packet.nrOfAbilites, false) ?? "pool");
@@ -921,7 +921,7 @@ namespace BoplReborn.Abilities
             {
                 string name = nativeOnly ? index < AbilitySnapshot.VanillaNames.Count
                     ? AbilitySnapshot.VanillaNames[index] : null
-                    : DiagnosticSession.OnlineAbilityName(index);
+                    : AbilitySession.OnlineAbilityName(index);
                 // Indices 0 and 1, unknown names and abilities outside the pool all become 1. For
                 // example, 0 → 1, and 7 stays 7 only when its id is in the pool.
                 return index < 2 || name == null || !pool.Contains(LocalMatchRules.AbilityId(name))
@@ -976,7 +976,7 @@ namespace BoplReborn.Abilities
             foreach (ulong player in players)
                 if (player != unchecked((ulong)SteamClient.SteamId))
                     Send(player, 'C', payload);
-            DiagnosticSession.Log(
+            AbilitySession.Log(
                 $"d10_start_offer_sent revision={room.Current.Revision} packet={commit.PacketHash}");
             return true;
         }
@@ -1005,7 +1005,7 @@ namespace BoplReborn.Abilities
             if (allow && room.Current?.Mode.Mode == GameMode.Draft)
                 allow = AssignDraft(ref packet) && PacketHash(packet) == native;
             if (allow && expandedPlayers != null) expandedStart = (native, wireHash, players);
-            if (!allow) DiagnosticSession.Log($"d10_start_rejected stage=incoming sequence={packet.seqNum}");
+            if (!allow) AbilitySession.Log($"d10_start_rejected stage=incoming sequence={packet.seqNum}");
             return allow;
         }
 
@@ -1032,7 +1032,7 @@ namespace BoplReborn.Abilities
                 native, players);
             if (committed == null)
             {
-                DiagnosticSession.Log($"d10_start_rejected stage=freeze sequence={packet.seqNum}");
+                AbilitySession.Log($"d10_start_rejected stage=freeze sequence={packet.seqNum}");
                 return false;
             }
             // Add throws on a repeated player id or leftover entries, so colours rely on
@@ -1047,7 +1047,7 @@ namespace BoplReborn.Abilities
             string palette = CanonicalData.Hash("boplreborn.d10.palette.v2", players.Select(player =>
                 BoplReborn.Cosmetics.OnlineColorToken.Encode(matchColors[player])));
             string phase = ExperimentalMatch ? "d10_experimental_start" : "d10_classic_start";
-            DiagnosticSession.Log($"{phase} mode={room.Frozen.Mode.Id} revision={room.Frozen.Revision} hash={room.Frozen.Hash} "
+            AbilitySession.Log($"{phase} mode={room.Frozen.Mode.Id} revision={room.Frozen.Revision} hash={room.Frozen.Hash} "
                 + $"packet={committed.PacketHash} palette={palette} sequence={packet.seqNum} seed={packet.seed} level={packet.currentLevel}");
             return true;
         }
@@ -1056,7 +1056,7 @@ namespace BoplReborn.Abilities
         internal void TraceScene(string scene, int buildIndex)
         {
             if (initialPacketHash != null && GameLobby.isOnlineGame && buildIndex >= 6)
-                DiagnosticSession.Log(
+                AbilitySession.Log(
                     $"d10_round_scene packet={initialPacketHash} scene={scene} level={GameSession.CurrentLevel()}");
         }
 

@@ -55,7 +55,7 @@ namespace BoplReborn.Abilities
 
         internal string Label(TrainingAction action, Keyboard keyboard)
         {
-            Key key = bindings[action].Value; if (key == Key.None) return DiagnosticSession.LobbyText("Unbound", "Не назначено");
+            Key key = bindings[action].Value; if (key == Key.None) return AbilitySession.LobbyText("Unbound", "Не назначено");
             var control = keyboard == null ? null : keyboard[key];
             // Falls back from short name to full name, then to the enum name when there is no
             // keyboard.
@@ -64,10 +64,10 @@ namespace BoplReborn.Abilities
 
         internal string[] Lines(Keyboard keyboard, Gamepad gamepad)
         {
-            string Line(TrainingAction action, string en, string ru) { return Label(action, keyboard) + "  " + DiagnosticSession.LobbyText(en, ru); }
+            string Line(TrainingAction action, string en, string ru) { return Label(action, keyboard) + "  " + AbilitySession.LobbyText(en, ru); }
             string menu = Label(TrainingAction.Menu, keyboard);
             if (gamepad != null) { var button = gamepad.rightStickButton; menu += " / " + (button.shortDisplayName ?? button.displayName); }
-            return new[] { menu + "  " + DiagnosticSession.LobbyText("Training menu", "Меню тренировки"), Line(TrainingAction.Slot, "Select slot", "Выбрать слот"), Label(TrainingAction.Previous, keyboard) + " / " + Line(TrainingAction.Next, "Previous / next ability", "Пред. / след. способность"), Line(TrainingAction.Pickup, "Spawn pickup", "Создать предмет"), Line(TrainingAction.Restart, "Restart arena", "Перезапустить арену"), Line(TrainingAction.Respawn, "Respawn", "Возродиться"), Line(TrainingAction.ResetCooldowns, "Reset cooldowns", "Сбросить перезарядку"), Line(TrainingAction.Hints, "Hide hints", "Скрыть подсказки") };
+            return new[] { menu + "  " + AbilitySession.LobbyText("Training menu", "Меню тренировки"), Line(TrainingAction.Slot, "Select slot", "Выбрать слот"), Label(TrainingAction.Previous, keyboard) + " / " + Line(TrainingAction.Next, "Previous / next ability", "Пред. / след. способность"), Line(TrainingAction.Pickup, "Spawn pickup", "Создать предмет"), Line(TrainingAction.Restart, "Restart arena", "Перезапустить арену"), Line(TrainingAction.Respawn, "Respawn", "Возродиться"), Line(TrainingAction.ResetCooldowns, "Reset cooldowns", "Сбросить перезарядку"), Line(TrainingAction.Hints, "Hide hints", "Скрыть подсказки") };
         }
 
         private void Bind(ConfigFile config, TrainingAction action, Key key)
@@ -111,7 +111,7 @@ namespace BoplReborn.Abilities
             Owner = owner; donor = a; receiver = b; fraction = CombatCatalog.Fixed(balance.Strength); remaining = CombatCatalog.Fixed(balance.Duration); this.ending = ending;
             // If the visual cannot be built, the failure is logged and the transfer runs without
             // it; Dispose allows for a null visual.
-            try { visual = SpringVisual.Create(a.fixTrans, b.fixTrans, true, flow); } catch (Exception error) { DiagnosticSession.LogFailure("siphon_view_failed", error); }
+            try { visual = SpringVisual.Create(a.fixTrans, b.fixTrans, true, flow); } catch (Exception error) { AbilitySession.LogFailure("siphon_view_failed", error); }
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace BoplReborn.Abilities
             Vec2 center = (donor.monobehaviourCollider.position + receiver.monobehaviourCollider.position) / 2;
             // The timer runs at the owner's fixed step times the local object time scale at the
             // midpoint.
-            remaining -= GameTime.FixedDeltaTime(Owner, step) * DiagnosticSession.ObjectTimerScale(center);
+            remaining -= GameTime.FixedDeltaTime(Owner, step) * AbilitySession.ObjectTimerScale(center);
             if (remaining > Fix.Zero) return true;
             // The ending sound plays only when the timer expires, not when Active fails earlier.
             if (ending != null) CombatArt.PlaySound(ending, center, 0.28f);
@@ -202,14 +202,14 @@ namespace BoplReborn.Abilities
         {
             if (ability == null || body == null || physics == null) return;
             var info = ability.GetPlayerInfo(); ownerId = info.playerId;
-            DiagnosticSession.AbilityEvent(kind, ownerId, "CAST", "");
+            AbilitySession.AbilityEvent(kind, ownerId, "CAST", "");
             // The player's position and velocities are copied in first, so an early Leave exits
             // with the same state.
             body.position = info.position; body.selfImposedVelocity = info.selfImposedVelocity; body.externalVelocity = info.externalVelocity; facingRight = info.isFacingRight;
             if (face != null && info.EntrySprite != null) { face.sprite = info.EntrySprite; if (info.playerMaterial != null) face.sharedMaterial = info.playerMaterial; }
-            if (!DiagnosticSession.CanCast) { Leave(); return; }
-            remaining = CombatCatalog.Fixed(DiagnosticSession.Balance(kind).Duration); active = true;
-            DiagnosticSession.TrackForm(this);
+            if (!AbilitySession.CanCast) { Leave(); return; }
+            remaining = CombatCatalog.Fixed(AbilitySession.Balance(kind).Duration); active = true;
+            AbilitySession.TrackForm(this);
             if (wing != null)
             {
                 // The sail is built once and reused on later casts.
@@ -223,14 +223,14 @@ namespace BoplReborn.Abilities
                 sail.enabled = true; sail.flipX = !facingRight;
             }
             if (cue != null) CombatArt.PlaySound(cue, info.position, 0.4f);
-            DiagnosticSession.AbilityEvent(kind, ownerId, "EFFECT_APPLIED", "duration=" + remaining.m_rawValue + " hierarchy=" + HierarchyNumber);
+            AbilitySession.AbilityEvent(kind, ownerId, "EFFECT_APPLIED", "duration=" + remaining.m_rawValue + " hierarchy=" + HierarchyNumber);
         }
         public override void UpdateSim(Fix step)
         {
             if (!active || ability == null || body == null || physics == null) return;
             var info = ability.GetPlayerInfo(); int player = info.playerId; var owner = PlayerHandler.Get()?.GetPlayer(player);
             // Finish ends the effect without ExitAbility or the finish cue.
-            if (!DiagnosticSession.CanCast || owner?.IsAlive != true) { Finish(); return; }
+            if (!AbilitySession.CanCast || owner?.IsAlive != true) { Finish(); return; }
             // A zero or negative step, for example while paused, freezes both timer and movement.
             Fix delta = GameTime.FixedDeltaTime(player, step); if (delta <= Fix.Zero) return;
             remaining -= delta; if (remaining <= Fix.Zero) { Leave(); return; }
@@ -243,8 +243,8 @@ namespace BoplReborn.Abilities
             Fix target = input * 7, maximum = (Fix)12 * delta; var velocity = body.selfImposedVelocity;
             velocity.x += CombatAbility.Clamp(target - velocity.x, -maximum, maximum); body.selfImposedVelocity = velocity;
         }
-        internal Fix GlideGravity { get { return CombatCatalog.Fixed(DiagnosticSession.Balance(CombatKind.Kite).Strength); } }
-        internal bool IsGliding { get { return kind == CombatKind.Kite && active && DiagnosticSession.CanCast && physics != null && !physics.IsGrounded(); } }
+        internal Fix GlideGravity { get { return CombatCatalog.Fixed(AbilitySession.Balance(CombatKind.Kite).Strength); } }
+        internal bool IsGliding { get { return kind == CombatKind.Kite && active && AbilitySession.CanCast && physics != null && !physics.IsGrounded(); } }
         /// <summary>
         /// Visual only, using floats and frame time outside the simulation. The sail shrinks once
         /// remaining drops below 1/8: remaining 0.0625 gives scale 0.825. Its alpha follows the
@@ -262,7 +262,7 @@ namespace BoplReborn.Abilities
         /// <summary>
         /// The active flag makes this safe to call from every exit path more than once.
         /// </summary>
-        private void Finish() { if (!active) return; active = false; DiagnosticSession.AbilityEvent(kind, ownerId, "EFFECT_ENDED", "phase=native_form"); DiagnosticSession.UntrackForm(this); }
+        private void Finish() { if (!active) return; active = false; AbilitySession.AbilityEvent(kind, ownerId, "EFFECT_ENDED", "phase=native_form"); AbilitySession.UntrackForm(this); }
         internal void EndRound() { Finish(); if (sail != null) sail.enabled = false; }
         private void OnDisable() { Finish(); } public void ExitAbility(AbilityExitInfo info) { Finish(); } public void OnScaleChanged(Fix scale) { }
         public override void OnDestroyUpdatable() { Finish(); }
@@ -334,7 +334,7 @@ namespace BoplReborn.Abilities
             var players = PlayerHandler.Get(); if (players == null || players.GetPlayer(Owner)?.IsAlive != true || !PhysicsExpansion.Dynamic(first, false) || !PhysicsExpansion.Dynamic(second, false)) return false;
             // With no time passing the link stays but nothing is stepped.
             Fix delta = GameTime.FixedDeltaTime(Owner, step); if (delta <= Fix.Zero) return true;
-            var center = (first.monobehaviourCollider.position + second.monobehaviourCollider.position) / 2; remaining -= delta * DiagnosticSession.ObjectTimerScale(center);
+            var center = (first.monobehaviourCollider.position + second.monobehaviourCollider.position) / 2; remaining -= delta * AbilitySession.ObjectTimerScale(center);
             // A momentum link applies no spring and ends only on timeout; a spring link also ends
             // when Spring reports it broke.
             return remaining > Fix.Zero && (sharesMomentum || PhysicsExpansion.Spring(first.monobehaviourCollider, second.monobehaviourCollider, rest, strength, cap, delta));
@@ -348,10 +348,10 @@ namespace BoplReborn.Abilities
             // Example: impulse 8, strength 0.5, cap 3 gives 3 along the impulse direction.
             Fix amount = CombatAbility.Clamp(Vec2.Magnitude(impulse) * strength, Fix.Zero, cap); target.velocity += Vec2.NormalizedSafe(impulse) * amount * target.inverseMass;
             // Logged only for the first shared impulse of each link.
-            if (DiagnosticSession.CombatDiagnostics && !impulseLogged && amount > Fix.Zero) { impulseLogged = true; DiagnosticSession.AbilityEvent(CombatKind.MomentumLink, Owner, "EFFECT_APPLIED", "phase=impulse_shared impulse=" + amount.m_rawValue); }
+            if (AbilitySession.CombatDiagnostics && !impulseLogged && amount > Fix.Zero) { impulseLogged = true; AbilitySession.AbilityEvent(CombatKind.MomentumLink, Owner, "EFFECT_APPLIED", "phase=impulse_shared impulse=" + amount.m_rawValue); }
             if (visual != null) visual.Pulse();
         }
         internal void Sample(ref BoplReborn.Core.SimulationChecksum sum) { sum.Add(Owner); sum.Add(sharesMomentum ? 1 : 0); sum.Add(first.hierarchyNumber); sum.Add(second.hierarchyNumber); sum.Add(rest.m_rawValue); sum.Add(remaining.m_rawValue); }
-        public void Dispose() { if (visual != null) UnityEngine.Object.Destroy(visual.gameObject); DiagnosticSession.AbilityEvent(sharesMomentum ? CombatKind.MomentumLink : CombatKind.Spring, Owner, "CLEANUP", "a=" + first.hierarchyNumber + " b=" + second.hierarchyNumber); }
+        public void Dispose() { if (visual != null) UnityEngine.Object.Destroy(visual.gameObject); AbilitySession.AbilityEvent(sharesMomentum ? CombatKind.MomentumLink : CombatKind.Spring, Owner, "CLEANUP", "a=" + first.hierarchyNumber + " b=" + second.hierarchyNumber); }
     }
 }

@@ -240,7 +240,7 @@ internal sealed class MainMenuInformation : MonoBehaviour {
         Entry("Training","Тренировка",
             "Local practice with reloads, tools and optional bots.","Локальная практика с перезапуском арен, инструментами и ботами.");
         Section(T("Reborn abilities","Способности Reborn"));
-        var abilityCatalog = DiagnosticSession.PreviewCatalog;
+        var abilityCatalog = AbilitySession.PreviewCatalog;
         if (abilityCatalog != null) {
             abilityArt = new AbilityScope();
             foreach (CombatKind kind in CombatCatalog.Kinds) {

@@ -26,7 +26,7 @@ public sealed class RebornPlugin : BaseUnityPlugin
     internal static RebornPlugin? instance;
     public static string FullVersion => ModVersion;
     internal static bool IsPublicBeta => true;
-    private DiagnosticSession? diagnostic;
+    private AbilitySession? abilitySession;
     private ModuleHost? modules;
     private SessionBoundaryHooks? sessionHooks;
     private MainMenuBuildLabel? buildLabel;
@@ -88,9 +88,9 @@ public sealed class RebornPlugin : BaseUnityPlugin
         buildLabel = new MainMenuBuildLabel();
         try { buildLabel.Install(); } catch (Exception exception) { Report("core", "build_label_patch_failed", exception); }
 
-        diagnostic = new DiagnosticSession(Config, Report);
-        try { diagnostic.Install(); }
-        catch (Exception exception) { Report("abilities.dev", "install_failed", exception); DisposeDiagnosticSession(); }
+        abilitySession = new AbilitySession(Config, Report);
+        try { abilitySession.Install(); }
+        catch (Exception exception) { Report("abilities.dev", "install_failed", exception); DisposeAbilitySession(); }
 
         var registry = new ContentRegistry(false);
         var catalog = new AbilityCatalog(registry);
@@ -147,7 +147,7 @@ public sealed class RebornPlugin : BaseUnityPlugin
     internal void Stop()
     {
         Report("core", "stopped");
-        DisposeDiagnosticSession();
+        DisposeAbilitySession();
         UnityEngine.SceneManagement.SceneManager.activeSceneChanged -= OnSceneChanged;
         // Each field is nulled before disposing, so a second Stop (quit after a failed startup)
         // disposes nothing twice.
@@ -167,10 +167,10 @@ public sealed class RebornPlugin : BaseUnityPlugin
         host?.Dispose();
     }
 
-    private void DisposeDiagnosticSession()
+    private void DisposeAbilitySession()
     {
-        var old = diagnostic;
-        diagnostic = null;
+        var old = abilitySession;
+        abilitySession = null;
         try
         {
             old?.Dispose();

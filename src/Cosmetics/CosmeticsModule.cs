@@ -343,7 +343,7 @@ internal sealed class CosmeticsModule : IRebornModule, IDisposable
             // Lookup order: the TryOnlineMatchColor result, then own preferences for the local
             // player, then the lobby palette. Null ends up as an empty string.
             module.selection.BeginOnline(players.Select(player =>
-                (player.Id, DiagnosticSession.TryOnlineMatchColor(player.steamId, out string arsenal)
+                (player.Id, AbilitySession.TryOnlineMatchColor(player.steamId, out string arsenal)
                         ? arsenal ?? ""
                         : (player.IsLocalPlayer ? module.OwnOnlineColor() : module.onlinePalette.Choice(player.steamId)) ?? "")));
         });

@@ -88,7 +88,7 @@ internal sealed class TickTraceModule : IRebornModule
             samples.Add(new FixedTransformSample(transform.position.x.m_rawValue, transform.position.y.m_rawValue,
                 transform.rotation.m_rawValue, transform.Scale.m_rawValue));
         var sum = new SimulationChecksum(TransformChecksum.Compute(samples, Updater.RandomState));
-        DiagnosticSession.SampleCombat(ref sum);
+        AbilitySession.SampleCombat(ref sum);
         trace.Record(SceneManager.GetActiveScene().name, lastTick, sum.Value);
     }
 

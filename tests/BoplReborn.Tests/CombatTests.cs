@@ -271,7 +271,7 @@ public class CombatMatchTests
                 var bounces = Enumerable.Range(0, 5).Count(_ =>
                 {
                     Vec2 movement = new Vec2((Fix)2, Fix.Zero), velocity = movement;
-                    DiagnosticSession.ReflectProjectile(parent, new Circle { center = new Vec2((Fix)(-9), (Fix)(-1.5)), radius = (Fix)0.4 }, ref movement, ref velocity);
+                    AbilitySession.ReflectProjectile(parent, new Circle { center = new Vec2((Fix)(-9), (Fix)(-1.5)), radius = (Fix)0.4 }, ref movement, ref velocity);
                     return velocity.x < Fix.Zero;
                 });
                 Assert.Equal(4, bounces);

@@ -82,7 +82,7 @@ public class EditorTests
         Assert.False(Shows("No limit"));
         run.Click("Back");
 
-        var first = rules.Abilities.First(id => !DiagnosticSession.IsChineseAbility(id));
+        var first = rules.Abilities.First(id => !AbilitySession.IsChineseAbility(id));
         run.Click("Random Pool");
         Assert.True(Shows("Allowed pool"));
         run.Click(rules.AbilityLabel(first));

@@ -175,7 +175,7 @@ public class MenuTests
         SteamManager.instance.dlc.SetOwnedForTest(true);
         SceneManager.LoadScene("CharacterSelect");
         run.Frames(3);
-        Assert.Null(DiagnosticSession.LobbyBots);
+        Assert.Null(AbilitySession.LobbyBots);
         var handler = UnityEngine.Object.FindObjectsOfType<CharacterSelectHandler>().Single();
         foreach (var box in handler.characterSelectBoxes.Take(2)) { box.OnEnterSelect(); box.OnEnterReady(); }
         run.Frames(2);

@@ -167,8 +167,8 @@ public class OnlineTests
             GameObject.Find("StartButton").GetComponent<CallOnHover>().onClick.Invoke();
             run.Frames(1);
             var packet = SteamManager.startParameters;
-            Assert.Equal(DiagnosticSession.OnlineAbilityIndex(draft.Pick(Local, 0)), packet.p1_ability1);
-            Assert.Equal(DiagnosticSession.OnlineAbilityIndex(draft.Pick(Peer.Id, 0)), packet.p2_ability1);
+            Assert.Equal(AbilitySession.OnlineAbilityIndex(draft.Pick(Local, 0)), packet.p1_ability1);
+            Assert.Equal(AbilitySession.OnlineAbilityIndex(draft.Pick(Peer.Id, 0)), packet.p2_ability1);
             // The commit carries the acknowledged revision, the packet, each seat's colour and the first arena.
             var commit = Sent().Single().Split('\n');
             var rules = LocalMatchRules.Instance!;
@@ -211,7 +211,7 @@ public class OnlineTests
             Assert.Equal(DraftPhase.Complete, Room.Draft!.Phase);
             Assert.Equal(owners.Pick(Local, 0), Room.Draft.Pick(Local, 0));
             var packet = new StartRequestPacket { seqNum = 1, nrOfPlayers = 2, nrOfAbilites = 1, p1_id = Peer.Id, p2_id = Local,
-                p1_ability1 = DiagnosticSession.OnlineAbilityIndex(owners.Pick(Peer.Id, 0)), p2_ability1 = DiagnosticSession.OnlineAbilityIndex(owners.Pick(Local, 0)) };
+                p1_ability1 = AbilitySession.OnlineAbilityIndex(owners.Pick(Peer.Id, 0)), p2_ability1 = AbilitySession.OnlineAbilityIndex(owners.Pick(Local, 0)) };
             var colors = CosmeticsModule.SampleOnlineColors([Peer.Id, Local]);
             var commit = new OnlineRoomRules.StartCommit(snapshot.Acknowledgement, Packet(packet, out var bytes), colors, rules.ArenaIdentity(rules.StockArena(0)));
             Deliver(run, 'C', commit.Encode());
@@ -229,7 +229,7 @@ public class OnlineTests
             run.Frames(3);
             Assert.Equal("Level1", SceneManager.GetActiveScene().name);
             Assert.Contains("event=d10_experimental_start mode=reborn.mode.draft revision=1", run.Log);
-            Assert.True(DiagnosticSession.TryOnlineMatchColor(Peer.Id, out var peerColor));
+            Assert.True(AbilitySession.TryOnlineMatchColor(Peer.Id, out var peerColor));
             Assert.Equal(colors[0], peerColor);
             // The same commit doesn't start a second time.
             var match = Object.FindObjectsOfType<GameSessionHandler>().Single();

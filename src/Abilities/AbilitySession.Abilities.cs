@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace BoplReborn.Abilities;
 
-internal sealed partial class DiagnosticSession : IDisposable
+internal sealed partial class AbilitySession : IDisposable
     {
         private static NamedSpriteList LocalCatalog(SteamManager steam)
         {

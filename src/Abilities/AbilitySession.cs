@@ -11,12 +11,12 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace BoplReborn.Abilities {
-internal sealed partial class DiagnosticSession : IDisposable {
+internal sealed partial class AbilitySession : IDisposable {
   /// <summary>
   /// Set only by Install when the session is enabled; static members that read it treat null as "no
   /// session".
   /// </summary>
-  private static DiagnosticSession current;
+  private static AbilitySession current;
   private const string LocalScene = "CharacterSelect";
   private const string ShiftId = "local.boplarsenal.possession";
   internal const string TestProjectileId = "abilities.reborn.diagnostic";
@@ -77,7 +77,7 @@ internal sealed partial class DiagnosticSession : IDisposable {
   internal readonly ConfigEntry<bool> ModeWarningSound, DecorativeTrails, ExtendedSoundtrack;
   internal readonly ConfigEntry<int> CameraShake, ThumbnailPercent, PreviewReadFrames;
   internal static bool ShiftPoolOpen { get { return current?.shiftPoolOpen?.Invoke() ?? false; } }
-  internal static DiagnosticSession PresentationSettings { get { return current; } }
+  internal static AbilitySession PresentationSettings { get { return current; } }
   private readonly List<Vec2> trainingSpawnChoices = new List<Vec2>(8);
   private PhysicsParent[] trainingSpawnHits = new PhysicsParent[32];
   private readonly ConfigEntry<string> allowedRandom;
@@ -114,7 +114,7 @@ internal sealed partial class DiagnosticSession : IDisposable {
   private int displayedWarning, displayedWarningCycle;
   private float retryWarningHudAt;
   private (int Owner, Vec2 Position, StickyRoundedRectangle Platform, Vec2 PlatformPosition, Fix PlatformRotation, Fix PlatformScale)? lastSafeTraining;
-  internal DiagnosticSession(ConfigFile config, Action<string, string, Exception> report) {
+  internal AbilitySession(ConfigFile config, Action<string, string, Exception> report) {
     this.report = report;
     // The value is read once here, so changing this setting takes effect only in a new session.
     botlOptIn = config.Bind("Development.Bots", "IntegrateBotl", true, "Enable the BoplBotl 1.1.0 controller for local lobbies and Training.").Value;
@@ -198,7 +198,7 @@ internal sealed partial class DiagnosticSession : IDisposable {
     Patch(typeof(CharacterSelectBox), "OnEnterReady", "DraftReady");
     // This postfix runs after the ShiftBopl plugin's own patch and at last priority, so it sees
     // the grid only after any other postfix has changed it.
-    harmony.Patch(AccessTools.DeclaredMethod(typeof(AbilityGrid), "Update"), postfix: new HarmonyMethod(typeof(DiagnosticSession), "UpdateDraftGrid") { after = new[] { ShiftId }, priority = Priority.Last });
+    harmony.Patch(AccessTools.DeclaredMethod(typeof(AbilityGrid), "Update"), postfix: new HarmonyMethod(typeof(AbilitySession), "UpdateDraftGrid") { after = new[] { ShiftId }, priority = Priority.Last });
     Patch(typeof(GameSessionHandler), "Update", null, "UpdateTraining");
     Patch(typeof(ShakableCamera), "Update", null, null, "RouteCameraShake");
     Patch(typeof(ExitGameMenu), "Update", "AllowNativePauseInput");
@@ -214,7 +214,7 @@ internal sealed partial class DiagnosticSession : IDisposable {
       Patch(typeof(CharacterSelectHandler_online), "TryStartGame", "AllowOnlineStart");
       // FreezeOnlineStart must run before the BoplWithFriends prefix, so it uses first priority
       // and an explicit ordering; the transpiler then rewrites the first scene this method loads.
-      harmony.Patch(AccessTools.DeclaredMethod(typeof(CharacterSelectHandler_online), "ForceStartGame"), prefix: new HarmonyMethod(typeof(DiagnosticSession), "FreezeOnlineStart") { priority = Priority.First, before = new[] { "com.deeroot.boplwithfriends" } }, transpiler: new HarmonyMethod(typeof(DiagnosticSession), "RouteOnlineFirstScene"));
+      harmony.Patch(AccessTools.DeclaredMethod(typeof(CharacterSelectHandler_online), "ForceStartGame"), prefix: new HarmonyMethod(typeof(AbilitySession), "FreezeOnlineStart") { priority = Priority.First, before = new[] { "com.deeroot.boplwithfriends" } }, transpiler: new HarmonyMethod(typeof(AbilitySession), "RouteOnlineFirstScene"));
       Patch(typeof(SteamManager), "HostGame", null, null, "RouteHostStart");
       Patch(typeof(SteamManager), "HostNextLevel", null, null, "RouteHostRound");
       Patch(typeof(SteamManager), "ForceLoadNextLevel", "AllowOnlineRoundLoad", null, null, null, true);
@@ -229,7 +229,7 @@ internal sealed partial class DiagnosticSession : IDisposable {
     Patch(typeof(CharacterSelectHandler), "TryStartGame_inner", null, null, "RouteLocalStart");
     // PrepareGrid runs after the ShiftBopl prefix on Awake, so it starts from the grid that plugin
     // has already set up.
-    harmony.Patch(AccessTools.DeclaredMethod(typeof(AbilityGrid), "Awake"), prefix: new HarmonyMethod(typeof(DiagnosticSession), "PrepareGrid") { after = new[] { ShiftId } });
+    harmony.Patch(AccessTools.DeclaredMethod(typeof(AbilityGrid), "Awake"), prefix: new HarmonyMethod(typeof(AbilitySession), "PrepareGrid") { after = new[] { ShiftId } });
     Patch(typeof(CharacterSelectBox), "CloseAbilityGrid", "AllowPoolSelection", "LogSelection");
     Patch(typeof(LocalizationTable), "GetText", "Localize");
     Patch(typeof(AbilityReadyIndicator), "GetPrimarySprite", null, "NormalizeHudSprite");
@@ -305,12 +305,12 @@ internal sealed partial class DiagnosticSession : IDisposable {
   /// The stock random draws are filtered before the ShiftBopl prefix runs, so that plugin sees the
   /// Reborn-filtered result.
   /// </summary>
-  private static HarmonyMethod RandomHook(string name) { return new HarmonyMethod(typeof(DiagnosticSession), name) { before = new[] { ShiftId }, priority = Priority.First }; }
+  private static HarmonyMethod RandomHook(string name) { return new HarmonyMethod(typeof(AbilitySession), name) { before = new[] { ShiftId }, priority = Priority.First }; }
   /// <summary>
   /// DeclaredMethod finds private hooks on this class that the string overload of HarmonyMethod
   /// would not resolve by type.
   /// </summary>
-  private static HarmonyMethod Hook(string name) { return new HarmonyMethod(AccessTools.DeclaredMethod(typeof(DiagnosticSession), name)); }
+  private static HarmonyMethod Hook(string name) { return new HarmonyMethod(AccessTools.DeclaredMethod(typeof(AbilitySession), name)); }
   /// <summary>
   /// Array.IndexOf compares the tuples by value and returns -1 when the current settings match no
   /// preset, for example after one slider is moved off a profile's value.

@@ -15,7 +15,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace BoplReborn.Abilities {
-sealed partial class DiagnosticSession : IDisposable {
+sealed partial class AbilitySession : IDisposable {
     private void ClearActors() {
         CombatArt.ClearCues();
         foreach(var conveyor in conveyors) conveyor.Dispose();
@@ -464,7 +464,7 @@ sealed partial class DiagnosticSession : IDisposable {
     /// </summary>
     static IEnumerable<CodeInstruction> RouteAbilityDeath(IEnumerable<CodeInstruction> source) {
         var kill = typeof(PlayerCollision).GetMethod("killPlayer");
-        var replacement = typeof(DiagnosticSession).GetMethod("FinishAbilityDeath",
+        var replacement = typeof(AbilitySession).GetMethod("FinishAbilityDeath",
             BindingFlags.Static | BindingFlags.NonPublic);
         foreach(var instruction in source) {
             if(instruction.Calls(kill)) {

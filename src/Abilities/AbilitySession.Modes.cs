@@ -12,7 +12,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 namespace BoplReborn.Abilities;
 
-internal sealed partial class DiagnosticSession : IDisposable
+internal sealed partial class AbilitySession : IDisposable
 {
     private void ResetModeRound()
     {
@@ -125,7 +125,7 @@ internal sealed partial class DiagnosticSession : IDisposable
 
     private static void UpdateTraining()
     {
-        DiagnosticSession session = current;
+        AbilitySession session = current;
         if (session == null)
         {
             return;
@@ -226,7 +226,7 @@ internal sealed partial class DiagnosticSession : IDisposable
 
     private static bool AllowNativePauseInput()
     {
-        DiagnosticSession session = current;
+        AbilitySession session = current;
         // Blocks the game's pause input only while the training editor captures lobby input. With
         // no session or no editor, pause stays allowed.
         return session == null || !(session.trainingEditor?.CapturesLobbyInput).GetValueOrDefault();
@@ -695,7 +695,7 @@ internal sealed partial class DiagnosticSession : IDisposable
         out List<(Player player, List<GameObject> abilities, List<Sprite> icons)> __state)
     {
         __state = null;
-        DiagnosticSession session = current;
+        AbilitySession session = current;
         if (!CanCast || session == null || session.rules.FrozenMode?.Mode != GameMode.Training ||
             session.trainingLoadout.Count == 0)
         {

@@ -12,7 +12,7 @@ using UnityEngine.UI;
 
 namespace BoplReborn.Abilities
 {
-    internal sealed partial class DiagnosticSession : IDisposable
+    internal sealed partial class AbilitySession : IDisposable
     {
         private static readonly AccessTools.FieldRef<SlimeController, List<AbilityMonoBehaviour>> Slots = AccessTools.FieldRefAccess<SlimeController, List<AbilityMonoBehaviour>>("abilities");
         private static readonly AccessTools.FieldRef<SlimeController, BoplFixedMath.Fix[]> Cooldowns = AccessTools.FieldRefAccess<SlimeController, BoplFixedMath.Fix[]>("abilityCooldownTimers");
@@ -502,7 +502,7 @@ namespace BoplReborn.Abilities
         private static readonly AccessTools.FieldRef<PlayerPhysics, BoplFixedMath.Fix> TrainingRadius =
             AccessTools.FieldRefAccess<PlayerPhysics, BoplFixedMath.Fix>("radius");
         private struct PhysicsStepState {
-            internal DiagnosticSession Session;
+            internal AbilitySession Session;
             internal long TimedAt;
             internal List<MassChange> Masses;
             internal List<(DPhysicsRoundedRect shape, Fix static0, Fix kinetic0, Fix static1, Fix kinetic1)> Friction;

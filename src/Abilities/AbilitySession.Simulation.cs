@@ -14,7 +14,7 @@ using BepInEx.Configuration;
 
 namespace BoplReborn.Abilities
 {
-    internal sealed partial class DiagnosticSession : IDisposable
+    internal sealed partial class AbilitySession : IDisposable
     {
         private static bool Borrowable(AbilityMonoBehaviour ability)
         {
@@ -243,7 +243,7 @@ namespace BoplReborn.Abilities
                 try { RestoreBallastBodies(__state.Masses); }
                 finally
                 {
-                    DiagnosticSession session = __state.Session;
+                    AbilitySession session = __state.Session;
                     if (session != null)
                     {
                         Recycle(ref session.freeMassChanges, __state.Masses);

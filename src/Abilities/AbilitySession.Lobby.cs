@@ -13,12 +13,12 @@ using UnityEngine.UI;
 
 namespace BoplReborn.Abilities;
 
-internal sealed partial class DiagnosticSession : IDisposable
+internal sealed partial class AbilitySession : IDisposable
 {
     static IEnumerable<CodeInstruction> RouteCameraShake(IEnumerable<CodeInstruction> source)
     {
         var amplitude = AccessTools.DeclaredField(typeof(ShakableCamera), nameof(ShakableCamera.maxOffset));
-        var scale = AccessTools.DeclaredMethod(typeof(DiagnosticSession), nameof(ScaleCameraShake));
+        var scale = AccessTools.DeclaredMethod(typeof(AbilitySession), nameof(ScaleCameraShake));
         foreach (var instruction in source)
         {
             yield return instruction;
@@ -42,7 +42,7 @@ internal sealed partial class DiagnosticSession : IDisposable
         // priority.
         if (original == null) throw new MissingMethodException(type.Name, method);
         harmony.Patch(original,
-            prefix: prefix == null ? null : new HarmonyMethod(AccessTools.DeclaredMethod(typeof(DiagnosticSession), prefix)) { priority = earlyPrefix ? Priority.First : Priority.Normal },
+            prefix: prefix == null ? null : new HarmonyMethod(AccessTools.DeclaredMethod(typeof(AbilitySession), prefix)) { priority = earlyPrefix ? Priority.First : Priority.Normal },
             postfix: postfix == null ? null : Hook(postfix),
             transpiler: transpiler == null ? null : Hook(transpiler),
             finalizer: finalizer == null ? null : Hook(finalizer));
@@ -178,7 +178,7 @@ internal sealed partial class DiagnosticSession : IDisposable
         int index = Enumerable.Range(0, code.Count).Single(i => code[i].Calls(encode));
         var skip = generator.DefineLabel();
         LabelInstruction(code.Single(instruction => instruction.opcode == OpCodes.Ret), skip);
-        code[index].operand = typeof(DiagnosticSession).GetMethod(wrapper, BindingFlags.NonPublic | BindingFlags.Static);
+        code[index].operand = typeof(AbilitySession).GetMethod(wrapper, BindingFlags.NonPublic | BindingFlags.Static);
         code.Insert(index + 1, new CodeInstruction(OpCodes.Brfalse, skip));
         return code;
     }
@@ -204,7 +204,7 @@ internal sealed partial class DiagnosticSession : IDisposable
     static IEnumerable<CodeInstruction> RouteStartSuggestion(IEnumerable<CodeInstruction> source, ILGenerator generator)
     {
         var target = typeof(CharacterSelectHandler_online).GetMethod(nameof(CharacterSelectHandler_online.TryStartGame), BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-        var wrapper = typeof(DiagnosticSession).GetMethod(nameof(HandleStartSuggestion), BindingFlags.NonPublic | BindingFlags.Static);
+        var wrapper = typeof(AbilitySession).GetMethod(nameof(HandleStartSuggestion), BindingFlags.NonPublic | BindingFlags.Static);
         var code = source.ToList();
         CodeInstruction[] calls = code.Where(instruction => Equals(instruction.operand, target) && instruction.opcode == OpCodes.Call).ToArray();
         if (calls.Length != 1) throw new InvalidOperationException("Unexpected online start suggestion route.");
@@ -222,7 +222,7 @@ internal sealed partial class DiagnosticSession : IDisposable
         code.InsertRange(store,
         [
             new CodeInstruction(OpCodes.Dup),
-            new CodeInstruction(OpCodes.Call, typeof(DiagnosticSession).GetMethod(nameof(AllowIncomingOnlineStart), BindingFlags.NonPublic | BindingFlags.Static)),
+            new CodeInstruction(OpCodes.Call, typeof(AbilitySession).GetMethod(nameof(AllowIncomingOnlineStart), BindingFlags.NonPublic | BindingFlags.Static)),
             new CodeInstruction(OpCodes.Brtrue, begin),
             new CodeInstruction(OpCodes.Pop),
             new CodeInstruction(OpCodes.Ret)
@@ -240,7 +240,7 @@ internal sealed partial class DiagnosticSession : IDisposable
     {
         var load = typeof(SceneManager).GetMethod(nameof(SceneManager.LoadScene), [typeof(string)]);
         var code = source.ToArray();
-        code.Single(instruction => instruction.Calls(load)).operand = typeof(DiagnosticSession)
+        code.Single(instruction => instruction.Calls(load)).operand = typeof(AbilitySession)
             .GetMethod(nameof(LoadOnlineFirstScene), BindingFlags.NonPublic | BindingFlags.Static);
         return code;
     }
@@ -386,7 +386,7 @@ internal sealed partial class DiagnosticSession : IDisposable
     static IEnumerable<CodeInstruction> RouteLocalStart(IEnumerable<CodeInstruction> instructions)
     {
         var getter = AccessTools.PropertyGetter(typeof(SteamManager), nameof(SteamManager.abilityIcons));
-        var selected = AccessTools.DeclaredMethod(typeof(DiagnosticSession), nameof(LocalCatalog));
+        var selected = AccessTools.DeclaredMethod(typeof(AbilitySession), nameof(LocalCatalog));
         var code = instructions.ToList();
         var calls = code.Where(instruction => instruction.Calls(getter)).ToArray();
         if (calls.Length != 1) throw new InvalidOperationException("Local start catalog lookup was not unique.");
@@ -408,7 +408,7 @@ internal sealed partial class DiagnosticSession : IDisposable
         var calls = code.Where(instruction => instruction.Calls(getter)).ToArray();
         if (calls.Length != 1) throw new InvalidOperationException("Unexpected Shift Random Pool catalog lookup.");
         calls[0].opcode = OpCodes.Call;
-        calls[0].operand = AccessTools.DeclaredMethod(typeof(DiagnosticSession), nameof(LocalShiftPoolCatalog));
+        calls[0].operand = AccessTools.DeclaredMethod(typeof(AbilitySession), nameof(LocalShiftPoolCatalog));
         return code;
     }
     static NamedSpriteList LocalShiftPoolCatalog(SteamManager steam)
