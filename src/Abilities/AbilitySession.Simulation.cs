@@ -510,7 +510,7 @@ namespace BoplReborn.Abilities
             if (!OwnsSlot(ability, slime) || ability.Host == null) return;
             var cooldowns = Cooldowns(slime);
             if (cooldowns != null && ability.Slot < cooldowns.Length)
-                cooldowns[ability.Slot] = ability.Host.GetCooldown() + Fix.FromRaw(1);
+                cooldowns[ability.Slot] = ((AbilityMonoBehaviour)ability.Host).GetCooldown() + Fix.FromRaw(1);
         }
 
         internal static void ResetCooldown(CombatAbility ability, SlimeController slime)
